@@ -1,0 +1,16 @@
+using ES;
+using ES.Constraints;
+using Common.Game.Physics;
+using BEPUutilities;
+
+namespace Common.Game
+{
+	public struct GameTime : IComponent
+	{
+		/// <summary>
+		/// Other time fields marked Size(24) share this packing.
+		/// </summary>
+		[Size(24)]
+		public int time;
+	}
+}

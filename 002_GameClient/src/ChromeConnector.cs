@@ -1,0 +1,9 @@
+using UnityEngine;
+using AutoServer;
+
+namespace GameClient
+{
+	public class ChromeConnector : MonoBehaviour
+	{
+	}
+}

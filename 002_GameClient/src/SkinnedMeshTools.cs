@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace GameClient
+{
+	public static class SkinnedMeshTools
+	{
+		public static List<GameObject> AddSkinnedMeshTo(GameObject obj, Transform root)
+		{
+			return SkinnedMeshTools.AddSkinnedMeshTo(obj, root, true);
+		}
+
+		/// <summary>
+		/// Rebinds each skinned renderer in obj to bones found by name under root, and returns the
+		/// new objects; the source is hidden unless told otherwise.
+		/// </summary>
+		public static List<GameObject> AddSkinnedMeshTo(GameObject obj, Transform root, bool hideFromObj)
+		{
+			List<GameObject> list = new List<GameObject>();
+			SkinnedMeshRenderer[] componentsInChildren = obj.GetComponentsInChildren<SkinnedMeshRenderer>();
+			for (int i = 0; i < componentsInChildren.Length; i++)
+			{
+				list.Add(SkinnedMeshTools.ProcessBonedObject(componentsInChildren[i], root));
+			}
+			if (hideFromObj)
+			{
+				obj.SetActive(false);
+			}
+			AddWithSkinnedMesh[] componentsInChildren2 = obj.GetComponentsInChildren<AddWithSkinnedMesh>();
+			for (int j = 0; j < componentsInChildren2.Length; j++)
+			{
+				GameObject gameObject = componentsInChildren2[j].gameObject;
+				GameObject gameObject2 = UnityEngine.Object.Instantiate<GameObject>(gameObject);
+				gameObject2.name = gameObject.name;
+				Bounds localBounds = gameObject2.GetComponent<SkinnedMeshRenderer>().localBounds;
+				// A wide bounds margin stops attachments from being culled while they animate away
+				// from the bind pose.
+				localBounds.Expand(5f);
+				gameObject2.GetComponent<SkinnedMeshRenderer>().localBounds = localBounds;
+				string fullPathFromTransform = Utility.GetFullPathFromTransform(gameObject.transform, false, 0, obj.transform);
+				// Root must hold the same hierarchy path as obj, or Find returns null and the copy
+				// ends up unparented.
+				gameObject2.transform.SetParent(root.Find(fullPathFromTransform), false);
+			}
+			return list;
+		}
+
+		private static GameObject ProcessBonedObject(SkinnedMeshRenderer renderer, Transform root)
+		{
+			GameObject gameObject = new GameObject(renderer.gameObject.name);
+			gameObject.transform.parent = root;
+			SkinnedMeshRenderer skinnedMeshRenderer = gameObject.AddComponent<SkinnedMeshRenderer>();
+			Transform[] array = new Transform[renderer.bones.Length];
+			for (int i = 0; i < renderer.bones.Length; i++)
+			{
+				if (renderer.bones[i] != null)
+				{
+					// A bone missing under root stays null, and null source bones stay null.
+					array[i] = SkinnedMeshTools.FindChildByName(renderer.bones[i].name, root);
+				}
+			}
+			skinnedMeshRenderer.bones = array;
+			skinnedMeshRenderer.sharedMesh = renderer.sharedMesh;
+			skinnedMeshRenderer.sharedMaterials = renderer.sharedMaterials;
+			gameObject.name = gameObject.name;
+			skinnedMeshRenderer.updateWhenOffscreen = false;
+			Bounds localBounds = skinnedMeshRenderer.localBounds;
+			localBounds.Expand(1f);
+			skinnedMeshRenderer.localBounds = localBounds;
+			skinnedMeshRenderer.sharedMesh.MarkDynamic();
+			return gameObject;
+		}
+
+		/// <summary>
+		/// Depth-first search; the first match by name wins, so duplicate bone names resolve to the
+		/// first found.
+		/// </summary>
+		private static Transform FindChildByName(string name, Transform tr)
+		{
+			if (tr.name == name)
+			{
+				return tr.transform;
+			}
+			foreach (object obj in tr)
+			{
+				Transform transform = (Transform)obj;
+				Transform transform2 = SkinnedMeshTools.FindChildByName(name, transform);
+				if (transform2 != null)
+				{
+					return transform2;
+				}
+			}
+			return null;
+		}
+	}
+}

@@ -1,0 +1,8 @@
+namespace GameClient.UI
+{
+    public enum ActivityState
+    {
+        Active,
+        NotActive
+    }
+}

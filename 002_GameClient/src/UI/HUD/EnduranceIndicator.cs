@@ -1,0 +1,32 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace GameClient.UI.HUD
+{
+    public class EnduranceIndicator : MonoBehaviour
+    {
+        const float HideThreshold = 0.7f;
+
+        private CanvasGroup canvasGroup;
+        private Image progressImage;
+
+        private float endurancePercent = 1.0f;
+
+        void Awake()
+        {
+            canvasGroup = GetComponent<CanvasGroup>();
+            canvasGroup.alpha = 0.0f;
+            progressImage = transform.Find("Progress").GetComponent<Image>();
+        }
+
+        void Update()
+        {
+            // Fully visible below 70%. Above that it fades out linearly, for example to 0.5 alpha
+            // at 85% and to 0 at 100%.
+            canvasGroup.alpha = endurancePercent < HideThreshold ? 1.0f : 1.0f - (endurancePercent - HideThreshold) / (1.0f - HideThreshold);
+            progressImage.fillAmount = endurancePercent;
+            // Colour goes from red at 0 to white at 70% and above.
+            progressImage.color = Color.Lerp(Color.red, Color.white, Mathf.Clamp01(endurancePercent / HideThreshold));
+        }
+    }
+}
