@@ -126,7 +126,7 @@ namespace GameClient.Managers
                     LobbyNet.instance.RestoreSessionKey == 0 ||
                     LobbyNet.instance.showErrorWindow)
                 {
-                    ClientMonitor.logger.Add(LogLevel.Error, LogTag.Network, 
+                    ClientMonitor.logger.Add(LogLevel.Error, LogTag.NETWORK, 
                         $"LOBBY RECONNECT WINDOW SHOWED: LobbyNet.instance.Connected {LobbyNet.instance.Connected} LobbyNet.instance.Connecting {LobbyNet.instance.Connecting} linkOptionsScreenObject {linkOptionsScreenObject} ConnectionRestoreTryCount {LobbyNet.instance.ConnectionRestoreTryCount} LobbyNet.instance.RestoreConnectionAuthFailed {LobbyNet.instance.RestoreConnectionAuthFailed} LobbyNet.instance.RestoreSessionKey {LobbyNet.instance.RestoreSessionKey} LobbyNet.instance.showErrorWindow {LobbyNet.instance.showErrorWindow}");
                     GuiManager.Instance.ShowReconnectMessage(() =>
                     {

@@ -7,8 +7,8 @@ namespace Common
     /// </summary>
     public class CardTables : TableSet<CardTables>
     {
-        public Table<Definitions.Card> card;
-        public Table<Definitions.ModifierValue> modifierValue;
+        public Table<Card> card;
+        public Table<ModifierValue> modifierValue;
         /// <summary>
         /// Excluded from packing, and also skipped by the comparer and packer field lists.
         /// </summary>
@@ -22,10 +22,10 @@ namespace Common
         public Table<CardAimState> cardAimState;
         public Table<CardWeaponLevel> cardWeaponLevel;
 
-        public Table<Definitions.CharacterSheetParams> baseCharacterSheetParams;
-        public Table<Definitions.BaseCharacterSheetName> baseCharacterSheetName;
-        public Table<Definitions.CharSheetParamName> charSheetParamName;
-        public Table<Definitions.CharSheetParamOperator> charSheetParamOperator;
+        public Table<CharacterSheetParams> baseCharacterSheetParams;
+        public Table<BaseCharacterSheetName> baseCharacterSheetName;
+        public Table<CharSheetParamName> charSheetParamName;
+        public Table<CharSheetParamOperator> charSheetParamOperator;
 
     }
 }

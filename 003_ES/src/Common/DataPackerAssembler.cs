@@ -1,4 +1,3 @@
-using Client;
 using ES;
 using ES.Constraints;
 using System;
@@ -7,7 +6,6 @@ using System.Reflection;
 using System.Reflection.Emit;
 
 namespace Common {
-using Client;
 using ES;
 
   // Schema patcher - assembles packer functions from schema information

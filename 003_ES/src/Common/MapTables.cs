@@ -1,5 +1,4 @@
 using ES;
-using Common.Definitions;
 
 namespace Common
 {

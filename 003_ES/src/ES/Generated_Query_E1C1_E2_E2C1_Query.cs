@@ -173,7 +173,10 @@ public Prepared Prepare(QueryExecutor queryExecutor) {
 return new Prepared(queryExecutor, this);
 }
 public partial class Prepared {
+// the same delegate is declared in Query.6.cs
+#if REPEATED_COPY
 public delegate void Processor<GS>(GS gs, ulong e1id, ref E1C1 e1c1, ulong e2id, ref E2C1 e2c1, ulong e3id, ref E3C1 e3c1, ref E3C2 e3c2);
+#endif
 public QueryExecutor queryExecutor;
 public Entity1JoinTo0By0<TS1>.E1Components1c<E1C1>.Entity2JoinTo1By1<TS2>.E2Components1c<E2C1>.Entity3JoinTo1By1<TS3>.E3Components2cc<E3C1, E3C2> e3c;
 IEnumerator<int>[] e1iter;

@@ -41,7 +41,7 @@ namespace ES {
             // public fields of types in other assemblies.
             var method = new DynamicMethod("DoInterpolateTableSet_" + typeof(T).ToString(), null, new Type[] { typeof(TableSet<T>), typeof(TableSet<T>), typeof(float) }, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule, true);
             var generator = method.GetILGenerator();
-            var interMeth = typeof(TableInterpolator).GetMethod("Interpolate");
+            var interMeth = typeof(Interpolator).GetMethod("Interpolate", 1, new Type[] { typeof(Table<>).MakeGenericType(Type.MakeGenericMethodParameter(0)), typeof(Table<>).MakeGenericType(Type.MakeGenericMethodParameter(0)), typeof(float) });
             foreach(var fld in typeof(T).GetFields(BindingFlags.Instance | BindingFlags.Public)
                     .Where(fld => typeof(ITable).IsAssignableFrom(fld.FieldType)).OrderBy(f => f.Name)) {
                 // This assumes every ITable field is a closed generic with the component type as
@@ -69,7 +69,7 @@ namespace ES {
             interpolateAction = (Action<TableSet<T>, TableSet<T>, float>)method.CreateDelegate(typeof(Action<TableSet<T>, TableSet<T>, float>));
         }
     }
-    public class TableInterpolator {
+    public partial class Interpolator {
         /// <summary>
         /// Both tables must be sorted by ascending id; a merge walk interpolates rows whose ids
         /// appear in both, and rows found in only one table are left unchanged. For example, ids

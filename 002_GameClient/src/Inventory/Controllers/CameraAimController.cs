@@ -26,7 +26,7 @@ namespace GameClient.Inventory.Controllers
             firstPersonCameraWithWeaponCamera = GetComponent<FirstPersonCameraWithWeaponCamera>();
             if (firstPersonCameraWithWeaponCamera == null) {
                 Debug.LogError("Could not find \"FirstPersonCameraWithWeaponCamera\"!");
-                ClientMonitor.logger.Log(Common.Debug.LogTag.CLIENT | LogTag.INVENTORY | LogTag.LOG_ERROR, "Could not find \"FirstPersonCameraWithWeaponCamera\"!", 0UL);
+                ClientMonitor.logger.Log(Common.Debug.LogTag.Client | LogTag.Inventory | LogTag.LOG_ERROR, "Could not find \"FirstPersonCameraWithWeaponCamera\"!", 0UL);
                 enabled = false;
                 return;
             }

@@ -84,14 +84,14 @@ namespace GameClient.Inventory.Loaders
         /// even if the new description fails to load.
         /// </summary>
         protected override void ItemNameChanged() {
-            const LogTag tag = LogTag.CLIENT | LogTag.INVENTORY | LogTag.LOG_ERROR;
+            const LogTag tag = LogTag.Client | LogTag.Inventory | LogTag.LOG_ERROR;
 
             Clear();
 
             if (DescriptionPoolManager.weaponDescriptions.ContainsKey(GetResourceName()) == false) {
                 TextAsset asset = UnityEngine.Resources.Load<TextAsset>(ResourceUtility.GetPathForResource(GetResourceName(), ResourceType.Weapon, ResourceFormat.Description));
                 if (asset == null) {
-                    ClientMonitor.logger.Fatal(LogTag.RESOURCES, "failed to load description " + GetResourceName(), 0UL);
+                    ClientMonitor.logger.Fatal(LogTag.Resources, "failed to load description " + GetResourceName(), 0UL);
                     return;
                 }
                 Description = Common.Utility.DeserializeCustomObject<WeaponModelDescription>(asset.bytes, WeaponModelDescription.ExtraTypes);
@@ -143,7 +143,7 @@ namespace GameClient.Inventory.Loaders
         /// using the old ones.
         /// </summary>
         private void HandsNameChanged() {
-            const LogTag tag = LogTag.CLIENT | LogTag.INVENTORY | LogTag.LOG_ERROR;
+            const LogTag tag = LogTag.Client | LogTag.Inventory | LogTag.LOG_ERROR;
             handsModelPrefab = null;
             ResourceLoader.LoadAsync(ResourceUtility.GetPathForResource(handsName, ResourceType.Hands, ResourceFormat.Model), delegate(UnityEngine.Object asset) {
                 handsModelPrefab = asset as GameObject;
@@ -161,7 +161,7 @@ namespace GameClient.Inventory.Loaders
         /// waits until both prefabs are set.
         /// </summary>
         private void Load() {
-            const LogTag tag = LogTag.CLIENT | LogTag.INVENTORY | LogTag.LOG_ERROR;
+            const LogTag tag = LogTag.Client | LogTag.Inventory | LogTag.LOG_ERROR;
 
             StopAllCoroutines();
             
@@ -229,7 +229,7 @@ namespace GameClient.Inventory.Loaders
         /// Clear or Load.
         /// </summary>
         protected IEnumerator CreateWeapon() {
-            const LogTag tag = LogTag.CLIENT | LogTag.INVENTORY | LogTag.LOG_ERROR;
+            const LogTag tag = LogTag.Client | LogTag.Inventory | LogTag.LOG_ERROR;
 
             // Ждем пока загрузятся анимации и модель оружия.
             while (weaponAnimationPrefab == null || weaponModelPrefab == null) {
@@ -328,7 +328,7 @@ namespace GameClient.Inventory.Loaders
         }
 
         protected IEnumerator CreateHands() {
-            const LogTag tag = LogTag.CLIENT | LogTag.INVENTORY | LogTag.LOG_ERROR;
+            const LogTag tag = LogTag.Client | LogTag.Inventory | LogTag.LOG_ERROR;
 
             // Hands need both a weapon to attach to and a loaded prefab.
             while (Weapon == null || handsModelPrefab == null) {

@@ -37,11 +37,11 @@ namespace GameClient.Inventory.Loaders
         /// later loads reuse the pooled instance.
         /// </summary>
         protected override void ItemNameChanged() {
-            const LogTag tag = LogTag.CLIENT | LogTag.INVENTORY | LogTag.LOG_ERROR;
+            const LogTag tag = LogTag.Client | LogTag.Inventory | LogTag.LOG_ERROR;
             if (DescriptionPoolManager.clothesDescriptions.ContainsKey(GetResourceName()) == false) {
                 TextAsset asset = UnityEngine.Resources.Load<TextAsset>(ResourceUtility.GetPathForResource(GetResourceName(), ResourceType.Clothes, ResourceFormat.Description));
                 if (asset == null) {
-                    ClientMonitor.logger.Fatal(LogTag.RESOURCES, "failed to load description " + GetResourceName(), 0UL);
+                    ClientMonitor.logger.Fatal(LogTag.Resources, "failed to load description " + GetResourceName(), 0UL);
                     return;
                 }
                 currentDescription = Common.Utility.DeserializeCustomObject<ClothesDescription>(asset.bytes, ClothesDescription.ExtraTypes);
@@ -80,7 +80,7 @@ namespace GameClient.Inventory.Loaders
         }
         
         private void Load() {
-            const LogTag tag = LogTag.CLIENT | LogTag.INVENTORY | LogTag.LOG_ERROR;
+            const LogTag tag = LogTag.Client | LogTag.Inventory | LogTag.LOG_ERROR;
 
             if (string.IsNullOrEmpty(currentDescription.clothesModel)) {
                 string logMessage = string.Format("Could not find clothes model name in ClothesDescription! File: \"{0}\". Use \"Clothes Exporter\" for building valid ClothesDescription!", GetResourceName());

@@ -252,7 +252,7 @@ namespace GameClient.UI.HUD
             {
                 fullscreenButtonText.text = LocalizationManager.instance.GetLocalizedValue("ExpandWindow");
             }
-            ClientMonitor.logger.Log(LogTag.Debug, "Update fullscreen label", 0ul);
+            ClientMonitor.logger.Log(LogTag.DEBUG, "Update fullscreen label", 0ul);
         }
     }
 }

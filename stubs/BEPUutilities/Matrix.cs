@@ -1,0 +1,39 @@
+// Stand-in for BEPUutilities (BEPUphysics v1), written for this repository from what its callers use.
+// Row-vector convention: a point transforms as v * M, so the translation is in row 4.
+
+namespace BEPUutilities {
+	public struct Matrix {
+		public float M11, M12, M13, M14;
+		public float M21, M22, M23, M24;
+		public float M31, M32, M33, M34;
+		public float M41, M42, M43, M44;
+
+		public Matrix(float m11, float m12, float m13, float m14,
+		              float m21, float m22, float m23, float m24,
+		              float m31, float m32, float m33, float m34,
+		              float m41, float m42, float m43, float m44) {
+			M11 = m11; M12 = m12; M13 = m13; M14 = m14;
+			M21 = m21; M22 = m22; M23 = m23; M24 = m24;
+			M31 = m31; M32 = m32; M33 = m33; M34 = m34;
+			M41 = m41; M42 = m42; M43 = m43; M44 = m44;
+		}
+
+		/// <summary>Row 4 (M41, M42, M43).</summary>
+		public Vector3 Translation {
+			get { return new Vector3(M41, M42, M43); }
+			set {
+				M41 = value.X;
+				M42 = value.Y;
+				M43 = value.Z;
+			}
+		}
+
+		/// <summary>Not in BEPU v1 (it has it on Quaternion): the rotation matrix of Quaternion.CreateFromYawPitchRoll, no translation.</summary>
+		public static Matrix CreateFromYawPitchRoll(float yaw, float pitch, float roll) {
+			Matrix3x3 rotation = Matrix3x3.CreateFromQuaternion(Quaternion.CreateFromYawPitchRoll(yaw, pitch, roll));
+			Matrix result;
+			Matrix3x3.ToMatrix4X4(ref rotation, out result);
+			return result;
+		}
+	}
+}
