@@ -2,12 +2,10 @@ using System;
 using Common.Game;
 using Common.Game.Physics;
 using Common.Game.Input;
-using CommonProtocol;
 using BEPUutilities;
-using Extensions;
 using ES;
 using ES.Constraints;
-using Protocol;
+using static Common.Game.Protocol;
 using Common.Debug;
 
 namespace Common.Game

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using BEPUutilities;
 using Common.Debug;
-using Common.Serialization;
 using ES;
 
 namespace Common.Game

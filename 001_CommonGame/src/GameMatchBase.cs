@@ -6,8 +6,7 @@ using BEPUphysics;
 using Common.Game.Input;
 using Common.Game.Physics;
 using ES;
-using Protocol;
-using Common.Game.WBP;
+using static Common.Game.Protocol;
 using AutoServer;
 
 namespace Common.Game {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using ES;
 using Common.Debug;
-using Extensions;
 
 namespace Common.Game
 {

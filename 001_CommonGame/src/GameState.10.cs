@@ -1,16 +1,9 @@
 using System;
 using System.Linq;
-using ClientRPC;
-using ServerRPC;
-using ServerDownloadRPC;
 
-using Common.Resource;
 
-using Common.Meta;
 using Common.Debug;
 using BEPUutilities;
-using Common.Instrument;
-using Common.Game.Rollback;
 
 namespace Common.Game
 {

@@ -4,15 +4,9 @@ using System.Diagnostics;
 using System.Linq;
 using BEPUphysics;
 using BEPUutilities;
-using Common.Buildings;
-using Common.Cards;
 using Common.Game.Physics;
-using Common.Items;
-using Common.Physics;
-using Common.States;
 using ES;
-using Regeneration = Common.Regeneration;
-using Common.Helpers;
+using Regeneration = Common.Game.Regeneration;
 
 namespace Common.Game
 {

@@ -1,26 +1,13 @@
 using ES;
-using ES.Query;
-using Game.Weapons;
+using static ES.Query;
 using BEPUutilities;
-using Game.Vehicles;
-using Game.Movement;
 using System;
-using Game.Physics;
-using Game.GameObjects;
 using Common.Game.Physics;
-using Game.GameModes.Teams.ModeLogic.Data;
-using Game.Chat;
 using Common;
-using Game.Areas;
-using Game.Grenade;
-using Game.Leaderboards;
 using BEPUphysics;
-using Game.Animation;
 using Common.Game.Input;
 using System.Linq;
 using Common.Game;
-using Game.Mines;
-using Game.Damage;
 
 namespace Common.Game
 {

@@ -5,7 +5,6 @@ using BEPUphysics;
 using BEPUphysics.Character;
 using BEPUutilities;
 using ES;
-using Global.Content;
 
 
 namespace Common.Game

@@ -5,18 +5,15 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using ES;
 using BEPUutilities;
-using ComponentBind;
 using Common.Debug;
 using BEPUphysics;
 using BEPUphysics.MathExtensions;
 using Common.Game.Physics;
 using GameServer.NPC;
-using BIGNUM;
 
 #if GHOSTLIB
 using GhostLib;
 #else
-using UnityEngine;
 #endif
 
 namespace Common.Game

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using BEPUutilities;
 using ES;
 using AutoServer;
-using Commands;
+using static Common.Game.Commands;
 using Common.Game.Input;
 using Common.Game.Physics;
 using Common.Debug;

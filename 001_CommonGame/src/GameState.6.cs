@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BEPUutilities;
-using Common.Util;
 using ES;
 
 namespace Common.Game

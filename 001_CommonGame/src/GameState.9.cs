@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Common.Cards;
 using Common.Debug;
 using BEPUutilities;
 using BEPUphysics;

@@ -4,8 +4,6 @@ using ES;
 using BEPUphysics;
 using BEPUphysics.Materials;
 using Common.Game.Physics;
-using Common.Scripts;
-using ProceduralContent;
 
 namespace Common.Game
 {

@@ -1,5 +1,4 @@
 using System;
-using Common.Serialization;
 using ES;
 using BEPUutilities;
 

@@ -1,6 +1,6 @@
 using ES;
 using ES.Constraints;
-using Protocol;
+using static Common.Game.Protocol;
 using BEPUutilities;
 
 namespace Common.Game

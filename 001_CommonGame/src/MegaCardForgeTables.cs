@@ -1,4 +1,3 @@
-using Common.Serialization;
 using ES;
 using BEPUutilities;
 

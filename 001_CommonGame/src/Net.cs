@@ -4,9 +4,8 @@ using System.Net.Sockets;
 using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
-using Extensions;
 using ES;
-using Protocol.GS2C;
+using static Common.Game.Protocol.GS2C;
 
 namespace Common.Game
 {

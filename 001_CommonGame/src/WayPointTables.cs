@@ -1,7 +1,6 @@
 using BEPUutilities;
 using ES;
 using Common.Debug;
-using Extensions;
 
 namespace Common.Game
 {
