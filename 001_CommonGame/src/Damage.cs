@@ -12,7 +12,11 @@ namespace Common.Game
 			/// <summary>
 			/// Shot is the default value, so a zeroed Damage counts as a shot.
 			/// </summary>
-			Shot, Explosion, GroundHit, LethalSpeed, ZombieQte, Knife, Suicide
+			Shot, Explosion, GroundHit, LethalSpeed, ZombieQte, Knife, Suicide,
+			/// <summary>
+			/// Deaths from these sources count as custom deaths in the kill achievements.
+			/// </summary>
+			Beacon, OverloadPillar, Mid, Storm, StormSource
 		}
 		public enum DamageMode
 		{

@@ -374,7 +374,7 @@ namespace Common.Game {
 		public System.Action<GameState> MakeSaveLocalAvatar(QueryExecutor queryExecutor){
 			var localQuery = new Query().Join<IdTables>().Components(ts => ts.ids)
 				.Join<GameStateTables>().Components(ts => ts.characterState, ts => ts.hands, ts => ts.knifeState, ts => ts.transformation, ts => ts.currentWeapon)
-				.Join(ts => ts.currentWeapon, c => c.weapon).Components(ts => ts.changingWeapon)
+				.Join<GameStateTables>(ts => ts.currentWeapon, c => c.weapon).Components(ts => ts.changingWeapon)
 				.Prepare(queryExecutor);
 
 			var ammoQuery = new Query().Join<IdTables>().Components(ts => ts.ids)
@@ -414,7 +414,7 @@ namespace Common.Game {
 		private void MakeCheckLocalCommandsNoMisprediction(){
 			var localQuery = new Query().Join<IdTables>().Components(ts => ts.ids)
 				.Join<GameStateTables>().Components(ts => ts.characterState, ts => ts.hands, ts => ts.knifeState, ts => ts.characterController, ts => ts.currentWeapon)
-				.Join(ts => ts.currentWeapon, c => c.weapon).Components(ts => ts.changingWeapon)
+				.Join<GameStateTables>(ts => ts.currentWeapon, c => c.weapon).Components(ts => ts.changingWeapon)
 				.Prepare(queryExecutor);
 
 			CheckLocalCommandsNoMisprediction = delegate(int serverTime, GameStateTables tables){
@@ -496,7 +496,7 @@ namespace Common.Game {
 
 		private void CloneLocalComponent<T>(ulong localID, ES.Table<T> collectionDst, ES.Table<T> collectionSrc) where T:struct, ES.IComponent {
 			T tmp = new T();
-			if (collectionSrc.TryGetCopy(localID, out tmp)) collectionDst.AddReplace(localID, tmp);
+			if (collectionSrc.TryGetCopy(localID, ref tmp)) collectionDst.AddReplace(localID, tmp);
 		}
 
 		private void MakeRestoreLocalAvatar(){
@@ -682,7 +682,7 @@ namespace Common.Game {
 						ulong killerClientID = log.killerClientId;
 						ConnectionRating conRating = default(ConnectionRating);
 
-						if (fs.tables.connectionRating.TryGetCopy(killerClientID, out conRating)){
+						if (fs.tables.connectionRating.TryGetCopy(killerClientID, ref conRating)){
 							deathSource = log.killerAvatarId;
 							deathSourceLead = (int)conRating.lerpTime;
 						}
@@ -1183,15 +1183,15 @@ namespace Common.Game {
 			
 			PumpIncomingQueues = delegate(){
 				ProfileBegin("Pump");
-				PumpIncoming<GS2C.Profiles>(net.incoming[(int)GS2C.Type.Profiles], RecvProfiles);
-				PumpIncoming<GS2C.PhysicsDesc>(net.incoming[(int)GS2C.Type.PhysicsDesc], recvPhysics);
-				PumpIncoming<GS2C.Items>(net.incoming[(int)GS2C.Type.Items], recvItems);
-				PumpIncoming<GS2C.Cards>(net.incoming[(int)GS2C.Type.Cards], recvCards);
-				PumpIncoming<GS2C.MatchState>(net.incoming[(int)GS2C.Type.MatchState], RecvMatchState);
-				PumpIncoming<GS2C.MatchResult>(net.incoming[(int)GS2C.Type.MatchResult], RecvMatchResult);
-				PumpIncoming<GS2C.MatchDoesNotExist>(net.incoming[(int)GS2C.Type.MatchDoesNotExist], RecvMatchDoesNotExist);
-				PumpIncoming<GS2C.PendingAchievements>(net.incoming[(int)GS2C.Type.AchievementResult], recvAchievements);
-				PumpIncoming<GS2C.PerfReport>(net.incoming[(int)GS2C.Type.PerfReport], RecvPerfReport);
+				PumpIncoming<GS2C.Profiles>(net.incoming[(int)Protocol.MessageKind.Profiles], RecvProfiles);
+				PumpIncoming<GS2C.PhysicsDesc>(net.incoming[(int)Protocol.MessageKind.PhysicsDesc], recvPhysics);
+				PumpIncoming<GS2C.Items>(net.incoming[(int)Protocol.MessageKind.Items], recvItems);
+				PumpIncoming<GS2C.Cards>(net.incoming[(int)Protocol.MessageKind.Cards], recvCards);
+				PumpIncoming<GS2C.MatchState>(net.incoming[(int)Protocol.MessageKind.MatchState], RecvMatchState);
+				PumpIncoming<GS2C.MatchResult>(net.incoming[(int)Protocol.MessageKind.MatchResult], RecvMatchResult);
+				PumpIncoming<GS2C.MatchDoesNotExist>(net.incoming[(int)Protocol.MessageKind.MatchDoesNotExist], RecvMatchDoesNotExist);
+				PumpIncoming<GS2C.PendingAchievements>(net.incoming[(int)Protocol.MessageKind.PendingAchievements], recvAchievements);
+				PumpIncoming<GS2C.PerfReport>(net.incoming[(int)Protocol.MessageKind.PerfReport], RecvPerfReport);
 				ProfileEnd();
 			};
 		}
@@ -1218,7 +1218,7 @@ namespace Common.Game {
 
 		private void RecvFullStates(){
 			if (matchResultRecieved) return;
-			PumpIncoming<GS2C.FullState>(net.incoming[(int)GS2C.Type.FullState], delegate(GS2C.FullState fs, BitPacker packer){
+			PumpIncoming<GS2C.FullState>(net.incoming[(int)Protocol.MessageKind.FullState], delegate(GS2C.FullState fs, BitPacker packer){
 				ProfileBegin("PumpIncomingFullState");
 				lastDataRecievedTime = timer.ElapsedMilliseconds;
 				gsLastDataRecievedTime = timer.ElapsedMilliseconds;
@@ -1636,7 +1636,7 @@ namespace Common.Game {
 		public int GetRespawnTime() {
 			if (history[lastReceivedTime & MaxHistoryMask].time == lastReceivedTime){
 				AllowRespawn allowRespawn = new AllowRespawn();
-				if (history[lastReceivedTime & MaxHistoryMask].tables.allowRespawn.TryGetCopy(localClientID, out allowRespawn)){
+				if (history[lastReceivedTime & MaxHistoryMask].tables.allowRespawn.TryGetCopy(localClientID, ref allowRespawn)){
 					// Ticks left until respawn is allowed, never negative. -1 means unknown.
 					return Math.Max(0, allowRespawn.afterTime - lastReceivedTime);
 				}

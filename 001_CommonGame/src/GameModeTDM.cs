@@ -55,7 +55,7 @@ namespace Common.Game
 			// writes it back.
 			MatchState ms = matchState.matchState.GetCopy(1);
 
-			if (ms.matchMode == MatchMode.Waiting)
+			if (ms.matchMode == MatchMode.Warmup)
 			{
 
 				MatchSettings settings = matchState.matchSettings.GetCopy(1);
@@ -128,7 +128,7 @@ namespace Common.Game
 		{
 			MatchState ms = matchState.matchState.GetCopy(1);
 			// Frozen, Finished and any other mode not listed count as frozen.
-			return ms.matchMode != MatchMode.Waiting && ms.matchMode != MatchMode.Gameplay && ms.matchMode != MatchMode.Closing;
+			return ms.matchMode != MatchMode.Warmup && ms.matchMode != MatchMode.Gameplay && ms.matchMode != MatchMode.Closing;
 		}
 
 		private void SetGameStateInFrozenState()

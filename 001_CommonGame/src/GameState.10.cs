@@ -10,6 +10,24 @@ namespace Common.Game
     /// Game logic common to Client and Server
     public partial class GameState
     {
+        ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components2cc<Transformation, Drop>.Entity2JoinTo1By2<GameStateTables>.E2Components3ccc<Avatar, Transformation, CharacterSheetParams>.Prepared queryAvatarSelfTake;
+        ES.Query.Entity1JoinTo0By0<InputActionTables>.E1Components2cc<TakeDropAction, InputAction>.Entity2JoinTo1By2<GameStateTables>.E2Components3ccc<Health, Transformation, CharacterSheetParams>.Prepared queryAction;
+        ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components2cc<Drop, Transformation>.Prepared queryDrop;
+        ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components1c<Health>.Prepared queryHealth;
+        ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components3ccc<Weapon, WeaponAmmo, EquippedItem>.Entity2JoinTo1By3<ItemTables>.E2Components1f<Item>.Prepared queryWeaponAmmo;
+        ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components2tc<ChangingWeapon, Weapon>.Entity2JoinTo1By2<GameStateTables>.E2Components2cc<CharacterSheetParams, CurrentWeapon>.Prepared queryChangingWeapons;
+        ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components2cc<Weapon, ChangingWeapon>.Prepared queryWeapons;
+        ES.Query.Entity1JoinTo0By0<InputActionTables>.E1Components1c<ThrowGrenade>.Entity2JoinTo1By1<GameStateTables>.E2Components3ccc<Avatar, GrenadeState, CharacterSheetParams>.Prepared queryGrenadeState;
+        ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components5ccccc<Avatar, Transformation, GrenadeState, Look, CharacterSheetParams>.Prepared queryGrenadesSwing;
+        ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components2tc<Grenade, Transformation>.Prepared queryGrenadesToExplode;
+        ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components2tc<Mine, Transformation>.Prepared queryMine;
+        ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components2cc<Zombie, Transformation>.Prepared queryZombie;
+        ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components2cc<Avatar, Transformation>.Prepared queryAvatar;
+        ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components1c<Death>.Entity2JoinTo1By1<GameStateTables>.E2Components2cc<Mine, Transformation>.Prepared queryMineDeaths;
+        ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components1c<CreateAvatar>.Prepared query;
+        ES.Query.Entity1JoinTo0By0<UserTables>.E1Components1c<Equipped>.Entity2JoinTo1By1<GameStateTables>.E2Components1c<EquipAvatarLoadout>.Entity3JoinTo2By1<GameStateTables>.E3Components2cc<Avatar, CurrentWeapon>.Entity4JoinTo1By1<UserTables>.E4Components1c<Possession>.Entity5JoinTo4By1<ItemTables>.E5Components1c<Item>.Prepared equipQuery;
+        ES.Query.Entity1JoinTo0By0<UserTables>.E1Components1c<FittedWeaponModifier>.Entity2JoinTo1By1<UserTables>.E2Components1c<Possession>.Entity3JoinTo2By1<ItemTables>.E3Components2cc<Item, WeaponModifier>.Prepared weaponModsQuery;
+        const float SwingTime = 0.8f, CooldownTime = 0.5f;
         /// <summary>
         /// Removes every drop whose dissapearTime has been reached; a drop with dissapearTime equal
         /// to Time is deleted on this tick.
@@ -103,7 +121,7 @@ namespace Common.Game
                         var pickupAmmo = (uint)charSheetParams.pickupAmmo;
                         // Ammo goes to every weapon the avatar owns, not only the current one,
                         // each clamped to 1000 rounds in inventory.
-                        this.queryWeapon.Exec(pickupAmmo, this.tables, this.items,
+                        this.queryWeaponAmmo.Exec(pickupAmmo, this.tables, this.items,
                             delegate(uint amount_, ulong weaponId, ref Weapon weapon,
                                 ref WeaponAmmo weaponAmmo, ref EquippedItem eq, ulong itemId, ref Item item)
                             {
@@ -191,7 +209,7 @@ namespace Common.Game
                         else
                         {
                             var pickupAmmo = (uint)charSheetParams.pickupAmmo;
-                            this.queryWeapon.Exec(pickupAmmo, this.tables, this.items,
+                            this.queryWeaponAmmo.Exec(pickupAmmo, this.tables, this.items,
                                 delegate(uint amount_, ulong weaponId, ref Weapon weapon,
                                     ref WeaponAmmo weaponAmmo, ref EquippedItem eq, ulong itemId, ref Item item)
                                 {
@@ -267,7 +285,7 @@ namespace Common.Game
         /// </summary>
         public void GrenadesCountDown()
         {
-            this.queryGrenadeState.Exec(this, this.tables, this.tables, this.Time,
+            this.queryGrenadeState.Exec(this, this.inputActions, this.tables,
                 delegate(GameState gs, ulong grenadeId, ref ThrowGrenade throwGrenade, ulong avatarId,
                     ref Avatar avatar, ref GrenadeState grenadeState, ref CharacterSheetParams charSheetParams)
                 {
@@ -283,7 +301,7 @@ namespace Common.Game
                 }
             );
 
-            this.queryGrenadesSwing.Exec(this, this.tables, this.tables, this.tables, this.Time,
+            this.queryGrenadesSwing.Exec(this, this.tables,
                 delegate(GameState gs, ulong avatarId, ref Avatar avatar, ref Transformation transformation,
                     ref GrenadeState grenadeState, ref Look look, ref CharacterSheetParams charSheetParams)
                 {
@@ -345,7 +363,7 @@ namespace Common.Game
 
             // Each grenade due to explode becomes an Explosion carrying its owner, item and damage
             // falloff, plus a two-second visual effect at the same spot.
-            this.queryGrenadesToExplode.Exec(this, this.tables, this.tables,
+            this.queryGrenadesToExplode.Exec(this, this.tables, this.Time,
                 delegate(GameState gs, ulong grenadeId, ref Grenade grenade, ref Transformation transform)
                 {
                     var explosionId = gs.tables.gameEntity.Next();
@@ -428,10 +446,10 @@ namespace Common.Game
                     {
                         // Enemy avatars can activate mines
                         var myTeam = 0UL;
-                        Avatar ownerAvatar;
+                        Avatar ownerAvatar = default(Avatar);
                         // If the owner avatar no longer exists, myTeam stays zero, so only avatars
                         // on team zero are ignored.
-                        if (gs.tables.avatar.TryGetCopy(mine.owner, out ownerAvatar))
+                        if (gs.tables.avatar.TryGetCopy(mine.owner, ref ownerAvatar))
                             myTeam = ownerAvatar.team;
 
                         this.queryAvatar.Exec(this, gs.tables,
@@ -473,7 +491,7 @@ namespace Common.Game
             var mannequinDeleter = this.tables.GetDeferredDeleter(this.tables.mannequin);
             var healthDeleter = this.tables.GetDeferredDeleter(this.tables.health);
 
-            this.queryMineDeaths.Exec(this, this.tables, this.tables, this.tables,
+            this.queryMineDeaths.Exec(this, this.tables, this.tables,
                 delegate(GameState gs, ulong deathID, ref Death death,
                     ulong mineID, ref Mine mine, ref Transformation transform)
                 {
@@ -487,7 +505,7 @@ namespace Common.Game
                     var owner = new Avatar();
                     // If the owner avatar is gone, owner keeps default values and culpritClient is
                     // zero.
-                    gs.tables.avatar.TryGetCopy(mine.owner, out owner);
+                    gs.tables.avatar.TryGetCopy(mine.owner, ref owner);
 
                     var id = gs.tables.gameEntity.Next();
                     gs.tables.explosion.Add(id, new Explosion()
@@ -572,11 +590,11 @@ namespace Common.Game
 
                     this.tables.characterState.Add(avatarID, new CharacterState()
                     {
-                        body = CharacterState.Body.Standing,
+                        body = CharacterState.Body.Stand,
                         move = CharacterState.Move.Idle,
-                        aim = CharacterState.Aim.ZoomedOut,
-                        ground = CharacterState.Ground.InAir,
-                        whyInAir = CharacterState.AirReason.Fall,
+                        aim = CharacterState.Aim.Hip,
+                        ground = CharacterState.Ground.off,
+                        whyInAir = CharacterState.AirReason.fall,
                     });
 
                     this.tables.sniperSway.Add(avatarID, new SniperSway()
@@ -664,7 +682,7 @@ namespace Common.Game
                     this.tables.target.Add(avatarID);
 
                     // Records the spawn time in the client's metadata under AssignChampionBonus.
-                    gs.matchState.clientMetaData.Assign<int>(clientID, AssignChampionBonus,
+                    gs.matchState.clientMetaData.Assign<int>(clientID, ad.ly.SetStartPlayingTime,
                         gs.Time);
 
                     // The new avatar id is written back into the spawn message through the ref

@@ -53,7 +53,7 @@ namespace Common.Game
 							// so the weapon query joins on this client only.
 							idTables.Clear();
 							idTables.ids.Add(client.user);
-							queryPrimaryWeapon.Exec(gamestate, gs.profiles, gs.profiles, idTables, ApplyDeathAttrition);
+							queryPrimaryWeapon.Exec(gamestate, gs.profiles, gs.profiles, idTables, ProcessPossessionCreated);
 						}
 					}
 					// Team and position are copied to locals because ref parameters cannot be
@@ -260,6 +260,11 @@ namespace Common.Game
 
 		private sealed partial class GameStateQueries
 		{
+			public ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components1c<CreateAvatar>.Entity2JoinTo1By1<GameStateTables>.E2Components1c<CharacterSheetParams>.Prepared querySpawn;
+			public ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components2cc<WeaponAmmo, CharacterSheetParams>.Prepared queryWeapon;
+			public ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components2cc<MineBag, EquippedItem>.Prepared queryMine;
+			public ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components2cc<BeaconBag, EquippedItem>.Prepared queryBeacon;
+			public ES.Query.Entity1JoinTo0By0<GameStateTables>.E1Components3ccc<GrenadeBag, EquippedItem, EquippedPossesion>.Entity2JoinTo1By3<UserTables>.E2Components1c<Possession>.Prepared queryGrenade;
 
 			internal void CreateSpawnQuery(GameState gamestate)
 			{
@@ -423,7 +428,7 @@ namespace Common.Game
 						liveScore.runDistance += velocityMagnitude;
 					else if (characterState.move == CharacterState.Move.Walk)
 						liveScore.walkDistance += velocityMagnitude;
-					if (characterState.ground == CharacterState.Ground.Fly)
+					if (characterState.ground == CharacterState.Ground.off)
 						liveScore.flyDistance += velocityMagnitude;
 					if (characterState.aim == CharacterState.Aim.Aim)
 						liveScore.aimTime++;
@@ -445,7 +450,7 @@ namespace Common.Game
 			}
 		}
 
-		private sealed partial class AvatarQueries
+		private sealed partial class InputProcessor
 		{
 			public IdTables tmpIdList;
 

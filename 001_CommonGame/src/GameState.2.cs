@@ -28,6 +28,7 @@ namespace Common.Game
 				.Components (ts => ts.weapon, ts => ts.changingWeapon)
 			.Prepare (queryExecutor);
 
+#if REPEATED_COPY
 			return game =>
 			{
 				query.Exec (
@@ -115,6 +116,13 @@ namespace Common.Game
 
 						});
 			};
+#else
+			return game =>
+			{
+				(game.queryChangingWeapons, game.queryWeapons) = (query, queryWeapons);
+				game.ChangingWeapons();
+			};
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.StartChangingWeapon)]
@@ -129,6 +137,7 @@ namespace Common.Game
 				.Components (ts => ts.changingWeapon)
 			.Prepare (queryExecutor);
 
+#if REPEATED_COPY
 			return game =>
 			query.Exec(game, game.inputActions, game.tables, game.tables, (GameState gamestate, StartChangingWeapon ev, InputAction action, CharacterSheetParams characterSheetParams, CurrentWeapon current, ChangingWeapon changingWeapon) =>
 			{
@@ -239,6 +248,9 @@ namespace Common.Game
 					}
 				}
 			});
+#else
+			return game => query.Exec(game, game.inputActions, game.tables, game.tables, ad.ly.StartHidingWeapon);
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.GunKick)]
@@ -251,6 +263,7 @@ namespace Common.Game
 			
 			// Every tick each kick state gets a fresh random pair. receiver X lies in [-0.5, 0.5)
 			// and Y in [0, 1).
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				queryState.Exec(gamestate, gamestate.tables, (GameState context, GunKickState kickstate, CharacterSheetParams params_, RNGState rngState) =>
@@ -268,6 +281,9 @@ namespace Common.Game
 					).Scaling (0.5f);
 				});
 			};
+#else
+			return gamestate => queryState.Exec(gamestate, gamestate.tables, ad.ly.UpdateGunKick);
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.ViewKick)]
@@ -278,6 +294,7 @@ namespace Common.Game
 				.Components (ts => ts.viewKickState, ts => ts.characterSheetParams, ts => ts.rngState)
 			.Prepare (queryExecutor);
 
+#if REPEATED_COPY
 			return game =>
 			{
 					queryState.Exec(
@@ -314,6 +331,9 @@ namespace Common.Game
 					});
 
 			};
+#else
+			return game => queryState.Exec(game, game.tables, ad.ly.UpdateViewKick);
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.Knife)]
@@ -331,6 +351,7 @@ namespace Common.Game
 				.Components (ts => ts.characterSheetParams, ts => ts.knifeState, ts => ts.barrelDirection)
 				.Prepare (queryExecutor);
 
+#if REPEATED_COPY
 			return game => 
 			{
 				// Phase changes test exact equality with the current time, so each deadline must
@@ -377,6 +398,13 @@ namespace Common.Game
 						}
 					});
 			};
+#else
+			return game =>
+			{
+				queryState.Exec(game, game.tables, ad.ly.FinishKnifeHit);
+				queryAction.Exec(game, game.inputActions, game.tables, ad.ly.StartKnifeHit);
+			};
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.Spread)]
@@ -387,6 +415,7 @@ namespace Common.Game
 				.Components (ts => ts.spreadState, ts => ts.characterSheetParams, ts => ts.characterState, ts => ts.rngState)
 				.Prepare (queryExecutor);
 
+#if REPEATED_COPY
 			return gamestate => 
 			{
 				queryState.Exec (gamestate, gamestate.tables, (GameState context, SpreadState state, CharacterSheetParams weaponState, CharacterState characterState, RNGState rngState) => 
@@ -432,6 +461,9 @@ namespace Common.Game
 
 					});
 			};
+#else
+			return gamestate => queryState.Exec(gamestate, gamestate.tables, ad.ly.UpdateSpread);
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.ShootCooldown)]
@@ -442,6 +474,7 @@ namespace Common.Game
 				.Components (ts => ts.shootCooldown, ts => ts.characterState, ts => ts.characterSheetParams)
 				.Prepare (queryExecutor);
 
+#if REPEATED_COPY
 			return gamestate => 
 			{
 				query.Exec (gamestate, gamestate.tables, (GameState context, ShootCooldown cooldown, CharacterState characterState, CharacterSheetParams characterSheetParams) => {
@@ -451,6 +484,9 @@ namespace Common.Game
 								cooldown.rate = 1;
 						});
 			};
+#else
+			return gamestate => query.Exec(gamestate, gamestate.tables, ad.ly.UpdateShootCooldown);
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.JumpCooldown)]
@@ -461,6 +497,7 @@ namespace Common.Game
 				.Components (ts => ts.jumpCooldown, ts => ts.characterState, ts => ts.characterSheetParams)
 				.Prepare (queryExecutor);
 
+#if REPEATED_COPY
 			return gamestate => 
 			{
 				// A jump resets the cooldown to 0. Otherwise it refills at rateOfFire per second
@@ -479,6 +516,9 @@ namespace Common.Game
 						cooldown.rate = 1;
 				});
 			};
+#else
+			return gamestate => query.Exec(gamestate, gamestate.tables, ad.ly.UpdateJumpCooldown);
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.FallDamage)]
@@ -494,6 +534,7 @@ namespace Common.Game
 				.Components (ts => ts.health, ts => ts.bodyVelocity, ts => ts.avatar)
 				.Prepare (queryExecutor);
 
+#if REPEATED_COPY
 			return game => {
 
 				// Only characters standing on a support are checked. Without support data no
@@ -526,6 +567,13 @@ namespace Common.Game
 						velocity.amount = EntityCreator.Zero;
 				});
 			};
+#else
+			return game =>
+			{
+				queryHit.Exec(game, game.tables, ad.ly.ApplyFallDamage);
+				queryLethal.Exec(game, game.tables, ad.ly.ApplyLethalSpeedDamage);
+			};
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.SniperSway)]
@@ -536,6 +584,7 @@ namespace Common.Game
 				.Components(ts => ts.characterSheetParams, ts => ts.aiming, ts => ts.sniperSway, ts => ts.characterState, ts => ts.endurance)
 				.Prepare (queryExecutor);
 				
+#if REPEATED_COPY
 			return game => 
 			{
 				query.Exec(game, game.tables, (GameState gamestate, CharacterSheetParams weapon, Aiming aim, SniperSway state, CharacterState cState, Endurance endurance) =>
@@ -607,6 +656,9 @@ namespace Common.Game
 						state.velocity = ourZoomSway;
 					});
 			};
+#else
+			return game => query.Exec(game, game.tables, ad.ly.UpdateSniperSway);
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.Suicide)]
@@ -619,6 +671,7 @@ namespace Common.Game
 				.Components (ts => ts.avatar)
 				.Prepare (queryExecutor);
 			
+#if REPEATED_COPY
 			return game =>
 			{
 				query.Exec (game, game.inputActions, game.tables, (GameState gamestate, Suicide entity, Avatar avatar) => 
@@ -628,6 +681,9 @@ namespace Common.Game
 					});
 				});
 			};
+#else
+			return game => query.Exec(game, game.inputActions, game.tables, ad.ly.ApplySuicide);
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.ThrowGrenade)]
@@ -650,6 +706,7 @@ namespace Common.Game
 				.Components (ts => ts.avatar, ts => ts.transformation, ts => ts.grenadeState, ts => ts.look, ts => ts.characterSheetParams)
 				.Prepare (queryExecutor);
 
+#if REPEATED_COPY
 			return game => 
 			{
 				Single SwingTime = 0.8f;
@@ -786,9 +843,22 @@ namespace Common.Game
 						});
 									
 			};
+#else
+			var queryGrenadesToExplode = new Query ()
+				.Join<GameStateTables> ()
+				.Components (ts => ts.grenade, (Grenade c, int t) => c.explosionTime <= t, ts => ts.transformation)
+				.Prepare (queryExecutor);
+
+			return game =>
+			{
+				(game.queryGrenadeState, game.queryGrenadesSwing, game.queryGrenadesToExplode) = (triggerThrowQuery, updateSwingQuery, queryGrenadesToExplode);
+				game.GrenadesCountDown();
+			};
+#endif
 		}
 
 
+#if REPEATED_COPY
 		[ProcessorMaker(ProcessorName.CheckGrenade)]
 		public static Action<GameState> MakeProcessorCheckGrenade(QueryExecutor queryExecutor)
 		{
@@ -830,6 +900,7 @@ namespace Common.Game
 					});
 				};
 		}
+#endif
 
 		[ProcessorMaker(ProcessorName.UpdateKickWarning)]
 		public static Action<GameState> MakeProcessorUpdateKickWarning (QueryExecutor queryExecutor)
@@ -839,6 +910,7 @@ namespace Common.Game
 					.Components (ts => ts.kickMessage)
 				.Prepare (queryExecutor);
 
+#if REPEATED_COPY
 			return gamestate => 
 			{
 				var deleter = gamestate.tables.GetDeferredDeleter (gamestate.tables.kickMessage);
@@ -853,6 +925,9 @@ namespace Common.Game
 							deleter.Remove(kickMessage.IdOfBase());
 					});
 				};
+#else
+			return gamestate => gamestate.DeleteKicks();
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.CheckMine)]
@@ -871,6 +946,7 @@ namespace Common.Game
 				.Components (ts => ts.avatar, ts => ts.transformation)
 				.Prepare (queryExecutor);
 		
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				queryMine.Exec(gamestate,
@@ -930,6 +1006,13 @@ namespace Common.Game
 						});
 				});
 			};
+#else
+			return gamestate =>
+			{
+				(gamestate.queryMine, gamestate.queryZombie, gamestate.queryAvatar) = (queryMine, queryZombie, queryAvatar);
+				gamestate.MineExplode();
+			};
+#endif
 		}
 		
 		[ProcessorMaker(ProcessorName.KillMine)]
@@ -942,6 +1025,7 @@ namespace Common.Game
 				.Components (ts => ts.avatar)
 				.Prepare (queryExecutor);
 			
+#if REPEATED_COPY
 			return game =>
 			{	
 				queryMine.Exec(game, 
@@ -969,6 +1053,9 @@ namespace Common.Game
 					}
 				});
 			};
+#else
+			return game => queryMine.Exec(game, game.tables, game.tables, game.Time, ad.ly.ApplyMineDamage);
+#endif
 		}
 
 		/// <summary>
@@ -984,6 +1071,7 @@ namespace Common.Game
 				.Components (ts => ts.mine, ts => ts.transformation)
 				.Prepare (queryExecutor);
 			
+#if REPEATED_COPY
 			return gamestate =>
 			{			
 				var mineDeleter = gamestate.tables.GetDeferredDeleter (gamestate.tables.mine);
@@ -1008,6 +1096,13 @@ namespace Common.Game
 						
 					});
 				};
+#else
+			return gamestate =>
+			{
+				gamestate.queryMineDeaths = query;
+				gamestate.MineDies();
+			};
+#endif
 		}
 	}
 }

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using ES;
+#if REPEATED_COPY
 using UnityEngine;
+#endif
 
 namespace Common.Game
 {
@@ -39,6 +41,7 @@ namespace Common.Game
                     .Prepare(queryExecutor);
 
 
+#if REPEATED_COPY
             return gamestate =>
             {
                 query.Exec(gamestate, gamestate.tables, ((ctx, equipids, compequip, items, compitem, wmodids, compwmod, wmoditems, compwmoditems) =>
@@ -161,6 +164,13 @@ namespace Common.Game
                     ctx.tables.createAvatar.id.Remove(ctx.id);
                 }));
             };
+#else
+            return gamestate =>
+            {
+                (gamestate.query, gamestate.equipQuery, gamestate.weaponModsQuery) = (query, equipQuery, weaponModsQuery);
+                gamestate.CreateAvatarFromSpawnMessages();
+            };
+#endif
         }
 
         [ProcessorMakerAttribute(ProcessorName.PostCreateAvatars)]
@@ -192,6 +202,7 @@ namespace Common.Game
                     .Components<Possession>(ts=>ts.possession)
                     .Prepare(queryExecutor);
 
+#if REPEATED_COPY
             return gamestate =>
             {
                 querySpawn.Exec(gamestate, gamestate.tables, (ctx, ccids, cccharacterSheetParams)=>
@@ -295,6 +306,9 @@ namespace Common.Game
                     }
                 });
             };
+#else
+            return new GameStateQueries { querySpawn = querySpawn, queryWeapon = queryWeapon, queryMine = queryMine, queryBeacon = queryBeacon, queryGrenade = queryGrenade }.CreateSpawnQuery;
+#endif
         }
 
         [ProcessorMakerAttribute(ProcessorName.CharacterStateCards)]
@@ -324,6 +338,7 @@ namespace Common.Game
                 .Components<CardToUse>(ts=>ts.cardsToUse)
                 .Prepare(queryExecutor);
              
+#if REPEATED_COPY
             return gamestate =>
             {
                 // Each card in use copies its tiredness and id onto the character's card state. If
@@ -381,6 +396,14 @@ namespace Common.Game
                     ccused.Revert(cci.count);
                 });
             };
+#else
+            return gamestate =>
+            {
+                queryBody.Exec(gamestate, gamestate.tables, gamestate.tables, ad.ly.SelectBodyStateCard);
+                queryMove.Exec(gamestate, gamestate.tables, gamestate.tables, ad.ly.SelectMoveStateCard);
+                queryAim.Exec(gamestate, gamestate.tables, gamestate.tables, ad.ly.SelectAimStateCard);
+            };
+#endif
         }
 
         [ProcessorMakerAttribute(ProcessorName.WeaponCards)]
@@ -395,6 +418,7 @@ namespace Common.Game
                     .Components<CardToUse>(ts => ts.cardsToUse)
                 .Prepare(queryExecutor);
 
+#if REPEATED_COPY
             return gamestate =>
             {
                 queryWeaponCard.Exec(gamestate, gamestate.tables, gamestate.tables, gamestate.tables, (ctx, cwidx, cwcurrentWeaponCard, cswsWeaponState, cwscurrentWeaponCard, csiused) =>
@@ -414,6 +438,9 @@ namespace Common.Game
                     csiused.Revert(ctx.tables.weaponState.count);
                 });
             };
+#else
+            return gamestate => queryWeaponCard.Exec(gamestate, gamestate.tables, gamestate.tables, gamestate.tables, ad.ly.SelectWeaponCards);
+#endif
         }
 
         public void ProduceCardsActions()
@@ -453,9 +480,9 @@ namespace Common.Game
             if (weaponStateID == null) weaponStateID = new ulong[3];
             // First throws when no card has this name, so all three weapon cards must exist in the
             // card table.
-            weaponStateID[(uint)WeaponState.Action.ReadyForAction] = cards.card.First(c => c.name == "weapon_brandnew");
-            weaponStateID[(uint)WeaponState.Action.NeedLoading] = cards.card.First(c => c.name == "weapon_worn");
-            weaponStateID[(uint)WeaponState.Action.Void] = cards.card.First(c => c.name == "weapon_broken");
+            weaponStateID[(uint)WeaponState.BrandNew] = cards.card.First(c => c.name == "weapon_brandnew");
+            weaponStateID[(uint)WeaponState.Worn] = cards.card.First(c => c.name == "weapon_worn");
+            weaponStateID[(uint)WeaponState.Broken] = cards.card.First(c => c.name == "weapon_broken");
         }
 
         [ProcessorMakerAttribute(ProcessorName.PrepareMegaCardsWeapon)]
@@ -482,6 +509,7 @@ namespace Common.Game
 
             IdTables idTables = new IdTables();
 
+#if REPEATED_COPY
             return gamestate =>
             {
                 queryMegaWeaponItems.Exec(gamestate, (ctx, ids) =>
@@ -551,6 +579,9 @@ namespace Common.Game
                     ids.Dispose();
                 });
             };
+#else
+            return new CardModificatorQueries { queryMegaWeaponItems = queryMegaWeaponItems, queryUpgrades = queryUpgrades, queryMods = queryMods, idTables = idTables }.CreateMegaCardFor;
+#endif
         }
 
         [ProcessorMakerAttribute(ProcessorName.Aiming)]
@@ -561,6 +592,7 @@ namespace Common.Game
                     .Components<Aiming, CharacterState, CharacterSheetParams>(ts=>ts.aiming, ts=>ts.characterState, ts=>ts.characterSheetParams)
                     .Prepare(queryExecutor);
 
+#if REPEATED_COPY
             return gamestate =>
             {
                 query.Exec(gamestate, gamestate.tables, (ctx, ids, cips, ccb, ccccharacterSheet) =>
@@ -631,6 +663,9 @@ namespace Common.Game
                     ids.Revert(ccccharacterSheet.id.Count);
                 });
             };
+#else
+            return gamestate => query.Exec(gamestate, gamestate.tables, ad.ly.UpdateAiming);
+#endif
         }
 
         [ProcessorMakerAttribute(ProcessorName.Endurance)]
@@ -641,6 +676,7 @@ namespace Common.Game
                     .Components<Endurance, CharacterState, CharacterSheetParams>(ts => ts.endurance, ts => ts.characterState, ts => ts.characterSheetParams)
                     .Prepare(queryExecutor);
 
+#if REPEATED_COPY
             return gamestate =>
             {
                 query.Exec(gamestate, gamestate.tables, (ctx, ids, cips, ccc, cc) =>
@@ -726,6 +762,9 @@ namespace Common.Game
                     ids.Revert(cc.id.Count);
                 });
             };
+#else
+            return gamestate => query.Exec(gamestate, gamestate.tables, ad.ly.UpdateEndurance);
+#endif
         }
 
         [ProcessorMakerAttribute(ProcessorName.StoreScoreInfo)]
@@ -749,6 +788,7 @@ namespace Common.Game
 
             IdTables tmpIdList = new IdTables();
 
+#if REPEATED_COPY
             return gamestate =>
             {
                 queryScore.Exec(gamestate, gamestate.tables, gamestate.matchState,
@@ -808,6 +848,9 @@ namespace Common.Game
                         }
                     });
             };
+#else
+            return new ScoreTracking { queryScore = queryScore, queryJump = queryJump, tmpIdList = tmpIdList }.CalculateAvatarScore;
+#endif
         }
 
         [ProcessorMakerAttribute(ProcessorName.UpdateTotalScore)]
@@ -820,6 +863,7 @@ namespace Common.Game
 
             return gamestate =>
             {
+#if REPEATED_COPY
                 queryUpdateTotal.Exec(gamestate, gamestate.matchState, (ctx, ids, comp, tcomp, bcomp, tmcomp) =>
                     {
                         while (ids.MoveNext())
@@ -838,6 +882,9 @@ namespace Common.Game
                             }
                         }
                     });
+#else
+                queryUpdateTotal.Exec(gamestate, gamestate.matchState, ad.ly.MergeScores);
+#endif
                 // Requests are cleared after the pass, so each request is applied only once.
                 gamestate.matchState.updateTotalAndBestScore.Clear();
             };
@@ -867,6 +914,7 @@ namespace Common.Game
                 // Neither shots nor hits score outside Gameplay mode.
                 if (!IsScoringEnabled(gamestate)) return;
 
+#if REPEATED_COPY
                 queryShots.Exec(gamestate, gamestate.tables, gamestate.tables, gamestate.matchState, gamestate.Time,
                     (ctx, ids, sccomp, scids, scomp, shidx, swcomp, cscomp, cosid) =>
                     {
@@ -980,6 +1028,10 @@ namespace Common.Game
                     };
                     ids.Revert(ctx.tables.damage.id.Count);
                 });
+#else
+                queryShots.Exec(gamestate, gamestate.tables, gamestate.tables, gamestate.matchState, gamestate.Time, ad.ly.CountShot);
+                queryHits.Exec(gamestate, gamestate.tables, gamestate.matchState, ad.ly.CountHit);
+#endif
             };
         }
 
@@ -994,9 +1046,10 @@ namespace Common.Game
         {
             var query = new Query()
                     .Join<GameStateTables>()
-                    .Components<Hands>(ts => ts.hands, (c, t) => (c.state == Hands.State.HideWeapon || c.state == Hands.State.KeepOld) && (c.endTime <= t))
+                    .Components<Hands>(ts => ts.hands, (c, t) => (c.state == Hands.State.HideWeapon || c.state == Hands.State.WeaponOff) && (c.endTime <= t))
                     .Prepare(queryExecutor);
 
+#if REPEATED_COPY
             return gamestate =>
             {
                 query.Exec(gamestate, gamestate.tables, gamestate.Time,
@@ -1010,6 +1063,9 @@ namespace Common.Game
                         ids.Dispose();
                     });
             };
+#else
+            return gamestate => query.Exec(gamestate, gamestate.tables, gamestate.Time, ad.ly.ToggleHands);
+#endif
         }
 
         [ProcessorMakerAttribute(ProcessorName.Regeneration)]
@@ -1022,6 +1078,7 @@ namespace Common.Game
                 .Components<ClientScore>(ts=>ts.liveScore)
                 .Prepare(queryExecutor);
 
+#if REPEATED_COPY
             return gamestate =>
             {
                 query.Exec(gamestate, gamestate.tables, gamestate.matchState,
@@ -1050,6 +1107,9 @@ namespace Common.Game
                         ids.Revert(ctx.tables.regeneration.id.Count);
                     });
             };
+#else
+            return gamestate => query.Exec(gamestate, gamestate.tables, gamestate.matchState, ad.ly.Regenerate);
+#endif
         }
     }
 }

@@ -20,8 +20,10 @@ namespace Common.Game
 {
     public partial class GameState
     {
+#if REPEATED_COPY
         public delegate void CardModificatorDelegate(ref float value);
         public delegate float CardFieldProcessorDelegate(float value, float param);
+#endif
 
         int megaCardsVersion = -1;
         Dictionary<ulong, CardModificatorDelegate> cardModificatorActions = new Dictionary<ulong, CardModificatorDelegate>();
@@ -102,6 +104,7 @@ namespace Common.Game
 
             IdTables workingCard = new IdTables();
 
+#if REPEATED_COPY
             if (!usePregeneratedCardActions)
             {
                 generateCardsActions = (ts) =>
@@ -152,6 +155,10 @@ namespace Common.Game
                 {
                 };
             }
+#else
+            var charSheetParamCard = new CharSheetParamCard { cardQuery = cardQuery, workingCard = workingCard, modAddQuery = modAddQuery, modMultQuery = modMultQuery, gameState = this };
+            generateCardsActions = usePregeneratedCardActions ? charSheetParamCard.RegenerateCardActionDelegate : charSheetParamCard.RegenerateCardActionEmit;
+#endif
         }
 
         [ProcessorMaker(ProcessorName.ApplyCards)]
@@ -162,6 +169,7 @@ namespace Common.Game
                 .Join<GameStateTables>(ts => ts.cardsToUse, c => c.characterSheet).Components<CharacterSheetParams>(ts => ts.characterSheetParams)
                 .Prepare(queryExecutor);
 
+#if REPEATED_COPY
             return gamestate =>
             {
                 #region если не usePregeneratedCardActions
@@ -209,6 +217,15 @@ namespace Common.Game
                     {
                     });
             };
+#else
+            return gamestate =>
+            {
+                if (!usePregeneratedCardActions)
+                    query.Exec(gamestate, gamestate.tables, gamestate.tables, ad.ly.ApplyCardModifier);
+                else
+                    query.Exec(gamestate, gamestate.tables, gamestate.tables, ad.ly.ApplyCardFieldModifiers);
+            };
+#endif
         }
 
         /// <summary>
@@ -222,6 +239,7 @@ namespace Common.Game
                 .Join<CardTables>(gs => gs.characterSheet, c => c.baseCharacterSheet).Components<CharacterSheetParams>(ct => ct.baseCharacterSheetParams)
                 .Prepare(queryExecutor);
 
+#if REPEATED_COPY
             return gamestate =>
             {
                 query.Exec(gamestate, gamestate.tables, gamestate.cards,
@@ -233,6 +251,32 @@ namespace Common.Game
                         }
                     });
             };
+#else
+            return gamestate => query.Exec(gamestate, gamestate.tables, gamestate.cards, ad.ly.ResetCharacterSheet);
+#endif
+        }
+
+        [ProcessorMaker(ProcessorName.UpdateCharacterSheetCardsLayout)]
+        public static Action<GameState> MakeProcessorUpdateCharacterSheetCardsLayout(ES.QueryExecutor queryExecutor)
+        {
+            var stateCards = MakeProcessorCharacterStateCards(queryExecutor);
+            var weaponCards = MakeProcessorWeaponCards(queryExecutor);
+            return gamestate => { stateCards(gamestate); weaponCards(gamestate); };
+        }
+
+        [ProcessorMaker(ProcessorName.UpdateCharacterSheet)]
+        public static Action<GameState> MakeProcessorUpdateCharacterSheet(ES.QueryExecutor queryExecutor)
+        {
+            var copyFromBase = MakeProcessorCopyFromBaseCharacterSheetValues(queryExecutor);
+            var applyCards = MakeProcessorApplyCards(queryExecutor);
+            return gamestate => { copyFromBase(gamestate); applyCards(gamestate); };
+        }
+
+        [ProcessorMaker(ProcessorName.UpdateCharacterMoveParameter)]
+        public static Action<GameState> MakeProcessorUpdateCharacterMoveParameter(ES.QueryExecutor queryExecutor)
+        {
+            var query = new Query().Join<GameStateTables>().Components(ts => ts.characterController, ts => ts.characterSheetParams, ts => ts.characterState).Prepare(queryExecutor);
+            return gamestate => query.Exec(gamestate, gamestate.tables, ProcessMoveParameters);
         }
 
         [ProcessorMaker(ProcessorName.Corpse)]
@@ -246,10 +290,14 @@ namespace Common.Game
             {
                 var deleterCorpse = gamestate.tables.GetDeferredDeleter(gamestate.tables.corpse);
 
+#if REPEATED_COPY
                 query.Exec(gamestate, gamestate.tables, gamestate.Time, (gs, t, e, cr, tm) =>
                 {
                     deleterCorpse.DeferDelete(e);
                 });
+#else
+                query.Exec(gamestate, gamestate.tables, gamestate.Time, new CorpseRemover { deleterCorpse = deleterCorpse }.Process);
+#endif
             };
         }
 
@@ -272,6 +320,7 @@ namespace Common.Game
 
             var idTables = new IdTables();
 
+#if REPEATED_COPY
             return gamestate =>
             {
                 query.Exec(gamestate, gamestate.tables, gamestate.tables, (gs, t, eid1, d, eid2, av, tn) =>
@@ -303,6 +352,9 @@ namespace Common.Game
                     deleter.DeferDelete(eid1);
                 });
             };
+#else
+            return new Respawn { query = query, queryPrimaryWeapon = queryPrimaryWeapon, spawnZoneQuery = spawnZoneQuery, idTables = idTables }.ProcessDeaths;
+#endif
         }
 
         [ProcessorMaker(ProcessorName.Death)]
@@ -347,6 +399,7 @@ namespace Common.Game
 
             return s =>
             {
+#if REPEATED_COPY
                 deathLogInitQuery.Exec<GameState>(s, s.tables, (gs, t, e, death) =>
                 {
                     if (death.type == DeathType.DeathArea)
@@ -374,6 +427,11 @@ namespace Common.Game
                 {
                     dl.victimNickname = account.nickname;
                 });
+#else
+                deathLogInitQuery.Exec(s, s.tables, ProcessDeathCreated);
+                killerResolve.Exec(s, s.tables, s.tables, s.profiles, s.Time, ProcessDeathLogKillerClientInstanceGrant);
+                victimResolve.Exec(s, s.tables, s.tables, s.tables, s.profiles, s.Time, ProcessDeathLogVictimAvatarInstanceGrant);
+#endif
 
                 int thresholdTime = s.Time - 5.ToTicks();
                 s.tables.deathLog.RemoveAll(c => c.createdTime < thresholdTime);
@@ -422,6 +480,7 @@ namespace Common.Game
                 .Join<GameStateTables>(gs => gs.equippedItem, c => c.avatar).Components<DestroyAvatar>(gs => gs.destroyAvatar)
                 .Prepare(queryExecutor);
 
+#if REPEATED_COPY
             return gamestate =>
             {
                 var mineDeleter = gamestate.tables.GetDeferredDeleter(gamestate.tables.mineBag);
@@ -479,6 +538,32 @@ namespace Common.Game
 
                 gamestate.tables.destroyAvatar.Clear();
             };
+#else
+            return gamestate =>
+            {
+                var remover = new AvatarRemover
+                {
+                    mineDeleter = gamestate.tables.GetDeferredDeleter(gamestate.tables.mineBag),
+                    beaconDeleter = gamestate.tables.GetDeferredDeleter(gamestate.tables.beaconBag),
+                    grenadeDeleter = gamestate.tables.GetDeferredDeleter(gamestate.tables.grenadeBag),
+                    weaponHitDeleter = gamestate.tables.GetDeferredDeleter(gamestate.tables.weaponHitEffect),
+                    weaponShotDeleter = gamestate.tables.GetDeferredDeleter(gamestate.tables.weaponShotEffect),
+                    delWeapon = gamestate.tables.GetDeferredDeleter(gamestate.tables.weapon),
+                    equippedDeleter = gamestate.tables.GetDeferredDeleter(gamestate.tables.equippedItem),
+                    equippedPossessionDeleter = gamestate.tables.GetDeferredDeleter(gamestate.tables.equippedPossession),
+                };
+                queryMine.Exec(gamestate, gamestate.tables, gamestate.tables, remover.DeleteMineBag);
+                queryBeacon.Exec(gamestate, gamestate.tables, gamestate.tables, remover.DeleteBeaconBag);
+                queryGrenade.Exec(gamestate, gamestate.tables, gamestate.tables, remover.DeleteGrenadeBag);
+                queryWeaponHit.Exec(gamestate, gamestate.tables, gamestate.tables, remover.DeleteWeaponHit);
+                queryWeaponShot.Exec(gamestate, gamestate.tables, gamestate.tables, remover.DeleteWeaponShot);
+                queryAvatar.Exec(gamestate, gamestate.tables, ProcessDestroyAvatar);
+                queryWeapon.Exec(gamestate, gamestate.tables, gamestate.tables, remover.DeleteWeapon);
+                queryEquipped.Exec(gamestate, gamestate.tables, gamestate.tables, remover.DeleteEquipped);
+
+                gamestate.tables.destroyAvatar.Clear();
+            };
+#endif
         }
     }
 }

@@ -112,6 +112,9 @@ namespace Common.Game
 			tables.gameTime.AddReplace(GameTime.ID, ref gameTime);
 		}
 
+		[ProcessorMaker(ProcessorName.UpdateLight)]
+		public static Action<GameState> MakeProcessorUpdateLight(QueryExecutor queryExecutor) => gamestate => gamestate.StartTick();
+
 		ulong NewInputAction(int observeTime, ulong character)
 		{
 			var e = inputActions.actionEntity.Next();
@@ -153,7 +156,7 @@ namespace Common.Game
 				.Join<IdTables>(ts => ts.equippedItem, c => c.avatar)
 				.Components<EmptyIdComponent>(ts => ts.ids)
 				.JoinTo1<ItemTables>(ts => ts.equippedItem, c => c.item)
-				.Components<Mine>(ts => ts.mine)
+				.Components<Common.Mine>(ts => ts.mine)
 				.Prepare(queryExecutor);
 
 			// Ищет предметы маяков по аватарам.
@@ -163,7 +166,7 @@ namespace Common.Game
 				.Join<IdTables>(ts => ts.equippedItem, c => c.avatar)
 				.Components<EmptyIdComponent>(ts => ts.ids)
 				.JoinTo1<ItemTables>(ts => ts.equippedItem, c => c.item)
-				.Components<Beacon>(ts => ts.beacon)
+				.Components<Common.Beacon>(ts => ts.beacon)
 				.Prepare(queryExecutor);
 
 			// Ищет предметы гранат по аватарам.
@@ -173,11 +176,12 @@ namespace Common.Game
 				.Join<IdTables>(ts => ts.equippedItem, c => c.avatar)
 				.Components<EmptyIdComponent>(ts => ts.ids)
 				.JoinTo1<ItemTables>(ts => ts.equippedItem, c => c.item)
-				.Components<Grenade>(ts => ts.grenade)
+				.Components<Common.Grenade>(ts => ts.grenade)
 				.Prepare(queryExecutor);
 
 			var tmpIdList = new IdTables();
 
+#if REPEATED_COPY
 			void bst(GameState gamestate, Command cmd, Buttons buttons)
 			{
 				query.Exec(gamestate, gamestate, (_0, _1, _2, ch, st, sc, sp, cw, wp, ws, wa, r, chw) =>
@@ -252,6 +256,9 @@ namespace Common.Game
 			}
 
 			return bst;
+#else
+			return new InputProcessor { query = query, queryMine = queryMine, queryBeacon = queryBeacon, queryGrenade = queryGrenade, tmpIdList = tmpIdList }.ProcessInputInternal;
+#endif
 		}
 
 		/// <summary>
@@ -279,11 +286,16 @@ namespace Common.Game
 
 				// should do this for this input actions
 				{
+#if REPEATED_COPY
 					queryDeferredReloading.Exec(gamestate, gamestate.tables, (ent, x) => gamestate.inputActions.startReloadingWeapon.Add(ent, new StartReloadingWeapon()));
 
 					// All bits outside StateBits are set, so the aiming action carries no state
 					// bits of its own.
 					queryDeferredAiming.Exec(gamestate, gamestate.tables, (ent, x) => gamestate.inputActions.aiming.Add(ent, new AimingAction { changeState = 0xFF & ~RemoteAction.StateBits }));
+#else
+					queryDeferredReloading.Exec(gamestate, gamestate.tables, ProcessStartDeferredReloading);
+					queryDeferredAiming.Exec(gamestate, gamestate.tables, ProcessStartDeferredAiming);
+#endif
 				}
 
 				gamestate.tables.startDeferredReloading.Clear();
@@ -307,6 +319,7 @@ namespace Common.Game
 				ts => ts.characterState)
 				.Prepare(queryExecutor);
 
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				// perform query
@@ -325,6 +338,9 @@ namespace Common.Game
 					}
 				});
 			};
+#else
+			return gamestate => query.Exec(gamestate, gamestate.inputActions, gamestate.tables, ProcessMoveAction);
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.ChangeBodyState)]
@@ -339,6 +355,7 @@ namespace Common.Game
 				.Join<GameStateTables>()
 				.Components<Mannequin>(ts => ts.mannequin)
 				.Prepare(queryExecutor);
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				query.Exec(gamestate, gamestate.inputActions, gamestate.tables, gamestate.tables, (ts, ia, cs, man) =>
@@ -363,6 +380,9 @@ namespace Common.Game
 					});
 				});
 			};
+#else
+			return gamestate => query.Exec(gamestate, gamestate.inputActions, gamestate.tables, gamestate.tables, ProcessChangeBodyState);
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.ChangeMoveState)]
@@ -374,10 +394,14 @@ namespace Common.Game
 				.Join<GameStateTables>(ts => ts.inputAction, c => c.character)
 				.Components<CharacterState>(ts => ts.characterState)
 				.Prepare(queryExecutor);
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				query.Exec(gamestate, gamestate.inputActions, gamestate.tables, (ts, ia, cs) => { cs.currentMoveState = ts.moveState; });
 			};
+#else
+			return gamestate => query.Exec(gamestate, gamestate.inputActions, gamestate.tables, ProcessChangeMoveState);
+#endif
 		}
 		
 		[ProcessorMaker(ProcessorName.ChangeAimState)]
@@ -393,6 +417,7 @@ namespace Common.Game
 				.Components<ChangingWeapon>(ts => ts.changingWeapon)
 				.Prepare(queryExecutor);
 
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				query.Exec(gamestate, gamestate.inputActions, gamestate.tables, gamestate.tables, (ts, ia, cs, cw, cg) =>
@@ -420,6 +445,9 @@ namespace Common.Game
                     }
 				});
 			};
+#else
+			return gamestate => query.Exec(gamestate, gamestate.inputActions, gamestate.tables, gamestate.tables, ProcessChangeAimState);
+#endif
 		}
 
 		public float NextRandomFloat(ref RNGState rngState) 
@@ -452,12 +480,16 @@ namespace Common.Game
 				.Components<RNGState, Avatar>(ts => ts.rngState, ts => ts.avatar)
 				.Prepare(queryExecutor);
 
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				// Every avatar with an RNG state reseeds the shared state in slot 0 with the same
 				// seed, so the random sequence restarts identically each frame.
 				query.Exec(gamestate, gamestate.tables, (gm, id) => gm.SeedRandom(RandomXoroshiro.seed));
 			};
+#else
+			return gamestate => query.Exec(gamestate, gamestate.tables, ProcessAvatarCreated);
+#endif
 		}
 		
 		[ProcessorMaker(ProcessorName.LogicalReloading)]
@@ -473,6 +505,7 @@ namespace Common.Game
 				.Join<GameStateTables>(ts => ts.weapon, c => c.owner)
 				.Components<CharacterSheetParams>(ts => ts.characterSheetParams).Prepare(queryExecutor);
 				
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				query.Exec(gamestate, gamestate.tables, gamestate.tables, gamestate.Time, (st, re, wa, wp, _, cp) =>
@@ -496,6 +529,9 @@ namespace Common.Game
 					st.tables.characterSheetParams.AddReplace(wp.owner, ref cp);
 				});
 			};
+#else
+			return gamestate => query.Exec(gamestate, gamestate.tables, gamestate.tables, gamestate.Time, ProcessReloading);
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.Reloading)]
@@ -511,6 +547,7 @@ namespace Common.Game
 				.Join<GameStateTables>(ts => ts.weapon, c => c.owner)
 				.Components<CharacterSheetParams>(ts => ts.characterSheetParams).Prepare(queryExecutor);
 				
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				query.Exec(gamestate, gamestate.tables, gamestate.tables, gamestate.Time, (st, re, wa, wp, _, cp) =>
@@ -540,6 +577,9 @@ namespace Common.Game
 					st.tables.characterSheetParams.AddReplace(wp.owner, ref cp);
 				});
 			};
+#else
+			return gamestate => query.Exec(gamestate, gamestate.tables, gamestate.tables, gamestate.Time, ProcessReloadingStage);
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.StartReloadingWeapon)]
@@ -554,6 +594,7 @@ namespace Common.Game
 				.Join<GameStateTables>(ts => ts.currentWeapon, c => c.weapon)
 				.Components<Reloading, WeaponAmmo, Weapon>(ts => ts.reloading, ts => ts.weaponAmmo, ts => ts.weapon).Prepare(queryExecutor);
 				
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				query.Exec(gamestate, gamestate.inputActions, gamestate.tables, gamestate.tables, (_0, _1, ch, par, cu, we, re, wa, wp) =>
@@ -587,6 +628,9 @@ namespace Common.Game
 					}
 				});
 			};
+#else
+			return gamestate => query.Exec(gamestate, gamestate.inputActions, gamestate.tables, gamestate.tables, ProcessStartReloadingWeapon);
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.CancelReloadingWeapon)]
@@ -601,6 +645,7 @@ namespace Common.Game
 				.Join<GameStateTables>(ts => ts.currentWeapon, c => c.weapon)
 				.Components<Reloading>(ts => ts.reloading).Prepare(queryExecutor);
 				
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				query.Exec(gamestate, gamestate.inputActions, gamestate.tables, gamestate.tables, (_0, _1, _2, _3, _4, reloading) =>
@@ -608,6 +653,9 @@ namespace Common.Game
 					reloading.state = (byte)ReloadingState.Reset;
 				});
 			};
+#else
+			return gamestate => query.Exec(gamestate, gamestate.inputActions, gamestate.tables, gamestate.tables, ProcessCancelReloadingWeapon);
+#endif
 		}
 	}
 }

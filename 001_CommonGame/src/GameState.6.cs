@@ -46,6 +46,7 @@ namespace Common.Game
 
                 // Every weapon trigger in the table is cleared, including triggers whose character
                 // sent no input this tick.
+#if REPEATED_COPY
                 clearTriggerQuery.Exec(gamestate,
                     gamestate.tables,
                     (GameState gamestate, ref EmptyIdComponent id, int index, WeaponTrigger trigger) =>
@@ -71,6 +72,10 @@ namespace Common.Game
                             gamestate.tables.weaponTrigger.AddReplace(currentWeapon.weapon, ref trigger);
                         }
                     });
+#else
+                clearTriggerQuery.Exec(gamestate, gamestate.tables, ProcessWeaponTriggerBeforeTrigger);
+                triggerQuery.Exec(gamestate, gamestate.inputActions, gamestate.tables, gamestate.tables, ProcessWeaponTriggerTrigger);
+#endif
             };
         }
 
@@ -84,6 +89,7 @@ namespace Common.Game
                 .Components(ts => ts.transformation, ts => ts.look, ts => ts.characterSheetParams, ts => ts.barrelDirection, ts => ts.spreadState, ts => ts.viewKickState, ts => ts.gunKickState)
                 .Prepare(queryExecutor);
 
+#if REPEATED_COPY
             return (gamestate) =>
             {
                 weaponDirectionQuery.Exec(
@@ -104,6 +110,9 @@ namespace Common.Game
                         CharacterUtil.SpreadBarrel(ref b.z, ref b.x, ref b.y, ref sp.lastDir, out b.z, sp.lastDist);
                     });
             };
+#else
+            return (gamestate) => weaponDirectionQuery.Exec(gamestate, gamestate.inputActions, gamestate.tables, ProcessUpdateBarrelDirection);
+#endif
         }
 
         [ProcessorMaker(ProcessorName.WeaponShooting)]
@@ -120,6 +129,7 @@ namespace Common.Game
             {
                 var time = gamestate.Time;
 
+#if REPEATED_COPY
                 weaponShotQuery.Exec(
                     gamestate,
                     gamestate.tables,
@@ -280,6 +290,9 @@ namespace Common.Game
                         // Every shot is added under key 0.
                         gamestate.tables.shot.Add(0, ref shot);
                     });
+#else
+                weaponShotQuery.Exec(gamestate, gamestate.tables, gamestate.tables, new ShootingSimulation { time = time }.SimulateShooting);
+#endif
             };
         }
 
@@ -296,6 +309,7 @@ namespace Common.Game
                 .Components(ts => ts.transformation, ts => ts.avatar)
                 .Prepare(queryExecutor);
 
+#if REPEATED_COPY
             return (gamestate) =>
             {
                 query.Exec(
@@ -331,6 +345,9 @@ namespace Common.Game
                         }
                     });
             };
+#else
+            return new SpawnZoneStatesUpdater { query = query, avatarQuery = avatarQuery }.UpdateSpawnZonesStates;
+#endif
         }
 
         private static Func<GameState, SpawnZone, ulong, bool> MakeProcessorIsSpawnAvailable(QueryExecutor queryExecutor)
@@ -347,6 +364,7 @@ namespace Common.Game
                 if (zone.deathTime + 150 > gamestate.Time)
                     return false;
 
+#if REPEATED_COPY
                 var result = true;
 
                 avatarQuery.Exec(
@@ -364,6 +382,11 @@ namespace Common.Game
                     });
 
                 return result;
+#else
+                var check = new EnemyNearSpawnCheck { teamId = teamId, zone = zone, result = true };
+                avatarQuery.Exec(gamestate, gamestate.tables, check.CheckAvatar);
+                return check.result;
+#endif
             };
         }
 
@@ -399,6 +422,7 @@ namespace Common.Game
 
             var IsSpawnAvailable = MakeProcessorIsSpawnAvailable(queryExecutor);
 
+#if REPEATED_COPY
             return (gamestate) =>
             {
                 var now = gamestate.Time;
@@ -790,6 +814,9 @@ namespace Common.Game
                         gamestate.tables.respawnEvent.Add(ref respawnEvent);
                     });
             };
+#else
+            return new RespawnProcessor { query = query, avatarQuery = avatarQuery, transformQuery = transformQuery, spawnZoneQuery = spawnZoneQuery, spawnPointQuery = spawnPointQuery, IsSpawnAvailable = IsSpawnAvailable }.UpdateSpawnAvailability;
+#endif
         }
 
         [ProcessorMaker(ProcessorName.AutoRespawnAvatars)]
@@ -802,6 +829,7 @@ namespace Common.Game
 
             var idTables = new IdTables();
 
+#if REPEATED_COPY
             return (gamestate) =>
             {
                 query.Exec(
@@ -822,6 +850,9 @@ namespace Common.Game
                         });
                     });
             };
+#else
+            return (gamestate) => query.Exec(gamestate, gamestate.tables, gamestate.Time, ProcessAllowRespawn);
+#endif
         }
 
         public static Action<GameState, Commands.Command> MakeProcessorRespawnCommands(QueryExecutor queryExecutor)
@@ -847,6 +878,7 @@ namespace Common.Game
 
                     // The single-id list restricts the join to the commanding client, and the
                     // filter requires that client's afterTime to have passed.
+#if REPEATED_COPY
                     query.Exec(
                         gamestate,
                         tmpIdList,
@@ -862,6 +894,9 @@ namespace Common.Game
                             respawnAvatar.avatar = id.Id;
                             gamestate.tables.respawnAvatar.Add(ref respawnAvatar);
                         });
+#else
+                    query.Exec(gamestate, tmpIdList, gamestate.tables, now, ProcessRespawnAllowed);
+#endif
                 }
             };
         }
@@ -878,6 +913,7 @@ namespace Common.Game
 
             return (gamestate) =>
             {
+#if REPEATED_COPY
                 query.Exec(
                     gamestate,
                     gamestate.tables,
@@ -889,6 +925,9 @@ namespace Common.Game
                         health.health -= damage.amount;
                         gamestate.tables.health.AddReplace(damage.victimAvatar, ref health);
                     });
+#else
+                query.Exec(gamestate, gamestate.tables, gamestate.tables, ProcessDamage);
+#endif
 
                 gamestate.tables.damage.Clear();
             };
@@ -930,6 +969,7 @@ namespace Common.Game
                 .Components(ts => ts.characterSheetParams)
                 .Prepare(queryExecutor);
 
+#if REPEATED_COPY
             return (gamestate) =>
             {
                 queryShock.Exec(
@@ -943,6 +983,9 @@ namespace Common.Game
                         CheckChainLightning(damageShock.attacker, damageShock.weapon, gamestate.Time, gamestate.lagCompensation.logicFrame, damageShock.hitEntity, damageShock.hitId, gamestate.lagCompensation.checkHullEntities.ToArray(), ref sheet);
                     });
             };
+#else
+            return (gamestate) => queryShock.Exec(gamestate, gamestate.tables, gamestate.tables, ProcessDamageShock);
+#endif
         }
 
         [ProcessorMaker(ProcessorName.UpdateShock)]
@@ -962,6 +1005,7 @@ namespace Common.Game
 
             return (gamestate) =>
             {
+#if REPEATED_COPY
                 queryResetShock.Exec(
                     gamestate,
                     gamestate.tables,
@@ -971,10 +1015,14 @@ namespace Common.Game
                         // takes the maximum over all active shocks per victim.
                         character.controller.shockStrength = 0;
                     });
+#else
+                queryResetShock.Exec(gamestate, gamestate.tables, ProcessDamageShockCharacter0);
+#endif
 
                 // Deletions are deferred so that rows are not removed from damageShock while the
                 // query is iterating over it.
                 var deleter = gamestate.tables.GetDeferredDeleter(gamestate.tables.damageShock);
+#if REPEATED_COPY
                 queryCalcShock.Exec(
                     gamestate,
                     gamestate.tables,
@@ -1002,6 +1050,9 @@ namespace Common.Game
                             gamestate.tables.damageShock.AddReplace(damageId.Id, ref damageShock);
                         }
                     });
+#else
+                queryCalcShock.Exec(gamestate, gamestate.tables, gamestate.tables, new DamageShockProcessor { deleter = deleter }.DamageShocking);
+#endif
             };
         }
 

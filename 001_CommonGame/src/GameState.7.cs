@@ -12,6 +12,7 @@ namespace Common.Game {
             /// field below, instead of allocating one per call.
             /// </summary>
             public static readonly GameState.ad ly = new GameState.ad();
+            public static Table<Attack>.FindFirstAndAssignCallback<ulong, ulong, int> mb;
             public ad() {
             }
             internal void RecordAttack(GameState gs, ulong damageID, ref Damage damage) {
@@ -23,7 +24,7 @@ namespace Common.Game {
                     ulong victim = damage.victimAvatar;
                     // Keeps at most one record per attacker and victim pair. The first match is
                     // updated in place, and a record is added only when none matches.
-                    if (!gs.tables.attack.FindFirstAndAssign<ulong, ulong, int>(mb ?? (mb = ly.UpdateAttackTime), attacker, victim, gs.Time)) {
+                    if (!gs.tables.attack.FindFirstAndAssign<ulong, ulong, int>(mb ?? (mb = ly.UpdateAttackTime), attacker, victim, time)) {
                         gs.tables.attack.Add(gs.tables.attackEntity.Next(), new Attack() { attacker = damage.attackerAvatar, victim = damage.victimAvatar, time = time });
                     }
                 }
@@ -275,7 +276,7 @@ namespace Common.Game {
                 // Multi-pellet weapons get a fixed spread and no random rotation. This path
                 // returns before any random draw, so rngState does not advance here.
                 if (charSheetParams.bulletsPerShot != 1f) {
-                    spreadState.isAds = charState.aim == CharacterState.Aim.Ads;
+                    spreadState.isAds = charState.aim == CharacterState.Aim.Aim;
                     spreadState.currentSpread = charSheetParams.spreadADS;
                     spreadState.rotation = Quaternion.Identity;
                     return;
@@ -288,13 +289,13 @@ namespace Common.Game {
                 spreadState.isAds = false;
                 spreadIncrease = charSheetParams.spreadDecayRate;
 
-                if (charState.aim == CharacterState.Aim.Ads) {
+                if (charState.aim == CharacterState.Aim.Aim) {
                     spreadState.targetSpread = charSheetParams.spreadADS;
                     spreadState.isAds = true;
                 } else if (charState.aim == CharacterState.Aim.Hip) {
                     spreadState.targetSpread = charSheetParams.spreadMin;
 
-                    if (charState.move != CharacterState.Move.Stand || charState.ground != CharacterState.Ground.OnGround) {
+                    if (charState.move != CharacterState.Move.Idle || charState.ground != CharacterState.Ground.on) {
                         spreadIncrease = charSheetParams.spreadMoveAddRate;
                         spreadState.targetSpread = charSheetParams.spreadMax;
                     } else {
@@ -344,7 +345,7 @@ namespace Common.Game {
                 spreadState.rotation = Quaternion.CreateFromYawPitchRoll(MathHelper.ToRadians(spread.Y), MathHelper.ToRadians(spread.X), 0f);
             }
             internal void UpdateShootCooldown(GameState gs, ulong id, ref ShootCooldown shootCooldown, ref CharacterState charState, ref CharacterSheetParams charSheetParam) {
-                if (charState.move == CharacterState.Move.Sprint) {
+                if (charState.move == CharacterState.Move.Run) {
                     // Sprinting resets the cooldown, but one recovery step is still added in the
                     // same tick. With speed 2, readiness returns to 1 in half a second.
                     shootCooldown.value = 0f;
@@ -483,7 +484,7 @@ namespace Common.Game {
             internal void UpdateEndurance(GameState gs, ulong id, ref Endurance endurance, ref CharacterState charState, ref CharacterSheetParams charSheetParam) {
                 // Sprinting empties endurance outright. Outside Holding, including Exhausted and
                 // Recovering, endurance regenerates up to the sheet's maximum.
-                if (charState.move == CharacterState.Move.Sprint) {
+                if (charState.move == CharacterState.Move.Run) {
                     endurance.endurance = 0f;
                 } else if (charState.breath == CharacterState.Breath.Holding) {
                     endurance.endurance -= charSheetParam.enduranceDepletionHoldBreath * TickDurationSec;
@@ -558,7 +559,7 @@ namespace Common.Game {
             internal void CountHit(GameState gs, ulong damageID, ref Damage damage, ulong clientID, ref ClientScore score) {
                 score.hits++;
                 // Only bullet hits to the head count as headshots.
-                if (damage.hitBoxType == HitBoxType.Head && damage.dmgType == Damage.DamageType.Bullet) {
+                if (damage.hitBoxType == Physics.HitBoxType.Head && damage.dmgType == Damage.DamageType.Shot) {
                     score.headshots++;
                 }
                 score.damage += damage.absoluteDamage;

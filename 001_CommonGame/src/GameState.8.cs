@@ -173,6 +173,15 @@ namespace Common.Game
 				controller.freeze = true;
 			}
 
+			ProcessMoveParameters( gs, charID, ref controller, ref charSheetParams, ref charState );
+			controller.wishDirection = moveAction.wishDirection;
+			controller.lookRotation = transform.rotation;
+			controller.jump = moveAction.jump;
+		}
+
+		public static void
+		ProcessMoveParameters( GameState gs, ulong charID, ref CharacterController controller, ref CharacterSheetParams charSheetParams, ref CharacterState charState )
+		{
 			if ( charState.aim == CharacterState.Aim.Aim )
 			{
 				controller.speedLimitForward  = charSheetParams.speedLimitForwardAim;
@@ -186,9 +195,6 @@ namespace Common.Game
 				controller.speedLimitBackward = charSheetParams.speedLimitBackward;
 			}
 			controller.maxAirSpeed = charSheetParams.maxAirSpeed;
-			controller.wishDirection = moveAction.wishDirection;
-			controller.lookRotation = transform.rotation;
-			controller.jump = moveAction.jump;
 			controller.landingFrictionMutiplier = charSheetParams.landingFrictionMultiplier;
 		}
 
@@ -216,7 +222,7 @@ namespace Common.Game
 		public static void
 		ProcessChangeAimState( GameState gs, ulong actionID, ref ChangeAimState change, ref InputAction inputAction, ulong charID, ref CharacterState charState, ref CurrentWeapon currentWeapon, ulong weaponID, ref ChangingWeapon changingWeapon )
 		{
-			if ( ( change.state == CharacterState.Aim.Aim ) && ( changingWeapon.state != ChangingWeapon.State.None ) )
+			if ( ( change.state == CharacterState.Aim.Aim ) && ( changingWeapon.state != ChangingWeapon.State.Inactive ) )
 			{
 				// While the weapon is being changed, aiming is deferred instead of applied. A
 				// deferred aim is queued only if none is already pending for this character.
@@ -417,7 +423,7 @@ namespace Common.Game
 			int ap = 0;
 			// Regular damage is split by armourPenetration. That fraction goes to hp and the rest
 			// to ap. With 40 damage and 0.75 penetration, hp takes 30 and ap takes 10.
-			if ( damage.dmgType == Damage.DamageType.Regular ) {
+			if ( damage.dmgType == Damage.DamageType.Shot ) {
 				float dmg = (float)damage.absoluteDamage;
 				hp = (int)( dmg * damage.armourPenetration );
 				ap = (int)( dmg * (1.0f - damage.armourPenetration) );
@@ -555,7 +561,7 @@ namespace Common.Game
 
 				                            liveScore.playingTime = now - metaData.startPlayingTime;
 				                            metaData.startPlayingTime = int.MaxValue;
-				                            gs.pendingAchievements.awardedClient.FindAndAssign<ulong,int>( AssignAwardedClient, clientID, now );
+				                            gs.pendingAchievements.awardedClient.FindAndAssign<ulong,int>( ad.ly.SetAwardedClientEndTime, clientID, now );
 
 				                            liveScore.deaths++;
 				                            // A death with no kills so far counts as an innocent
@@ -568,20 +574,488 @@ namespace Common.Game
 				                            Qte qte = default( Qte );
 				                            // This is a QTE death when the killer has a QTE that
 				                            // is no longer active.
-				                            if (gs.tables.qte.TryGetCopy(death.killerAvatar, ref qte) && (qte.stage != QteStage.Active))
+				                            if (gs.tables.qte.TryGetCopy(death.killerAvatar, ref qte) && (qte.stage != Qte.Stage.Fight))
 				                            {
 					                            liveScore.qteDeaths++;
 				                            }
 			                            } );
 
-			queryKiller.Exec<GameState>( gamestate, gamestate.tables, gamestate.tables, gamestate.matchState, gamestate.matchState, ProcessKillerScore );
+			queryKiller.Exec<GameState>( gamestate, gamestate.tables, gamestate.tables, gamestate.matchState, gamestate.matchState,
+				(GameState gs, ulong deathID, ref Death death, ulong killerID, ref CharacterState charState, ref Avatar killerAvatar, ulong killerClientID, ref ClientScore killerLiveScore, ref ClientScore killerTotalScore, ref ClientMetaData killerMetaData, ulong killerTeamID, ref TeamScore killerTeamScore) =>
+				{
+					var victimAvatar = new Avatar();
+					var victimID = death.victim;
+					var id = 0ul;
+					var isVictimAvatar = tables.avatar.TryGetCopy(death.victim, ref victimAvatar);
 
+					// A self-kill only yields a suicide achievement. It skips scoring and every
+					// other achievement, and it also skips clearing the victim's attack records at
+					// the end.
+					if (killerID == death.victim)
+					{
+						id = pendingAchievements.achievmentEntity.Next();
+
+						pendingAchievements.awardedClient.Add(id, new AwardedClient
+						{
+							client = killerAvatar.client,
+							endTime = defaultEndTime
+						});
+
+						pendingAchievements.suicide.Add(id);
+
+						return;
+					}
+					else
+					{
+						if (death.isHeadShot)
+						{
+							id = pendingAchievements.achievmentEntity.Next();
+
+							pendingAchievements.awardedClient.Add(id, new AwardedClient
+							{
+								client = killerAvatar.client,
+								endTime = defaultEndTime
+							});                            
+
+							var lastHeadShot = new LastHeadShotTime();
+
+							// A second headshot within the window gives a double headshot and
+							// consumes the stored time. The next headshot then starts a new pair
+							// instead of chaining.
+							if (tables.lastHeadShotTime.TryGetCopy(killerID, ref lastHeadShot))
+							{
+								pendingAchievements.doubleHeadShot.Add(id);
+
+								tables.lastHeadShotTime.Delete(killerID);
+							}
+							else
+							{
+								pendingAchievements.headShot.Add(id);
+
+								tables.lastHeadShotTime.Add(killerID, new LastHeadShotTime { time = now });
+							}
+						}
+
+						// Scores and most achievements apply only when the victim is an avatar.
+						// Any other victim takes the zombie branch.
+						if (isVictimAvatar)
+						{
+							// Calculate reward
+							killerLiveScore.score += scoring.personalRewardForAvatar;
+
+							var newKillerScore = killerTotalScore.score + killerLiveScore.score;
+
+							// The team's best-player score tracks the killer's total-plus-live
+							// score after this kill's reward.
+							killerTeamScore.bestManScore = Math.Max(killerTeamScore.bestManScore, newKillerScore);
+
+							killerTeamScore.score += scoring.teamRewardForAvatar;
+
+							// Calculate achievements
+
+							var killerTransformation = tables.transformation.GetCopy(killerID);
+							var victimTransformation = tables.transformation.GetCopy(death.victim);
+							var isRegularDamage = death.dmgType == Damage.DamageType.Shot;
+
+							// Crouch kill
+							if (charState.body == CharacterState.Body.Crouch && isRegularDamage)
+							{
+								killerLiveScore.crouchKills++;
+							}
+
+							// Aim kill
+							if (charState.aim == CharacterState.Aim.Aim && isRegularDamage)
+							{
+								killerLiveScore.aimKills++;
+							}
+
+							// Jump kill
+							if (charState.ground == CharacterState.Ground.off && isRegularDamage)
+							{
+								id = pendingAchievements.achievmentEntity.Next();
+
+								pendingAchievements.awardedClient.Add(id, new AwardedClient
+								{
+									client = killerAvatar.client,
+									endTime = defaultEndTime
+								});
+
+								pendingAchievements.jumpkill.Add(id);
+							}
+
+							// Multikill
+							if (killerMetaData.killSequenceEndTime > now)
+							{
+								killerMetaData.killSequence++;
+							}
+							else
+							{
+								killerMetaData.killSequence = 1;
+							}
+
+							if (killerMetaData.killSequence > 1)
+							{
+								id = pendingAchievements.achievmentEntity.Next();
+
+								pendingAchievements.awardedClient.Add(id, new AwardedClient
+								{
+									client = killerAvatar.client,
+									endTime = defaultEndTime
+								});
+
+								switch (killerMetaData.killSequence)
+								{
+									case 2: pendingAchievements.doubleKill.Add(id); break;
+									case 3: pendingAchievements.tripleKill.Add(id); break;
+									case 4: pendingAchievements.quadrupleKill.Add(id); break;
+									// Five or more kills in a sequence all fall under the generic
+									// multikill.
+									default: pendingAchievements.multiKill.Add(id); break;
+								}
+							}
+
+							killerMetaData.killSequenceEndTime = multiKillEndTime;
+
+							// Backstab kill
+							var killerDir = killerTransformation.rotation.Forward();
+							var victimDir = victimTransformation.rotation.Forward();
+							var backstabRayThreshold = 0f;
+
+							// When both characters face the same way, the dot product is above 0,
+							// meaning the killer was behind the victim. Knife kills count here
+							// too, unlike the other bullet-only checks.
+							if (Vector3.Dot(killerDir, victimDir) > backstabRayThreshold)
+							{
+								if (death.dmgType == Damage.DamageType.Shot ||
+									death.dmgType == Damage.DamageType.Knife)
+								{
+									killerLiveScore.backStabs++;
+
+									id = pendingAchievements.achievmentEntity.Next();
+
+									pendingAchievements.awardedClient.Add(id, new AwardedClient
+									{
+										client = killerAvatar.client,
+										endTime = defaultEndTime
+									});
+
+									pendingAchievements.backStab.Add(id);
+								}
+							}
+
+							// Far kill
+							var distance = (killerTransformation.position - victimTransformation.position);
+							var farKillThreshold = 30f;
+
+							// Squared lengths are compared to avoid a square root. A threshold of
+							// 30 units becomes 900.
+							if (distance.LengthSquared() >= farKillThreshold * farKillThreshold && isRegularDamage)
+							{
+								id = pendingAchievements.achievmentEntity.Next();
+
+								pendingAchievements.awardedClient.Add(id, new AwardedClient
+								{
+									client = killerAvatar.client,
+									endTime = defaultEndTime
+								});
+
+								pendingAchievements.farKill.Add(id);
+							}
+
+							// First kill
+							var commonKillCount = new CommonKillCount();
+
+							// Entity 1 holds the single match-wide kill counter. If it is missing
+							// or zero, this is the match's first avatar kill.
+							if (!tables.commonKillCount.TryGetCopy(1, ref commonKillCount) || commonKillCount.kills == 0)
+							{
+								id = pendingAchievements.achievmentEntity.Next();
+
+								pendingAchievements.awardedClient.Add(id, new AwardedClient
+								{
+									client = killerAvatar.client,
+									endTime = defaultEndTime
+								});
+
+								pendingAchievements.firstKill.Add(id);
+							}
+
+							commonKillCount.kills++;
+							tables.commonKillCount.AddReplace(1, commonKillCount);
+
+							// Rescue steam
+							var rescues = killerLiveScore.rescues;
+							var rescuedTeam = killerLiveScore.rescuedTeam;
+
+							// Walks the outstanding attacks on or by the victim. Other players who
+							// attacked the victim get an assist and have their rescue streak
+							// reset. Attacks the victim made on players other than the killer
+							// count as rescues for the killer.
+							queryAttack.Exec(this, tables, (GameState gs2, ulong attackID, ref Attack attack) =>
+							{
+								if (attack.victim == victimID && 
+									attack.attacker != killerID)
+								{
+									id = pendingAchievements.achievmentEntity.Next();
+
+									var avatar = new Avatar();
+
+									if (gs2.tables.avatar.TryGetCopy(attack.attacker, ref avatar))
+									{
+										pendingAchievements.awardedClient.Add(id, new AwardedClient
+										{
+											client = avatar.client,
+											endTime = defaultEndTime
+										});
+
+										pendingAchievements.assistKill.Add(id);
+
+										gs2.matchState.liveScore.Assign(avatar.client, (ref ClientScore c, int i) =>
+										{
+											c.rescues = 0;
+										}, 0);
+									}
+								}
+								else if (attack.attacker == victimID && 
+									attack.victim != killerID)
+								{
+									rescues++;
+									id = pendingAchievements.achievmentEntity.Next();
+
+									pendingAchievements.awardedClient.Add(id, new AwardedClient
+									{
+										client = killerClientID,
+										endTime = defaultEndTime
+									});
+
+									pendingAchievements.rescueKill.Add(id);
+
+									// The rescuer achievement fires exactly when the streak
+									// reaches 3, not again at 4 or more.
+									if (rescues == 3)
+									{
+										id = pendingAchievements.achievmentEntity.Next();
+
+										pendingAchievements.awardedClient.Add(id, new AwardedClient
+										{
+											client = killerClientID,
+											endTime = defaultEndTime
+										});
+
+										pendingAchievements.rescuer.Add(id);
+									}
+
+									var victimAvatarOfAttacker = new Avatar();
+
+									if (gs2.tables.avatar.TryGetCopy(attack.victim, ref victimAvatarOfAttacker))
+									{
+										var rescuedClient = new Client();
+
+										if (gs2.tables.client.TryGetCopy(victimAvatarOfAttacker.client, ref rescuedClient))
+										{
+											rescuedTeam |= rescuedClient.mask;
+										}
+									}
+								}
+							});
+
+							// The lambda counted into locals, so the results are written back to
+							// the killer's score afterward.
+							killerLiveScore.rescues = rescues;
+							killerLiveScore.rescuedTeam = rescuedTeam;
+
+							// Eliminate the last enemy of the team achievement
+							var victimTeamID = killerTeamID ^ 3;
+							var victimTeamComponent = matchState.team.GetCopy(victimTeamID);
+							var victimTeamMask = victimTeamComponent.mask;
+							var victimPrimaryWeapon = 0ul;
+
+							var victimClient = new Client();
+
+							if (tables.client.TryGetCopy(victimAvatar.client, ref victimClient))
+							{
+								var victimMask = victimClient.mask;
+								var killerAvatarClientID = killerAvatar.client;
+								// There is one KilledEnemy row per killer and victim mask. A zero
+								// result means there is none yet, so a new id is allocated. Each
+								// row expires 60 seconds after the latest kill.
+								var killedEnemy = tables.killedEnemy.First((KilledEnemy c) =>
+									c.killerClient == killerAvatarClientID && c.enemyMask == victimMask);
+
+								if (killedEnemy == 0)
+								{
+									killedEnemy = tables.killedEnemyEntity.Next();
+								}
+
+								tables.killedEnemy.AddReplace(killedEnemy, new KilledEnemy
+								{
+									killerClient = killerAvatar.client,
+									enemyTeam = victimTeamID,
+									enemyMask = victimMask,
+									endTime = now + 60.ToTicks()
+								});
+
+								killerLiveScore.killedEnemyTeam |= victimMask;
+
+								tmpIdList.Clear();
+								tmpIdList.ids.Add(victimClient.user);
+								queryWeapon.Exec(gs, gs.profiles, gs.profiles, tmpIdList, (GameState gs2, ulong equippedID, ref Equipped equipped, ulong possessionID, ref Possession possession, ulong accountID, ref ES.EmptyIdComponent empty) =>
+								{
+									victimPrimaryWeapon = possession.item;
+								});
+							}
+
+							// Combines the masks of every enemy this killer has killed recently.
+							// If they equal the whole enemy team's mask, the team was wiped within
+							// the window, and the killer's rows are cleared so the wipe can
+							// repeat.
+							var killedEnemyMask = tables.killedEnemy.FoldLeft(0, ad.ly.CollectKilledEnemyMask, killerClientID);
+
+							if (victimTeamMask == killedEnemyMask)
+							{
+								tables.killedEnemy.RemoveAll((KilledEnemy c) => c.killerClient == killerClientID);
+
+								id = pendingAchievements.achievmentEntity.Next();
+
+								pendingAchievements.awardedClient.Add(id, new AwardedClient
+								{
+									client = killerAvatar.client,
+									endTime = defaultEndTime
+								});
+
+								pendingAchievements.teamKill.Add(id);
+							}
+
+							// This is the lifetime version, tracked in the live score. Setting it
+							// to -1 sets every bit, so the equality check cannot fire again until
+							// the value is changed elsewhere.
+							if (killerLiveScore.killedEnemyTeam == victimTeamMask)
+							{
+								killerLiveScore.killedEnemyTeam = -1;
+
+								id = pendingAchievements.achievmentEntity.Next();
+
+								pendingAchievements.awardedClient.Add(id, new AwardedClient
+								{
+									client = killerAvatar.client,
+									endTime = defaultEndTime
+								});
+
+								pendingAchievements.teamKillForLife.Add(id);
+							}
+
+							// Comeback
+							if (killerMetaData.innocentDeaths > 1)
+							{
+								id = pendingAchievements.achievmentEntity.Next();
+
+								pendingAchievements.awardedClient.Add(id, new AwardedClient
+								{
+									client = killerAvatar.client,
+									endTime = defaultEndTime
+								});
+
+								pendingAchievements.comeBack.Add(id);
+							}
+
+							killerMetaData.innocentDeaths = 0;
+
+							// Revenge
+							var lastKiller = new LastKiller();
+
+							// Revenge applies when the victim was the last one to kill this
+							// killer. The victim's own record is then overwritten so the killer
+							// becomes their last killer.
+							if (tables.lastKiller.TryGetCopy(killerAvatar.client, ref lastKiller) &&
+								lastKiller.killer == victimAvatar.client)
+							{
+								id = pendingAchievements.achievmentEntity.Next();
+								pendingAchievements.awardedClient.Add(id, new AwardedClient
+								{
+									client = killerAvatar.client,
+									endTime = defaultEndTime
+								});
+								pendingAchievements.revenge.Add(id);
+
+								tables.lastKiller.Delete(killerAvatar.client);
+							}
+
+							tables.lastKiller.AddReplace(victimAvatar.client, new LastKiller {
+								killer = killerAvatar.client
+							});
+
+							// Kill achievement
+							{
+								id = pendingAchievements.achievmentEntity.Next();
+
+								pendingAchievements.awardedClient.Add(id, new AwardedClient
+								{
+									client = killerAvatar.client,
+									endTime = defaultEndTime
+								});
+
+								pendingAchievements.kill.Add(id, new Kill
+								{
+									victimPrimaryWeapon = victimPrimaryWeapon,
+									index = killerTotalScore.kills + killerLiveScore.kills
+								});
+
+								killerLiveScore.kills++;
+							}
+						}
+						else
+						{
+							killerLiveScore.score += scoring.personalRewardForZombie;
+
+							var newKillerScore = killerTotalScore.score + killerLiveScore.score;
+
+							killerTeamScore.bestManScore = Math.Max(killerTeamScore.bestManScore, newKillerScore);
+
+							killerTeamScore.score += scoring.teamRewardForZombie;
+							killerLiveScore.zombieKills++;
+
+							// 5 kills of zombies
+							if (killerLiveScore.zombieKills == 5)
+							{
+								id = pendingAchievements.achievmentEntity.Next();
+
+								pendingAchievements.awardedClient.Add(id, new AwardedClient
+								{
+									client = killerAvatar.client,
+									endTime = defaultEndTime
+								});
+
+								pendingAchievements.zombieKill.Add(id);
+							}
+
+							// Downed
+							var qte = new Qte();
+
+							if (tables.qte.TryGetCopy(death.victim, ref qte) && qte.stage != Qte.Stage.None)
+							{
+								killerLiveScore.qteKills++;
+							}
+						}
+					}
+
+					// The victim's incoming attack records are spent once the death has been
+					// handled.
+					tables.attack.RemoveAll((Attack c) => c.victim == victimID);
+				});
+
+#if REPEATED_COPY
 			// Head-shot times older than 3 ticks are dropped. Kills already recorded in death info
 			// are removed from killedEnemy, and attacks with neither attacker nor target are
 			// removed.
 			gamestate.tables.lastHeadShotTime.RemoveAll( c => ( now - c.time ) > 3 );
 			gamestate.tables.killedEnemy.RemoveAll( kee => gamestate.tables.deathInfo.Has( kee.death ) );
 			gamestate.tables.attack.RemoveAll( a => a.attacker == 0 && a.target == 0 );
+#else
+			// Headshot pairing times out 3.5 seconds after the first headshot.
+			tables.lastHeadShotTime.RemoveAll((LastHeadShotTime c) => c.time + 3.5f.ToTicks() <= now);
+			tables.killedEnemy.RemoveAll((KilledEnemy c) => c.endTime <= now);
+			tables.attack.RemoveAll((Attack c) => c.time <= now);
+#endif
 		}
 	}
 }

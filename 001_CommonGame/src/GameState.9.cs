@@ -18,12 +18,12 @@ namespace Common.Game
         ES.Query.Entity1JoinTo0By0<CardTables>.E1Components1c<ModifierValue>.Entity2JoinTo1By1<ES.IdTables>.E2Components1c<ES.EmptyIdComponent>.Entity3JoinTo1By1<MegaCardForgeTables>.E3Components1c<MegaCardParameter>.Entity4JoinTo1By1<CardTables>.E4Components1f<CharSheetParamOperator>.Prepared modAddQuery = null;
         ES.Query.Entity1JoinTo0By0<CardTables>.E1Components1c<ModifierValue>.Entity2JoinTo1By1<ES.IdTables>.E2Components1c<ES.EmptyIdComponent>.Entity3JoinTo1By1<MegaCardForgeTables>.E3Components1c<MegaCardParameter>.Entity4JoinTo1By1<CardTables>.E4Components1f<CharSheetParamOperator>.Prepared modMultQuery = null;
 
-        void ProcessAchievements2<C>(Func<AchievementTables, ES.Table<C>> achievementCallback, ES.Query.Entity1JoinTo0By0<AchievementTables>.E1Components2ct<C, AwardedClient>.Prepared query) where C : ES.IComponent, new()
+        static Action<GameState> ProcessAchievements2<C>(Func<AchievementTables, ES.Table<C>> achievementCallback, ES.Query.Entity1JoinTo0By0<AchievementTables>.E1Components2ct<C, AwardedClient>.Prepared query) where C : ES.IComponent, new()
         {
             // Moves each pending achievement of type C into the granted tables and keeps its
             // awarded client. Deletions are deferred so the rows can be removed safely while the
             // query is still iterating them.
-            ProcessAchievements2((gamestate) =>
+            return (gamestate) =>
             {
                 var deleter = gamestate.pendingAchievements.GetDeferredDeleter(gamestate.pendingAchievements.awardedClient);
                 var achievementDeleter = gamestate.pendingAchievements.GetDeferredDeleter(achievementCallback(gamestate.pendingAchievements));
@@ -41,15 +41,15 @@ namespace Common.Game
                         deleter.Delete(id);
                         achievementDeleter.Delete(id);
                     });
-            });
+            };
         }
 
         /// <summary>
         /// Same as the variant above, but for queries that run without a time argument.
         /// </summary>
-        void ProcessAchievements3<C>(Func<AchievementTables, ES.Table<C>> achievementCallback, ES.Query.Entity1JoinTo0By0<AchievementTables>.E1Components2cc<C, AwardedClient>.Prepared query) where C : ES.IComponent, new()
+        static Action<GameState> ProcessAchievements3<C>(Func<AchievementTables, ES.Table<C>> achievementCallback, ES.Query.Entity1JoinTo0By0<AchievementTables>.E1Components2cc<C, AwardedClient>.Prepared query) where C : ES.IComponent, new()
         {
-            ProcessAchievements2((gamestate) =>
+            return (gamestate) =>
             {
                 var deleter = gamestate.pendingAchievements.GetDeferredDeleter(gamestate.pendingAchievements.awardedClient);
                 var achievementDeleter = gamestate.pendingAchievements.GetDeferredDeleter(achievementCallback(gamestate.pendingAchievements));
@@ -65,11 +65,12 @@ namespace Common.Game
                         deleter.Delete(id);
                         achievementDeleter.Delete(id);
                     });
-            });
+            };
         }
 
         // Compute achievements
 
+#if REPEATED_COPY
         void ProcessKillAchievements()
         {
             // These environmental damage types count as custom deaths. They are grouped in
@@ -83,468 +84,6 @@ namespace Common.Game
             
 
             query.Exec(this, 
-                (GameState gs, ulong deathID, ref Death death, ulong killerID, ref CharacterState charState, ref Avatar killerAvatar, ulong killerClientID, ref ClientScore killerLiveScore, ref ClientScore killerTotalScore, ref ClientMetaData killerMetaData, ulong killerTeamID, ref TeamScore killerTeamScore) =>
-                {
-                    var victimAvatar = new Avatar();
-                    var victimID = death.victim;
-                    var id = 0ul;
-                    var isVictimAvatar = tables.avatar.TryGetCopy(death.victim, ref victimAvatar);
-
-                    // A self-kill only yields a suicide achievement. It skips scoring and every
-                    // other achievement, and it also skips clearing the victim's attack records at
-                    // the end.
-                    if (killerID == death.victim)
-                    {
-                        id = pendingAchievements.achievmentEntity.Next();
-
-                        pendingAchievements.awardedClient.Add(id, new AwardedClient
-                        {
-                            client = killerAvatar.client,
-                            endTime = defaultEndTime
-                        });
-
-                        pendingAchievements.suicide.Add(id);
-
-                        return;
-                    }
-                    else
-                    {
-                        if (death.isHeadShot)
-                        {
-                            id = pendingAchievements.achievmentEntity.Next();
-
-                            pendingAchievements.awardedClient.Add(id, new AwardedClient
-                            {
-                                client = killerAvatar.client,
-                                endTime = defaultEndTime
-                            });                            
-                                                        
-                            var lastHeadShot = new LastHeadShotTime();
-
-                            // A second headshot within the window gives a double headshot and
-                            // consumes the stored time. The next headshot then starts a new pair
-                            // instead of chaining.
-                            if (tables.lastHeadShotTime.TryGetCopy(killerID, ref lastHeadShot))
-                            {
-                                pendingAchievements.doubleHeadShot.Add(id);
-
-                                tables.lastHeadShotTime.Delete(killerID);
-                            }
-                            else
-                            {
-                                pendingAchievements.headShot.Add(id);
-
-                                tables.lastHeadShotTime.Add(killerID, new LastHeadShotTime { time = now });
-                            }
-                        }
-
-                        // Scores and most achievements apply only when the victim is an avatar.
-                        // Any other victim takes the zombie branch.
-                        if (isVictimAvatar)
-                        {
-                            // Calculate reward
-                            killerLiveScore.score += scoring.personalRewardForAvatar;
-
-                            var newKillerScore = killerTotalScore.score + killerLiveScore.score;
-
-                            // The team's best-player score tracks the killer's total-plus-live
-                            // score after this kill's reward.
-                            killerTeamScore.bestManScore = Math.Max(killerTeamScore.bestManScore, newKillerScore);
-
-                            killerTeamScore.score += scoring.teamRewardForAvatar;
-
-                            // Calculate achievements
-
-                            var killerTransformation = tables.transformation.GetCopy(killerID);
-                            var victimTransformation = tables.transformation.GetCopy(death.victim);
-                            var isRegularDamage = death.dmgType == Damage.DamageType.Bullet;
-
-                            // Crouch kill
-                            if (charState.body == CharacterState.Body.Crouch && isRegularDamage)
-                            {
-                                killerLiveScore.crouchKills++;
-                            }
-
-                            // Aim kill
-                            if (charState.aim == CharacterState.Aim.Focus && isRegularDamage)
-                            {
-                                killerLiveScore.aimKills++;
-                            }
-
-                            // Jump kill
-                            if (charState.ground == CharacterState.Ground.Airborne && isRegularDamage)
-                            {
-                                id = pendingAchievements.achievmentEntity.Next();
-
-                                pendingAchievements.awardedClient.Add(id, new AwardedClient
-                                {
-                                    client = killerAvatar.client,
-                                    endTime = defaultEndTime
-                                });
-
-                                pendingAchievements.jumpkill.Add(id);
-                            }
-
-                            // Multikill
-                            if (killerMetaData.killSequenceEndTime > now)
-                            {
-                                killerMetaData.killSequence++;
-                            }
-                            else
-                            {
-                                killerMetaData.killSequence = 1;
-                            }
-
-                            if (killerMetaData.killSequence > 1)
-                            {
-                                id = pendingAchievements.achievmentEntity.Next();
-
-                                pendingAchievements.awardedClient.Add(id, new AwardedClient
-                                {
-                                    client = killerAvatar.client,
-                                    endTime = defaultEndTime
-                                });
-                                                                
-                                switch (killerMetaData.killSequence)
-                                {
-                                    case 2: pendingAchievements.doubleKill.Add(id); break;
-                                    case 3: pendingAchievements.tripleKill.Add(id); break;
-                                    case 4: pendingAchievements.quadrupleKill.Add(id); break;
-                                    // Five or more kills in a sequence all fall under the generic
-                                    // multikill.
-                                    default: pendingAchievements.multiKill.Add(id); break;
-                                }
-                            }
-
-                            killerMetaData.killSequenceEndTime = multiKillEndTime;
-
-                            // Backstab kill
-                            var killerDir = killerTransformation.rotation.Forward();
-                            var victimDir = victimTransformation.rotation.Forward();
-                            var backstabRayThreshold = 0f;
-
-                            // When both characters face the same way, the dot product is above 0,
-                            // meaning the killer was behind the victim. Knife kills count here
-                            // too, unlike the other bullet-only checks.
-                            if (Vector3.Dot(killerDir, victimDir) > backstabRayThreshold)
-                            {
-                                if (death.dmgType == Damage.DamageType.Bullet ||
-                                    death.dmgType == Damage.DamageType.Knife)
-                                {
-                                    killerLiveScore.backStabs++;
-
-                                    id = pendingAchievements.achievmentEntity.Next();
-
-                                    pendingAchievements.awardedClient.Add(id, new AwardedClient
-                                    {
-                                        client = killerAvatar.client,
-                                        endTime = defaultEndTime
-                                    });
-
-                                    pendingAchievements.backStab.Add(id);
-                                }
-                            }
-
-                            // Far kill
-                            var distance = (killerTransformation.position - victimTransformation.position);
-                            var farKillThreshold = 30f;
-
-                            // Squared lengths are compared to avoid a square root. A threshold of
-                            // 30 units becomes 900.
-                            if (distance.LengthSquared() >= farKillThreshold * farKillThreshold && isRegularDamage)
-                            {
-                                id = pendingAchievements.achievmentEntity.Next();
-
-                                pendingAchievements.awardedClient.Add(id, new AwardedClient
-                                {
-                                    client = killerAvatar.client,
-                                    endTime = defaultEndTime
-                                });
-
-                                pendingAchievements.farKill.Add(id);
-                            }
-
-                            // First kill
-                            var commonKillCount = new CommonKillCount();
-
-                            // Entity 1 holds the single match-wide kill counter. If it is missing
-                            // or zero, this is the match's first avatar kill.
-                            if (!tables.commonKillCount.TryGetCopy(1, ref commonKillCount) || commonKillCount.kills == 0)
-                            {
-                                id = pendingAchievements.achievmentEntity.Next();
-
-                                pendingAchievements.awardedClient.Add(id, new AwardedClient
-                                {
-                                    client = killerAvatar.client,
-                                    endTime = defaultEndTime
-                                });
-
-                                pendingAchievements.firstKill.Add(id);
-                            }
-
-                            commonKillCount.kills++;
-                            tables.commonKillCount.AddReplace(1, commonKillCount);
-
-                            // Rescue steam
-                            var rescues = killerLiveScore.rescues;
-                            var rescuedTeam = killerLiveScore.rescuedTeam;
-
-                            // Walks the outstanding attacks on or by the victim. Other players who
-                            // attacked the victim get an assist and have their rescue streak
-                            // reset. Attacks the victim made on players other than the killer
-                            // count as rescues for the killer.
-                            queryAttack.Exec(this, tables, (GameState gs2, ulong attackID, ref Attack attack) =>
-                            {
-                                if (attack.victim == victimID && 
-                                    attack.attacker != killerID)
-                                {
-                                    id = pendingAchievements.achievmentEntity.Next();
-
-                                    var avatar = new Avatar();
-
-                                    if (gs2.tables.avatar.TryGetCopy(attack.attacker, ref avatar))
-                                    {
-                                        pendingAchievements.awardedClient.Add(id, new AwardedClient
-                                        {
-                                            client = avatar.client,
-                                            endTime = defaultEndTime
-                                        });
-
-                                        pendingAchievements.assistKill.Add(id);
-
-                                        gs2.matchState.liveScore.Assign(avatar.client, (ref ClientScore c, int i) =>
-                                        {
-                                            c.rescues = 0;
-                                        }, 0);
-                                    }
-                                }
-                                else if (attack.attacker == victimID && 
-                                    attack.victim != killerID)
-                                {
-                                    rescues++;
-                                    id = pendingAchievements.achievmentEntity.Next();
-
-                                    pendingAchievements.awardedClient.Add(id, new AwardedClient
-                                    {
-                                        client = killerClientID,
-                                        endTime = defaultEndTime
-                                    });
-
-                                    pendingAchievements.rescueKill.Add(id);
-
-                                    // The rescuer achievement fires exactly when the streak
-                                    // reaches 3, not again at 4 or more.
-                                    if (rescues == 3)
-                                    {
-                                        id = pendingAchievements.achievmentEntity.Next();
-
-                                        pendingAchievements.awardedClient.Add(id, new AwardedClient
-                                        {
-                                            client = killerClientID,
-                                            endTime = defaultEndTime
-                                        });
-
-                                        pendingAchievements.rescuer.Add(id);
-                                    }
-
-                                    var victimAvatarOfAttacker = new Avatar();
-
-                                    if (gs2.tables.avatar.TryGetCopy(attack.victim, ref victimAvatarOfAttacker))
-                                    {
-                                        var rescuedClient = new Client();
-
-                                        if (gs2.tables.client.TryGetCopy(victimAvatarOfAttacker.client, ref rescuedClient))
-                                        {
-                                            rescuedTeam |= rescuedClient.mask;
-                                        }
-                                    }
-                                }
-                            });
-
-                            // The lambda counted into locals, so the results are written back to
-                            // the killer's score afterward.
-                            killerLiveScore.rescues = rescues;
-                            killerLiveScore.rescuedTeam = rescuedTeam;
-
-                            // Eliminate the last enemy of the team achievement
-                            var victimTeamID = killerTeamID ^ 3;
-                            var victimTeamComponent = matchState.team.GetCopy(victimTeamID);
-                            var victimTeamMask = victimTeamComponent.mask;
-                            var victimPrimaryWeapon = 0ul;
-
-                            var victimClient = new Client();
-
-                            if (tables.client.TryGetCopy(victimAvatar.client, ref victimClient))
-                            {
-                                var victimMask = victimClient.mask;
-                                var killerAvatarClientID = killerAvatar.client;
-                                // There is one KilledEnemy row per killer and victim mask. A zero
-                                // result means there is none yet, so a new id is allocated. Each
-                                // row expires 60 seconds after the latest kill.
-                                var killedEnemy = tables.killedEnemy.First((KilledEnemy c) =>
-                                    c.killerClient == killerAvatarClientID && c.enemyMask == victimMask);
-
-                                if (killedEnemy == 0)
-                                {
-                                    killedEnemy = tables.killedEnemyEntity.Next();
-                                }
-
-                                tables.killedEnemy.AddReplace(killedEnemy, new KilledEnemy
-                                {
-                                    killerClient = killerAvatar.client,
-                                    enemyTeam = victimTeamID,
-                                    enemyMask = victimMask,
-                                    endTime = now + 60.ToTicks()
-                                });
-
-                                killerLiveScore.killedEnemyTeam |= victimMask;
-
-                                tmpIdList.Clear();
-                                tmpIdList.ids.Add(victimClient.user);
-                                queryWeapon.Exec(gs, gs.profiles, gs.profiles, tmpIdList, (GameState gs2, ulong equippedID, ref Equipped equipped, ulong possessionID, ref Possession possession, ulong accountID, ref ES.EmptyIdComponent empty) =>
-                                {
-                                    victimPrimaryWeapon = possession.item;
-                                });
-                            }
-
-                            // Combines the masks of every enemy this killer has killed recently.
-                            // If they equal the whole enemy team's mask, the team was wiped within
-                            // the window, and the killer's rows are cleared so the wipe can
-                            // repeat.
-                            var killedEnemyMask = tables.killedEnemy.FoldLeft(0, (t, c, clientID) =>
-                                c.killerClient == clientID ? t | c.enemyMask : t, killerClientID);
-
-                            if (victimTeamMask == killedEnemyMask)
-                            {
-                                tables.killedEnemy.RemoveAll((KilledEnemy c) => c.killerClient == killerClientID);
-
-                                id = pendingAchievements.achievmentEntity.Next();
-
-                                pendingAchievements.awardedClient.Add(id, new AwardedClient
-                                {
-                                    client = killerAvatar.client,
-                                    endTime = defaultEndTime
-                                });
-
-                                pendingAchievements.teamKill.Add(id);
-                            }
-
-                            // This is the lifetime version, tracked in the live score. Setting it
-                            // to -1 sets every bit, so the equality check cannot fire again until
-                            // the value is changed elsewhere.
-                            if (killerLiveScore.killedEnemyTeam == victimTeamMask)
-                            {
-                                killerLiveScore.killedEnemyTeam = -1;
-
-                                id = pendingAchievements.achievmentEntity.Next();
-
-                                pendingAchievements.awardedClient.Add(id, new AwardedClient
-                                {
-                                    client = killerAvatar.client,
-                                    endTime = defaultEndTime
-                                });
-
-                                pendingAchievements.teamKillForLife.Add(id);
-                            }
-
-                            // Comeback
-                            if (killerMetaData.innocentDeaths > 1)
-                            {
-                                id = pendingAchievements.achievmentEntity.Next();
-
-                                pendingAchievements.awardedClient.Add(id, new AwardedClient
-                                {
-                                    client = killerAvatar.client,
-                                    endTime = defaultEndTime
-                                });
-
-                                pendingAchievements.comeBack.Add(id);
-                            }
-
-                            killerMetaData.innocentDeaths = 0;
-
-                            // Revenge
-                            var lastKiller = new LastKiller();
-
-                            // Revenge applies when the victim was the last one to kill this
-                            // killer. The victim's own record is then overwritten so the killer
-                            // becomes their last killer.
-                            if (tables.lastKiller.TryGetCopy(killerAvatar.client, ref lastKiller) &&
-                                lastKiller.killer == victimAvatar.client)
-                            {
-                                id = pendingAchievements.achievmentEntity.Next();
-                                pendingAchievements.awardedClient.Add(id, new AwardedClient
-                                {
-                                    client = killerAvatar.client,
-                                    endTime = defaultEndTime
-                                });
-                                pendingAchievements.revenge.Add(id);
-
-                                tables.lastKiller.Delete(killerAvatar.client);
-                            }
-
-                            tables.lastKiller.AddReplace(victimAvatar.client, new LastKiller {
-                                killer = killerAvatar.client
-                            });
-
-                            // Kill achievement
-                            {
-                                id = pendingAchievements.achievmentEntity.Next();
-
-                                pendingAchievements.awardedClient.Add(id, new AwardedClient
-                                {
-                                    client = killerAvatar.client,
-                                    endTime = defaultEndTime
-                                });
-
-                                pendingAchievements.kill.Add(id, new Kill
-                                {
-                                    victimPrimaryWeapon = victimPrimaryWeapon,
-                                    index = killerTotalScore.kills + killerLiveScore.kills
-                                });
-
-                                killerLiveScore.kills++;
-                            }
-                        }
-                        else
-                        {
-                            killerLiveScore.score += scoring.personalRewardForZombie;
-
-                            var newKillerScore = killerTotalScore.score + killerLiveScore.score;
-
-                            killerTeamScore.bestManScore = Math.Max(killerTeamScore.bestManScore, newKillerScore);
-
-                            killerTeamScore.score += scoring.teamRewardForZombie;
-                            killerLiveScore.zombieKills++;
-
-                            // 5 kills of zombies
-                            if (killerLiveScore.zombieKills == 5)
-                            {
-                                id = pendingAchievements.achievmentEntity.Next();
-
-                                pendingAchievements.awardedClient.Add(id, new AwardedClient
-                                {
-                                    client = killerAvatar.client,
-                                    endTime = defaultEndTime
-                                });
-
-                                pendingAchievements.zombieKill.Add(id);
-                            }
-
-                            // Downed
-                            var qte = new Qte();
-
-                            if (tables.qte.TryGetCopy(death.victim, ref qte) && qte.stage != Qte.Stage.Idle)
-                            {
-                                killerLiveScore.qteKills++;
-                            }
-                        }
-                    }
-
-                    // The victim's incoming attack records are spent once the death has been
-                    // handled.
-                    tables.attack.RemoveAll((Attack c) => c.victim == victimID);
-                });
         }
 
         void ProcessClearExpiredAchievementData()
@@ -554,6 +93,7 @@ namespace Common.Game
             ProcessExpiredAchievements(tables.killedEnemy, tables.killedEnemy, (KilledEnemy c) => c.endTime <= now);
             ProcessExpiredAchievements(tables.attack, tables.attack, (Attack c) => c.time <= now);
         }
+#endif
 
         // Beacons
 
@@ -657,11 +197,16 @@ namespace Common.Game
                 });
 
                 // Modifier addition
+#if REPEATED_COPY
                 megaParamQuery.Exec(this, megaCardForgeTables, (GameState gs2, ulong paramID, ref MegaCardParameter param) =>
                 {
                     param.value = 0;
                 });
+#else
+                megaParamQuery.Exec(this, megaCardForgeTables, ad.ly.ResetAdditiveParameter);
+#endif
 
+#if REPEATED_COPY
                 modAddQuery.Exec(this, gs.cards, pieceCards, megaCardForgeTables, gs.cards, (GameState gs2, ulong modifierValueID, ref ModifierValue modifierValue, ulong idOfId, ref ES.EmptyIdComponent empty, ulong megaCardForgeParamID, ref MegaCardParameter megaCardForgeParam, ulong paramID, ref CharSheetParamOperator paramOperator) =>
                 {
                     // The current sum is read by param name and written back the same way. A later
@@ -702,6 +247,9 @@ namespace Common.Game
                     newParam.value += increaseAmount;
                     megaCardForgeTables.megaCardParameter.Assign(modifierValue.charSheetParamName, newParam);
                 });
+#else
+                modAddQuery.Exec(this, gs.cards, pieceCards, megaCardForgeTables, gs.cards, ad.ly.AddModifierValue);
+#endif
 
                 // Materialize the value params and apply to templates.
                 megaParamQuery.Exec(this, megaCardForgeTables, (GameState gs2, ulong paramID, ref MegaCardParameter param) =>
@@ -720,11 +268,16 @@ namespace Common.Game
                 });
 
                 // Modifier multiplication
+#if REPEATED_COPY
                 megaParamQuery.Exec(this, megaCardForgeTables, (GameState gs2, ulong paramID, ref MegaCardParameter param) =>
                 {
                     param.value = 1;
                 });
+#else
+                megaParamQuery.Exec(this, megaCardForgeTables, ad.ly.ResetMultiplicativeParameter);
+#endif
 
+#if REPEATED_COPY
                 modMultQuery.Exec(this, gs.cards, pieceCards, megaCardForgeTables, gs.cards, (GameState gs2, ulong modifierValueID, ref ModifierValue modifierValue, ulong idOfId, ref ES.EmptyIdComponent empty, ulong megaCardForgeParamID, ref MegaCardParameter megaCardForgeParam, ulong paramID, ref CharSheetParamOperator paramOperator) =>
                 {
                     var newParam = megaCardForgeTables.megaCardParameter.GetCopy(modifierValue.charSheetParamName);
@@ -759,6 +312,9 @@ namespace Common.Game
                     newParam.value *= increaseAmount;
                     megaCardForgeTables.megaCardParameter.Assign(modifierValue.charSheetParamName, newParam);
                 });
+#else
+                modMultQuery.Exec(this, gs.cards, pieceCards, megaCardForgeTables, gs.cards, ad.ly.MultiplyModifierValue);
+#endif
 
                 // Materialize the value params and apply to templates.
                 megaParamQuery.Exec(this, megaCardForgeTables, (GameState gs2, ulong paramID, ref MegaCardParameter param) =>

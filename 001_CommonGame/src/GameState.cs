@@ -76,6 +76,7 @@ namespace Common.Game
 				.Join<GameStateTables>().Components<Damage>(ts => ts.damage, c => c.dmgType == Damage.DamageType.Shot)
 				.Prepare(queryExecutor);
 				
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				scoreAttackQuery.Exec(gamestate, gamestate.tables, (d1, gs, tables) =>
@@ -101,6 +102,9 @@ namespace Common.Game
 					tables.scoreCounter.Write(d1.attack).Score += targetDmg;
 				});	
 			};
+#else
+			return gamestate => scoreAttackQuery.Exec(gamestate, gamestate.tables, ad.ly.RecordAttack);
+#endif
 		}
 		
 		[ProcessorMaker(ProcessorName.AchievementsForKill)]
@@ -162,6 +166,7 @@ namespace Common.Game
 			
 			IdTables tmpIdList = new IdTables();
 			
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				queryKiller.Exec(gamestate, gamestate.tables, (d1, deaths, states, avs1, cs1, myscore, ateam, mysteamscore) =>
@@ -400,6 +405,13 @@ namespace Common.Game
 					}
 				}); 
 			};
+#else
+			return gamestate =>
+			{
+				(gamestate.queryKiller, gamestate.queryDeath, gamestate.queryAttack, gamestate.queryWeapon, gamestate.grantProcessors, gamestate.tmpIdList) = (queryKiller, queryDeath, queryAttack, queryWeapon, grantProcessors, tmpIdList);
+				gamestate.ProcessDeaths(gamestate);
+			};
+#endif
 			
 		}
 		
@@ -416,6 +428,7 @@ namespace Common.Game
 				.Components<C, AwardedClient>(achievementCallback, ts=>ts.awardedClient, (c, t)=>t > c.endTime)
 				.Prepare(queryExecutor);
 
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				// gamestate.Time is passed in as t for the endTime filter on the query.
@@ -437,6 +450,9 @@ namespace Common.Game
 					}
 		   		});
 			};
+#else
+			return ProcessAchievements2(achievementCallback, query);
+#endif
 		}
 		
 		/// <summary>
@@ -451,6 +467,7 @@ namespace Common.Game
 				.Components<C, AwardedClient>(achievementCallback, ts=>ts.awardedClient)
 				.Prepare(queryExecutor);
 
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				query.Exec(gamestate, gamestate.pendingAchievements, (c1, aw1) =>
@@ -470,6 +487,9 @@ namespace Common.Game
 					}
 		   		});
 			};
+#else
+			return ProcessAchievements3(achievementCallback, query);
+#endif
 		}
 		
 		[ProcessorMaker(ProcessorName.CheckBeacon)]
@@ -485,6 +505,7 @@ namespace Common.Game
 				.Join<GameStateTables>().Components<Avatar, Transformation>(ts=>ts.avatar, ts=>ts.transformation)
 				.Prepare(queryExecutor);
 				
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				queryBeacon.Exec(gamestate, gamestate.tables, (t1, b1, a1) =>
@@ -510,6 +531,9 @@ namespace Common.Game
 					});
 				});
 			};
+#else
+			return gamestate => ProcessBeaconDetection(gamestate, queryBeacon, queryEnemy);
+#endif
 		}
 		
 		/// <summary>
@@ -532,6 +556,7 @@ namespace Common.Game
 				var mannequinDeleter = gamestate.tables.GetDeferredDeleter(gamestate.tables.mannequin);
 				var healthDeleter = gamestate.tables.GetDeferredDeleter(gamestate.tables.health);
 				
+#if REPEATED_COPY
 				query.Exec(gamestate, gamestate.tables, gamestate.tables,
 					(d1, b1, t1) =>
 					{
@@ -551,6 +576,10 @@ namespace Common.Game
 						gamestate.matchState.BeaconKill(b1.owner);
 						
 					});
+#else
+				query.Exec(gamestate, gamestate.tables, gamestate.tables, (GameState gs, ulong deathID, ref Death death, ulong beaconID, ref Beacon beacon, ref Transformation transform) =>
+					RemoveBeacon(gs, beaconID, beaconDeleter, transformDeleter, mannequinDeleter, healthDeleter));
+#endif
 			};
 		}
 		
@@ -586,7 +615,7 @@ namespace Common.Game
 				.JoinTo1<MegaCardForgeTables>(ts => ts.modifierValue, c => c.charSheetParamName)
 				.Components<MegaCardParameter>(ts=>ts.megaCardParameter)
 				.JoinTo1<CardTables>(ts => ts.modifierValue, c => c.charSheetParamName)
-				.Components<CharSheetParamOperator>(ts=>ts.charSheetParamOperator, c => c.oper == CharSheetParamModifierOperator.ModAdd)
+				.Components<CharSheetParamOperator>(ts=>ts.charSheetParamOperator, c => c.oper == CharSheetParamModifierOperator.Add)
 				.Prepare(queryExecutor);
 			
 			var modMultQuery = new Query()
@@ -596,12 +625,13 @@ namespace Common.Game
 				.JoinTo1<MegaCardForgeTables>(ts => ts.modifierValue, c => c.charSheetParamName)
 				.Components<MegaCardParameter>(ts=>ts.megaCardParameter)
 				.JoinTo1<CardTables>(ts => ts.modifierValue, c => c.charSheetParamName)
-				.Components<CharSheetParamOperator>(ts=>ts.charSheetParamOperator, c => c.oper == CharSheetParamModifierOperator.ModMult)
+				.Components<CharSheetParamOperator>(ts=>ts.charSheetParamOperator, c => c.oper == CharSheetParamModifierOperator.Mult)
 				.Prepare(queryExecutor);
 			
 			IdTables idTables = new IdTables();
 			IdTables pieceCards = new IdTables();
 			
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				// The forge tables are built lazily on the first tick and kept in the closure.
@@ -703,6 +733,13 @@ namespace Common.Game
 				}
 				
 			};
+#else
+			return gamestate =>
+			{
+				(gamestate.paramsQuery, gamestate.cardsQuery, gamestate.megaParamQuery, gamestate.pieceCardsQuery, gamestate.modAddQuery, gamestate.modMultQuery, gamestate.idTables, gamestate.pieceCards) = (paramsQuery, cardsQuery, megaParamQuery, pieceCardsQuery, modAddQuery, modMultQuery, idTables, pieceCards);
+				gamestate.CreateMegaCardActions();
+			};
+#endif
 		}
 		
 		/// <summary>
@@ -720,6 +757,7 @@ namespace Common.Game
 				.Join<GameStateTables>().Components<Drop>(ts => ts.drop)
 				.Prepare(queryExecutor);
 
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				query.Exec(gamestate, gamestate.tables, gamestate.tables, (d, t) =>
@@ -833,6 +871,13 @@ namespace Common.Game
 						deleter(d.EntityId);
 				});
 			};
+#else
+			return gamestate =>
+			{
+				query.Exec(gamestate, gamestate.tables, gamestate.tables, ad.ly.SpawnDropOnDeath);
+				gamestate.DeleteDrops();
+			};
+#endif
 		}
 
 		[ProcessorMaker(ProcessorName.Pickup)]
@@ -880,6 +925,7 @@ namespace Common.Game
 				.Prepare(queryExecutor);
 
 
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				var deleter = gamestate.tables.GetDeferredDeleter(gamestate.tables.drop);
@@ -999,6 +1045,13 @@ namespace Common.Game
 					});
 				});
 			};
+#else
+			return gamestate =>
+			{
+				(gamestate.queryAvatarSelfTake, gamestate.queryAction, gamestate.queryDrop, gamestate.queryHealth, gamestate.queryWeaponAmmo) = (queryAvatarSelfTake, queryAction, queryDrop, queryHealth, queryWeapon);
+				gamestate.PickupDrops();
+			};
+#endif
 		}
 		
 		[ProcessorMaker(ProcessorName.ShowWeapon)]
@@ -1020,6 +1073,7 @@ namespace Common.Game
 				.Join<GameStateTables>().Components<ChangingWeapon>(ts => ts.changingWeapon, (c,t)=>c.state == ChangingWeapon.State.Show && c.endTime > 0 && !(c.endTime > t))
 				.Prepare(queryExecutor);
 			
+#if REPEATED_COPY
 			return gamestate =>
 			{
 				queryStart.Exec(gamestate, gamestate.tables, gamestate.tables, (w, i, ch) =>
@@ -1031,6 +1085,13 @@ namespace Common.Game
 					gamestate.tables.changingWeapon.DeleteComponents(w.Id);
 				});
 			};
+#else
+			return gamestate =>
+			{
+				queryStart.Exec(gamestate, gamestate.tables, gamestate.tables, ad.ly.StartShowingWeapon);
+				queryFinish.Exec(gamestate, gamestate.tables, gamestate.Time, ad.ly.DeactivateWeaponChange);
+			};
+#endif
 		}
 	}
 }

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
 using ES;
+using Common.Debug;
 using static Common.Game.Protocol.GS2C;
 
 namespace Common.Game
@@ -171,7 +172,7 @@ namespace Common.Game
 					{
 						mainThreadPacker.Reset(buffer, 0, size);
 						if (pingHandler != null)
-							pingHandler((IPEndPoint)recvFromAddr, Message.Unpack<Ping>(mainThreadPacker));
+							pingHandler((IPEndPoint)recvFromAddr, Protocol.GS2C.Unpack<Ping>(mainThreadPacker));
 						bufferPool.Put(buffer);
 					}
 					else if (sessionKey == SessionKey)

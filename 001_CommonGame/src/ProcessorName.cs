@@ -7,13 +7,18 @@ namespace Common.Game {
 	/// </summary>
 	[Flags]
 	public enum ProcessorFlags {
+		None = 0,
 		Server = 1,
 		Unity = 2,
 		Bot = 4,
 		/// <summary>
 		/// Client is Unity and Bot together, so its value is 2 + 4 = 6.
 		/// </summary>
-		Client = Unity | Bot
+		Client = Unity | Bot,
+		/// <summary>
+		/// The client match worker runs the Unity processors.
+		/// </summary>
+		MatchWorker = Unity
 	}
 	/// <summary>
 	/// Declaration order is run order. Moving a member changes when its step runs and changes the
@@ -199,7 +204,17 @@ namespace Common.Game {
 		[ProcessorCondition(ProcessorFlags.Unity)] AddCharacterControllerVars,
 
 		// Client
-		[ProcessorCondition(ProcessorFlags.Unity)] SaveLocalAvatar
+		[ProcessorCondition(ProcessorFlags.Unity)] SaveLocalAvatar,
+
+		/// <summary>
+		/// Run by GameMatchBase directly, not as tick steps: UpdateLight stands in for a tick while
+		/// there is no local avatar, the others refresh the views of received character sheets.
+		/// </summary>
+		[ProcessorCondition(ProcessorFlags.Unity)] UpdateLight,
+		[ProcessorCondition(ProcessorFlags.Unity)] UpdateCharacterSheetCardsLayout,
+		[ProcessorCondition(ProcessorFlags.Unity)] UpdateCharacterSheet,
+		[ProcessorCondition(ProcessorFlags.Unity)] UpdateCharacterMoveParameter,
+		[ProcessorCondition(ProcessorFlags.Unity)] AnimationHairSpringSetup
 	}
 
 }

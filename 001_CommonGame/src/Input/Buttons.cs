@@ -9,6 +9,10 @@ namespace Common.Game.Input {
 	public enum Buttons {
 
 		/// <summary>
+		/// No button held.
+		/// </summary>
+		None = 0,
+		/// <summary>
 		/// The values are distinct powers of two, from 1 up to 16384.
 		/// </summary>
 		Run = 1,

@@ -29,8 +29,8 @@ namespace Common.Game.Physics
 				{
 				case BepuEntityType.Box:
 					{
-						BoxShape boxShape = new BoxShape( desc.width, desc.height, desc.length );
-						ConvexCollidable<BoxShape> boxCollidable = new ConvexCollidable<BoxShape>( boxShape );
+						BEPUphysics.CollisionShapes.ConvexShapes.BoxShape boxShape = new BEPUphysics.CollisionShapes.ConvexShapes.BoxShape( desc.width, desc.height, desc.length );
+						ConvexCollidable<BEPUphysics.CollisionShapes.ConvexShapes.BoxShape> boxCollidable = new ConvexCollidable<BEPUphysics.CollisionShapes.ConvexShapes.BoxShape>( boxShape );
 						boxCollidable.WorldTransform = new BEPUut.RigidTransform( desc.position, desc.orientation );
 						// Runs after WorldTransform is set because the hull is built from that
 						// transform; building it earlier would place the hull at the default
@@ -42,7 +42,7 @@ namespace Common.Game.Physics
 					
 				case BepuEntityType.Sphere:
 					{
-						ConvexCollidable<SphereShape> sphereCollidable = new ConvexCollidable<SphereShape>( new SphereShape( desc.radius ) );
+						ConvexCollidable<BEPUphysics.CollisionShapes.ConvexShapes.SphereShape> sphereCollidable = new ConvexCollidable<BEPUphysics.CollisionShapes.ConvexShapes.SphereShape>( new BEPUphysics.CollisionShapes.ConvexShapes.SphereShape( desc.radius ) );
 						sphereCollidable.WorldTransform = new BEPUut.RigidTransform( desc.position, desc.orientation );
 						collidables.Add( sphereCollidable );
 					}
@@ -50,7 +50,7 @@ namespace Common.Game.Physics
 					
 				case BepuEntityType.Capsule:
 					{
-						ConvexCollidable<CapsuleShape> capsuleCollidable = new ConvexCollidable<CapsuleShape>( new CapsuleShape( desc.length, desc.radius ) );
+						ConvexCollidable<BEPUphysics.CollisionShapes.ConvexShapes.CapsuleShape> capsuleCollidable = new ConvexCollidable<BEPUphysics.CollisionShapes.ConvexShapes.CapsuleShape>( new BEPUphysics.CollisionShapes.ConvexShapes.CapsuleShape( desc.length, desc.radius ) );
 						capsuleCollidable.WorldTransform = new BEPUut.RigidTransform( desc.position, desc.orientation );
 						collidables.Add( capsuleCollidable );
 					}

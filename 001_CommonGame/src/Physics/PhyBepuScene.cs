@@ -352,6 +352,19 @@ namespace Common.Game.Physics
             processRaycastQuery = MakeProcessorRaycastQuery(queryExecutor);
         }
 
+        [ProcessorMaker(ProcessorName.ShotRaycasts)]
+        public Action<GameState> MakeProcessorShotRaycasts(QueryExecutor queryExecutor)
+        {
+            // No history of earlier ticks is kept here, so only shots observed at the current tick
+            // are tested.
+            var debug = new DebugTables();
+            return gamestate =>
+            {
+                debug.Clear();
+                processRaycastQuery(gamestate, gamestate.phyDescTables, debug, tick => null);
+            };
+        }
+
         [ProcessorMaker(ProcessorName.UpdateCharacterControllers)]
         public Action<GameState> MakeProcessorUpdateCharacterControllers(QueryExecutor queryExecutor)
         {
@@ -493,7 +506,7 @@ namespace Common.Game.Physics
                             else if (gs.phyDescTables.box.Exists(shapeId))
                             {
                                 var b = gs.phyDescTables.box.GetCopy(shapeId);
-                                entity = new BEPUphysics.Entities.Prefabs.Box(transform.position, b.hx, b.hy, b.hz, rigidBody.mass);
+                                entity = new BEPUphysics.Entities.Prefabs.Box(transform.position, b.hx * 2, b.hy * 2, b.hz * 2, rigidBody.mass);
                             }
 
                             entity.CollisionInformation.Tag = new object();
@@ -553,7 +566,7 @@ namespace Common.Game.Physics
 
             float height;
 
-            if (charState.body == CharacterState.Body.crouch)
+            if (charState.body == CharacterState.Body.Crouch)
             {
                 height = charDesc.crouchHeight;
                 Vector3 downDirection = Vector3.Up * (charDesc.standHeight - charDesc.crouchHeight);
@@ -855,7 +868,7 @@ namespace Common.Game.Physics
 
                     ulong damageId = (ulong)gs.tables.gameEntity.Next();
                     float absoluteDamage = shot.damageOnMaxDistance;
-                    if (shot.damageType == Damage.DamageType.Ordinary)
+                    if (shot.damageType == Damage.DamageType.Shot)
                     {
                         absoluteDamage = CalculateWeaponDamage(shot.minDistance, shot.maxDistance, shot.damageOnMinDistance, shot.damageOnMaxDistance, hitBoxTestResult.distance);
                         switch (hitBoxTestResult.hitBoxType)
@@ -1279,11 +1292,11 @@ namespace Common.Game.Physics
 
         public struct PhysicsBody : IComponent
         {
-            public TBody body;
+            [DontPack] public TBody body;
         }
         public struct PhysicsCharacterController : IComponent
         {
-            public PhyCharacterController ctrl;
+            [DontPack] public PhyCharacterController ctrl;
         }
     }
 #endif

@@ -141,6 +141,10 @@ namespace Common {
 
 		//uint32
 
+		public static void PackType(BitPacker packer, int val) => packer.PackSInt32(val);
+		public static void PackType(BitPacker packer, long val) => packer.PackSInt64(val);
+		public static void PackType(BitPacker packer, uint val) => packer.PackUInt32(val);
+
 		public void PackUInt32(uint val, int size = 32) {
 			int valRest = size % 8;
 			if (valRest > 0) {

@@ -306,6 +306,14 @@ namespace ES
                 eachRowAction(ids[i], ref data[i]);
         }
 
+        public delegate void ForEachAction<S>(S s, ulong id, ref C c);
+
+        public void ForEach<S>(S s, ForEachAction<S> action)
+        {
+            for (int i = 0; i < count; i++)
+                action(s, ids[i], ref data[i]);
+        }
+
         // fold all rows into an accumulator
 
         public delegate A FoldFunction<A, D>(A acc, ref C c, D d);

@@ -24,7 +24,7 @@ namespace ES
         // compare two tables by table ids and produce the diffs-table
         // the compare tables contain ids and they can be wrapped into their components later
 
-        public void Compare<C1, C2>(Table<C1> t1, Table<C2> t2, bool diffKept)
+        public void Compare<C1, C2>(Table<C1> t1, Table<C2> t2, bool diffKept = false)
             where C1 : IComponent
             where C2 : IComponent
         {

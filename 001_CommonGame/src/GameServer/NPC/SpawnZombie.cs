@@ -399,7 +399,7 @@ namespace GameServer.NPC{
 
             gs.tables.characterControllerDesc.Add(
               spawnId,
-              new CharacterControllerDesc{
+              new Common.Game.CharacterControllerDesc{
                 controller = charcon,
               }
             );
@@ -416,9 +416,9 @@ namespace GameServer.NPC{
               new CharacterState{
                 body = CharacterState.Body.Stand,
                 move = CharacterState.Move.Walk,
-                aim = CharacterState.Aim.None,
-                ground = CharacterState.Ground.Ground,
-                whyInAir = CharacterState.AirReason.FallOff,
+                aim = CharacterState.Aim.Hip,
+                ground = CharacterState.Ground.on,
+                whyInAir = CharacterState.AirReason.fall,
               }
             );
 

@@ -1,0 +1,11 @@
+using ES;
+
+namespace Common.Game {
+
+	/// <summary>
+	/// Achievement tag for more than four kills in quick succession. The entity is an achievement entity; the awarded client is in awardedClient.
+	/// </summary>
+	public struct MultiKill : IComponent {
+	}
+
+}

@@ -1,0 +1,11 @@
+using ES;
+
+namespace Common.Game {
+
+	/// <summary>
+	/// Achievement tag for killing a teammate too often in one life. The entity is an achievement entity; the awarded client is in awardedClient.
+	/// </summary>
+	public struct TeamKillForLife : IComponent {
+	}
+
+}
