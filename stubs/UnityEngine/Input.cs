@@ -1,0 +1,272 @@
+// Stand-in for the Unity engine API, written for this repository (the engine itself is not rebuilt).
+// Input as a state the host sets; the "down" flags hold for one frame.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+	public enum KeyCode
+	{
+		None = 0,
+		Backspace = 8,
+		Tab = 9,
+		Clear = 12,
+		Return = 13,
+		Pause = 19,
+		Escape = 27,
+		Space = 32,
+		Exclaim = 33,
+		DoubleQuote = 34,
+		Hash = 35,
+		Dollar = 36,
+		Ampersand = 38,
+		Quote = 39,
+		LeftParen = 40,
+		RightParen = 41,
+		Asterisk = 42,
+		Plus = 43,
+		Comma = 44,
+		Minus = 45,
+		Period = 46,
+		Slash = 47,
+		Alpha0 = 48,
+		Alpha1 = 49,
+		Alpha2 = 50,
+		Alpha3 = 51,
+		Alpha4 = 52,
+		Alpha5 = 53,
+		Alpha6 = 54,
+		Alpha7 = 55,
+		Alpha8 = 56,
+		Alpha9 = 57,
+		Colon = 58,
+		Semicolon = 59,
+		Less = 60,
+		Equals = 61,
+		Greater = 62,
+		Question = 63,
+		At = 64,
+		LeftBracket = 91,
+		Backslash = 92,
+		RightBracket = 93,
+		Caret = 94,
+		Underscore = 95,
+		BackQuote = 96,
+		A = 97,
+		B = 98,
+		C = 99,
+		D = 100,
+		E = 101,
+		F = 102,
+		G = 103,
+		H = 104,
+		I = 105,
+		J = 106,
+		K = 107,
+		L = 108,
+		M = 109,
+		N = 110,
+		O = 111,
+		P = 112,
+		Q = 113,
+		R = 114,
+		S = 115,
+		T = 116,
+		U = 117,
+		V = 118,
+		W = 119,
+		X = 120,
+		Y = 121,
+		Z = 122,
+		Delete = 127,
+		Keypad0 = 256,
+		Keypad1 = 257,
+		Keypad2 = 258,
+		Keypad3 = 259,
+		Keypad4 = 260,
+		Keypad5 = 261,
+		Keypad6 = 262,
+		Keypad7 = 263,
+		Keypad8 = 264,
+		Keypad9 = 265,
+		KeypadPeriod = 266,
+		KeypadDivide = 267,
+		KeypadMultiply = 268,
+		KeypadMinus = 269,
+		KeypadPlus = 270,
+		KeypadEnter = 271,
+		KeypadEquals = 272,
+		UpArrow = 273,
+		DownArrow = 274,
+		RightArrow = 275,
+		LeftArrow = 276,
+		Insert = 277,
+		Home = 278,
+		End = 279,
+		PageUp = 280,
+		PageDown = 281,
+		F1 = 282,
+		F2 = 283,
+		F3 = 284,
+		F4 = 285,
+		F5 = 286,
+		F6 = 287,
+		F7 = 288,
+		F8 = 289,
+		F9 = 290,
+		F10 = 291,
+		F11 = 292,
+		F12 = 293,
+		F13 = 294,
+		F14 = 295,
+		F15 = 296,
+		Numlock = 300,
+		CapsLock = 301,
+		ScrollLock = 302,
+		RightShift = 303,
+		LeftShift = 304,
+		RightControl = 305,
+		LeftControl = 306,
+		RightAlt = 307,
+		LeftAlt = 308,
+		RightCommand = 309,
+		RightApple = 309,
+		LeftCommand = 310,
+		LeftApple = 310,
+		LeftWindows = 311,
+		RightWindows = 312,
+		AltGr = 313,
+		Help = 315,
+		Print = 316,
+		SysReq = 317,
+		Break = 318,
+		Menu = 319,
+		Mouse0 = 323,
+		Mouse1 = 324,
+		Mouse2 = 325,
+		Mouse3 = 326,
+		Mouse4 = 327,
+		Mouse5 = 328,
+		Mouse6 = 329,
+	}
+
+	public enum TouchPhase
+	{
+		Began,
+		Moved,
+		Stationary,
+		Ended,
+		Canceled,
+	}
+
+	public struct Touch
+	{
+		public int fingerId { get; set; }
+
+		public Vector2 position { get; set; }
+
+		public Vector2 deltaPosition { get; set; }
+
+		public TouchPhase phase { get; set; }
+	}
+
+	/// <summary>
+	/// Input state. The host sets it between frames with the stand-in setters (SetKey, SetKeyDown,
+	/// SetMouseButton, SetMouseButtonDown, SetAxis, SetTouches, mousePosition); GetKeyDown and
+	/// GetMouseButtonDown are true during the next frame only.
+	/// </summary>
+	public static class Input
+	{
+		static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
+		static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
+		static readonly HashSet<KeyCode> s_tapped = new HashSet<KeyCode>();
+		static readonly Dictionary<string, float> s_axes = new Dictionary<string, float>();
+		static Touch[] s_touches = new Touch[0];
+
+		public static Vector3 mousePosition { get; set; }
+
+		public static bool GetKey(KeyCode key) { return s_held.Contains(key); }
+
+		public static bool GetKeyDown(KeyCode key) { return s_down.Contains(key); }
+
+		public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
+
+		public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
+
+		public static float GetAxis(string axisName)
+		{
+			float v;
+			return s_axes.TryGetValue(axisName, out v) ? v : 0f;
+		}
+
+		public static bool anyKeyDown { get { return s_down.Count > 0; } }
+
+		public static int touchCount { get { return s_touches.Length; } }
+
+		public static Touch GetTouch(int index)
+		{
+			if (index < 0 || index >= s_touches.Length)
+				throw new ArgumentException("Index out of bounds.");
+			return s_touches[index];
+		}
+
+		/// <summary>Releases every key and zeroes the axes, as Unity's ResetInputAxes does.</summary>
+		public static void ResetInputAxes()
+		{
+			s_held.Clear();
+			s_down.Clear();
+			s_tapped.Clear();
+			s_axes.Clear();
+		}
+
+		// ---- stand-in setters for the host ----
+
+		/// <summary>Stand-in API: presses (true) or releases (false) a key; a press shows as GetKeyDown for the next frame.</summary>
+		public static void SetKey(KeyCode key, bool pressed)
+		{
+			if (pressed)
+			{
+				if (s_held.Add(key))
+					s_down.Add(key);
+			}
+			else
+				s_held.Remove(key);
+		}
+
+		/// <summary>Stand-in API: a tap: the key is down and held for the next frame, then released.</summary>
+		public static void SetKeyDown(KeyCode key)
+		{
+			s_held.Add(key);
+			s_down.Add(key);
+			s_tapped.Add(key);
+		}
+
+		/// <summary>Stand-in API: mouse button 0, 1, 2 pressed or released.</summary>
+		public static void SetMouseButton(int button, bool pressed) { SetKey(KeyCode.Mouse0 + button, pressed); }
+
+		/// <summary>Stand-in API: a click of a mouse button (down for the next frame, then released).</summary>
+		public static void SetMouseButtonDown(int button) { SetKeyDown(KeyCode.Mouse0 + button); }
+
+		/// <summary>Stand-in API: the value of a virtual axis ("Horizontal", "Mouse X"...), kept until changed.</summary>
+		public static void SetAxis(string axisName, float value) { s_axes[axisName] = value; }
+
+		/// <summary>Stand-in API: the current touches (kept until changed).</summary>
+		public static void SetTouches(params Touch[] touches) { s_touches = touches ?? new Touch[0]; }
+
+		/// <summary>Called by the player loop after each frame.</summary>
+		internal static void EndFrame()
+		{
+			s_down.Clear();
+			foreach (var k in s_tapped)
+				s_held.Remove(k);
+			s_tapped.Clear();
+		}
+
+		internal static void Reset()
+		{
+			ResetInputAxes();
+			s_touches = new Touch[0];
+			mousePosition = Vector3.zero;
+		}
+	}
+}
