@@ -137,5 +137,20 @@ namespace Tests.ES
 			Assert.Equal("knife", result.item.GetCopy(13).name);
 			Assert.Equal(20ul, result.categoryMembership.GetCopy(30).category);
 		}
+
+		[Fact]
+		public void TextFormRoundTripKeepsRowsAndIdRange()
+		{
+			var cards = new CardTables();
+			cards.card.Add(5, new Card { name = "weapon_worn" });
+			cards.megaCardEntity.Next();
+			cards.megaCardEntity.Next();
+
+			var loaded = new CardTables();
+			loaded.UnpackJSON(cards.PackJSON().Split('\n'));
+
+			Assert.Equal("weapon_worn", loaded.card.GetCopy(5).name);
+			Assert.Equal(cards.megaCardEntity.nextID, loaded.megaCardEntity.nextID);
+		}
 	}
 }

@@ -394,7 +394,9 @@ namespace ES
 					{
 						throw new Exception("range " + array[0] + " does not exist in tableset " + typeof(T).Name);
 					}
-					((EIDRange)field2.GetValue(this)).UnpackJSON(array[1].Substring(0, array[1].Length - 1));
+					EIDRange range = (EIDRange)field2.GetValue(this);
+					range.UnpackJSON(array[1].Substring(0, array[1].Length - 1));
+					field2.SetValue(this, range);
 				}
 			}
 		}
