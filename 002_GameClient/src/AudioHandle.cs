@@ -10,6 +10,57 @@ namespace GameClient
 {
 	namespace Audio
 	{
+		/// <summary>
+		/// A sound that plays through pooled AudioSourcePoolItems. The AudioEvent it is linked to
+		/// places each source (2D, at a position, on an object or at the listener) before it plays.
+		/// </summary>
+		public abstract class AudioHandle
+		{
+			/// <summary>
+			/// Seconds a source is kept past the end of its clip before it goes back to the pool,
+			/// so that a clip slowed down by a lower pitch is not cut off.
+			/// </summary>
+			public static float ExtraLifetime = 0.5f;
+
+			/// <summary>
+			/// Width of the random pitch range around 1; 0.2 gives pitches from 0.9 to 1.1.
+			/// </summary>
+			public static float PitchDeviation = 0.2f;
+
+			/// <summary>
+			/// Set by the AudioEvent constructor.
+			/// </summary>
+			public AudioEvent AudioEvent;
+
+			/// <summary>
+			/// When set, a handle counts as playing only while its sound lasts, so it can be played
+			/// again afterwards without a Reset.
+			/// </summary>
+			protected bool Autoreset = true;
+
+			public abstract bool IsPlaying { get; protected set; }
+
+			/// <summary>
+			/// Returns the source that plays, or null when nothing was started.
+			/// </summary>
+			public abstract AudioSourcePoolItem Play(bool randomPitch = true);
+
+			/// <summary>
+			/// Handles that cannot fade their sources just reset.
+			/// </summary>
+			public virtual void Fade(float fadeSpeed)
+			{
+				Reset();
+			}
+
+			public abstract float GetTotalDuration();
+
+			public virtual void Reset()
+			{
+				IsPlaying = false;
+			}
+		}
+
 		public class ChainAudioHandle : AudioHandle
 		{
 			class ChainItem

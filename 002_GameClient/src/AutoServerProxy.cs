@@ -4,9 +4,9 @@ using System.Linq;
 using System.Threading;
 using AutoServer;
 using BestHTTP;
-using SocketEx;
+using System.Net.Sockets;
 using UnityEngine;
-using Launcher;
+using static GameClient.Launcher;
 
 namespace GameClient
 {

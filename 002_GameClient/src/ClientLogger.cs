@@ -12,6 +12,15 @@ using System.Text;
 namespace GameClient
 {
 	/// <summary>
+	/// Which users may send log entries to the remote service; read by name from the XML config.
+	/// </summary>
+	public enum LoggingMode
+	{
+		NoneLogging,
+		LogByIdList
+	}
+
+	/// <summary>
 	/// Settings downloaded at startup that decide which log entries are sent to the remote service.
 	/// </summary>
 	public class LoggerConfig

@@ -2,7 +2,6 @@
 #define SUPERVISOR 
 
 using ES;
-using ES.States;
 
 using System;
 using System.Linq;
@@ -15,14 +14,12 @@ using BestHTTP;
 
 using Common.Debug;
 using Common.Game;
-using Common.Game.Random;
 using Common.Game.Physics;
-using Common.Utils;
 
 
 using GameClient.Analytics;
 using GameClient.Managers.Game;
-using ItemPanel = GameClient.UI.HUD.ItemPanel;
+using ItemPanel = GameClient.UI.HUD.WeaponInfoPanel;
 
 using Common;
 using GameClient.Network;

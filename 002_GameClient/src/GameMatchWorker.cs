@@ -1,9 +1,6 @@
 using System;
 using Common.Debug;
-using Common.Input;
-using Common.Network;
 using Common.Game;
-using AutoServer.HTTP;
 using BEPUphysics.CollisionShapes;
 using BEPUphysics.CollisionShapes.ConvexShapes;
 using BEPUphysics.Entities;
@@ -12,25 +9,20 @@ using BEPUphysics.Materials;
 using BEPUutilities;
 using BEPUutilities.DataStructures;
 using BEPUutilities.Threading;
-using Common.Game.Commands;
+using static Common.Game.Commands;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Common.Game.Input;
 using Common.Game.Physics;
-using Common.Replay;
-using Common.TableBriefs;
 using ES;
-using ES.Query;
-using Common.Network.Protocol;
-using Common.Game.Protocol;
-using Common.Serialization;
+using static ES.Query;
+using static Common.Game.Protocol;
 
 using System.Net.Sockets;
 using System.Threading;
 
 #if CLIENT
-using GameClient.Grid;
 using Quaternion = UnityEngine.Quaternion;
 using GameClient;
 using GameClient.Loaders;
@@ -244,7 +236,7 @@ namespace GameClient {
 
 		public bool hideLoadingScreen;
 
-		[ProcessorMaker(ProcessorName.ProducerInputActions)]
+		[ProcessorMaker(ProcessorName.ProduceInputActions)]
 		public Action<GameState> MakeProducerInputActions(QueryExecutor queryExecutor) {
 			var produceInput = GameState.MakeProducerInputActions(queryExecutor);
 			var clearInput = GameState.MakeProcessorClearActions(queryExecutor);
@@ -329,7 +321,7 @@ namespace GameClient {
 			}
 		}
 
-		[ProcessorMaker(ProcessorName.ProcessorAddInputCommands)]
+		[ProcessorMaker(ProcessorName.AddInputCommands)]
 		public Action<GameState> MakeProcessorAddInputCommands(QueryExecutor queryExecutor) => (gamestate) => {
 			if (lastInputTime >= localTime) return;
 

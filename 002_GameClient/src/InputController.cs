@@ -1,10 +1,10 @@
 using Common;
+using ES;
 using Common.Game;
 using Common.Game.Input;
 using GameClient.Managers;
 using GameClient.Managers.Game;
 using GameClient.Player;
-using GameClient.Player.Cameras;
 using GameClient.Storage;
 using GameClient.UI.HUD;
 using System;

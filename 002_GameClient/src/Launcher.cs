@@ -106,7 +106,7 @@ namespace GameClient
 
         private void LoadConfigFromResources()
         {
-            var config = Resources.Load<TextAsset>("Config");
+            var config = UnityEngine.Resources.Load<TextAsset>("Config");
             
             // With no Config resource, the defaults set at field init stay in use.
             if (config == null)
@@ -168,7 +168,7 @@ namespace GameClient
          
             state = State.Wait;
             
-            var textAsset = Resources.Load<TextAsset>("Version");
+            var textAsset = UnityEngine.Resources.Load<TextAsset>("Version");
             
             if( textAsset != null)
                 clientVersionText = textAsset.text;
@@ -225,7 +225,7 @@ namespace GameClient
         /// </summary>
         private void CreateErrorWindow(string textEn, string textRu, string buttonTextEn, string buttonTextRu,UnityAction onClick)
         {
-            var prefab = Resources.Load<Transform>("Prefabs/LaunchError"); 
+            var prefab = UnityEngine.Resources.Load<Transform>("Prefabs/LaunchError"); 
             errorMessage = Instantiate(prefab);
             errorMessage.SetParent(MainCanvas.Canvas.transform, false);
 

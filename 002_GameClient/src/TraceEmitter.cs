@@ -28,7 +28,7 @@ namespace GameClient
 		private void Awake()
 		{
 			TraceEmitter.instance = this;
-			Transform transform = Resources.Load<Transform>("Prefabs/Trace");
+			Transform transform = UnityEngine.Resources.Load<Transform>("Prefabs/Trace");
 			this.trace = UnityEngine.Object.Instantiate<Transform>(transform);
 			// Idle traces are parked 200 units below the origin instead of being deactivated.
 			this.trace.localPosition = new Vector3(0f, -200f, 0f);

@@ -48,7 +48,7 @@ namespace GameClient
 		/// Builds a slash-joined path of ancestor names, stopping below upperTransform when given.
 		/// Example: A/B/C with tr = C, ignoredUpperSteps 1 gives "B/C".
 		/// </summary>
-		public static string GetFullPathFromTransform(Transform tr, bool addObjectName = true, int ignoredUpperSteps = 0, Transform upperTransform = null)
+		public static string GetFullPathFromTransform(this Transform tr, bool addObjectName = true, int ignoredUpperSteps = 0, Transform upperTransform = null)
 		{
 			var names = new List<string>();
 			Transform current = tr.parent;
@@ -144,7 +144,7 @@ namespace GameClient
 		/// Skips the cross-fade when the state is already playing or already the transition target,
 		/// so repeated calls do not restart it.
 		/// </summary>
-		public static void CrossFadeAnimationOnce(Animator animator, int stateShortNameHash, float transitionDuration, int layer, float normalizedTime)
+		public static void CrossFadeAnimationOnce(this Animator animator, int stateShortNameHash, float transitionDuration, int layer, float normalizedTime = float.NegativeInfinity)
 		{
 			AnimatorStateInfo currentState = animator.GetCurrentAnimatorStateInfo(layer);
 			AnimatorStateInfo nextState = animator.GetNextAnimatorStateInfo(layer);

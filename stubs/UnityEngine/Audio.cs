@@ -23,6 +23,11 @@ namespace UnityEngine
 	/// start (a looping source plays until stopped). playOnAwake starts the clip when the source is
 	/// enabled on an active object.
 	/// </summary>
+	// the ear of the scene: a marker component
+	public sealed class AudioListener : Behaviour
+	{
+	}
+
 	public sealed class AudioSource : Behaviour
 	{
 		[NonSerialized]

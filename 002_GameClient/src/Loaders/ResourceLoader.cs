@@ -40,7 +40,7 @@ namespace GameClient.Loaders
 		public void Initialize()
 		{
 			hudSprites = new Dictionary<string, Sprite>();
-			var sprites = Resources.LoadAll<Sprite>("Sprites/UI/HUD/HUD");
+			var sprites = UnityEngine.Resources.LoadAll<Sprite>("Sprites/UI/HUD/HUD");
 			foreach (var sprite in sprites)
 			{
 				// Add throws on a duplicate name, so sprite names in the HUD atlas must be unique.
@@ -53,7 +53,7 @@ namespace GameClient.Loaders
 
 		public static void LoadAsync(string path, Action<UnityEngine.Object> callback)
 		{
-			ResourceRequest r = Resources.LoadAsync(path);
+			ResourceRequest r = UnityEngine.Resources.LoadAsync(path);
 			if (r == null)
 			{
 				ClientMonitor.logger.Error(Common.Debug.LogTag.Client, "failed to load resource " + path);

@@ -103,7 +103,7 @@ namespace GameClient.Loaders
 			// whole seconds.
 			instance.loadStartTime = DateTime.Now;
 			if (sceneType == SceneType.Game)
-				ScenePhysics = (Resources.Load("content/scenes/" + sceneName + "/" + sceneName + ".bepu") as TextAsset).bytes;
+				ScenePhysics = (UnityEngine.Resources.Load("content/scenes/" + sceneName + "/" + sceneName + ".bepu") as TextAsset).bytes;
 
 			SceneManager.LoadScene(sceneName);
 

@@ -5,20 +5,14 @@ using System.Collections.Generic;
 using Common;
 using Common.Debug;
 using Common.Game;
-using Global;
-using Global.Extensions.SystemExtensions;
 using GameClient.Analytics;
 using GameClient.Inventory;
 using GameClient.Loaders;
-using GameClient.MobileControls;
-using GameClient.NetworkManagers;
 using GameClient.Player;
 using GameClient.UI;
-using GameClient.Weapon;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Debug = UnityEngine.Debug;
-using Factory;
 using UnityEngine.UI;
 
 #endregion
@@ -315,7 +309,7 @@ namespace GameClient.Managers
             {
                 if (guiCanvas == null)
                 {
-                    var prefab = Resources.Load<GameObject>(HudCanvasResourcePath);
+                    var prefab = UnityEngine.Resources.Load<GameObject>(HudCanvasResourcePath);
                     var obj = (GameObject)UnityEngine.Object.Instantiate(prefab);
                     guiCanvas = obj.GetComponent<Canvas>();
                     if (guiCanvas == null)
@@ -350,7 +344,7 @@ namespace GameClient.Managers
         {
             if (!fatalMessageShowed)
             {
-                var pr = Resources.Load<GameObject>(FATAL_ERROR_PREFAB_PATH);
+                var pr = UnityEngine.Resources.Load<GameObject>(FATAL_ERROR_PREFAB_PATH);
                 var obj = UnityEngine.Object.Instantiate(pr) as GameObject;
                 obj.transform.SetParent(MainCanvas.Canvas.transform, false);
                 fatalMessageShowed = true;
@@ -363,7 +357,7 @@ namespace GameClient.Managers
 
             if (reconnectMessagesStack.Count == 0)
             {
-                var pr = Resources.Load<GameObject>(RECONNECT_MESSAGE_PREFAB_PATH);
+                var pr = UnityEngine.Resources.Load<GameObject>(RECONNECT_MESSAGE_PREFAB_PATH);
                 var obj = UnityEngine.Object.Instantiate(pr) as GameObject;
 
                 var button = obj.GetComponent<Button>();
@@ -383,7 +377,7 @@ namespace GameClient.Managers
         {
             if (autoReconnectWindow == null)
             {
-                var prefab = Resources.Load<GameObject>(AUTO_RECONNECT_MESSAGE_PREFAB_PATH);
+                var prefab = UnityEngine.Resources.Load<GameObject>(AUTO_RECONNECT_MESSAGE_PREFAB_PATH);
                 var window = UnityEngine.Object.Instantiate(prefab) as GameObject;
                 window.transform.SetParent(MainCanvas.Canvas.transform, false);
                 autoReconnectWindow = new AutoReconnectWindow(window.transform);

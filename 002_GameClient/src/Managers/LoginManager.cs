@@ -3,8 +3,9 @@ using System.Collections;
 using System.IO;
 using Common.Debug;
 using Common.Lobby.Protocol;
-using Common.Lobby.Protocol.C2L;
-using Common.Lobby.Protocol.L2C;
+using static Common.Lobby.Protocol.C2L;
+using static Common.Lobby.Protocol.L2C;
+using CheckAccountLink = Common.Lobby.Protocol.L2C.CheckAccountLink;
 using GameClient.Audio;
 using GameClient.Loaders;
 using GameClient.Network;
@@ -593,7 +594,7 @@ namespace GameClient.Managers
                 return;
             }
 
-            GameObject linkPrefab = Resources.Load<GameObject>("Prefabs/UI/LinkOptionsScreen");
+            GameObject linkPrefab = UnityEngine.Resources.Load<GameObject>("Prefabs/UI/LinkOptionsScreen");
             linkOptionsScreenObject = GameObject.Instantiate(linkPrefab);
             linkOptionsScreenObject.name = "LinkOptionsScreen";
             linkOptionsScreenObject.transform.SetParent(MainCanvas.Canvas.transform, false);

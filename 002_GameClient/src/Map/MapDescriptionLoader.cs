@@ -64,7 +64,7 @@ namespace GameClient.Map
 				var mapName = SceneLoader.CurrentSceneName;
 				// Path is content/scenes/<map>/<map>_mapdescription under a Resources folder; the
 				// map name is used twice.
-				var txtAsset = Resources.Load<TextAsset>("content/scenes/" + mapName + "/" + mapName + "_mapdescription");
+				var txtAsset = UnityEngine.Resources.Load<TextAsset>("content/scenes/" + mapName + "/" + mapName + "_mapdescription");
 				if (txtAsset == null)
 				{
 					ClientMonitor.logger.Error(LogTag.MAP, "Could not load map description " + mapName, 0uL);

@@ -1,7 +1,7 @@
 using Common.Game;
-using Common.Game.Protocol.GS2C;
-using Common.Lobby.Protocol.C2L;
-using Common.Lobby.Protocol.L2C;
+using static Common.Game.Protocol.GS2C;
+using static Common.Lobby.Protocol.C2L;
+using static Common.Lobby.Protocol.L2C;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,5 +1,5 @@
 using UnityEngine;
-using Launcher;
+using static GameClient.Launcher;
 
 namespace GameClient.Network
 {

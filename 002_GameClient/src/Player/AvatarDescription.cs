@@ -160,7 +160,7 @@ namespace GameClient.Player
       this.lastStepPos = ((Component) this).transform.position;
       this.isLeftStep = !this.isLeftStep;
       RaycastHit hit;
-      if (!Physics.Raycast(new Ray(((Component) this).transform.position + new Vector3(0.0f, 1f, 0.0f), Vector3.down), out hit, 2f, 1) || !((Object) hit.collider.sharedMaterial != (Object) null))
+      if (!UnityEngine.Physics.Raycast(new Ray(((Component) this).transform.position + new Vector3(0.0f, 1f, 0.0f), Vector3.down), out hit, 2f, 1) || !((Object) hit.collider.sharedMaterial != (Object) null))
         return;
       AudioManager.PlayStepSoundEffect(((Component) this).transform.position, ((Object) hit.collider.sharedMaterial).name, this.isLeftStep, this.isLocalAvatar);
     }

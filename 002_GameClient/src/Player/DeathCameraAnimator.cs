@@ -49,7 +49,7 @@ namespace GameClient.Player
             // facing the target; a wall within 7.5 units stops it at the hit point.
             var hitDirection = (deathPosition - cameraTarget).normalized;
             RaycastHit hit;
-            if(Physics.Raycast(cameraPos, hitDirection, out hit, cameraDistance))
+            if(UnityEngine.Physics.Raycast(cameraPos, hitDirection, out hit, cameraDistance))
             {
                 endPos = hit.point;
             }

@@ -1,3 +1,4 @@
+using Common;
 using Common.Game;
 using GameClient.Audio;
 using UnityEngine;

@@ -69,7 +69,7 @@ namespace GameClient.UI
 			Show();
 			// Resources.Load returns null for an unknown league, which leaves the image without a
 			// sprite.
-			leagueImage.sprite = Resources.Load<Sprite>(LEAGUE_SPRITES_PATH + league);
+			leagueImage.sprite = UnityEngine.Resources.Load<Sprite>(LEAGUE_SPRITES_PATH + league);
 			leagueNameText.text = LocalizationManager.instance.GetLocalizedValue("Rank_" + league);
 			// Exactly one of the two styles is visible: congratulation with yellow glow, or
 			// letdown with red glow.
@@ -84,7 +84,7 @@ namespace GameClient.UI
 		protected override Transform DownloadPrefab()
 		{
 			// The path is relative to a Resources folder.
-			return Resources.Load<Transform>("Prefabs/UI/LeagueUpWindow");
+			return UnityEngine.Resources.Load<Transform>("Prefabs/UI/LeagueUpWindow");
 		}
 		#endregion
 	}

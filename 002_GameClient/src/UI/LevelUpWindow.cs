@@ -37,7 +37,7 @@ namespace GameClient.UI
 		protected override Transform DownloadPrefab()
 		{
 			// Загружаем объект окна 
-			return Resources.Load<Transform>("Prefabs/UI/LevelUpWindow");
+			return UnityEngine.Resources.Load<Transform>("Prefabs/UI/LevelUpWindow");
 		}
 		#endregion
 	}

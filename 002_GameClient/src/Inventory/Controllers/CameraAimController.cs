@@ -60,7 +60,7 @@ namespace GameClient.Inventory.Controllers
                 var distance = firstPersonCameraWithWeaponCamera.WorldCamera.farClipPlane;
                 var ray = firstPersonCameraWithWeaponCamera.WorldCamera.transform;
                 RaycastHit hit;
-                if (Physics.Raycast(ray.position, ray.forward, out hit, distance))
+                if (UnityEngine.Physics.Raycast(ray.position, ray.forward, out hit, distance))
                 {
                     distance = hit.distance;
                 }

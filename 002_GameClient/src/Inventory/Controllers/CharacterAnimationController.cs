@@ -1,10 +1,7 @@
 using Common;
 using Common.Game;
 using UnityEngine;
-using Off.Settings;
-using GameClient.Settings;
 using GameClient.Player;
-using GameClient.CameraControl;
 using GameClient.Inventory.Items;
 using Common.Debug;
 using GameClient.Inventory.Loaders;

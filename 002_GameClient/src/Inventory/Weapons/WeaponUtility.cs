@@ -76,7 +76,7 @@ namespace GameClient.Inventory.Weapons
             Animator animator = weaponObject.GetComponent<Animator>();
             WeaponAnimation weaponAnimationComponent = weaponObject.GetComponent<WeaponAnimation>();
 
-            RuntimeAnimatorController animatorController = Resources.Load("Animators/Weapon") as RuntimeAnimatorController;
+            RuntimeAnimatorController animatorController = UnityEngine.Resources.Load("Animators/Weapon") as RuntimeAnimatorController;
             AnimatorOverrideController overrideController = new AnimatorOverrideController();
             overrideController.name = "Override weapon controller";
             overrideController.runtimeAnimatorController = animatorController;

@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
-using Base;
 using Common;
 using UnityEngine;
 using Common.Game;
 using System.Linq;
-using Common.Game.Damage;
+using static Common.Game.Damage;
 using ES;
 using GameClient.Audio;
 using GameClient.Inventory.Loaders;
@@ -74,6 +73,10 @@ namespace GameClient.Managers.Game {
     {
       public GameObject                                         avatarObject;
       public AvatarPool.AvatarItem                              avatarPoolItem;
+    }
+
+    public struct MarkerHandle : IComponent
+    {
     }
 
     private class ItemInfo

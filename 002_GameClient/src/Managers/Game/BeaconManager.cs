@@ -1,7 +1,6 @@
 using Common;
 using Common.Game;
 using ES;
-using GameClient.Networking;
 using UnityEngine;
 
 namespace GameClient.Managers.Game {

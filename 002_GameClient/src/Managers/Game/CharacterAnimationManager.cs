@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using GameClient.Inventory.Controllers;
-using Global.Managers;
 
 namespace GameClient.Managers.Game
 {

@@ -4,8 +4,6 @@ using BEPUutilities;
 using Common;
 using ES;
 using Common.Game;
-using Global.Managers;
-using GameClient.Weapon;
 using UnityEngine;
 
 #endregion

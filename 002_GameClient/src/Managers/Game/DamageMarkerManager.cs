@@ -8,7 +8,7 @@ namespace GameClient.Managers.Game
     /// <summary>
     /// Manager that deals with adding the damagemarks of all characters.
     /// </summary>
-    public class DamageMarkerManager : GameClient.Managers.Manager
+    public class DamageMarkerManager : GameClient.Managers.Game.Manager
     {
         private class DamageMarkerHandlers : TableSet<DamageMarkerHandlers>
         {

@@ -5,7 +5,6 @@ using ES;
 using GameClient.Player;
 using GameClient.UI;
 using GameClient.UI.HUD;
-using GameClient.UI.UIObjects;
 using UnityEngine;
 
 namespace GameClient.Managers.Game
@@ -13,7 +12,7 @@ namespace GameClient.Managers.Game
     /// <summary>
     /// Manager that processing game events that leads to write message endo DeathLog
     /// </summary>
-    public partial class DeathLogManager : GameClient.Managers.Manager
+    public partial class DeathLogManager : GameClient.Managers.Game.Manager
     {
         /// <summary>
         /// Client-side mirror tables; comparing them against the game state tables yields which ids
@@ -163,6 +162,14 @@ namespace GameClient.Managers.Game
         private struct MultiKillHandle : IComponent
         {
             public int kills;
+        }
+
+        private struct DeathLogHandle : IComponent
+        {
+        }
+
+        private struct ClientLogHandle : IComponent
+        {
         }
     }
 }

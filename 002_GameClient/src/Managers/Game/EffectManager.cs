@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using BestHTTP.JSON;
 using Common.Debug;
 using Common.Game;
-using Common.Game.Damage;
+using static Common.Game.Damage;
 using ES;
 using GameClient.Audio;
 using GameClient.Inventory.Loaders;
@@ -27,7 +27,7 @@ namespace GameClient.Managers.Game {
 			{"Meat", "meat_hit"}
 		};
 
-		private static readonly Dictionary<string, string> HitSoundEffects = new Dictionary<string, string> {
+		public static readonly Dictionary<string, string> HitSoundEffects = new Dictionary<string, string> {
 			{"Default", "wood_hit"},
 			{"Brick", "brick_hit"},
 			{"Concrete", "concrete_hit"},
@@ -38,7 +38,7 @@ namespace GameClient.Managers.Game {
 			{"Meat", "meat_hit"}
 		};
 
-		private static readonly Dictionary<string, string[]> StepSoundEffects = new Dictionary<string, string[]> {
+		public static readonly Dictionary<string, string[]> StepSoundEffects = new Dictionary<string, string[]> {
 			{"Gravel", new[] {"step_gravel_1", "step_gravel_2"}}
 			, {"Concrete", new[] {"step_concrete_1", "step_concrete_2"}}
 			, {"Metal", new[] {"step_metal_1", "step_metal_2"}}
@@ -142,6 +142,12 @@ namespace GameClient.Managers.Game {
 
 		private struct ExplosionEffectHandle : IComponent {
 			public GameObject gameObject;
+		}
+
+		private struct WeaponShotEffectHandle : IComponent {
+		}
+
+		private struct WeaponHitEffectHandle : IComponent {
 		}
 
 		private Action MakeProcessorUpdateManager(QueryExecutor queryExecutor) {

@@ -4,8 +4,6 @@ using Common;
 using Common.Game;
 using ES;
 using BEPUutilities;
-using Global.Managers;
-using Weapon;
 
 namespace GameClient.Managers.Game
 {
@@ -19,7 +17,7 @@ namespace GameClient.Managers.Game
         public GrenadeManager(GameMatch gameMatch, QueryExecutor queryExecutor) : base(gameMatch) {
             name = "GrenadeManager";
             updateGrenades = MakeProcessorUpdateGrenades(queryExecutor);
-            grenadePrefab = Resources.Load("Prefabs/Grenade/F1_grenade_tpn") as GameObject;
+            grenadePrefab = UnityEngine.Resources.Load("Prefabs/Grenade/F1_grenade_tpn") as GameObject;
         }
 
         override public void FrameUpdate() {

@@ -1,5 +1,5 @@
 using UnityEngine;
-using Geom = GameClient.MathUtils.Geometry;
+using Geom = GameClient.Geom;
 using Common;
 using Common.Game;
 
@@ -28,7 +28,7 @@ namespace GameClient.Managers.Game
         {
             name = "MineManager";
             UpdateMines = MakeProcessorUpdateMines(queryExecutor);
-            minePrefab = Resources.Load("Prefabs/Mine/Mine") as GameObject;
+            minePrefab = UnityEngine.Resources.Load("Prefabs/Mine/Mine") as GameObject;
         }
 
         public override void FrameUpdate()

@@ -1,4 +1,3 @@
-using GameClient.Gui.Prefabs;
 using UnityEngine;
 
 namespace GameClient.Managers.Game
@@ -72,7 +71,7 @@ namespace GameClient.Managers.Game
 
         private void CreateLoader()
         {
-            var mapConfigAsset = Resources.Load<TextAsset>("content/scenes/" +
+            var mapConfigAsset = UnityEngine.Resources.Load<TextAsset>("content/scenes/" +
                 Loaders.SceneLoader.CurrentSceneName + "/" +
                 Loaders.SceneLoader.CurrentSceneName + "_mapimagedescription");
 

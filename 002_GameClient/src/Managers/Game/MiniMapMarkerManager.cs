@@ -1,8 +1,6 @@
 using System;
-using AOD;
 using Common.Debug;
 using Common.Game;
-using Common.Timers;
 using ES;
 using GameClient.Player;
 using GameClient.UI.HUD;

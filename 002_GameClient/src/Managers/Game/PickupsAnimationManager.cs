@@ -73,6 +73,10 @@ namespace GameClient.Managers.Game
 			public Table<TakeFirstAidKitHandle> takeFirstAidKit;
 		}
 
+		private struct TakeFirstAidKitHandle : IComponent
+		{
+		}
+
 		public PickupsAnimationManager(GameMatch gameMatch, QueryExecutor queryExecutor)
 			: base(gameMatch)
 		{

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Common;
 using Common.Game;
-using Common.MatchLogic;
 using ES;
 using GameClient.Player;
 using GameClient.UI.HUD;
@@ -15,7 +14,7 @@ namespace GameClient.Managers.Game
     /// <summary>
     /// Manager for showing/hiding player's nick above head.
     /// </summary>
-    public class PlayerNickManager : GameClient.Managers.Manager
+    public class PlayerNickManager : GameClient.Managers.Game.Manager
     {
         private AvatarManager avatarManager;
         private RaycastManager raycastManager;

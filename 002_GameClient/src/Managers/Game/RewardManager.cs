@@ -59,8 +59,8 @@ namespace GameClient.Managers.Game
 
             updateRewards = MakeProcessorUpdateRewards(queryExecutor);
 
-            achievementPrefab = Resources.Load<AchievementObject>("Prefabs/UI/HUD/Achievement");
-            GameObject go = GameObject.Instantiate(Resources.Load<GameObject>("Prefabs/UI/HUD/AchievementFX"));
+            achievementPrefab = UnityEngine.Resources.Load<AchievementObject>("Prefabs/UI/HUD/Achievement");
+            GameObject go = GameObject.Instantiate(UnityEngine.Resources.Load<GameObject>("Prefabs/UI/HUD/AchievementFX"));
             achievementFXPrefab = go.transform.Find("Effect").GetComponent<ParticleSystem>();
 
             achievementFXPrefab.Stop();

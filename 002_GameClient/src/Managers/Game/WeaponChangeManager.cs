@@ -1,10 +1,8 @@
 using Common;
 using Common.Game;
-using Common.MatchLogic;
 using ES;
 using GameClient.Player;
 using GameClient.UI;
-using GameClient.UI.Controllers;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -13,7 +11,7 @@ namespace GameClient.Managers.Game
     /// <summary>
     /// Manager for fps game processing weapon changing inlcude change between weapon, grenade and knife
     /// </summary>
-    public class WeaponChangeManager : GameClient.Managers.Manager
+    public class WeaponChangeManager : GameClient.Managers.Game.Manager
     {
         readonly AvatarManager avatarManager;
 

@@ -5,8 +5,6 @@ using ES;
 using Common;
 using GameClient.Loaders;
 using GameClient.Resources;
-using GameClient.Effects;
-using GameClient.Utilities.PostEffects;
 using GameClient.Audio;
 
 namespace GameClient.Managers.Game

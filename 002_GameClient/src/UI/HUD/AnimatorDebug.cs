@@ -95,7 +95,7 @@ namespace GameClient.UI.HUD
         {
             var parent = gameObject.transform;
 
-            var root = Instantiate(Resources.Load(mesh), parent.position, parent.rotation) as GameObject;
+            var root = Instantiate(UnityEngine.Resources.Load(mesh), parent.position, parent.rotation) as GameObject;
             root.SetActive(false);
             root.SetActive(true);
 

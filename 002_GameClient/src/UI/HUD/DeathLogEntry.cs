@@ -1,4 +1,5 @@
 using Common;
+using ES;
 using Common.Game;
 using GameClient.Loaders;
 using GameClient.Managers;

@@ -7,7 +7,6 @@ namespace GameClient.UI.HUD
     using GameClient.Audio;
     using GameClient.Loaders;
     using GameClient.Network;
-    using GameClient.UI.Elements;
     using GameClient.UI.MainMenu;
     using UnityEngine;
     using UnityEngine.EventSystems;

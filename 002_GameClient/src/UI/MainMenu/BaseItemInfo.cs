@@ -1,6 +1,5 @@
 using GameClient.UI.MainMenu;
 using Common;
-using GameClient.UI.MainMenu.Views.Arsenal.Panels;
 using GameClient.Resources;
 
 namespace GameClient.UI.MainMenu

@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Common.Lobby;
 using Common.Lobby.Protocol;
-using Common.Lobby.Protocol.L2C;
+using static Common.Lobby.Protocol.L2C;
 using GameClient.UI.MainMenu.Views;
 
 // Animation controller for chest open animation

@@ -4,6 +4,7 @@ using System.Diagnostics.Contracts;
 using System.Linq;
 using GameClient.Resources;
 using Common;
+using ES;
 using GameClient.Network;
 using GameClient.UI.MainMenu;
 

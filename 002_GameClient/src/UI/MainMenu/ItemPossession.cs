@@ -1,6 +1,5 @@
 using GameClient.Resources;
 using GameClient.UI.MainMenu;
-using GameClient.UI.MainMenu.Views.Arsenal.ItemViews;
 
 namespace GameClient.UI.MainMenu
 {

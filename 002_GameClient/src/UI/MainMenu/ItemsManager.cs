@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Common;
+using ES;
 using Common.Debug;
 using GameClient.UI;
 using GameClient.UI.MainMenu;

@@ -3,41 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using GameClient.Analytics;
-using GameClient.Events;
-using GameClient.Location;
-using GameClient.Meta;
 using GameClient.Network;
-using GameClient.Network.InAppPurchases;
-using GameClient.Socials;
-using GameClient.UI.Task;
-using GameClient.UI.Task.TaskConcreteClasses;
-using GameClient.UI.Window;
-using GameClient.Utils;
 
 using UnityEngine;
 
-using Bind.Structs;
-using GameClient.States;
 
 using Facebook.Unity;
-using LitJson;
 
 using Common;
 using Common.Debug;
-using Common.Version;
-using GameClient.Clans;
-using GameClient.Dialogs;
 using GameClient.UI;
-using GameClient.UI.Dialogs;
-using GameClient.UI.Notifications;
-using GameClient.UI.Utils;
-using GameClient.UI.Window.Popup;
-using GameClient.UI.Window.Screen;
 
-using devtodev.Analytics;
-using devtodev.Analytics.Entity;
 
-using Stores;
 
 using LobbyNet = GameClient.Network.LobbyNet;
 

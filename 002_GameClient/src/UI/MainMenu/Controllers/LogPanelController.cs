@@ -1,4 +1,3 @@
-using GameClient.UI.Fashion;
 using Common;
 using GameClient.UI.MainMenu.Models;
 

@@ -3,8 +3,7 @@ using GameClient.Analytics;
 using GameClient.Network;
 using GameClient.UI.MainMenu.Views;
 using GameClient.UI.MainMenu.Models;
-using GameClient.UI.Awards;
-using Common.Lobby.Protocol.L2C;
+using static Common.Lobby.Protocol.L2C;
 
 namespace GameClient.UI.MainMenu.Controllers
 {

@@ -1,9 +1,8 @@
 using Common;
-using Common.Lobby.Protocol.L2C;
+using static Common.Lobby.Protocol.L2C;
 using GameClient.Network;
 using GameClient.UI.MainMenu.Models;
 using GameClient.UI.MainMenu.Views;
-using LobbyNetLib;
 
 namespace GameClient.UI.MainMenu.Controllers
 {

@@ -1,5 +1,6 @@
 using System.Linq;
 using Common;
+using ES;
 using GameClient.Network;
 
 namespace GameClient.UI.MainMenu.Models

@@ -1,11 +1,9 @@
-using GameClient.Handlers;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Advertisements;
 using UnityEngine.UI;
-using UniRx;
 using Common;
 using GameClient.Audio;
 using GameClient.Network;

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using UniRx;
 
 namespace GameClient.UI.MainMenu.Views
 {

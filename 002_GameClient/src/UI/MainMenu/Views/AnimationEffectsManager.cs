@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using UniRx;
 
 namespace GameClient.UI.MainMenu.Views
 {
@@ -60,7 +59,7 @@ namespace GameClient.UI.MainMenu.Views
 
             animationPrefabsManager = new PrefabButtonsManager<AnimationEffectsHandler>(this.transform, onNeedNewItem);
 
-            var clipsArray = Resources.LoadAll<AnimationClip>(EFFECTS_ANIMATIONS_PATH);
+            var clipsArray = UnityEngine.Resources.LoadAll<AnimationClip>(EFFECTS_ANIMATIONS_PATH);
             for (int i = 0; i < clipsArray.Length; ++i)
             {
                 // Clips are keyed by name; a later clip with the same name replaces an earlier

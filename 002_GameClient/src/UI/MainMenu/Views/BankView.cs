@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine.UI;
 using GameClient.Audio;
 using GameClient.UI.MainMenu.Models;
+using GameClient.UI.MainMenu.Controllers;
 using GameClient.Resources;
 using Common.Debug;
 using System;
@@ -38,7 +39,7 @@ namespace GameClient.UI.MainMenu.Views
     public BankView(IMediator<MainMenuInfo> mediator)
     {
       this.mediator = mediator;
-      prefab = Resources.Load<Transform>("Prefabs/UI/MainMenu/BankView");
+      prefab = UnityEngine.Resources.Load<Transform>("Prefabs/UI/MainMenu/BankView");
     }
 
     public bool IsVisible

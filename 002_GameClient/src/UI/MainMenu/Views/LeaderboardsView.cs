@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using GameClient.UI.MainMenu.Popups;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -70,7 +69,7 @@ namespace GameClient.UI.MainMenu.Views
             for (var i = 0; i < 9; i++)
             {
                 var localizedText = LocalizationManager.instance.GetLocalizedValue("League_" + (i + 1));
-                var icon = Resources.Load<Sprite>("Sprites/UI/HUD/MatchResult/League_0" + (i + 1));
+                var icon = UnityEngine.Resources.Load<Sprite>("Sprites/UI/HUD/MatchResult/League_0" + (i + 1));
                 leagueIcons.Add(new Dropdown.OptionData(localizedText, icon));
             }
 
@@ -125,7 +124,7 @@ namespace GameClient.UI.MainMenu.Views
                 var leagueItem = leagueItems[i];
                 leagueItem.text = leagueItem.transform.FindChildComponent<Text>("Text*");
                 leagueItem.text.text = LocalizationManager.instance.GetLocalizedValue("League_" + (i + 1));
-                leagueItem.transform.FindChildComponent<Image>("Image*").sprite = Resources.Load<Sprite>("Sprites/UI/HUD/MatchResult/League_0" + (i + 1));
+                leagueItem.transform.FindChildComponent<Image>("Image*").sprite = UnityEngine.Resources.Load<Sprite>("Sprites/UI/HUD/MatchResult/League_0" + (i + 1));
                 leagueItem.glow = leagueItem.transform.FindChildComponent<Image>("Glow*");
             }
 

@@ -112,7 +112,7 @@ namespace GameClient.UI.MainMenu.Views
                 var leagueContent = leagues[i - 1];
                 var leagueContentObject = leagueContent.transform.gameObject;
                 leagueContentObject.transform.Find("LeagueName*").GetComponent<Text>().text = LocalizationManager.instance.GetLocalizedValue("League_" + i);
-                var sprite = Resources.Load<Sprite>("Sprites/UI/HUD/MatchResult/League_0" + i);
+                var sprite = UnityEngine.Resources.Load<Sprite>("Sprites/UI/HUD/MatchResult/League_0" + i);
                 leagueContentObject.transform.Find("LeagueImage*").GetComponent<Image>().sprite = sprite;
                 leagueContent.inactiveLeague.transform.Find("LeagueImage*").GetComponent<Image>().sprite = sprite;
                 leagueContent.activeLeague.transform.Find("LeagueImage*").GetComponent<Image>().sprite = sprite;

@@ -1,10 +1,8 @@
-using GameClient.Implementations;
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using UniRx;
 using GameClient.Network;
-using Common.Lobby.Protocol.L2C;
+using static Common.Lobby.Protocol.L2C;
 using Common;
 using GameClient.Audio;
 using GameClient.Loaders;

@@ -46,7 +46,7 @@ namespace GameClient.UI.MainMenu.Views
       levelProgressBar = transform.FindChildComponent<Scrollbar>("BattleReward*/Scrollbar*");
       getCustomAwardButton = transform.FindChildComponent<Button>("CustomReward*/GetCustomRewardButton*");
       //Prefabs
-      itemPrefab = Resources.Load<GameObject>("Prefabs/UI/MainMenu/RewardItem");
+      itemPrefab = UnityEngine.Resources.Load<GameObject>("Prefabs/UI/MainMenu/RewardItem");
       //ItemGrids
       battleRewardGrid = transform.FindChildComponent<Transform>("BattleReward*/ItemsScrollRect*/ItemsGrid*");
       customRewardGrid = transform.FindChildComponent<Transform>("CustomReward*/ItemsScrollView*/ItemsGrid*");

@@ -1,6 +1,5 @@
 using Common;
 using Common.Debug;
-using Common.EquipmentSystem;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -115,13 +115,13 @@ namespace GameClient.UI.MainMenu.Views
 
             // The sprite is cleared first, so a missing league sprite leaves the image empty
             // rather than showing the previous league.
-            if (Resources.Load<Sprite>(LEAGUE_SPRITES_PATH + league.ToString()) == null)
+            if (UnityEngine.Resources.Load<Sprite>(LEAGUE_SPRITES_PATH + league.ToString()) == null)
             {
                 ClientMonitor.logger.Log(Common.Debug.LogTag.UI, "There isn't sprite for league " + league-- + " in resources!");
                 return false;
             }
 
-            image.sprite = Resources.Load<Sprite>(LEAGUE_SPRITES_PATH + league.ToString());
+            image.sprite = UnityEngine.Resources.Load<Sprite>(LEAGUE_SPRITES_PATH + league.ToString());
             return true;
         }
         

@@ -1,16 +1,15 @@
 using System;
 using System.Linq;
-using Common.Items;
-using Common.Ratings;
-using Common.Lobby.Protocol.C2L;
+using static Common.Lobby.Protocol.C2L;
 using GameClient.Managers;
 using GameClient.Network;
-using Launcher;
+using static GameClient.Launcher;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Networking;
 using UnityEngine.UI;
 using Common;
+using ES;
 using Common.Debug;
 using GameClient.UI.MainMenu.Models;
 
@@ -182,7 +181,7 @@ namespace GameClient.UI.MainMenu.Views
             // it is left to the prefab.
             vkOption.inviteFriendsButton.onClick.AddListener(()=>{
                 var inviteFriendsWindow = (GameObject)Instantiate(
-                    Resources.Load<GameObject>("Prefabs/UI/MainMenu/InviteFriendsView")
+                    UnityEngine.Resources.Load<GameObject>("Prefabs/UI/MainMenu/InviteFriendsView")
                 );
 
                 inviteFriendsWindow.transform.SetParent(MainCanvas.Canvas.transform, false);
@@ -440,7 +439,7 @@ namespace GameClient.UI.MainMenu.Views
             }
             
             var nameChange = (GameObject)Instantiate(
-                Resources.Load<GameObject>("Prefabs/UI/MainMenu/NameChange")
+                UnityEngine.Resources.Load<GameObject>("Prefabs/UI/MainMenu/NameChange")
             );
 
             nameChange.transform.SetParent(MainCanvas.Canvas.transform, false);

@@ -1,8 +1,6 @@
-using GameClient.Implementations;
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using UniRx;
 using GameClient.Network;
 using UnityEngine.Networking;
 using GameClient.Audio;

@@ -1,5 +1,5 @@
 using UnityEngine;
-using Common.Lobby.Protocol.L2C;
+using static Common.Lobby.Protocol.L2C;
 using System;
 using Common;
 using GameClient.Analytics;

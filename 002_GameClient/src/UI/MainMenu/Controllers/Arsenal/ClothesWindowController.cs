@@ -1,7 +1,7 @@
 using UnityEngine;
 using System;
 using Common;
-using Common.Lobby.Protocol.L2C;
+using static Common.Lobby.Protocol.L2C;
 using GameClient.Analytics;
 using GameClient.Network;
 using GameClient.UI.MainMenu.Views;

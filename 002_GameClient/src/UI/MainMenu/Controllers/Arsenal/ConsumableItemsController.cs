@@ -1,7 +1,6 @@
 using Common;
 using GameClient.Network;
 using GameClient.UI.MainMenu.Models.ArsenalWindow;
-using GameClient.UI.MainMenu.Models.ArsenalWindow.Consumables;
 
 namespace GameClient.UI.MainMenu.Controllers.Arsenal
 {

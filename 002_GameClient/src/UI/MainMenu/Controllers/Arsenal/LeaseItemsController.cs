@@ -1,5 +1,5 @@
 using Common;
-using Common.Lobby.Protocol.L2C;
+using static Common.Lobby.Protocol.L2C;
 using GameClient.Analytics;
 using GameClient.Network;
 using GameClient.UI.MainMenu.Models.ArsenalWindow;

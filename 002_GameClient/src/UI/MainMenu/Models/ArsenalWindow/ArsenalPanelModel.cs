@@ -4,20 +4,14 @@ using UnityEngine;
 using System;
 using System.IO;
 using Debug = UnityEngine.Debug;
-using com.ootii.Messages;
 using Path = System.IO.Path;
-using GameClient.UI.MainMenu.Controllers.ArsenalWindow;
 
-using Common.Crafting;
 using Common;
 using Common.Debug;
 using System.Linq;
-using GameClient.UI.MainMenu.Views.BetaUsers;
 using GameClient.Network;
-using Stores.Purchasing;
 using GameClient.UI.MainMenu;
 using UnityEngine.SocialPlatforms;
-using Stores.Social;
 
 namespace GameClient.UI.MainMenu.Models.ArsenalWindow
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System;
 using System.Timers;
-using GameClient.UI.MainMenu.Controllers.ArsenalWindow;
 using GameClient.Network;
 using Common.Debug;
 

@@ -1,6 +1,5 @@
 using Common;
 using GameClient.Network;
-using UTools;
 
 namespace GameClient.UI.MainMenu.Models.ArsenalWindow
 {

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
-using com.ootii.Messages;
 using Common;
-using GameClient.UI.MainMenu.Controllers.ArsenalWindow;
 using Common.Debug;
-using GameClient.UI.MainMenu.Controllers.UpgradePanel;
 
 namespace GameClient.UI.MainMenu.Models.CraftWindowModel
 {

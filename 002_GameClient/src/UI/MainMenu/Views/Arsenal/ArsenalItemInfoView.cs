@@ -76,6 +76,11 @@ namespace GameClient.UI.MainMenu.Views.Arsenal
             }
         }
 
+        public int StatesAmount()
+        {
+            return System.Enum.GetValues(typeof(ArsenalItemStates)).Length;
+        }
+
         public int GetCurrentState()
         {
             return (int) state;

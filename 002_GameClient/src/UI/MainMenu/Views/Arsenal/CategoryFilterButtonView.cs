@@ -26,7 +26,7 @@ namespace GameClient.UI.MainMenu.Views.Arsenal
 			{
         // The button marks itself active before notifying, so observers that reset the other
         // buttons see this one already active.
-        SetState((int)ActivityStates.Active);
+        SetState((int)ActivityState.Active);
 				for (int i = 0; i < observers.Count; i++)
 				{
 					observers[i].SelectCategory(category);

@@ -49,11 +49,11 @@ namespace GameClient.UI.MainMenu.Views.Arsenal
 			{
 				if((category & c.Key) != c.Key)
 				{
-					c.Value.SetState((int)CategoryFilterButtonView.VisualStates.Interactable);
+					c.Value.SetState((int)ActivityState.NotActive);
 					continue;
 				}
 
-				c.Value.SetState((int)CategoryFilterButtonView.VisualStates.Active);
+				c.Value.SetState((int)ActivityState.Active);
 				this.SetNavigationLabel(category);
 
 				for(int i = 0; i < observers.Count; i++)

@@ -1,6 +1,5 @@
 using GameClient.Network;
 using Common.Debug;
-using Common.Misc;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -19,7 +18,7 @@ namespace GameClient.UI.MainMenu.Views.Arsenal
 				Debug.LogWarning("Content parent can not be null!");
 				return;
 			}
-			this.arsenalItemObjectPrefab = Resources.Load<Transform>("Prefabs/UI/MainMenu/ArsenalItemObject");
+			this.arsenalItemObjectPrefab = UnityEngine.Resources.Load<Transform>("Prefabs/UI/MainMenu/ArsenalItemObject");
 			this.transform = contentParent;
 		}
 
@@ -44,12 +43,12 @@ namespace GameClient.UI.MainMenu.Views.Arsenal
 				// catalog entry for the same item select the same row.
 				if(this.objects[i].CurrentItem.Id == item.Id)
 				{
-					this.objects[i].SetState((int)ActivityStates.Active);
+					this.objects[i].SetState((int)ActivityState.Active);
 					continue;
 				}
 				else
 				{
-					this.objects[i].SetState((int)ActivityStates.Interactable);
+					this.objects[i].SetState((int)ActivityState.NotActive);
 				}
 			}
 			
@@ -90,7 +89,7 @@ namespace GameClient.UI.MainMenu.Views.Arsenal
 
 			for(int i = 0; i < objects.Count; i++)
 			{
-			  if(objects[i].GetViewState() == (int)VisualStates.Equipped)
+			  if(objects[i].GetViewState() == (int)ArsenalItemStates.Equipped)
 					objects[i].Update(objects[i].CurrentItem);
 
 				if(objects[i].CurrentItem.Id == changedItem.Id)
@@ -226,7 +225,7 @@ namespace GameClient.UI.MainMenu.Views.Arsenal
 		{
 			for(int i = 0; i < this.objects.Count; i++)
 			{
-				if(this.objects[i].GetViewState() == (int)VisualStates.Equipped)
+				if(this.objects[i].GetViewState() == (int)ArsenalItemStates.Equipped)
 				{
 					SelectItem(this.objects[i].CurrentItem);
 					return;

@@ -57,7 +57,7 @@ namespace GameClient.UI.MainMenu.Views.Arsenal
 		{
 			// Sprites for a slot are loaded from "Sprites/UI/" plus the slot name and picked by
 			// stat index; an index past the loaded sprites leaves the icon unchanged.
-			var sprites = Resources.LoadAll<Sprite>(STATS_ICONS_PATH+slot);
+			var sprites = UnityEngine.Resources.LoadAll<Sprite>(STATS_ICONS_PATH+slot);
 			if(statIndex < sprites.Length && icon.sprite.name != sprites[statIndex].name)
 			{
 				icon.sprite = sprites[statIndex];

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using GameClient.Network;
-using Network.Messages;
 using UnityEngine;
 using UnityEngine.UI;
 
