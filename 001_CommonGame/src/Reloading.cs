@@ -31,7 +31,8 @@ namespace Common.Game {
 			Full,
 			Begin,
 			Cycle,
-			End
+			End,
+			Fire
 
 		}
 

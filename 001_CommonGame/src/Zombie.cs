@@ -32,7 +32,8 @@ namespace Common.Game {
 			Silly,
 			QteStart,
 			QteWon,
-			Eating
+			Eating,
+			Reset
 
 		}
 

@@ -76,7 +76,7 @@ namespace GameClient
 			{
 				GuiManager.Instance.grenadeButton.SetActive(flag2);
 			}
-			GameMatch.LocalInput localInput = GameMatch.instance.localInput;
+			GameMatchBase.LocalInput localInput = GameMatch.instance.localInput;
 			localInput.localAvatarId = GameMatch.instance.localAvatarID;
 			if (Input.GetKeyDown(KeyCode.Escape))
 			{
@@ -187,7 +187,7 @@ namespace GameClient
 			{
 				// Sprinting forces full forward movement and overrides any backward input.
 				localInput.moveVector.Y = 1f;
-				buttons |= Buttons.Sprint;
+				buttons |= Buttons.Run;
 			}
 			GuiManager.Instance.strafeButtonImage.fillAmount = value;
 			if (CrossPlatformInputManager.GetButton("Aim"))
@@ -204,7 +204,7 @@ namespace GameClient
 			}
 			if (CrossPlatformInputManager.GetButton("Grenade"))
 			{
-				buttons |= Buttons.Grenade;
+				buttons |= Buttons.Consume0;
 			}
 			if (CrossPlatformInputManager.GetButton("Knife") || Input.GetKey(KeyCode.K))
 			{
@@ -212,7 +212,7 @@ namespace GameClient
 			}
 			if (PickupIndicator.Instance.keyPressed)
 			{
-				buttons |= Buttons.Use;
+				buttons |= Buttons.Pickup;
 			}
 			bool flag3 = false;
 			if (this.CheckShoot() || CrossPlatformInputManager.GetButton("Shoot"))
@@ -227,7 +227,7 @@ namespace GameClient
 			// Attack bit.
 			if (SniperShootIndicator.Instance.SetShootState(flag3))
 			{
-				buttons |= Buttons.Attack;
+				buttons |= Buttons.Shoot;
 			}
 			if (Input.GetKey(KeyCode.F4))
 			{
@@ -258,7 +258,7 @@ namespace GameClient
 			{
 				// First with a predicate is expected to find the local avatar's throwable slot;
 				// the value found is used as the grenade bag key.
-				ulong avatar = GameMatch.instance.gamestate.tables.equippedItem.First((EquippedItem eqItem) => eqItem.avatar == GameMatch.instance.localAvatarID && (eqItem.slot & EquippedSlot.Throwable) == EquippedSlot.Throwable);
+				ulong avatar = GameMatch.instance.gamestate.tables.equippedItem.First((EquippedItem eqItem) => eqItem.avatar == GameMatch.instance.localAvatarID && (eqItem.slot & EquipmentSlot.Gren1) == EquipmentSlot.Gren1);
 				GrenadeBag grenadeBag;
 				if (GameMatch.instance.gamestate.tables.grenadeBag.TryGetCopy(avatar, out grenadeBag))
 				{
@@ -299,7 +299,7 @@ namespace GameClient
 			}
 			CharacterSheetParams copy = GameMatch.instance.gamestate.tables.characterSheetParams.GetCopy(GameMatch.instance.localAvatarID);
 			Endurance copy2 = GameMatch.instance.gamestate.tables.endurance.GetCopy(GameMatch.instance.localAvatarID);
-			this.isSprint = (GameMatch.instance.gamestate.tables.characterState.GetCopy(GameMatch.instance.localAvatarID).move == CharacterState.Move.Sprint);
+			this.isSprint = (GameMatch.instance.gamestate.tables.characterState.GetCopy(GameMatch.instance.localAvatarID).move == CharacterState.Move.Run);
 			// The sprint bar fills linearly from 30% to 100% of the endurance needed to run; for
 			// example a ratio of 0.65 shows (0.65-0.3)/0.7 = 0.5.
 			float num = copy2.endurance / copy.enduranceRequiredToRun;

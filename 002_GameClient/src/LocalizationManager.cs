@@ -29,7 +29,7 @@ public class LocalizationManager : IInitializator {
         // The enum value turns into its name, e.g. "Localization/Russian", with no file extension,
         // as Resources.Load expects.
         LoadLocalizedText("Localization/" + SetLanguage());
-        UI.MainCanvas.AddProgress(0.15f);
+        GameClient.UI.MainCanvas.AddProgress(0.15f);
     }
 
     void LoadLocalizedText(string filePath) {

@@ -32,7 +32,11 @@ namespace Common.Game.Input {
 		/// <summary>
 		/// Suicide is bit 14, the highest bit in use.
 		/// </summary>
-		Suicide = 16384
+		Suicide = 16384,
+		/// <summary>
+		/// Bit 15: the client sets it while F4 is held; the simulation does not read it.
+		/// </summary>
+		Screenshot = 32768
 
 	} // Buttons
 

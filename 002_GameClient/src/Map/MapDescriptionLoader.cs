@@ -70,7 +70,7 @@ namespace GameClient.Map
 					ClientMonitor.logger.Error(LogTag.MAP, "Could not load map description " + mapName, 0uL);
 					return;
 				}
-				loadedMapDescription = Utility.DeserializeCustomObject<MapDescription>(txtAsset.bytes, MapDescription.ExtraTypes);
+				loadedMapDescription = Common.Utility.DeserializeCustomObject<MapDescription>(txtAsset.bytes, MapDescription.ExtraTypes);
 			}
 			else
 			{

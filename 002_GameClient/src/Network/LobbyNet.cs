@@ -517,7 +517,7 @@ namespace GameClient.Network
 			// sent.
 			lobbyClientRestore.SetHandler((byte)L2C.MessageKind.RestoreSessionResult, (Action<RestoreSessionResult>)((result) =>
 			{
-				if (result.result == RestoreSessionResult.Result.Failed)
+				if (result.result == RestoreSessionResult.Result.Failure)
 				{
 					lobbyClientRestore.Close();
 					lobbyClientRestore = null;

@@ -71,7 +71,7 @@ namespace GameClient.Network
 			timer = new Stopwatch();
 
 			LobbyNet.instance.pinger = this;
-			Net.instance.pingHandler = (IPEndPoint addr, Ping ping) =>
+			Net.instance.pingHandler = (addr, ping) =>
 			{
 				var pingee = pingees.Find(p => p.address.Equals(addr));
 				if (pingee == null)

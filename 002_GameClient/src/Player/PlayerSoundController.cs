@@ -54,19 +54,19 @@ namespace GameClient.Player
             }
 
             // Опрашиваем состояние игрока на предмет проигрывания звуков ( для прыжка, и приземления )
-            if (prevCharState.ground == CharacterState.Ground.ChestDeep &&
-                avatarDescription.characterState.ground == CharacterState.Ground.Air)
+            if (prevCharState.ground == CharacterState.Ground.on &&
+                avatarDescription.characterState.ground == CharacterState.Ground.off)
             {
-                if (avatarDescription.characterState.whyInAir == CharacterState.AirReason.Jumped)
+                if (avatarDescription.characterState.whyInAir == CharacterState.AirReason.jump)
                 {
                     jumpSound.AudioHandle.Play();
                 }
             }
 
-            if (prevCharState.ground == CharacterState.Ground.ProneHit ||
-                prevCharState.ground == CharacterState.Ground.Air)
+            if (prevCharState.ground == CharacterState.Ground.just ||
+                prevCharState.ground == CharacterState.Ground.off)
             {
-                if (avatarDescription.characterState.ground == CharacterState.Ground.ChestDeep)
+                if (avatarDescription.characterState.ground == CharacterState.Ground.on)
                 {
                     landingSound.AudioHandle.Play();
                 }

@@ -68,7 +68,7 @@ namespace GameClient.Player
     public bool UpdateQteInput(GameMatchBase.LocalInput input)
     {
       if (this.qteButtonPressed)
-        input.buttons |= Buttons.Primary;
+        input.buttons |= Buttons.Qte;
       if ((UnityEngine.Object) this.AttackingZombie != (UnityEngine.Object) null)
       {
         float num = Quaternion.LookRotation((this.AttackingZombie.transform.position - this.transform.position).normalized).eulerAngles.y;

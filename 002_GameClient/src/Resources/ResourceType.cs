@@ -19,6 +19,13 @@ namespace GameClient.Resources
         Chests,
         Consumables,
         Bundles,
-        Maps
+        Maps,
+        Armor,
+        AtlasImage,
+        EquipmentBundle,
+        Map,
+        MapStaticInfo,
+        SoftCurrency,
+        WeaponIcon
     }
 }

@@ -23,7 +23,7 @@ namespace GameClient.UI
 
         private List<string> names = new List<string>();
 
-        public AutoScrollingList(IObservable<IUpdatable> updater, AutoScrollingListItem listItemPattern, Mask viewPort, int spacing) : base(updater)
+        public AutoScrollingList(IObservable<IUpdatable> updater, AutoScrollingListItem listItemPattern, Mask viewPort, int spacing = 0) : base(updater)
         {
             // A centred pivot makes list positions symmetric around zero, which ApplyParams relies
             // on.

@@ -32,7 +32,7 @@ namespace GameClient.UI
         /// <summary>
         /// inWorldPosition has the same meaning here as in Move.
         /// </summary>
-        Vector3 GetPosition(bool inWorldPosition);
+        Vector3 GetPosition(bool inWorldPosition = false);
     }
 
 }

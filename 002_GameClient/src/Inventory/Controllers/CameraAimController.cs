@@ -47,7 +47,7 @@ namespace GameClient.Inventory.Controllers
             }
             KnifeState knifeState = default(KnifeState);
             // The view is left unchanged during a knife attack.
-            if (gs.tables.knifeState.TryGetCopy(avatarID, ref knifeState) && knifeState.state == KnifeState.State.KNIFE_ATTACK)
+            if (gs.tables.knifeState.TryGetCopy(avatarID, ref knifeState) && knifeState.state == KnifeState.State.Active)
                 return;
 
             Aiming aiming = gs.tables.aiming.GetCopy(avatarID);

@@ -114,7 +114,7 @@ namespace GameClient.Inventory.Controllers
                 velocity = this.avatarDescription.velocity,
                 isQte = this.avatarDescription.qteFight,
                 isQteWin = this.avatarDescription.qteResult,
-                isKnife = this.avatarDescription.knifeState == KnifeState.State.SettingUp,
+                isKnife = this.avatarDescription.knifeState == KnifeState.State.Active,
                 isReloading = false,
                 isShowWeapon = this.avatarDescription.changingWeaponState != ChangingWeapon.State.Hide
             };
@@ -133,12 +133,12 @@ namespace GameClient.Inventory.Controllers
             // On ground and jump states
             if (currentState.ground != prevState.ground)
             {
-                if (currentState.ground == CharacterState.Ground.ground)
+                if (currentState.ground == CharacterState.Ground.on)
                 {
                     // These run only on a change of ground state: landing sets the flags from why
                     // the avatar was in the air, and leaving the ground clears both.
                     skinAnimationLoader.Animator.SetBool(AnimationHashes.isJump, currentState.airReason == CharacterState.AirReason.jump);
-                    skinAnimationLoader.Animator.SetBool(AnimationHashes.isFalling, currentState.airReason == CharacterState.AirReason.falling);
+                    skinAnimationLoader.Animator.SetBool(AnimationHashes.isFalling, currentState.airReason == CharacterState.AirReason.fall);
                 } else {
                     skinAnimationLoader.Animator.SetBool(AnimationHashes.isJump, false);
                     skinAnimationLoader.Animator.SetBool(AnimationHashes.isFalling, false);
@@ -158,7 +158,7 @@ namespace GameClient.Inventory.Controllers
 
             if (currentState.body != prevState.body)
             {
-                skinAnimationLoader.Animator.SetBool("isCrouch", currentState.body == CharacterState.Body.crouching);
+                skinAnimationLoader.Animator.SetBool("isCrouch", currentState.body == CharacterState.Body.Crouch);
             }
 
             // Turns the body toward the target rotation at 240 degrees per second, with the step

@@ -49,7 +49,7 @@ namespace GameClient.Inventory.Controllers
 
             // Fires only on the None to SettingUp edge, so the clip and sound start once per knife
             // use, not every frame.
-            if (state.knifeState == KnifeState.State.SettingUp && this.oldState.knifeState == KnifeState.State.None)
+            if (state.knifeState == KnifeState.State.Active && this.oldState.knifeState == KnifeState.State.Disable)
             {
                 this.skeletonLoader.SetAnimationClip(ItemAnimationClipType.Knife);
                 this.skeletonLoader.GetHandsItemModelLoader(ItemAnimationClipType.Knife).ActionAudioEvent.AudioHandle.Play(true);
@@ -64,7 +64,7 @@ namespace GameClient.Inventory.Controllers
                 }
             }
 
-            if (state.grenadeState == GrenadeState.State.PreAmmBelt && this.oldState.grenadeState == GrenadeState.State.None)
+            if (state.grenadeState == GrenadeState.State.Swing && this.oldState.grenadeState == GrenadeState.State.ReadyToThrow)
             {
                 this.skeletonLoader.SetAnimationClip(ItemAnimationClipType.Grenade);
                 this.skeletonLoader.GetHandsItemModelLoader(ItemAnimationClipType.Grenade).ActionAudioEvent.AudioHandle.Play(true);
@@ -79,7 +79,7 @@ namespace GameClient.Inventory.Controllers
 
             // Hides the rig only once both knife and grenade are back to None, and asks the weapon
             // controller to reapply weapon sway on its next update.
-            if (state.grenadeState == GrenadeState.State.None && state.knifeState == KnifeState.State.None && this.skeletonLoader.ItemRoot.activeInHierarchy)
+            if (state.grenadeState == GrenadeState.State.ReadyToThrow && state.knifeState == KnifeState.State.Disable && this.skeletonLoader.ItemRoot.activeInHierarchy)
             {
                 this.skeletonLoader.ItemRoot.SetActive(false);
                 GameMatch.instance.GetAvatarManager().LocalWeaponAnimationController.forceUpdateSwaySettings = true;

@@ -54,7 +54,7 @@ namespace GameClient.Inventory.Controllers
             // and any reload is cancelled.
             if (avatarDescription.qteFight || avatarDescription.qteResult)
             {
-                currentState.reloading = Reloading.State.None;
+                currentState.reloading = Reloading.State.Inactive;
                 currentState.changingWeapon = ChangingWeapon.State.Hide;
             }
 
@@ -72,7 +72,7 @@ namespace GameClient.Inventory.Controllers
         {
             weaponLoader.Animator.speed = 1f;
             
-            if (currentState.changingWeapon != ChangingWeapon.State.None)
+            if (currentState.changingWeapon != ChangingWeapon.State.Inactive)
             {
                 PlayShowAndHideAnimation(GameMatch.instance.gamestate.tables.changingWeapon.GetCopy(currentState.weaponId));
             } else {
@@ -134,22 +134,22 @@ namespace GameClient.Inventory.Controllers
         {
             var animator = weaponLoader.Animator;
 
-            bool isInAim = currentState.aim == CharacterState.Aim.true_aim;
+            bool isInAim = currentState.aim == CharacterState.Aim.Aim;
             int walkState = isInAim ? AnimatorHashes.WalkInAim : AnimatorHashes.Walk;
             int idleState = isInAim ? AnimatorHashes.IdleInAim : AnimatorHashes.Idle;
 
             switch (currentState.move)
             {
-                case CharacterState.Move.walk:
+                case CharacterState.Move.Walk:
                     // Walking on the ground plays the idle state and the walk state plays only in
                     // the air, as written.
-                    animator.CrossFadeAnimationOnce((currentState.ground != CharacterState.Ground.air) ? idleState : walkState, TransitionDuration,
+                    animator.CrossFadeAnimationOnce((currentState.ground != CharacterState.Ground.off) ? idleState : walkState, TransitionDuration,
                         weaponLoader.BaseLayerIndex);
                     break;
-                case CharacterState.Move.run:
+                case CharacterState.Move.Run:
                     animator.CrossFadeAnimationOnce(AnimatorHashes.Run, TransitionDuration, weaponLoader.BaseLayerIndex);
                     break;
-                case CharacterState.Move.idle:
+                case CharacterState.Move.Idle:
                     animator.CrossFadeAnimationOnce(idleState, TransitionDuration, weaponLoader.BaseLayerIndex);
                     break;
             }
@@ -209,21 +209,21 @@ namespace GameClient.Inventory.Controllers
 
             switch (reloading.state)
             {
-                case Reloading.State.ReloadFull:
+                case Reloading.State.Full:
                     UpdateAnimation("ReloadFull", timeLeft);
                     break;
-                case Reloading.State.ReloadOneByOne:
+                case Reloading.State.Default:
                     UpdateAnimation("Reload", timeLeft);
                     weaponLoader.Animator.SetBool("ReloadOneByOne", false);
                     break;
-                case Reloading.State.ReloadOneByOneBegin:
+                case Reloading.State.Begin:
                     UpdateAnimation("ReloadBegin", timeLeft);
                     break;
-                case Reloading.State.ReloadOneByOneSingle:
+                case Reloading.State.Cycle:
                     UpdateAnimation("Reload", timeLeft, reloading.cycle);
                     weaponLoader.Animator.SetBool("ReloadOneByOne", true);
                     break;
-                case Reloading.State.ReloadOneByOneEnd:
+                case Reloading.State.End:
                     UpdateAnimation("ReloadEnd", timeLeft);
                     break;
             }
@@ -237,7 +237,7 @@ namespace GameClient.Inventory.Controllers
             var weight = animator.GetLayerWeight(weaponLoader.ReloadLayerIndex);
             // Relies on enum order: every reloading state below ReloadOneByOne counts as not
             // reloading.
-            var noReload = currentState.reloading < Reloading.State.ReloadOneByOne;
+            var noReload = currentState.reloading < Reloading.State.Default;
 
             if (currentLayerState.shortNameHash == AnimatorHashes.EmptyReload || noReload)
             {
@@ -279,16 +279,16 @@ namespace GameClient.Inventory.Controllers
 
             // Aiming always uses the aim sway with walk camera settings, whatever the movement;
             // idle and walk share walk settings and every other move uses strafe.
-            if (state.aim == CharacterState.Aim.true_aim)
+            if (state.aim == CharacterState.Aim.Aim)
             {
-                weaponSway.SetSwaySettings(state.aim == CharacterState.Aim.true_aim ?
+                weaponSway.SetSwaySettings(state.aim == CharacterState.Aim.Aim ?
                     weaponLoader.Description.aimSway : weaponLoader.Description.walkSway);
                 cameraSway.SetWalkSettings();
             } else {
                 switch (state.move)
                 {
-                    case CharacterState.Move.idle:
-                    case CharacterState.Move.walk:
+                    case CharacterState.Move.Idle:
+                    case CharacterState.Move.Walk:
                         weaponSway.SetSwaySettings(weaponLoader.Description.walkSway);
                         cameraSway.SetWalkSettings();
                         break;

@@ -315,7 +315,7 @@ namespace GameClient.Managers.Game {
             // Only yaw is taken from the spawn rotation and pitch is reset to 0, so each life
             // starts looking level in the spawn direction.
             localInput.yaw = transformation.rotation.ToUnity().eulerAngles.y;
-            localInput.yaw = Utility.TruncateAngle(localInput.yaw);
+            localInput.yaw = Common.Utility.TruncateAngle(localInput.yaw);
             localInput.pitch = 0;
             if (!currentMatch.replayMode) {
               KillMessage.HideKillMessage();
@@ -569,9 +569,9 @@ namespace GameClient.Managers.Game {
       var corpse = gameMatch.gamestate.tables.corpse.GetCopy(avatarDescription.id);
       // A drowning death during an active quick-time event leaves the local view on until the
       // event finishes and runs the cleanup.
-      if (corpse.dmgType == DamageType.Drowning) {
+      if (corpse.dmgType == DamageType.ZombieQte) {
         var qteController = avatarDescription.gameObject.GetComponent<QteController>();
-        if (qteController != null && qteController.CurrentQteState != QteState.None) {
+        if (qteController != null && qteController.CurrentQteState != QteController.QteState.Inactive) {
           firstPersonPlayerSoundController.PlayDeathSound();
           qteController.SetCleanupAction(() => SetLocalAvatarEnabled(false));
           return;
@@ -645,7 +645,7 @@ namespace GameClient.Managers.Game {
         var skinAnimationLoader = avatarPoolInfo.avatarPoolItem.skinAnimationLoader;
         if (skinAnimationLoader != null) {
           // A drowning corpse plays a quick-time-event loss animation instead of ragdoll.
-          if (corpse.dmgType != DamageType.Drowning) {
+          if (corpse.dmgType != DamageType.ZombieQte) {
             skinAnimationLoader.RagdollEnabled = true;
             skinAnimationLoader.Animator.SetTrigger("death");
           } else {

@@ -1,5 +1,6 @@
 using Common;
 using Common.Game;
+using Beacon = Common.Game.Beacon;
 using ES;
 using UnityEngine;
 

@@ -258,12 +258,12 @@ namespace GameClient.Managers.Game {
 
 		public static void CreateHitEffect(EffectManager effectManager, WeaponHitEffect hitEffect, Vector3 origin, Vector3 direction, Vector3 effectPosition, bool isLocalAvatar = false, TracerData tracerData = null) {
 			var ray = new Ray(origin, direction);
-			var maxRayLength = hitEffect.hitType == DamageType.Stab ? 0.9f : 1000f;
+			var maxRayLength = hitEffect.hitType == DamageType.Knife ? 0.9f : 1000f;
 			RaycastHit hitInfo;
 
 			// Knife hits only count within 0.9 units; other hits use a 1000-unit ray.
 			if (Physics.Raycast(ray, out hitInfo, maxRayLength, 12289)) {
-				if (hitEffect.hitType == DamageType.Bullet && tracerData != null) {
+				if (hitEffect.hitType == DamageType.Shot && tracerData != null) {
 					var length = hitInfo.point - origin;
 					// Skips the tracer when the hit lies behind the direction of the shot.
 					if (Vector3.Dot(direction, length) > 0) {
@@ -308,15 +308,15 @@ namespace GameClient.Managers.Game {
 				}
 
 				// Meat and knife hits leave no decal.
-				if (material.name != "Meat" && hitEffect.hitType != DamageType.Stab) {
+				if (material.name != "Meat" && hitEffect.hitType != DamageType.Knife) {
 					// Decal
 					GameMatch.instance.DecalRenderer.AddDecal(hitInfo.point, hitInfo.normal, material.name);
 				}
 
 				// Effect
 				effectManager.hitEffectPool.Emit(material.name, hitInfo.point, Quaternion.LookRotation(hitInfo.normal));
-				AudioManager.PlaySurfaceHitSound(hitInfo.point, material.name, hitEffect.hitType == DamageType.Bullet);
-			} else if (hitEffect.hitType == DamageType.Bullet && tracerData != null) {
+				AudioManager.PlaySurfaceHitSound(hitInfo.point, material.name, hitEffect.hitType == DamageType.Shot);
+			} else if (hitEffect.hitType == DamageType.Shot && tracerData != null) {
 				// On a miss the tracer flies for the fixed EffectLifeTime, covering EffectLifeTime
 				// times speed, as 2 times 300 gives 600 units.
 				tracerData.avatarDescription.nextTracerTick = GameMatch.instance.gamestate.Time + (EffectLifeTime + TracerManager.instance.tracerDelay).ToTicks();

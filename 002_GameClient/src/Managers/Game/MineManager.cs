@@ -2,6 +2,7 @@ using UnityEngine;
 using Geom = GameClient.Geom;
 using Common;
 using Common.Game;
+using Mine = Common.Game.Mine;
 
 namespace GameClient.Managers.Game
 {

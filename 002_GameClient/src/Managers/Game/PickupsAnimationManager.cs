@@ -153,7 +153,7 @@ namespace GameClient.Managers.Game
 										amount = takeFirstAidKit.amount
 									});
 
-									if (takeFirstAidKit.type == DropType.FirstAidKit)
+									if (takeFirstAidKit.type == DropType.Health)
 									{
 										healAnimationState = HealAnimationState.Expand;
 									}
@@ -208,7 +208,7 @@ namespace GameClient.Managers.Game
 
 				switch (messageInfo.type)
 				{
-					case DropType.FirstAidKit:
+					case DropType.Health:
 						msg.text.text = LocalizationManager.instance.GetLocalizedValue("health") + " + " + messageInfo.amount;
 						break;
 					case DropType.Ammo:

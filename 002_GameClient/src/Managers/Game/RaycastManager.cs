@@ -153,9 +153,9 @@ namespace GameClient.Managers.Game {
                         } else if(lastTwoSymbols == "rm") {
                             hitBoxType = Common.Game.Physics.HitBoxType.Head;
                         } else if(lastTwoSymbols == "gh" || lastTwoSymbols == "lf") {
-                            hitBoxType = Common.Game.Physics.HitBoxType.Limb;
+                            hitBoxType = Common.Game.Physics.HitBoxType.Leg;
                         } else {
-                            hitBoxType = Common.Game.Physics.HitBoxType.HeadArmor;
+                            hitBoxType = Common.Game.Physics.HitBoxType.Arm;
                         }
 
                         tempHits[index].collider.GetComponentsInParent(false, descriptionBuffer);

@@ -30,11 +30,11 @@ namespace GameClient.Managers.Game
                 var description = avatarManager.handles.avatarTable.data[i].avatarDescription;
                 // The held weapon is hidden while a QTE fight or result is shown, or while the
                 // knife or a grenade is selected.
-                var hideWeapon = description.qteFight || description.qteResult || description.knifeState == KnifeState.State.Selected ||
-                                 description.grenadeState == GrenadeState.State.Selected;
+                var hideWeapon = description.qteFight || description.qteResult || description.knifeState == KnifeState.State.Active ||
+                                 description.grenadeState == GrenadeState.State.Swing;
                 // IK is only active when the avatar is neither changing weapon nor reloading.
-                var canReload = description.changingWeaponState == ChangingWeapon.State.Normal &&
-                                description.reloadingState == Reloading.State.Normal;
+                var canReload = description.changingWeaponState == ChangingWeapon.State.Inactive &&
+                                description.reloadingState == Reloading.State.Inactive;
                 // A default avatar keeps only weaponDescriptions[0] in use and never switches
                 // weapon, so that entry is assumed to exist.
                 if (description.isDefault)

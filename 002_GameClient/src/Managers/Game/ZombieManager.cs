@@ -469,9 +469,9 @@ namespace GameClient.Managers.Game
 					// During eating and QTE states the body slides toward the server position at
 					// smoothSpeed units per second. At 60 fps that is about 0.011 units per frame.
 					// All other states snap to the server position.
-					if (zombie.state == Zombie.State.ZombieEat ||
+					if (zombie.state == Zombie.State.QteWon ||
 						zombie.state == Zombie.State.Eating ||
-						zombie.state == Zombie.State.Qte)
+						zombie.state == Zombie.State.QteStart)
 					{
 						float step = Time.deltaTime * smoothSpeed;
 						handle.rigidbody.MovePosition(Vector3.MoveTowards(handle.rigidbody.position, transformation.position.ToUnity(), step));
@@ -490,7 +490,7 @@ namespace GameClient.Managers.Game
 
 					// Play is called every frame during a QTE. Any other state fades the loop out
 					// over 2 seconds.
-					if (zombie.state == Zombie.State.Qte)
+					if (zombie.state == Zombie.State.QteStart)
 					{
 						handle.qteLoop.Play(true);
 					}
@@ -499,7 +499,7 @@ namespace GameClient.Managers.Game
 						handle.qteLoop.Fade(2.0f);
 					}
 
-					if (zombie.state == Zombie.State.ZombieEat)
+					if (zombie.state == Zombie.State.QteWon)
 					{
 						handle.qteEat.Play(true);
 					}
@@ -543,12 +543,12 @@ namespace GameClient.Managers.Game
 					animator.SetBool(AnimatorHashes.respawn, zombie.state == Zombie.State.Spawn);
 					animator.SetInteger(AnimatorHashes.respawnType, (int)zombie.spawnType);
 					animator.SetBool(AnimatorHashes.eating,
-						zombie.state == Zombie.State.ZombieEat ||
+						zombie.state == Zombie.State.QteWon ||
 						zombie.state == Zombie.State.Eating);
 					animator.SetBool(AnimatorHashes.turnLeft, zombie.state == Zombie.State.TurnLeft);
 					animator.SetBool(AnimatorHashes.turnRight, zombie.state == Zombie.State.TurnRight);
 					animator.SetBool(AnimatorHashes.qte,
-						zombie.state == Zombie.State.Qte || zombie.state == Zombie.State.Eating);
+						zombie.state == Zombie.State.QteStart || zombie.state == Zombie.State.Eating);
 					// Eating sets both the qte and eating flags and fires the zombie-won trigger
 					// once, on entering the state.
 					if (zombie.state == Zombie.State.Eating)

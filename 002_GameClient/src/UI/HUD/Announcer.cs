@@ -78,7 +78,7 @@ namespace GameClient.UI.HUD {
 
             MatchState matchState = new MatchState();
             if (!GameMatch.instance.gamestate.matchState.matchState.TryGetCopy(Constants.matchStateID, ref matchState) ||
-                matchState.matchMode != MatchMode.NaturalSelection)
+                matchState.matchMode != MatchMode.Gameplay)
                 return;
 
             // Durations and times here are in ticks; the 30 and 300 below assume 30 ticks per
@@ -183,7 +183,7 @@ namespace GameClient.UI.HUD {
 
         private bool Respawn()
         {
-            LocalInput gamestateInput = GameMatch.instance.localInput;
+            GameMatchBase.LocalInput gamestateInput = GameMatch.instance.localInput;
             // Returning false lets the normal messages run; a respawn banner that is still waiting
             // is hidden first.
             if (gamestateInput.respawn || GameMatch.instance.IsFinished() || !StartMatch.isUserRespawned)

@@ -251,11 +251,11 @@ namespace GameClient.UI.HUD
                         }
                     }
 
-                    if (deathLog.dmgType == Damage.DamageType.Blow)
+                    if (deathLog.dmgType == Damage.DamageType.Knife)
                     {
                         SetWeaponImage("knife");
                     }
-                    else if (deathLog.dmgType == Damage.DamageType.Explode)
+                    else if (deathLog.dmgType == Damage.DamageType.Explosion)
                     {
                         SetWeaponImage("grenade");
                     }

@@ -27,7 +27,7 @@ namespace GameClient.UI.HUD
                 Common.Game.DeathLog dLog = tables.deathLog.data[i];
                 // Only entries with an id above the last one shown count, so each kill flashes
                 // once; kills by drowning are ignored.
-                if (dLog.killerAvatarId == localAvatarId && dLog.dmgType != Common.Game.Damage.DamageType.Drowning && tables.deathLog.ids[i] > lastIndicatorId)
+                if (dLog.killerAvatarId == localAvatarId && dLog.dmgType != Common.Game.Damage.DamageType.ZombieQte && tables.deathLog.ids[i] > lastIndicatorId)
                 {
                     lastIndicatorId = tables.deathLog.ids[i];
                     canvasGroup.alpha = 1.0f;

@@ -28,9 +28,9 @@ namespace GameClient.UI.HUD
         /// <summary>
         /// Set by Init; constructing a KillerInfo before Init throws a NullReferenceException.
         /// </summary>
-        private static Action<GameState, DeathLog, KillerInfo> FillInfo;
+        private static Action<GameState, Common.Game.DeathLog, KillerInfo> FillInfo;
 
-        public KillerInfo(GameState gs, DeathLog logEntry)
+        public KillerInfo(GameState gs, Common.Game.DeathLog logEntry)
         {
             FillInfo(gs, logEntry, this);
         }
@@ -40,7 +40,7 @@ namespace GameClient.UI.HUD
             FillInfo = MakeProcessorFillKillerInfo(queryExecutor);
         }
 
-        private static Action<GameState, DeathLog, KillerInfo> MakeProcessorFillKillerInfo(QueryExecutor queryExecutor)
+        private static Action<GameState, Common.Game.DeathLog, KillerInfo> MakeProcessorFillKillerInfo(QueryExecutor queryExecutor)
         {
             // Joins equipped items to the avatar id list, then to that avatar's health and current
             // weapon, so each row is one item worn by the killer.

@@ -340,7 +340,7 @@ namespace GameClient.UI.HUD
                 };
 
             rewardInfoVipObject.Init(vipRewardHeaderLocalizedStr, curr, exp);
-            rewardInfoVipObject.SetState(isVip || adViewed ? ActivityState.Complete : ActivityState.InProgress);
+            rewardInfoVipObject.SetState(isVip || adViewed ? ActivityState.Active : ActivityState.NotActive);
 
             // Profile experience already includes this award, so subtracting it gives the level
             // before the match. The VIP bar then runs to that value plus the possibly doubled

@@ -36,8 +36,8 @@ namespace GameClient.UI.HUD
                 avatarDescription = GameMatch.instance.GetAvatarManager().LocalAvatarDescription;
             }
 
-            if (avatarDescription.reloadingState == Common.Game.Reloading.State.Reloading ||
-                avatarDescription.reloadingState == Common.Game.Reloading.State.ReloadPrepare ||
+            if (avatarDescription.reloadingState == Common.Game.Reloading.State.Default ||
+                avatarDescription.reloadingState == Common.Game.Reloading.State.Begin ||
                 avatarDescription.reloadingState == Common.Game.Reloading.State.Fire)
             {
                 // A new end time means a new reload, so the start is taken as the local time now.

@@ -98,7 +98,7 @@ namespace GameClient.UI.HUD
                 if (!gameState.matchState.matchState.TryGetCopy(1ul, out ms))
                     return;
 
-                if (ms.matchMode == MatchMode.Dead)
+                if (ms.matchMode == MatchMode.Gameplay)
                 {
                     // Dividing by 30 treats Time as 30 ticks per second, so 5400 ticks left shows
                     // "03:00".

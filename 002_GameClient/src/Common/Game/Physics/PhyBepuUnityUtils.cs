@@ -52,7 +52,7 @@ namespace Common.Game.Physics
                     // Move physics accepts only boxes and terrain; any other shape stops the whole
                     // conversion, and the log entry points at the offending object.
                     if (isMoveCollision) {
-                        Debug.LogError("Sphere collider is not supported in move physics! Use Box or Terrain!", collider.gameObject);
+                        UnityEngine.Debug.LogError("Sphere collider is not supported in move physics! Use Box or Terrain!", collider.gameObject);
                         throw new System.Exception("Sphere collider is not supported in move physics! Use Box or Terrain!");
                     }
                     var sphere = (SphereCollider)collider;
@@ -67,7 +67,7 @@ namespace Common.Game.Physics
                 else if (collider is CapsuleCollider)
                 {
                     if (isMoveCollision) {
-                        Debug.LogError("Capsule collider is not supported in move physics! Use Box or Terrain!", collider.gameObject);
+                        UnityEngine.Debug.LogError("Capsule collider is not supported in move physics! Use Box or Terrain!", collider.gameObject);
                         throw new System.Exception("Capsule collider is not supported in move physics! Use Box or Terrain!");
                     }
                     var capsule = (CapsuleCollider)collider;
@@ -83,7 +83,7 @@ namespace Common.Game.Physics
                 else if (collider is MeshCollider)
                 {
                     if (isMoveCollision) {
-                        Debug.LogError("Mesh collider is not supported in move physics! Use Box or Terrain!", collider.gameObject);
+                        UnityEngine.Debug.LogError("Mesh collider is not supported in move physics! Use Box or Terrain!", collider.gameObject);
                         throw new System.Exception("Mesh collider is not supported in move physics! Use Box or Terrain!");
                     }
                     var mesh = (MeshCollider)collider;
@@ -96,7 +96,7 @@ namespace Common.Game.Physics
                     // orientation are carried separately for the physics side to apply.
                     var desc = new PhyBepuDesc
                     {
-                        type = BepuEntityType.StaticMesh,
+                        type = BepuEntityType.Mesh,
                         scale = new BEPUutilities.Vector3(t.lossyScale.x, t.lossyScale.y, t.lossyScale.z),
                         position = new Vector3(t.position.x, t.position.y, t.position.z),
                         orientation = new Quaternion(t.rotation.x, t.rotation.y, t.rotation.z, t.rotation.w),
@@ -134,7 +134,7 @@ namespace Common.Game.Physics
 
                     var desc = new PhyBepuDesc
                     {
-                        type = BepuEntityType.StaticHeightfield,
+                        type = BepuEntityType.Terrain,
                         scale = new Vector3(gridWidth, 1, gridHeight),
                         position = new Vector3(t.position.x, t.position.y, t.position.z),
                         orientation = new Quaternion(t.rotation.x, t.rotation.y, t.rotation.z, t.rotation.w),

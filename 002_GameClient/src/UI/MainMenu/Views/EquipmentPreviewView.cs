@@ -57,7 +57,7 @@ namespace GameClient.UI.MainMenu.Views {
                 return;
             }
 
-            if (info.state == ActivityState.Inactive) {
+            if (info.state == ActivityState.NotActive) {
                 this.Hide();
                 // Counts how many activities currently hide the preview; it reappears only when
                 // every one of them has become active again.

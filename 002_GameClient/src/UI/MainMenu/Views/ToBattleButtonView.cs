@@ -66,7 +66,7 @@ namespace GameClient.UI.MainMenu.Views
         {
             if (info.stateChanged)
             {
-                if (info.state == ActivityState.Company)
+                if (info.state == ActivityState.Active)
                 {
                     Hide();
                     ++blockingObjectsAmount;

@@ -544,7 +544,7 @@ namespace GameClient.UI.MainMenu.Views
                         UpdateView();
                     }
                     else
-                        LoginManager.instance.LinkGoogle(LinkType.CreateNewLink);
+                        LoginManager.instance.LinkGoogle(LinkType.Default);
                 });
             }
 
@@ -614,7 +614,7 @@ namespace GameClient.UI.MainMenu.Views
                         UpdateView();
                     }
                     else
-                        LoginManager.instance.LinkVk(LinkType.CreateNewLink);
+                        LoginManager.instance.LinkVk(LinkType.Default);
                 });
 
                 // Without a VK session the first click starts linking. Members open the group;
@@ -623,7 +623,7 @@ namespace GameClient.UI.MainMenu.Views
                 {
                     if (!VkApi.IsLoggedIn())
                     {
-                        LoginManager.instance.LinkVk(LinkType.CreateNewLink);
+                        LoginManager.instance.LinkVk(LinkType.Default);
                         return;
                     }
 
@@ -642,7 +642,7 @@ namespace GameClient.UI.MainMenu.Views
                 {
                     if (!VkApi.IsLoggedIn())
                     {
-                        LoginManager.instance.LinkVk(LinkType.CreateNewLink);
+                        LoginManager.instance.LinkVk(LinkType.Default);
                         return;
                     }
 
@@ -841,13 +841,13 @@ namespace GameClient.UI.MainMenu.Views
                 takeMineButton.onClick.RemoveAllListeners();
                 takeMineButton.onClick.AddListener(() =>
                 {
-                    LoginManager.instance.Link(LinkType.SetNewLevelForCurrentAccount);
+                    LoginManager.instance.Link(LinkType.TakeMine);
                     Close();
                 });
                 takeTheirsButton.onClick.RemoveAllListeners();
                 takeTheirsButton.onClick.AddListener(() =>
                 {
-                    LoginManager.instance.Link(LinkType.SetNewLevelForLinkedAccount);
+                    LoginManager.instance.Link(LinkType.TakeTheirs);
                     Close();
                 });
             }

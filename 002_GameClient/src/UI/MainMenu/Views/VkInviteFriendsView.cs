@@ -77,7 +77,7 @@ namespace GameClient.UI.MainMenu.Views
         void Update()
         {
             // No request has been issued yet, so there is nothing to process this frame.
-            if (VkApi.GetRequestStatus(VkApi.RequestType.RefreshFriendsList) == VkApi.RequestStatus.None)
+            if (VkApi.GetRequestStatus(VkApi.RequestType.RefreshFriendsList) == VkApi.RequestStatus.InProgress)
                 return;
 
             // Any finished status other than Complete is treated as a failure: the window closes

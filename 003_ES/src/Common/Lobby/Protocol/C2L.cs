@@ -46,7 +46,8 @@ namespace Common.Lobby.Protocol
         {
             Default,
             TakeMine,
-            TakeTheirs
+            TakeTheirs,
+            Merge
         }
 
         public enum AuthorizationType

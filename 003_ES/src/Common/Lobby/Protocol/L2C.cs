@@ -299,7 +299,8 @@ namespace Common.Lobby.Protocol
                 WeaponNotEquipped,
                 WeaponLeaseExpired,
                 CouldNotFindFreeGameServer,
-                GameServerResponseFailed
+                GameServerResponseFailed,
+                SceneDoesNotMatch
             }  
             public Result result;
             public string map;

@@ -160,7 +160,7 @@ namespace GameClient.UI.MainMenu.Controllers.Arsenal
                 RequestEquip(item.Possession);
                 onItemBought?.Invoke();
             }
-            , onError: () =>
+            , () =>
             {
                 MainMenuApplication.Instance.View.MessagesPanelView.ShowMessage("Error!", "RequiestPurchaise failed...");
                 MainMenuApplication.Instance.View.LockView.Disable();

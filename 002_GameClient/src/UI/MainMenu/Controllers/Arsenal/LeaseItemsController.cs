@@ -35,11 +35,16 @@ namespace GameClient.UI.MainMenu.Controllers.Arsenal
                 OnEquipButtonClick(item);
                 onSuccessfully?.Invoke();
             }
-            , onError: () =>
+            , () =>
             {
                 MainMenuApplication.Instance.View.MessagesPanelView.ShowMessage("Error!", "RequiestPurchaise failed...");
                 MainMenuApplication.Instance.View.LockView.Disable();
             }, amount: 1);
+        }
+
+        public void OnEquipButtonClick(LeaseEquipItemPossession item)
+        {
+            MainMenuApplication.Instance.Controller.ArsenalController.RequestEquip(item.Possession);
         }
     }
 }

@@ -1,4 +1,5 @@
 using Common;
+using Common.Debug;
 using static Common.Lobby.Protocol.L2C;
 using GameClient.Analytics;
 using GameClient.Network;
@@ -54,7 +55,7 @@ namespace GameClient.UI.MainMenu.Controllers.Arsenal
                 OnWeaponUpgradeSuccessful(possession);
                 onComplete?.Invoke();
             }
-            , onError: () =>
+            , () =>
             {
                 OnError();
             }, amount: 1);

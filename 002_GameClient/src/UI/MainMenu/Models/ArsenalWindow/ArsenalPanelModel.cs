@@ -20,7 +20,7 @@ namespace GameClient.UI.MainMenu.Models.ArsenalWindow
 	/// </summary>
 	public class ArsenalPanelModel
 	{
-		public WeaponListModel WeaponsListModel = new WeaponListModel ();
+		public MainMenu.WeaponListModel WeaponsListModel = new MainMenu.WeaponListModel ();
 		public ConsumablesModel ConsumablesModel = new ConsumablesModel ();
 		public ClothesPanelModel ClothesPanelModel = new ClothesPanelModel ();
 		public UpgradesWindowModel UpgradesWindowModel = new UpgradesWindowModel ();
