@@ -34,14 +34,16 @@ namespace GameClient
 			Application.targetFrameRate = 30;
 			this.QueryExecutor = new ES.QueryExecutor(null);
 			PlayerPreferences.Prepare();
-			GameState.usePregeneratedCardActions = true;
-			// The protocol tables are set up before the protocol version is loaded and before the
+			GameState.usePregeneratedCardActions = false;
+			// The protocol tables are set up before the protocol version is computed and before the
 			// network starts.
-			DataPackerGame.Init(false);
-			Protocol.Init(false);
-			L2C.Init(false);
-			C2L.Init(false);
-			Protocol.LoadProtocolVersion();
+			DataPackerGame.Init(true);
+			InterpolatorGame.Init();
+			ILUtilities.Initer.Init();
+			Protocol.Init(true);
+			L2C.Init(true);
+			C2L.Init(true);
+			Protocol.CalculateProtocolVersion();
 			Advertisement.Initialize(Launcher.ConfigStorage.unityAdsGameId, false);
 			this.monitor = new ClientMonitor();
 			this.monitor.UpdateTime();
