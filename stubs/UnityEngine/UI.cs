@@ -132,7 +132,19 @@ namespace UnityEngine.UI
 	{
 		public bool interactable { get; set; } = true;
 
-		public Graphic targetGraphic { get; set; }
+		Graphic m_targetGraphic;
+
+		// on a blank prefab the graphic its prefab would have set is a blank Image
+		public Graphic targetGraphic
+		{
+			get
+			{
+				if (m_targetGraphic == null && gameObject.m_isPlaceholder)
+					m_targetGraphic = gameObject.GetComponent<Image>();
+				return m_targetGraphic;
+			}
+			set { m_targetGraphic = value; }
+		}
 
 		/// <summary>interactable, and not switched off by a CanvasGroup on this object or above.</summary>
 		public virtual bool IsInteractable()

@@ -58,11 +58,11 @@ namespace GameClient.Loaders
 
 		public void Initialize()
 		{
-			// Only the very first initialization loads the main menu; after that, scene changes go
+			// The first main menu is loaded by LoginManager.FinalizeLogin, once the lobby's tables
+			// have arrived: MainMenuApplication.Awake reads them only once. Later scene changes go
 			// through LoadScene.
 			if (CurrentSceneType == SceneType.None)
 			{
-				LoadScene("MainMenu", SceneType.MainMenu);
 				MainCanvas.AddProgress(0.4f);
 			}
 		}

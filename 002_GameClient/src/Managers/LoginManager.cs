@@ -63,6 +63,7 @@ namespace GameClient.Managers
             instance = this;
             SingletonManager.AddInitializator(this);
             SingletonManager.AddPostInitializator(this);
+            SingletonManager.AddUpdater(this);
         }
 
         public void Initialize()
@@ -487,6 +488,8 @@ namespace GameClient.Managers
             UnlockUI();
             Debug.Log("Login finished");
             LoggedIn = true;
+            if (SceneLoader.CurrentSceneType == SceneLoader.SceneType.None)
+                SceneLoader.LoadScene("MainMenu", SceneLoader.SceneType.MainMenu);
         }
 
         /// <summary>

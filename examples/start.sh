@@ -1,0 +1,46 @@
+#!/usr/bin/env bash
+# Runs the client's start (examples/ClientStart) with the stand-in servers it needs: builds once,
+# starts stubs/ContentServer (port 8080) and stubs/LobbyServer (port 4000) in the background, runs
+# the client with the remaining arguments (see examples/ClientStart/Program.cs), then stops them.
+#
+#   examples/start.sh [--state DIR] [--content-delay SECONDS] [--content-root DIR] [client options]
+#
+# --state DIR holds the lobby's accounts (DIR/lobby) and the client's saved data (DIR/client);
+# default <temp>/client-start. --content-delay starts the content server that many seconds late;
+# --content-root serves another folder instead of stubs/ContentServer/www.
+set -u
+state=${TMPDIR:-/tmp}/client-start delay=0 root=
+args=()
+while [ $# -gt 0 ]; do
+	case "$1" in
+		--state) state=$(realpath -m "$2"); shift 2 ;;
+		--content-delay) delay=$2; shift 2 ;;
+		--content-root) root=$(realpath -m "$2"); shift 2 ;;
+		*) args+=("$1"); shift ;;
+	esac
+done
+cd "$(dirname "$0")/.."
+
+for project in examples/ClientStart stubs/ContentServer stubs/LobbyServer; do
+	out=$(dotnet build "$project" -nologo -v q 2>&1) || { echo "$out"; exit 1; }
+done
+bin=bin/Debug/net10.0
+
+(sleep "$delay"; exec dotnet stubs/ContentServer/$bin/ContentServer.dll --no-stdin ${root:+--root "$root"}) \
+	> >(sed -u 's/^/[content] /') 2>&1 &
+content=$!
+dotnet stubs/LobbyServer/$bin/LobbyServer.dll --no-stdin --state "$state/lobby" > >(sed -u 's/^/[lobby] /') 2>&1 &
+lobby=$!
+trap 'kill $content $lobby 2>/dev/null' EXIT
+
+# Wait until the servers listen (the content server only when it is not meant to start late).
+ports="4000"; [ "$delay" = 0 ] && ports="8080 4000"
+for port in $ports; do
+	for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.1; done
+done
+
+dotnet examples/ClientStart/$bin/ClientStart.dll --data "$state/client" "${args[@]}"
+code=$?
+kill $content $lobby 2>/dev/null
+wait $content $lobby 2>/dev/null
+exit $code
