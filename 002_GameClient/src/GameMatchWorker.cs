@@ -287,6 +287,11 @@ namespace GameClient {
 		public const float CameraYMaxOffset = 0.325f;  
 		public float fallSpeed;
 
+		// Sets up the spring bones of the avatars' hair models for a received snapshot; the avatar
+		// models here have no hair rigs (the content is not in this repository), so there is nothing to set up.
+		[ProcessorMaker(ProcessorName.AnimationHairSpringSetup)]
+		public Action<GameState> MakeAnimationHairSpringSetup(QueryExecutor queryExecutor) => gamestate => { };
+
 		[ProcessorMaker(ProcessorName.AddCharacterControllerVars)]
 		public Action<GameState> AddCharacterControllerVars(QueryExecutor queryExecutor) {
 			var localQuery = new Query()

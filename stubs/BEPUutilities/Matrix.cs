@@ -17,23 +17,5 @@ namespace BEPUutilities {
 			M31 = m31; M32 = m32; M33 = m33; M34 = m34;
 			M41 = m41; M42 = m42; M43 = m43; M44 = m44;
 		}
-
-		/// <summary>Row 4 (M41, M42, M43).</summary>
-		public Vector3 Translation {
-			get { return new Vector3(M41, M42, M43); }
-			set {
-				M41 = value.X;
-				M42 = value.Y;
-				M43 = value.Z;
-			}
-		}
-
-		/// <summary>Not in BEPU v1 (it has it on Quaternion): the rotation matrix of Quaternion.CreateFromYawPitchRoll, no translation.</summary>
-		public static Matrix CreateFromYawPitchRoll(float yaw, float pitch, float roll) {
-			Matrix3x3 rotation = Matrix3x3.CreateFromQuaternion(Quaternion.CreateFromYawPitchRoll(yaw, pitch, roll));
-			Matrix result;
-			Matrix3x3.ToMatrix4X4(ref rotation, out result);
-			return result;
-		}
 	}
 }

@@ -16,16 +16,6 @@ namespace BEPUutilities {
 				0, 0, 0, 1);
 		}
 
-		/// <summary>
-		/// Not in BEPU: transforms v by m the way BEPU transforms vectors (v * m), so a rotation
-		/// matrix built in this library rotates v the same way its quaternion does.
-		/// </summary>
-		public static Vector3 operator *(Matrix3x3 m, Vector3 v) {
-			Vector3 result;
-			Transform(ref v, ref m, out result);
-			return result;
-		}
-
 		internal static void Transform(ref Vector3 v, ref Matrix3x3 m, out Vector3 result) {
 			result = new Vector3(
 				v.X * m.M11 + v.Y * m.M21 + v.Z * m.M31,
@@ -42,20 +32,6 @@ namespace BEPUutilities {
 				M11 = 1 - 2 * (yy + zz), M12 = 2 * (xy + wz), M13 = 2 * (xz - wy),
 				M21 = 2 * (xy - wz), M22 = 1 - 2 * (xx + zz), M23 = 2 * (yz + wx),
 				M31 = 2 * (xz + wy), M32 = 2 * (yz - wx), M33 = 1 - 2 * (xx + yy)
-			};
-		}
-
-		internal static Matrix3x3 Multiply(ref Matrix3x3 a, ref Matrix3x3 b) {
-			return new Matrix3x3 {
-				M11 = a.M11 * b.M11 + a.M12 * b.M21 + a.M13 * b.M31,
-				M12 = a.M11 * b.M12 + a.M12 * b.M22 + a.M13 * b.M32,
-				M13 = a.M11 * b.M13 + a.M12 * b.M23 + a.M13 * b.M33,
-				M21 = a.M21 * b.M11 + a.M22 * b.M21 + a.M23 * b.M31,
-				M22 = a.M21 * b.M12 + a.M22 * b.M22 + a.M23 * b.M32,
-				M23 = a.M21 * b.M13 + a.M22 * b.M23 + a.M23 * b.M33,
-				M31 = a.M31 * b.M11 + a.M32 * b.M21 + a.M33 * b.M31,
-				M32 = a.M31 * b.M12 + a.M32 * b.M22 + a.M33 * b.M32,
-				M33 = a.M31 * b.M13 + a.M32 * b.M23 + a.M33 * b.M33
 			};
 		}
 

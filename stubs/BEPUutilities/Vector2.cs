@@ -31,14 +31,10 @@ namespace BEPUutilities {
 			return v;
 		}
 
-		/// <summary>Not in BEPU: returns this vector multiplied by factor (this is unchanged).</summary>
-		public Vector2 Scaling(float factor) { return new Vector2(X * factor, Y * factor); }
-
 		public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.X + b.X, a.Y + b.Y); }
 		public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.X - b.X, a.Y - b.Y); }
 		public static Vector2 operator -(Vector2 v) { return new Vector2(-v.X, -v.Y); }
 		public static Vector2 operator *(Vector2 v, float f) { return new Vector2(v.X * f, v.Y * f); }
-		public static Vector2 operator *(float f, Vector2 v) { return new Vector2(v.X * f, v.Y * f); }
 
 		public static bool operator ==(Vector2 a, Vector2 b) { return a.X == b.X && a.Y == b.Y; }
 		public static bool operator !=(Vector2 a, Vector2 b) { return !(a == b); }

@@ -17,10 +17,7 @@ namespace BEPUutilities {
 		public static Vector3 Zero { get { return new Vector3(); } }
 		public static Vector3 Up { get { return new Vector3(0, 1, 0); } }
 		public static Vector3 Down { get { return new Vector3(0, -1, 0); } }
-		public static Vector3 Forward { get { return new Vector3(0, 0, -1); } }
 		public static Vector3 Backward { get { return new Vector3(0, 0, 1); } }
-		public static Vector3 UnitX { get { return new Vector3(1, 0, 0); } }
-		public static Vector3 UnitY { get { return new Vector3(0, 1, 0); } }
 
 		public float LengthSquared() { return X * X + Y * Y + Z * Z; }
 		public float Length() { return (float)Math.Sqrt(X * X + Y * Y + Z * Z); }
@@ -49,7 +46,6 @@ namespace BEPUutilities {
 		}
 
 		public static float Dot(Vector3 a, Vector3 b) { return a.X * b.X + a.Y * b.Y + a.Z * b.Z; }
-		public static void Dot(ref Vector3 a, ref Vector3 b, out float result) { result = a.X * b.X + a.Y * b.Y + a.Z * b.Z; }
 
 		public static Vector3 Cross(Vector3 a, Vector3 b) {
 			return new Vector3(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
@@ -63,11 +59,6 @@ namespace BEPUutilities {
 		public static float DistanceSquared(Vector3 a, Vector3 b) { return (a - b).LengthSquared(); }
 		public static float Distance(Vector3 a, Vector3 b) { return (a - b).Length(); }
 
-		/// <summary>a + (b - a) * amount, not clamped.</summary>
-		public static Vector3 Lerp(Vector3 a, Vector3 b, float amount) {
-			return new Vector3(a.X + (b.X - a.X) * amount, a.Y + (b.Y - a.Y) * amount, a.Z + (b.Z - a.Z) * amount);
-		}
-
 		public static Vector3 Min(Vector3 a, Vector3 b) { return new Vector3(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z)); }
 		public static Vector3 Max(Vector3 a, Vector3 b) { return new Vector3(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z)); }
 
@@ -75,10 +66,8 @@ namespace BEPUutilities {
 		public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
 		public static Vector3 operator -(Vector3 v) { return new Vector3(-v.X, -v.Y, -v.Z); }
 		public static Vector3 operator *(Vector3 v, float f) { return new Vector3(v.X * f, v.Y * f, v.Z * f); }
-		public static Vector3 operator *(float f, Vector3 v) { return new Vector3(v.X * f, v.Y * f, v.Z * f); }
 		/// <summary>Component-wise product.</summary>
 		public static Vector3 operator *(Vector3 a, Vector3 b) { return new Vector3(a.X * b.X, a.Y * b.Y, a.Z * b.Z); }
-		public static Vector3 operator /(Vector3 v, float f) { float inverse = 1f / f; return new Vector3(v.X * inverse, v.Y * inverse, v.Z * inverse); }
 
 		public static bool operator ==(Vector3 a, Vector3 b) { return a.X == b.X && a.Y == b.Y && a.Z == b.Z; }
 		public static bool operator !=(Vector3 a, Vector3 b) { return !(a == b); }

@@ -2,7 +2,7 @@
 // this repository from what the client calls. As on a standalone build with no on-screen controls,
 // it reads the engine's Input. Unity's Input Manager entries are both axes and buttons, while the
 // Input stand-in keeps axis values only (it has no GetButton): a button is held while the entry of
-// that name has a nonzero value, e.g. after Input.SetAxis("Jump", 1f).
+// that name has a nonzero value.
 using UnityEngine;
 
 namespace UnityStandardAssets.CrossPlatformInput

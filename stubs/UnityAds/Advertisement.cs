@@ -8,8 +8,7 @@ namespace UnityEngine.Advertisements
 	public enum ShowResult
 	{
 		Failed,
-		Skipped,
-		Finished,
+		Finished = 2,
 	}
 
 	public class ShowOptions

@@ -24,16 +24,14 @@ namespace UnityEngine
 	public enum AvatarIKGoal
 	{
 		LeftFoot,
-		RightFoot,
-		LeftHand,
-		RightHand,
+		LeftHand = 2,
+		RightHand = 3,
 	}
 
 	public enum AnimatorCullingMode
 	{
 		AlwaysAnimate,
 		CullUpdateTransforms,
-		CullCompletely,
 	}
 
 	/// <summary>A call of the method functionName on the object's scripts when a clip reaches time.</summary>
@@ -598,9 +596,7 @@ namespace UnityEngine
 	[Serializable]
 	public class AnimationCurve
 	{
-		/// <summary>A blank curve (no keys): Evaluate gives 0.</summary>
-		public AnimationCurve() { }
-
+		/// <summary>Curves are blank (no keys): always 0.</summary>
 		public float Evaluate(float time) { return 0f; }
 	}
 }

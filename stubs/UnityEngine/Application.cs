@@ -25,27 +25,14 @@ namespace UnityEngine
 		WindowsPlayer = 2,
 		WindowsEditor = 7,
 		IPhonePlayer = 8,
-		Android = 11,
-		LinuxPlayer = 13,
 		LinuxEditor = 16,
-		WebGLPlayer = 17,
 	}
 
 	public enum SystemLanguage
 	{
-		Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English,
-		Estonian, Faroese, Finnish, French, German, Greek, Hebrew, Hugarian, Icelandic, Indonesian, Italian,
-		Japanese, Korean, Latvian, Lithuanian, Norwegian, Polish, Portuguese, Romanian, Russian, SerboCroatian,
-		Slovak, Slovenian, Spanish, Swedish, Thai, Turkish, Ukrainian, Vietnamese, ChineseSimplified,
-		ChineseTraditional, Unknown,
-		Hungarian = Hugarian,
-	}
-
-	public enum NetworkReachability
-	{
-		NotReachable,
-		ReachableViaCarrierDataNetwork,
-		ReachableViaLocalAreaNetwork,
+		Afrikaans,
+		English = 10,
+		Russian = 30,
 	}
 
 	/// <summary>
@@ -73,16 +60,9 @@ namespace UnityEngine
 		/// <summary>Defaults to the editor platform of the OS the host runs on. Settable.</summary>
 		public static RuntimePlatform platform = DefaultPlatform();
 
-		public static string version = "1.0";
-
 		public static int targetFrameRate { get; set; } = -1;
 
 		public static SystemLanguage systemLanguage = SystemLanguage.English;
-
-		public static NetworkReachability internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
-
-		/// <summary>Stand-in API: set by Quit(); the host reads it to end its loop.</summary>
-		public static bool quitRequested { get { return s_quitRequested; } }
 
 		static RuntimePlatform DefaultPlatform()
 		{
@@ -117,8 +97,6 @@ namespace UnityEngine
 			}
 			set { s_persistentDataPath = value; }
 		}
-
-		public static string dataPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "Data");
 
 		public static void Quit()
 		{
@@ -240,12 +218,6 @@ namespace UnityEngine
 		}
 
 		public static void LogException(Exception exception, Object context) { LogException(exception); }
-
-		public static void Assert(bool condition)
-		{
-			if (!condition)
-				Write(LogType.Assert, "Assertion failed", Trace(LogType.Assert));
-		}
 	}
 
 	/// <summary>
@@ -419,17 +391,6 @@ namespace UnityEngine
 					WriteTo(s_loadedPath);
 			}
 		}
-
-		/// <summary>Stand-in API: forgets the in-memory values (unsaved changes are written first) so the next access reads the file again.</summary>
-		public static void Reload()
-		{
-			lock (s_lock)
-			{
-				SaveIfDirty();
-				s_entries = null;
-				s_loadedPath = null;
-			}
-		}
 	}
 
 	public struct Resolution
@@ -465,8 +426,6 @@ namespace UnityEngine
 	public enum CursorLockMode
 	{
 		None,
-		Locked,
-		Confined,
 	}
 
 	public static class Cursor
@@ -478,7 +437,6 @@ namespace UnityEngine
 
 	public enum ColorSpace
 	{
-		Uninitialized = -1,
 		Gamma = 0,
 		Linear = 1,
 	}

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine API, written for this repository (the engine itself is not rebuilt).
-// Audio: sources keep their settings and play on the clock (isPlaying until the clip's length has
+// Audio: sources keep their settings and play on the clock (time runs until the clip's length has
 // passed); no sound is made.
 using System;
 using System.Collections.Generic;
@@ -19,7 +19,7 @@ namespace UnityEngine
 	}
 
 	/// <summary>
-	/// Plays on the unscaled clock: isPlaying stays true until clip.length / |pitch| seconds after the
+	/// Plays on the unscaled clock: time runs until clip.length / |pitch| seconds after the
 	/// start (a looping source plays until stopped). playOnAwake starts the clip when the source is
 	/// enabled on an active object.
 	/// </summary>
@@ -52,17 +52,6 @@ namespace UnityEngine
 		float Elapsed { get { return (float)(Time.s_unscaledTime - m_startTime) * Math.Abs(pitch); } }
 
 		float Length { get { return clip != null ? clip.length : 0f; } }
-
-		public bool isPlaying
-		{
-			get
-			{
-				if (!m_playing)
-					return false;
-				var e = Elapsed;
-				return e < 0f || loop || e < Length;
-			}
-		}
 
 		/// <summary>Playback position in seconds.</summary>
 		public float time

@@ -13,12 +13,6 @@ namespace UnityEngine
 	{
 		None = 0,
 		HideInHierarchy = 1,
-		HideInInspector = 2,
-		DontSaveInEditor = 4,
-		NotEditable = 8,
-		DontSaveInBuild = 16,
-		DontUnloadUnusedAsset = 32,
-		DontSave = 52,
 		HideAndDontSave = 61,
 	}
 
@@ -129,34 +123,14 @@ namespace UnityEngine
 			return Cloner.Instantiate(original, null, false, false, Vector3.zero, Quaternion.identity);
 		}
 
-		public static Object Instantiate(Object original, Transform parent)
-		{
-			return Cloner.Instantiate(original, parent, false, false, Vector3.zero, Quaternion.identity);
-		}
-
-		public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-		{
-			return Cloner.Instantiate(original, parent, instantiateInWorldSpace, false, Vector3.zero, Quaternion.identity);
-		}
-
 		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
 		{
 			return Cloner.Instantiate(original, null, true, true, position, rotation);
 		}
 
-		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-		{
-			return Cloner.Instantiate(original, parent, true, true, position, rotation);
-		}
-
 		public static T Instantiate<T>(T original) where T : Object
 		{
 			return (T)Cloner.Instantiate(original, null, false, false, Vector3.zero, Quaternion.identity);
-		}
-
-		public static T Instantiate<T>(T original, Transform parent) where T : Object
-		{
-			return (T)Cloner.Instantiate(original, parent, false, false, Vector3.zero, Quaternion.identity);
 		}
 
 		public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
@@ -167,11 +141,6 @@ namespace UnityEngine
 		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
 		{
 			return (T)Cloner.Instantiate(original, null, true, true, position, rotation);
-		}
-
-		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-		{
-			return (T)Cloner.Instantiate(original, parent, true, true, position, rotation);
 		}
 
 		// ---- Find ----
@@ -229,10 +198,6 @@ namespace UnityEngine
 		public T[] GetComponents<T>() { return m_gameObject != null ? m_gameObject.GetComponents<T>() : new T[0]; }
 
 		public T GetComponentInChildren<T>() { return m_gameObject != null ? m_gameObject.GetComponentInChildren<T>() : default(T); }
-
-		public T[] GetComponentsInChildren<T>() { return m_gameObject != null ? m_gameObject.GetComponentsInChildren<T>() : new T[0]; }
-
-		public T GetComponentInParent<T>() { return m_gameObject != null ? m_gameObject.GetComponentInParent<T>() : default(T); }
 
 		public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
 		{
@@ -326,8 +291,6 @@ namespace UnityEngine
 			get { return m_tag; }
 			set { m_tag = value ?? "Untagged"; }
 		}
-
-		public Scene scene { get { return SceneManager.SceneOf(this); } }
 
 		public bool activeSelf { get { return m_activeSelf; } }
 
@@ -469,17 +432,6 @@ namespace UnityEngine
 					continue;
 				CollectInChildren(child, type, includeInactive, add);
 			}
-		}
-
-		/// <summary>This object or the nearest parent with a T; on a placeholder object a missing T is added on demand.</summary>
-		public T GetComponentInParent<T>()
-		{
-			Component found = null;
-			for (var t = m_transform; t != null && found == null; t = t.m_parent)
-				found = t.m_gameObject.FindComponent(typeof(T));
-			if (found == null && m_isPlaceholder && !m_destroyed)
-				found = Placeholders.AddOnDemand(this, typeof(T));
-			return found == null ? default(T) : (T)(object)found;
 		}
 
 		public void GetComponentsInParent<T>(bool includeInactive, List<T> results)

@@ -71,13 +71,9 @@ namespace UnityEngine.EventSystems
 		public enum InputButton
 		{
 			Left,
-			Right,
-			Middle,
 		}
 
 		public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-
-		public Vector2 position { get; set; }
 
 		public Vector2 delta { get; set; }
 

@@ -154,26 +154,18 @@ namespace UnityEngine
 	{
 		Began,
 		Moved,
-		Stationary,
-		Ended,
-		Canceled,
 	}
 
 	public struct Touch
 	{
-		public int fingerId { get; set; }
-
-		public Vector2 position { get; set; }
-
 		public Vector2 deltaPosition { get; set; }
 
 		public TouchPhase phase { get; set; }
 	}
 
 	/// <summary>
-	/// Input state. The host sets it between frames with the stand-in setters (SetKey, SetKeyDown,
-	/// SetMouseButton, SetMouseButtonDown, SetAxis, SetTouches, mousePosition); GetKeyDown and
-	/// GetMouseButtonDown are true during the next frame only.
+	/// Input state. The host sets it between frames with the stand-in setters (SetKeyDown,
+	/// mousePosition); GetKeyDown and GetMouseButtonDown are true during the next frame only.
 	/// </summary>
 	public static class Input
 	{
@@ -221,18 +213,6 @@ namespace UnityEngine
 
 		// ---- stand-in setters for the host ----
 
-		/// <summary>Stand-in API: presses (true) or releases (false) a key; a press shows as GetKeyDown for the next frame.</summary>
-		public static void SetKey(KeyCode key, bool pressed)
-		{
-			if (pressed)
-			{
-				if (s_held.Add(key))
-					s_down.Add(key);
-			}
-			else
-				s_held.Remove(key);
-		}
-
 		/// <summary>Stand-in API: a tap: the key is down and held for the next frame, then released.</summary>
 		public static void SetKeyDown(KeyCode key)
 		{
@@ -240,18 +220,6 @@ namespace UnityEngine
 			s_down.Add(key);
 			s_tapped.Add(key);
 		}
-
-		/// <summary>Stand-in API: mouse button 0, 1, 2 pressed or released.</summary>
-		public static void SetMouseButton(int button, bool pressed) { SetKey(KeyCode.Mouse0 + button, pressed); }
-
-		/// <summary>Stand-in API: a click of a mouse button (down for the next frame, then released).</summary>
-		public static void SetMouseButtonDown(int button) { SetKeyDown(KeyCode.Mouse0 + button); }
-
-		/// <summary>Stand-in API: the value of a virtual axis ("Horizontal", "Mouse X"...), kept until changed.</summary>
-		public static void SetAxis(string axisName, float value) { s_axes[axisName] = value; }
-
-		/// <summary>Stand-in API: the current touches (kept until changed).</summary>
-		public static void SetTouches(params Touch[] touches) { s_touches = touches ?? new Touch[0]; }
 
 		/// <summary>Called by the player loop after each frame.</summary>
 		internal static void EndFrame()

@@ -95,60 +95,6 @@ namespace UnityEngine
 	{
 	}
 
-	/// <summary>A yield instruction that waits while keepWaiting is true (checked once per frame).</summary>
-	public abstract class CustomYieldInstruction : IEnumerator
-	{
-		public abstract bool keepWaiting { get; }
-
-		public object Current { get { return null; } }
-
-		public bool MoveNext() { return keepWaiting; }
-
-		public virtual void Reset() { }
-	}
-
-	public class WaitForSecondsRealtime : CustomYieldInstruction
-	{
-		float m_WaitUntilTime = -1f;
-
-		public WaitForSecondsRealtime(float time) { waitTime = time; }
-
-		public float waitTime { get; set; }
-
-		public override bool keepWaiting
-		{
-			get
-			{
-				if (m_WaitUntilTime < 0f)
-					m_WaitUntilTime = Time.realtimeSinceStartup + waitTime;
-				var wait = Time.realtimeSinceStartup < m_WaitUntilTime;
-				if (!wait)
-					m_WaitUntilTime = -1f;
-				return wait;
-			}
-		}
-
-		public override void Reset() { m_WaitUntilTime = -1f; }
-	}
-
-	public sealed class WaitUntil : CustomYieldInstruction
-	{
-		readonly Func<bool> m_Predicate;
-
-		public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-
-		public override bool keepWaiting { get { return !m_Predicate(); } }
-	}
-
-	public sealed class WaitWhile : CustomYieldInstruction
-	{
-		readonly Func<bool> m_Predicate;
-
-		public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-
-		public override bool keepWaiting { get { return m_Predicate(); } }
-	}
-
 	/// <summary>An operation that completes later; yield it in a coroutine to wait for it.</summary>
 	public class AsyncOperation : YieldInstruction
 	{

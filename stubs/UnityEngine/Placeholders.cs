@@ -13,7 +13,7 @@ namespace UnityEngine
 	/// <item>A placeholder GameObject (a blank prefab from Resources.Load, its Instantiate clones, the
 	/// blank children below, or anything passed to <see cref="Mark"/>) answers Transform.Find(path) with
 	/// blank children created on demand, GetChild(i) likewise, and GetComponent&lt;T&gt;() /
-	/// GetComponentInChildren / GetComponentInParent with a T added on demand (T must be a component
+	/// GetComponentInChildren with a T added on demand (T must be a component
 	/// type; abstract engine types map to a concrete one, e.g. Renderer to MeshRenderer).</item>
 	/// <item>When a component is added to a placeholder object, or a script (a MonoBehaviour of the
 	/// client) is added anywhere, its serialized fields (public, or [SerializeField]; not
@@ -54,8 +54,6 @@ namespace UnityEngine
 			{ typeof(Texture), typeof(Texture2D) },
 		};
 
-		public static bool IsPlaceholder(GameObject go) { return !Object.IsNullOrDestroyed(go) && go.m_isPlaceholder; }
-
 		/// <summary>Makes go (and its descendants) a placeholder object.</summary>
 		public static void Mark(GameObject go, bool includeChildren = true)
 		{
@@ -75,9 +73,6 @@ namespace UnityEngine
 			go.m_isPlaceholder = true;
 			return go;
 		}
-
-		/// <summary>A blank asset of type T (Sprite, Material, AudioClip...), or null if T has no blank form.</summary>
-		public static T CreateBlankAsset<T>(string name) where T : Object { return CreateBlankAsset(typeof(T), name) as T; }
 
 		public static Object CreateBlankAsset(Type type, string name)
 		{

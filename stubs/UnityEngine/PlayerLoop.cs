@@ -18,9 +18,6 @@ namespace UnityEngine
 	/// </summary>
 	public static class PlayerLoop
 	{
-		/// <summary>True while RunFrame is executing.</summary>
-		public static bool isRunningFrame { get { return Engine.s_inFrame; } }
-
 		/// <summary>Upper bound of FixedUpdate steps run by one frame.</summary>
 		public static int maxFixedStepsPerFrame = 8;
 
@@ -93,13 +90,6 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>Runs count frames of deltaTime seconds each.</summary>
-		public static void RunFrames(int count, float deltaTime)
-		{
-			for (var i = 0; i < count; i++)
-				RunFrame(deltaTime);
-		}
-
 		/// <summary>
 		/// Sends OnApplicationQuit to every script, destroys every object (OnDisable, OnDestroy) and
 		/// saves PlayerPrefs; what the engine does when the application closes.
@@ -113,16 +103,6 @@ namespace UnityEngine
 			}
 			Engine.DestroyAll();
 			PlayerPrefs.Save();
-		}
-
-		/// <summary>Sends OnApplicationPause(paused) to every active script.</summary>
-		public static void SetApplicationPause(bool paused)
-		{
-			foreach (var mb in Engine.BehavioursSnapshot())
-			{
-				if (!mb.m_destroyed && mb.m_gameObject != null && mb.m_gameObject.IsLive)
-					Messages.Call(mb, MessageId.OnApplicationPause, paused);
-			}
 		}
 
 		/// <summary>
@@ -141,12 +121,6 @@ namespace UnityEngine
 			Animation.ClearAll();
 			Application.s_quitRequested = false;
 		}
-
-		/// <summary>Number of live scene GameObjects (diagnostics).</summary>
-		public static int gameObjectCount { get { return Engine.s_objects.Count; } }
-
-		/// <summary>Number of running coroutines (diagnostics).</summary>
-		public static int coroutineCount { get { return Scheduler.Count; } }
 	}
 
 	public static class Time
@@ -776,8 +750,6 @@ namespace UnityEngine
 			internal double time;
 			internal bool cancelled;
 		}
-
-		internal static int Count { get { return s_coroutines.Count; } }
 
 		internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
 		{

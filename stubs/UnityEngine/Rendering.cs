@@ -8,18 +8,12 @@ namespace UnityEngine
 	public enum TextureWrapMode
 	{
 		Repeat,
-		Clamp,
-		Mirror,
-		MirrorOnce,
 	}
 
 	public enum CameraClearFlags
 	{
 		Skybox = 1,
-		Color = 2,
 		SolidColor = 2,
-		Depth = 3,
-		Nothing = 4,
 	}
 
 	/// <summary>Base of textures: a size and sampling settings.</summary>
@@ -50,8 +44,6 @@ namespace UnityEngine
 			m_width = width;
 			m_height = height;
 		}
-
-		public static Texture2D whiteTexture { get { return new Texture2D(4, 4); } }
 
 		Color[] Pixels()
 		{
@@ -178,12 +170,6 @@ namespace UnityEngine
 
 		public Shader shader { get; set; }
 
-		public Color color
-		{
-			get { return GetColor("_Color"); }
-			set { SetColor("_Color", value); }
-		}
-
 		public Texture mainTexture
 		{
 			get { return GetTexture("_MainTex"); }
@@ -227,16 +213,6 @@ namespace UnityEngine
 		public void SetVector(string name, Vector4 value) { m_vectors[name] = value; }
 
 		public void SetFloat(string name, float value) { m_floats[name] = value; }
-
-		public float GetFloat(string name)
-		{
-			float f;
-			return m_floats.TryGetValue(name, out f) ? f : 0f;
-		}
-
-		public void SetInt(string name, int value) { SetFloat(name, value); }
-
-		public int GetInt(string name) { return (int)GetFloat(name); }
 
 		public void SetTexture(string name, Texture value) { m_textures[name] = value; }
 
@@ -311,13 +287,6 @@ namespace UnityEngine
 
 		public void MarkDynamic() { }
 
-		public void Clear()
-		{
-			m_vertices = new Vector3[0];
-			m_triangles = new int[0];
-			uv = new Vector2[0];
-		}
-
 		internal void RecalculateBounds()
 		{
 			if (m_vertices.Length == 0)
@@ -361,16 +330,9 @@ namespace UnityEngine
 	/// <summary>Renderers hold materials and bounds; nothing is drawn.</summary>
 	public class Renderer : Component
 	{
-		bool m_enabled = true;
 		Material[] m_sharedMaterials = new Material[0];
 		[NonSerialized]
 		bool m_instanced;
-
-		public bool enabled
-		{
-			get { return m_enabled; }
-			set { m_enabled = value; }
-		}
 
 		public virtual Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
 

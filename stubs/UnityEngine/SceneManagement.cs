@@ -9,7 +9,6 @@ namespace UnityEngine.SceneManagement
 	public enum LoadSceneMode
 	{
 		Single,
-		Additive,
 	}
 
 	public struct Scene : IEquatable<Scene>
@@ -19,10 +18,6 @@ namespace UnityEngine.SceneManagement
 		internal Scene(int handle) { m_handle = handle; }
 
 		public string name { get { var d = SceneManager.Data(m_handle); return d != null ? d.name : null; } }
-
-		public static bool operator ==(Scene lhs, Scene rhs) { return lhs.m_handle == rhs.m_handle; }
-
-		public static bool operator !=(Scene lhs, Scene rhs) { return lhs.m_handle != rhs.m_handle; }
 
 		public bool Equals(Scene other) { return m_handle == other.m_handle; }
 
@@ -57,9 +52,6 @@ namespace UnityEngine.SceneManagement
 		/// <summary>Stand-in API: builds the objects of the scene being loaded (argument: scene name).</summary>
 		public static Action<string> sceneBuilder;
 
-		/// <summary>Stand-in API: scene names by build index (the build settings); used by LoadScene(int).</summary>
-		public static readonly List<string> buildScenes = new List<string>();
-
 		/// <summary>Stand-in API: name of the scene the player starts in.</summary>
 		public static string initialSceneName = "Untitled";
 
@@ -92,48 +84,11 @@ namespace UnityEngine.SceneManagement
 			return null;
 		}
 
-		internal static Scene SceneOf(GameObject go)
-		{
-			if (go.m_isAsset)
-				return new Scene(0);
-			var root = go.transform.root.gameObject;
-			if (root.m_ddol)
-				return new Scene(DontDestroyOnLoadHandle);
-			return new Scene(root.m_sceneHandle);
-		}
-
 		public static Scene GetActiveScene() { return new Scene(Active.handle); }
 
 		public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }
 
-		public static void LoadScene(int sceneBuildIndex) { LoadScene(sceneBuildIndex, LoadSceneMode.Single); }
-
-		public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) { LoadScene(NameOf(sceneBuildIndex), mode); }
-
 		public static void LoadScene(string sceneName, LoadSceneMode mode) { Request(sceneName, mode); }
-
-		public static AsyncOperation LoadSceneAsync(string sceneName) { return LoadSceneAsync(sceneName, LoadSceneMode.Single); }
-
-		public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) { return LoadSceneAsync(NameOf(sceneBuildIndex), LoadSceneMode.Single); }
-
-		public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) { return LoadSceneAsync(NameOf(sceneBuildIndex), mode); }
-
-		/// <summary>The load runs at the next point of the player loop (never inside this call).</summary>
-		public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
-		{
-			var op = new AsyncOperation();
-			var data = NewScene(sceneName);
-			s_operations[data] = op;
-			s_pending.Add(new KeyValuePair<SceneData, LoadSceneMode>(data, mode));
-			return op;
-		}
-
-		static string NameOf(int buildIndex)
-		{
-			if (buildIndex >= 0 && buildIndex < buildScenes.Count)
-				return buildScenes[buildIndex];
-			return "Scene" + buildIndex;
-		}
 
 		static SceneData NewScene(string name)
 		{

@@ -81,9 +81,8 @@ namespace UnityEngine.UI
 		public enum Type
 		{
 			Simple,
-			Sliced,
-			Tiled,
-			Filled,
+			Tiled = 2,
+			Filled = 3,
 		}
 
 		float m_fillAmount = 1f;
@@ -406,17 +405,6 @@ namespace UnityEngine.UI
 			get { return m_Text; }
 			set { m_Text = value ?? ""; }
 		}
-
-		/// <summary>Stand-in API: types characters as a user would; onValidateInput filters each one ('\0' drops it).</summary>
-		public void SimulateTyping(string typed)
-		{
-			foreach (var ch in typed ?? "")
-			{
-				var c = onValidateInput != null ? onValidateInput(m_Text, m_Text.Length, ch) : ch;
-				if (c != '\0')
-					m_Text += c;
-			}
-		}
 	}
 
 	public class Dropdown : Selectable
@@ -424,8 +412,6 @@ namespace UnityEngine.UI
 		[Serializable]
 		public class OptionData
 		{
-			public OptionData() { }
-
 			public OptionData(string text, Sprite image)
 			{
 				this.text = text;
@@ -457,8 +443,7 @@ namespace UnityEngine.UI
 		public enum FitMode
 		{
 			Unconstrained,
-			MinSize,
-			PreferredSize,
+			PreferredSize = 2,
 		}
 
 		public FitMode horizontalFit { get; set; }

@@ -93,11 +93,8 @@ namespace ES
 
             int bits = Utility.CalcUsedBits(t1.count);
             int deleted = (int)packer.UnpackUInt32(bits);
-            var deletedIds = new ulong[deleted];
             for (int i = 0; i < deleted; i++)
-                deletedIds[i] = t1.ids[packer.UnpackUInt32(bits)];
-            foreach (var id in deletedIds)
-                t2.Delete(id);
+                t2.Delete(t1.ids[packer.UnpackUInt32(bits)]);
 
             int added = (int)packer.UnpackUInt32();
             for (int i = 0; i < added; i++)

@@ -8,20 +8,11 @@ namespace BEPUphysics.CollisionShapes {
 	public struct CompoundShapeEntry {
 		public RigidTransform LocalTransform;
 		public EntityShape Shape;
-
-		public CompoundShapeEntry(EntityShape shape, RigidTransform localTransform) {
-			Shape = shape;
-			LocalTransform = localTransform;
-		}
 	}
 
 	/// <summary>Unlike BEPU, the children are not re-centred on their centre of mass.</summary>
 	public class CompoundShape : EntityShape {
 		readonly List<CompoundShapeEntry> shapes;
-
-		public CompoundShape(IList<CompoundShapeEntry> shapes) {
-			this.shapes = new List<CompoundShapeEntry>(shapes);
-		}
 
 		public ReadOnlyList<CompoundShapeEntry> Shapes { get { return new ReadOnlyList<CompoundShapeEntry>(shapes); } }
 

@@ -11,10 +11,6 @@ namespace BEPUutilities.DataStructures {
 			this.list = list;
 		}
 
-		public int Count { get { return list == null ? 0 : list.Count; } }
-
-		public T this[int index] { get { return list[index]; } }
-
 		public IEnumerator<T> GetEnumerator() {
 			return list == null ? ((IEnumerable<T>)System.Array.Empty<T>()).GetEnumerator() : list.GetEnumerator();
 		}

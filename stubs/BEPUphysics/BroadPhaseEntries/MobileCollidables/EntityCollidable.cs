@@ -54,14 +54,10 @@ namespace BEPUphysics.BroadPhaseEntries.MobileCollidables {
 	public class ConvexCollidable : EntityCollidable {
 		public ConvexCollidable(ConvexShape shape) : base(shape) {
 		}
-
-		public new ConvexShape Shape { get { return (ConvexShape)shape; } }
 	}
 
 	public class ConvexCollidable<T> : ConvexCollidable where T : ConvexShape {
 		public ConvexCollidable(T shape) : base(shape) {
 		}
-
-		public new T Shape { get { return (T)shape; } }
 	}
 }

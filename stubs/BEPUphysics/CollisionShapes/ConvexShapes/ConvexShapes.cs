@@ -205,11 +205,6 @@ namespace BEPUphysics.CollisionShapes.ConvexShapes {
 		public float Height { get; set; }
 		public float Radius { get; set; }
 
-		public CylinderShape(float height, float radius) {
-			Height = height;
-			Radius = radius;
-		}
-
 		internal override bool Contains(Vector3 p) {
 			return Math.Abs(p.Y) <= Height * 0.5f && p.X * p.X + p.Z * p.Z <= Radius * Radius;
 		}
