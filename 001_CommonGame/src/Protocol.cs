@@ -155,7 +155,7 @@ namespace Common.Game {
 			public abstract class Message : Protocol.Message {
 				public int ackVersion;
 				public int tablesVersion;
-				[Size(8)] public int fragment, totalFragments;
+				public byte fragment, totalFragments;
 				[Size(24)] public uint packetsSent;
 				[Size(24)] public uint packetsReceived;
 			}

@@ -1292,11 +1292,11 @@ namespace Common.Game.Physics
 
         public struct PhysicsBody : IComponent
         {
-            [DontPack] public TBody body;
+            public TBody body;
         }
         public struct PhysicsCharacterController : IComponent
         {
-            [DontPack] public PhyCharacterController ctrl;
+            public PhyCharacterController ctrl;
         }
     }
 #endif

@@ -158,6 +158,7 @@ namespace Common
         toText = v => (bool)v ? "true" : "false",
         fromText = (v, t) => v == "1" || bool.Parse(v)
       };
+      map[typeof(byte)] = Integer(8, "PackByte", "UnpackByte");
       map[typeof(int)] = Integer(32, "PackSInt32", "UnpackSInt32");
       map[typeof(uint)] = Integer(32, "PackUInt32", "UnpackUInt32");
       map[typeof(long)] = Integer(64, "PackSInt64", "UnpackSInt64");
