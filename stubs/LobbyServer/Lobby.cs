@@ -45,7 +45,7 @@ namespace LobbyServer
         void Send<T>(T message) where T : Message;
     }
 
-    class Lobby
+    partial class Lobby
     {
         class Guest
         {
@@ -118,10 +118,8 @@ namespace LobbyServer
                     case C2L.GetMaps m:
                         reply.Send(new MapsResult { messageId = m.messageId, result = L2C.TransactionResult.Result.Success, mapTables = maps });
                         return $"GetMapsResult Success ({maps.map.count} maps)";
-                    case C2L.CurrentMatchInfoRequest m:
-                        // no battles here, so never in a match
-                        reply.Send(new L2C.CurrentMatchInfoResult { messageId = m.messageId, matchId = 0 });
-                        return "CurrentMatchInfoResult matchId 0";
+                    case C2L.CurrentMatchInfoRequest m: return CurrentMatchInfo(session, m, reply);
+                    case C2L.ToBattle m: return ToBattle(session, m, reply);
                     case C2L.CheckAccountLink m:
                         // guests only: no Google or VK account is ever linked
                         reply.Send(new L2C.CheckAccountLink { messageId = m.messageId, accounts = L2C.CheckAccountLink.AccountType.None });

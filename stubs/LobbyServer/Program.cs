@@ -5,9 +5,12 @@
 //
 //   dotnet run --project stubs/LobbyServer -- [--address 127.0.0.1] [--port 4000] [--seed DIR]
 //       [--state DIR] [--seconds N] [--game-server ADDR:PORT]... [--no-stdin]
+//       [--game-server-address 127.0.0.1] [--game-server-port 5055] [--scenes DIR] [--match-seconds N]
 //
-// It prints one line per request with its answer, and stops on Ctrl+C, SIGTERM, end of standard
-// input (unless --no-stdin) or after --seconds N.
+// It starts the game server stand-in (stubs/GameServer) in this process, on UDP
+// --game-server-address:--game-server-port, with the maps of --scenes; ToBattle puts players into
+// its matches. It prints one line per request with its answer, and stops on Ctrl+C, SIGTERM, end of
+// standard input (unless --no-stdin) or after --seconds N.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,7 +34,9 @@ namespace LobbyServer
         {
             string address = "127.0.0.1", seed = Path.Combine(AppContext.BaseDirectory, "seed");
             string state = Path.Combine(Path.GetTempPath(), "lobby-stand-in-state");
-            int port = 4000, seconds = 0;
+            string gameServerAddress = "127.0.0.1", scenes = Path.Combine(AppContext.BaseDirectory, "scenes");
+            int port = 4000, seconds = 0, gameServerPort = 5055;
+            float matchSeconds = 0;
             bool readStdin = true;
             var gameServers = new List<ulong>();
             try
@@ -47,6 +52,10 @@ namespace LobbyServer
                         case "--seconds": seconds = int.Parse(args[++i]); break;
                         case "--game-server": gameServers.Add(GameServer(args[++i])); break;
                         case "--no-stdin": readStdin = false; break;
+                        case "--game-server-address": gameServerAddress = args[++i]; break;
+                        case "--game-server-port": gameServerPort = int.Parse(args[++i]); break;
+                        case "--scenes": scenes = args[++i]; break;
+                        case "--match-seconds": matchSeconds = float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture); break;
                         default: throw new ArgumentException("unknown argument " + args[i]);
                     }
                 }
@@ -54,20 +63,24 @@ namespace LobbyServer
             catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)
             {
                 Console.Error.WriteLine("lobby stand-in: " + e.Message);
-                Console.Error.WriteLine("usage: LobbyServer [--address A] [--port P] [--seed DIR] [--state DIR] [--seconds N] [--game-server ADDR:PORT]... [--no-stdin]");
+                Console.Error.WriteLine("usage: LobbyServer [--address A] [--port P] [--seed DIR] [--state DIR] [--seconds N] [--game-server ADDR:PORT]... [--no-stdin] [--game-server-address A] [--game-server-port P] [--scenes DIR] [--match-seconds N]");
                 return 2;
             }
 
             // TableSet constructors need the emitted reset/copy actions; the message packers are
-            // emitted by C2L/L2C.Init, and the stand-in's own result types need theirs too.
-            ILUtilities.Initer.Init();
+            // emitted by C2L/L2C.Init, and the stand-in's own result types need theirs too. The game
+            // server's part (001) first, so that its table sets get theirs.
+            global::GameServer.Server.Init();
             C2L.Init();
             L2C.Init();
             ComponentPacker<ItemsResult>.Init();
             ComponentPacker<CardsResult>.Init();
             ComponentPacker<MapsResult>.Init();
 
-            var lobby = new Lobby(seed, state, gameServers.ToArray());
+            var gameServer = new global::GameServer.Server(gameServerAddress, gameServerPort, scenes, matchSeconds, Log);
+            gameServers.Insert(0, GameServer($"{gameServerAddress}:{gameServerPort}"));
+            var lobby = new Lobby(seed, state, gameServers.ToArray()) { GameServer = gameServer };
+            gameServer.Start();
             var listener = new TcpListener(IPAddress.Parse(address), port);
             listener.Start();
             Log($"lobby stand-in listening on {address}:{port}; seed {seed}; state {state}; {lobby.Describe()}");
@@ -84,6 +97,7 @@ namespace LobbyServer
                 stop.Wait();
 
             listener.Stop();
+            gameServer.Stop();
             lock (clients)
                 foreach (var c in clients)
                     c.Close();

@@ -111,57 +111,14 @@ namespace Tests.CommonGame
 				phy.rigidBody.Add(5000000005, new RigidBody { shape = 5000000004, mass = 1 });
 				phy.label.Add(5000000005, new Label { text = "grenade" });
 
-				var cards = gamestate.cards;
-				cards.baseCharacterSheetParams.Add(100, new CharacterSheetParams
-				{
-					health = 100, endurance = 100, enduranceRegen = 10, enduranceRequiredToRun = 10,
-					speedLimitForward = 5, speedLimitSide = 4, speedLimitBackward = 3, speedLimitForwardAim = 2, speedLimitSideAim = 2, speedLimitBackwardAim = 2, maxAirSpeed = 1,
-					avatarHeight = 1.5f, avatarHeightChangeSpeed = 10, enableToShootChangeSpeed = 10, jumpCDRegainSpeed = 1, aimingSpeed = 4,
-					weaponFireRate = 600, weaponAmmoInClip = 30, weaponAmmoInInventory = 90, weaponMinDistance = 10, weaponMaxDistance = 100,
-					weaponDamageOnMinDistance = 40, weaponDamageOnMaxDistance = 20, weaponDamageBody = 1, weaponDamageHead = 2, weaponArmourPenetration = 1,
-					weaponShowDuration = 0.5f, weaponHideDuration = 0.5f, weaponReloadDuration = 1, weaponReloadFullDuration = 1, weaponReloadActualPercent = 0.5f,
-					bulletsPerShot = 1, regenerationCooldown = 5, regenerationTickTime = 1,
-					grenadeCount = 2, grenadeMinDamage = 10, grenadeMaxDamage = 80, grenadeMinDamageDistance = 1, grenadeMaxDamageDistance = 5,
-				});
-				ulong card = 200;
-				foreach (var state in new[] { CharacterState.Body.Stand, CharacterState.Body.Crouch })
-				{
-					cards.card.Add(++card, new Card { name = "body " + state });
-					cards.cardBodyState.Add(card, new CardBodyState { state = state });
-				}
-				foreach (var state in new[] { CharacterState.Move.Idle, CharacterState.Move.Walk, CharacterState.Move.Run })
-				{
-					cards.card.Add(++card, new Card { name = "move " + state });
-					cards.cardMoveState.Add(card, new CardMoveState { state = state });
-				}
-				foreach (var state in new[] { CharacterState.Aim.Hip, CharacterState.Aim.Aim })
-				{
-					cards.card.Add(++card, new Card { name = "aim " + state });
-					cards.cardAimState.Add(card, new CardAimState { state = state });
-				}
-				foreach (var name in new[] { "weapon_brandnew", "weapon_worn", "weapon_broken" })
-					cards.card.Add(++card, new Card { name = name });
-
-				gamestate.items.item.Add(10, new Item { name = "rifle", slotMask = EquipmentSlot.PrimaryWeapon });
-				cards.card.Add(10, new Card { name = "rifle" });
-				gamestate.items.item.Add(11, new Item { name = "grenade", slotMask = EquipmentSlot.Consumable0 });
-				gamestate.items.grenade.Add(11, new Common.Grenade { activationTime = 2 });
-
+				Catalog(gamestate.items, gamestate.cards);
 				gamestate.ProduceCardsActions();
 			}
 
 			// a client of the team with a user whose loadout holds the rifle and the grenade
 			public ulong AddClient(ulong client, ulong team)
 			{
-				ulong user = client + 1000, loadout = client + 2000, rifle = client + 3000, grenade = client + 4000;
-				var profiles = gamestate.profiles;
-				profiles.account.Add(user, new Account { login = "user" + user });
-				profiles.loadout.Add(loadout, new Loadout { account = user });
-				profiles.possession.Add(rifle, new Possession { account = user, item = 10, amount = 1 });
-				profiles.possessionUpgrade.Add(rifle, new PossessionUpgrade { level = 1 });
-				profiles.equipped.Add(client + 5000, new Equipped { loadout = loadout, possession = rifle, slot = EquipmentSlot.PrimaryWeapon });
-				profiles.possession.Add(grenade, new Possession { account = user, item = 11, amount = 1 });
-				profiles.equipped.Add(client + 6000, new Equipped { loadout = loadout, possession = grenade, slot = EquipmentSlot.Consumable0 });
+				ulong user = Profile(gamestate.profiles, client);
 				gamestate.tables.client.Add(client, new Client { user = user, team = team, mask = 1 << (int)client });
 				foreach (var score in new[] { gamestate.matchState.liveScore, gamestate.matchState.totalScore, gamestate.matchState.bestScore })
 					score.Add(client);
@@ -225,6 +182,60 @@ namespace Tests.CommonGame
 			{
 				return gamestate.tables.health.GetCopy(avatar);
 			}
+		}
+
+		// the catalog the spawn path reads: a base character sheet, the state and weapon-state cards,
+		// a rifle (itself a card, so it gets a mega card) and a grenade
+		internal static void Catalog(ItemTables items, CardTables cards)
+		{
+			cards.baseCharacterSheetParams.Add(100, new CharacterSheetParams
+			{
+				health = 100, endurance = 100, enduranceRegen = 10, enduranceRequiredToRun = 10,
+				speedLimitForward = 5, speedLimitSide = 4, speedLimitBackward = 3, speedLimitForwardAim = 2, speedLimitSideAim = 2, speedLimitBackwardAim = 2, maxAirSpeed = 1,
+				avatarHeight = 1.5f, avatarHeightChangeSpeed = 10, enableToShootChangeSpeed = 10, jumpCDRegainSpeed = 1, aimingSpeed = 4,
+				weaponFireRate = 600, weaponAmmoInClip = 30, weaponAmmoInInventory = 90, weaponMinDistance = 10, weaponMaxDistance = 100,
+				weaponDamageOnMinDistance = 40, weaponDamageOnMaxDistance = 20, weaponDamageBody = 1, weaponDamageHead = 2, weaponArmourPenetration = 1,
+				weaponShowDuration = 0.5f, weaponHideDuration = 0.5f, weaponReloadDuration = 1, weaponReloadFullDuration = 1, weaponReloadActualPercent = 0.5f,
+				bulletsPerShot = 1, regenerationCooldown = 5, regenerationTickTime = 1,
+				grenadeCount = 2, grenadeMinDamage = 10, grenadeMaxDamage = 80, grenadeMinDamageDistance = 1, grenadeMaxDamageDistance = 5,
+			});
+			ulong card = 200;
+			foreach (var state in new[] { CharacterState.Body.Stand, CharacterState.Body.Crouch })
+			{
+				cards.card.Add(++card, new Card { name = "body " + state });
+				cards.cardBodyState.Add(card, new CardBodyState { state = state });
+			}
+			foreach (var state in new[] { CharacterState.Move.Idle, CharacterState.Move.Walk, CharacterState.Move.Run })
+			{
+				cards.card.Add(++card, new Card { name = "move " + state });
+				cards.cardMoveState.Add(card, new CardMoveState { state = state });
+			}
+			foreach (var state in new[] { CharacterState.Aim.Hip, CharacterState.Aim.Aim })
+			{
+				cards.card.Add(++card, new Card { name = "aim " + state });
+				cards.cardAimState.Add(card, new CardAimState { state = state });
+			}
+			foreach (var name in new[] { "weapon_brandnew", "weapon_worn", "weapon_broken" })
+				cards.card.Add(++card, new Card { name = name });
+
+			items.item.Add(10, new Item { name = "rifle", slotMask = EquipmentSlot.PrimaryWeapon });
+			cards.card.Add(10, new Card { name = "rifle" });
+			items.item.Add(11, new Item { name = "grenade", slotMask = EquipmentSlot.Consumable0 });
+			items.grenade.Add(11, new Common.Grenade { activationTime = 2 });
+		}
+
+		// the rows of user client + 1000, whose loadout holds the rifle and the grenade
+		internal static ulong Profile(UserTables profiles, ulong client)
+		{
+			ulong user = client + 1000, loadout = client + 2000, rifle = client + 3000, grenade = client + 4000;
+			profiles.account.Add(user, new Account { login = "user" + user, avatarUrl = "" });
+			profiles.loadout.Add(loadout, new Loadout { account = user, name = "default" });
+			profiles.possession.Add(rifle, new Possession { account = user, item = 10, amount = 1 });
+			profiles.possessionUpgrade.Add(rifle, new PossessionUpgrade { level = 1 });
+			profiles.equipped.Add(client + 5000, new Equipped { loadout = loadout, possession = rifle, slot = EquipmentSlot.PrimaryWeapon });
+			profiles.possession.Add(grenade, new Possession { account = user, item = 11, amount = 1 });
+			profiles.equipped.Add(client + 6000, new Equipped { loadout = loadout, possession = grenade, slot = EquipmentSlot.Consumable0 });
+			return user;
 		}
 
 		[Fact]

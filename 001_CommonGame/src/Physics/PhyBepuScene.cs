@@ -352,16 +352,21 @@ namespace Common.Game.Physics
             processRaycastQuery = MakeProcessorRaycastQuery(queryExecutor);
         }
 
+        /// <summary>
+        /// The state tables of an earlier tick, for a shot observed at that tick; the scene keeps no
+        /// history, the match that runs it hands its own (null: only shots observed at the current
+        /// tick are tested).
+        /// </summary>
+        public Func<int, GameStateTables> stateHistory = tick => null;
+
         [ProcessorMaker(ProcessorName.ShotRaycasts)]
         public Action<GameState> MakeProcessorShotRaycasts(QueryExecutor queryExecutor)
         {
-            // No history of earlier ticks is kept here, so only shots observed at the current tick
-            // are tested.
             var debug = new DebugTables();
             return gamestate =>
             {
                 debug.Clear();
-                processRaycastQuery(gamestate, gamestate.phyDescTables, debug, tick => null);
+                processRaycastQuery(gamestate, gamestate.phyDescTables, debug, stateHistory);
             };
         }
 

@@ -92,6 +92,16 @@ namespace GameServer.NPC{
 
   public static class ZombieSpawn {
     /// <summary>
+    /// The server's NPC step: the spawn logic queues a zombie, the spawn makes it.
+    /// </summary>
+    [ProcessorMaker(ProcessorName.UpdateNPC)]
+    public static Action<GameState> MakeProcessorUpdateNPC(QueryExecutor queryExecutor){
+      var spawnLogic = MakeProcessorSpawnLogic(queryExecutor);
+      var spawnZombie = MakeProcessorSpawnZombie(queryExecutor);
+      return gamestate => { spawnLogic(gamestate); spawnZombie(gamestate); };
+    }
+
+    /// <summary>
     /// Decides each frame whether to queue one new zombie. It queues at most one per call, and only
     /// after the commander's timeout and below maxZombieAmount.
     /// </summary>

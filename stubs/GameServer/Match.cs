@@ -1,0 +1,480 @@
+// Stand-in for the game's server, written for this repository: one match. Its rules are the
+// project's own: a GameState (001_CommonGame) with the ProcessorFlags.Server processors, the
+// physics processors of its PhyBepuScene, GameModeTDM and the NPC code of GameServer.NPC, built as
+// tests/CommonGame/GameStateTests.cs builds a server match. This file only feeds it the clients'
+// commands and sends each client what GameMatchBase receives.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using BEPUutilities;
+using Common;
+using Common.Debug;
+using Common.Game;
+using Common.Game.Input;
+using Common.Game.Physics;
+using ES;
+using static Common.Game.Protocol;
+
+namespace GameServer
+{
+	/// <summary>
+	/// A player the lobby put into a match: its session, the client row it gets on Hello, the
+	/// versions it has acknowledged, and its commands by tick.
+	/// </summary>
+	public class Player
+	{
+		public readonly ulong userId, sessionKey;
+		public readonly Match match;
+		public ulong clientId;
+		internal IPEndPoint endPoint;
+		internal int ackProfiles = -1, ackPhysics = -1, ackItems = -1, ackCards = -1, ackMatchState = -1, ackAchievements = -1;
+		internal int lastStateTime = -1, lastCommandTime, lateCommands;
+		internal uint packetsSent, packetsReceived, lerpTime;
+		internal bool resultAcknowledged;
+		internal Buttons prevButtons;
+		readonly Commands.Command[] commands = new Commands.Command[64], received = new Commands.Command[64];
+		Commands.Command last;
+		bool hasCommand;
+
+		internal Player(Match match, ulong userId, ulong sessionKey)
+		{
+			this.match = match;
+			this.userId = userId;
+			this.sessionKey = sessionKey;
+		}
+
+		/// <summary>
+		/// Keeps the commands of a C2GS.Command by their tick; those for ticks already run are
+		/// counted late.
+		/// </summary>
+		internal void Receive(C2GS.Command msg, BitPacker packer, int now)
+		{
+			Commands.Unpack(received, (int)msg.length, msg.localTime, packer);
+			for (int i = 0; i < msg.length; i++)
+			{
+				var c = received[i];
+				if (c.time == 0 || commands[c.time & 63].time == c.time)
+					continue;
+				if (c.time <= now)
+				{
+					lateCommands++;
+					continue;
+				}
+				c.client = clientId;
+				commands[c.time & 63] = c;
+			}
+			// the client's input has come up to its tick, with or without commands in it (it has
+			// none while it has no avatar)
+			lastCommandTime = Math.Max(lastCommandTime, msg.localTime);
+			lastStateTime = Math.Max(lastStateTime, msg.lastStateTime);
+			lerpTime = msg.lerpTime;
+		}
+
+		/// <summary>
+		/// The command for the tick: the one received for it, else the last one again (a held
+		/// button or stick stays held), none before the first.
+		/// </summary>
+		internal bool Command(int time, out Commands.Command command)
+		{
+			if (commands[time & 63].time == time)
+			{
+				last = commands[time & 63];
+				hasCommand = true;
+			}
+			command = last;
+			command.observeTime = time - (last.time - last.observeTime);
+			command.time = time;
+			command.client = clientId;
+			return hasCommand;
+		}
+	}
+
+	public class Match
+	{
+		const int ResultTicks = 10 * GameState.HZ;
+
+		public readonly ulong id;
+		public readonly MapData map;
+		public readonly List<Player> players = new List<Player>();
+		public readonly GameState gamestate;
+		readonly Server server;
+		readonly Monitor monitor = new Monitor();
+		readonly QueryExecutor queryExecutor = new QueryExecutor(null);
+		readonly PhyBoss phyBoss;
+		readonly PhyBepuScene phyScene;
+		readonly Processors<GameState> processors;
+		readonly GameModeTDM gameMode;
+		readonly TablePacker tablePacker = new TablePacker();
+		readonly Compressor.RLE0 compressor = new Compressor.RLE0();
+		readonly byte[] raw = new byte[1 << 20], compressed = new byte[1 << 20], datagram = new byte[maxPacketSize];
+		readonly Stream<UserTables> profiles;
+		readonly Stream<PhyDescTables> physics;
+		readonly Stream<ItemTables> items;
+		readonly Stream<CardTables> cards;
+		readonly Stream<MatchStateTables> matchState;
+		readonly Stream<AchievementTables> achievements;
+		readonly HistoryTableSet<GameStateTables> states;
+		readonly Dictionary<ulong, int> health = new Dictionary<ulong, int>();
+		MatchMode mode;
+		int ticks, resultTime;
+
+		/// <summary>
+		/// Ended: its result has been sent; the server drops it.
+		/// </summary>
+		public bool Over { get; private set; }
+		public bool Finished { get { return resultTime != 0; } }
+
+		internal Match(Server server, ulong id, MapData map, ItemTables items, CardTables cards, float matchSeconds)
+		{
+			this.server = server;
+			this.id = id;
+			this.map = map;
+			monitor.Init(new Logger());
+			phyBoss = new PhyBoss(monitor);
+			phyBoss.SetBackend(boss => new PhyBepuBackend(boss));
+			phyScene = phyBoss.backend.CreateScene(map.scene);
+			phyScene.GeneratePhysicsProcessors(queryExecutor);
+			processors = new Processors<GameState>(new Type[] { typeof(GameState), typeof(global::GameServer.NPC.ZombieSpawn) }, new object[] { this, phyScene }, queryExecutor, ProcessorFlags.Server);
+			var matchItems = new ItemTables();
+			matchItems.Copy(items);
+			var matchCards = new CardTables();
+			matchCards.Copy(cards);
+			gamestate = new GameState(monitor, new TableComparer(), phyBoss.tables, new UserTables(), matchItems, matchCards, new MatchStateTables(), new InputActionTables(), new NavAgentTables(), new AchievementTables(), new AchievementTables());
+			gameMode = new GameModeTDM(gamestate, queryExecutor, Restart);
+			gamestate.MakeProcessorProduceCardsActions(queryExecutor);
+
+			// the map's rows: spawn zones and points, its match settings, its physics descriptions
+			gameMode.InitMatchState(gamestate.matchState);
+			gamestate.tables.Merge(map.state);
+			gamestate.matchState.Merge(map.matchState);
+			gamestate.phyDescTables.Merge(map.physics);
+			if (matchSeconds > 0)
+			{
+				var settings = gamestate.matchState.matchSettings.GetCopy(1);
+				settings.matchDuration = matchSeconds;
+				gamestate.matchState.matchSettings.AddReplace(1, settings);
+			}
+			gamestate.ProduceCardsActions();
+
+			tablePacker.columnPatcher.items = gamestate.items;
+			tablePacker.columnPatcher.cards = gamestate.cards;
+			tablePacker.columnPatcher.users = gamestate.profiles;
+			var log = monitor.Log;
+			profiles = new Stream<UserTables>(gamestate.profiles, 16, log, tablePacker);
+			physics = new Stream<PhyDescTables>(gamestate.phyDescTables, 8, log, tablePacker);
+			this.items = new Stream<ItemTables>(gamestate.items, 8, log, tablePacker);
+			this.cards = new Stream<CardTables>(gamestate.cards, 8, log, tablePacker);
+			matchState = new Stream<MatchStateTables>(gamestate.matchState, 32, log, tablePacker);
+			achievements = new Stream<AchievementTables>(gamestate.pendingAchievements, 16, log, tablePacker);
+			states = new HistoryTableSet<GameStateTables>(64, log, tablePacker);
+			// shots are tested against the state their shooter saw
+			phyScene.stateHistory = states.Get;
+		}
+
+		[ProcessorMaker(ProcessorName.ProduceInputActions)]
+		public Action<GameState> MakeProduceInputActions(QueryExecutor queryExecutor)
+		{
+			var produceInput = GameState.MakeProducerInputActions(queryExecutor);
+			var clearInput = GameState.MakeProcessorClearActions(queryExecutor);
+			var respawn = GameState.MakeProcessorRespawnCommands(queryExecutor);
+			return gs =>
+			{
+				clearInput(gs);
+				foreach (var player in players)
+				{
+					if (player.clientId == 0 || !player.Command(gs.Time, out var command))
+						continue;
+					produceInput(gs, command, player.prevButtons);
+					respawn(gs, command);
+					player.prevButtons = command.buttons;
+				}
+			};
+		}
+
+		internal Player Add(ulong userId, ulong sessionKey, UserTables rows)
+		{
+			var player = new Player(this, userId, sessionKey);
+			players.Add(player);
+			gamestate.profiles.Merge(rows);
+			return player;
+		}
+
+		/// <summary>
+		/// The first Hello of a player makes its Client row, in the team with fewer players, as
+		/// the client finds itself by its user.
+		/// </summary>
+		internal void Hello(Player player, C2GS.Hello hello)
+		{
+			if (player.clientId != 0)
+				return;
+			if (hello.version != Protocol.Version)
+			{
+				server.Log($"match {id}: Hello from user {player.userId} with protocol version {hello.version}, this server has {Protocol.Version}: ignored");
+				return;
+			}
+			ulong clientId = 1;
+			while (gamestate.tables.client.Exists(clientId))
+				clientId++;
+			ulong team = players.Count(p => p.clientId != 0 && gamestate.tables.client.GetCopy(p.clientId).team == 1) <= players.Count(p => p.clientId != 0 && gamestate.tables.client.GetCopy(p.clientId).team == 2) ? 1ul : 2ul;
+			player.clientId = clientId;
+			gamestate.tables.client.Add(clientId, new Client { user = player.userId, team = team, mask = 1 << (int)clientId });
+			foreach (var score in new[] { gamestate.matchState.liveScore, gamestate.matchState.totalScore, gamestate.matchState.bestScore })
+				score.AddReplace(clientId);
+			gamestate.matchState.clientMetaData.AddReplace(clientId);
+			gameMode.AddClient(gamestate.matchState, clientId);
+			server.Log($"match {id} ({map.name}): Hello from user {player.userId} at {player.endPoint} (protocol {hello.version}) -> client {clientId}, team {team}; may respawn at tick {gamestate.tables.allowRespawn.GetCopy(clientId).afterTime}, respawned at {gamestate.tables.allowRespawn.GetCopy(clientId).autoRespawnTime} (now {gamestate.Time})");
+		}
+
+		internal void Acknowledge(Player player, C2GS.Acknowledge ack)
+		{
+			bool synced = Synced(player);
+			player.lastStateTime = Math.Max(player.lastStateTime, ack.lastStateTime);
+			player.ackProfiles = ack.profileVersion;
+			player.ackPhysics = ack.physicsVersion;
+			player.ackItems = ack.itemsVersion;
+			player.ackCards = ack.cardsVersion;
+			player.ackMatchState = ack.matchResultVersion;
+			player.ackAchievements = ack.achievementVersion;
+			if (Finished)
+				player.resultAcknowledged = true;
+			if (!synced && Synced(player))
+				server.Log($"match {id}: client {player.clientId} holds profiles {ack.profileVersion}, physics {ack.physicsVersion}, items {ack.itemsVersion}, cards {ack.cardsVersion}, match state {ack.matchResultVersion}; full states follow");
+		}
+
+		internal void Command(Player player, C2GS.Command command, BitPacker packer)
+		{
+			player.Receive(command, packer, gamestate.Time);
+			if (player.clientId != 0)
+				gamestate.tables.connectionRating.AddReplace(player.clientId, new ConnectionRating { rating = Math.Clamp(gamestate.Time - command.lastStateTime, 0, 255), lerpTime = player.lerpTime });
+		}
+
+		// the client has the physics, items and cards of the match, and some profiles and match
+		// state: the full states can follow. (Its acknowledged profiles are those of the state it
+		// shows, so a newer version it has received is acknowledged only when a state refers to
+		// it: the states refer to the newest, which the client holds once its Profiles came.)
+		bool Synced(Player player)
+		{
+			return player.ackProfiles > 1 && player.ackPhysics == physics.Version && player.ackItems == items.Version && player.ackCards == cards.Version && player.ackMatchState > 1;
+		}
+
+		/// <summary>
+		/// One tick at GameState.HZ: the match mode, the processors (not while frozen), then what
+		/// each client lacks.
+		/// </summary>
+		internal void Tick()
+		{
+			ticks++;
+			if (Finished)
+			{
+				SendResults();
+				return;
+			}
+			gamestate.StartTick();
+			monitor.time = gamestate.Time;
+			gameMode.UpdateMatch(gamestate.matchState);
+			if (!gameMode.IsFrozen(gamestate.matchState))
+				gamestate.RunProcessors(processors.actions, name => { }, () => { });
+			bool over = gameMode.isMatchOver(gamestate);
+			if (over)
+				gameMode.FinishGameplay(gamestate.matchState);
+			Observe();
+
+			int now = gamestate.Time;
+			profiles.Update(now, raw);
+			physics.Update(now, raw);
+			items.Update(now, raw);
+			cards.Update(now, raw);
+			matchState.Update(now, raw);
+			achievements.Update(now, raw);
+			gamestate.tables.Version = now;
+			states.PushRecordCopy(gamestate.tables);
+
+			if (over)
+			{
+				resultTime = ticks;
+				SendResults();
+				return;
+			}
+			foreach (var player in players.Where(p => p.clientId != 0 && p.endPoint != null))
+			{
+				// the client acknowledges the match state only with its other sets: a Profiles
+				// now and then brings an acknowledgement while a newer match state is unacknowledged
+				Send(player, profiles, player.ackProfiles, new GS2C.Profiles(), ticks % 15 == 0 && player.ackMatchState != matchState.Version);
+				Send(player, physics, player.ackPhysics, new GS2C.PhysicsDesc(), false);
+				Send(player, items, player.ackItems, new GS2C.Items(), false);
+				Send(player, cards, player.ackCards, new GS2C.Cards(), false);
+				Send(player, matchState, player.ackMatchState, new GS2C.MatchState(), false);
+				Send(player, achievements, player.ackAchievements, new GS2C.PendingAchievements(), false);
+				if (Synced(player))
+					SendFullState(player);
+			}
+		}
+
+		// the warmup's scores are dropped when the gameplay starts
+		void Restart()
+		{
+			var ms = gamestate.matchState;
+			foreach (var scores in new[] { ms.liveScore, ms.totalScore, ms.bestScore })
+				for (int i = 0; i < scores.count; i++)
+					scores.data[i] = default(ClientScore);
+			for (int i = 0; i < ms.teamScore.count; i++)
+				ms.teamScore.data[i] = default(TeamScore);
+		}
+
+		void Send<T>(Player player, Stream<T> stream, int acked, GS2C.Message msg, bool force) where T : TableSet<T>, new()
+		{
+			if (acked == stream.Version && !force)
+				return;
+			var packer = new BitPacker(raw);
+			msg.ackVersion = stream.PackDiff(acked, packer);
+			msg.tablesVersion = stream.Version;
+			SendFragments(player, msg, packer.Length);
+		}
+
+		// the state of this tick against the last one the client holds, or whole
+		void SendFullState(Player player)
+		{
+			int now = gamestate.Time;
+			int from = player.lastStateTime > 1 && states.Exists(player.lastStateTime) ? player.lastStateTime : -1;
+			var packer = new BitPacker(raw);
+			states.PackDiff(from, now, packer);
+			var msg = new GS2C.FullState
+			{
+				ackVersion = from,
+				tablesVersion = now,
+				gameTime = now,
+				lastAcceptedCommandTime = player.lastCommandTime,
+				lateCommandsCount = player.lateCommands,
+				profilesVersion = profiles.Version,
+			};
+			SendFragments(player, msg, packer.Length);
+		}
+
+		// the final match state and the possessions' health, until each client has acknowledged
+		void SendResults()
+		{
+			if (ticks - resultTime > ResultTicks || players.All(p => p.resultAcknowledged || p.endPoint == null))
+			{
+				Over = true;
+				return;
+			}
+			var packer = new BitPacker(raw);
+			TableSetPacker.PackFull(gamestate.matchState, packer);
+			TablePacker.PackFull(gamestate.profiles.possessionHealth, packer);
+			int length = packer.Length;
+			foreach (var player in players.Where(p => p.endPoint != null && !p.resultAcknowledged))
+				SendFragments(player, new GS2C.MatchResult { ackVersion = -1, tablesVersion = gamestate.Time }, length);
+		}
+
+		/// <summary>
+		/// The payload in raw, as FragmentCollector and GameMatchBase.Decompress read it: its
+		/// length in 16 bits and its RLE0 compression, cut into fragments of tableFragmentSize
+		/// bytes, the last one led by its own length in 16 bits.
+		/// </summary>
+		void SendFragments(Player player, GS2C.Message msg, int length)
+		{
+			var packer = new BitPacker(compressed);
+			packer.PackUInt32((uint)length, 16);
+			compressor.Compress(raw, length, packer);
+			int size = packer.Length;
+			int total = (size + tableFragmentSize - 1) / tableFragmentSize;
+			if (length > ushort.MaxValue || total > 50)
+			{
+				server.Log($"match {id}: {msg.Kind} of {length} bytes does not fit the client's fragments");
+				return;
+			}
+			for (int fragment = 0; fragment < total; fragment++)
+			{
+				msg.fragment = (byte)fragment;
+				msg.totalFragments = (byte)total;
+				msg.packetsSent = ++player.packetsSent;
+				msg.packetsReceived = player.packetsReceived;
+				var datagramPacker = new BitPacker(datagram);
+				datagramPacker.PackUInt64(player.sessionKey, 64);
+				msg.Pack(datagramPacker);
+				int part = Math.Min(tableFragmentSize, size - fragment * tableFragmentSize);
+				if (fragment == total - 1)
+					datagramPacker.PackUInt32((uint)part, 16);
+				datagramPacker.PackBlock(compressed, fragment * tableFragmentSize, part);
+				server.Send(datagram, datagramPacker.Length, player.endPoint);
+			}
+		}
+
+		// lines for what happens: the match mode, avatars spawning, taking damage and dying
+		void Observe()
+		{
+			var ms = gamestate.matchState.matchState.GetCopy(1);
+			if (ms.matchMode != mode)
+			{
+				mode = ms.matchMode;
+				var teams = string.Join(", ", Enumerable.Range(0, gamestate.matchState.teamScore.count).Select(i => $"team {gamestate.matchState.teamScore.ids[i]} {gamestate.matchState.teamScore.data[i].score}"));
+				server.Log($"match {id}: {mode} at tick {gamestate.Time}" + (mode == MatchMode.Finished ? "; " + teams : mode == MatchMode.Warmup ? "" : $", until tick {ms.matchModeSwitchTime}"));
+			}
+			var avatars = gamestate.tables.avatar;
+			for (int i = 0; i < avatars.count; i++)
+			{
+				ulong avatar = avatars.ids[i];
+				var hp = gamestate.tables.health.GetCopy(avatar).hp;
+				if (!health.TryGetValue(avatar, out var before))
+					server.Log($"match {id}: client {avatars.data[i].client} (team {avatars.data[i].team}) avatar {avatar} spawned at {Position(avatar)}, health {hp}");
+				else if (hp < before)
+					server.Log($"match {id}: avatar {avatar} of client {avatars.data[i].client} health {before} -> {hp}");
+				health[avatar] = hp;
+			}
+			foreach (var gone in health.Keys.Where(a => !avatars.Exists(a)).ToList())
+			{
+				health.Remove(gone);
+				server.Log($"match {id}: avatar {gone} died");
+			}
+			if (ticks % (10 * GameState.HZ) == 0)
+				for (int i = 0; i < avatars.count; i++)
+					server.Log($"match {id} tick {gamestate.Time}: client {avatars.data[i].client} avatar {avatars.ids[i]} at {Position(avatars.ids[i])}, health {gamestate.tables.health.GetCopy(avatars.ids[i]).hp}");
+		}
+
+		string Position(ulong avatar)
+		{
+			var p = gamestate.tables.transformation.GetCopy(avatar).position;
+			return $"({p.X:0.00}, {p.Y:0.00}, {p.Z:0.00})";
+		}
+
+		/// <summary>
+		/// One table set as the server sends it: the live set, and its versions so far (a new one,
+		/// numbered by the tick, whenever its rows changed) to diff against.
+		/// </summary>
+		sealed class Stream<T> where T : TableSet<T>, new()
+		{
+			readonly T live;
+			readonly HistoryTableSet<T> history;
+			byte[] last = new byte[0];
+
+			public Stream(T live, int size, ILogger log, TablePacker packer)
+			{
+				this.live = live;
+				history = new HistoryTableSet<T>(size, log, packer);
+			}
+
+			public int Version { get { return live.Version; } }
+
+			public void Update(int time, byte[] scratch)
+			{
+				var packer = new BitPacker(scratch);
+				TableSetPacker.PackFull(live, packer);
+				if (scratch.AsSpan(0, packer.Length).SequenceEqual(last))
+					return;
+				last = scratch.AsSpan(0, packer.Length).ToArray();
+				live.Version = time;
+				history.PushRecordCopy(live);
+			}
+
+			// the diff from the version the client holds, or the whole set when that one is gone;
+			// returns the version it is against
+			public int PackDiff(int acked, BitPacker packer)
+			{
+				int from = acked > 1 && history.Exists(acked) ? acked : -1;
+				history.PackDiff(from, live.Version, packer);
+				return from;
+			}
+		}
+	}
+}
