@@ -401,7 +401,8 @@ namespace GameServer
 			}
 		}
 
-		// lines for what happens: the match mode, avatars spawning, taking damage and dying
+		// lines for what happens: the match mode, avatars and zombies spawning, taking damage and
+		// dying
 		void Observe()
 		{
 			var ms = gamestate.matchState.matchState.GetCopy(1);
@@ -411,25 +412,28 @@ namespace GameServer
 				var teams = string.Join(", ", Enumerable.Range(0, gamestate.matchState.teamScore.count).Select(i => $"team {gamestate.matchState.teamScore.ids[i]} {gamestate.matchState.teamScore.data[i].score}"));
 				server.Log($"match {id}: {mode} at tick {gamestate.Time}" + (mode == MatchMode.Finished ? "; " + teams : mode == MatchMode.Warmup ? "" : $", until tick {ms.matchModeSwitchTime}"));
 			}
-			var avatars = gamestate.tables.avatar;
-			for (int i = 0; i < avatars.count; i++)
+			var tables = gamestate.tables;
+			for (int i = 0; i < tables.health.count; i++)
 			{
-				ulong avatar = avatars.ids[i];
-				var hp = gamestate.tables.health.GetCopy(avatar).hp;
-				if (!health.TryGetValue(avatar, out var before))
-					server.Log($"match {id}: client {avatars.data[i].client} (team {avatars.data[i].team}) avatar {avatar} spawned at {Position(avatar)}, health {hp}");
+				ulong entity = tables.health.ids[i];
+				var hp = tables.health.data[i].hp;
+				var what = tables.avatar.Exists(entity) ? $"avatar {entity} of client {tables.avatar.GetCopy(entity).client} (team {tables.avatar.GetCopy(entity).team})" : tables.zombie.Exists(entity) ? $"zombie {entity}" : null;
+				if (what == null)
+					continue;
+				if (!health.TryGetValue(entity, out var before))
+					server.Log($"match {id}: {what} spawned at {Position(entity)}, health {hp}");
 				else if (hp < before)
-					server.Log($"match {id}: avatar {avatar} of client {avatars.data[i].client} health {before} -> {hp}");
-				health[avatar] = hp;
+					server.Log($"match {id}: {what} health {before} -> {hp}");
+				health[entity] = hp;
 			}
-			foreach (var gone in health.Keys.Where(a => !avatars.Exists(a)).ToList())
+			foreach (var gone in health.Keys.Where(e => !tables.avatar.Exists(e) && !tables.zombie.Exists(e)).ToList())
 			{
 				health.Remove(gone);
-				server.Log($"match {id}: avatar {gone} died");
+				server.Log($"match {id}: {gone} died");
 			}
 			if (ticks % (10 * GameState.HZ) == 0)
-				for (int i = 0; i < avatars.count; i++)
-					server.Log($"match {id} tick {gamestate.Time}: client {avatars.data[i].client} avatar {avatars.ids[i]} at {Position(avatars.ids[i])}, health {gamestate.tables.health.GetCopy(avatars.ids[i]).hp}");
+				for (int i = 0; i < tables.avatar.count; i++)
+					server.Log($"match {id} tick {gamestate.Time}: avatar {tables.avatar.ids[i]} of client {tables.avatar.data[i].client} at {Position(tables.avatar.ids[i])}, health {tables.health.GetCopy(tables.avatar.ids[i]).hp}");
 		}
 
 		string Position(ulong avatar)
