@@ -74,6 +74,9 @@ namespace Tests.GameClient
 			// each avatar comes when the server respawns its client (3 + 15 s after Hello); the
 			// first avatar ends the warmup, 3 s of freeze follow
 			WaitFor(() => Enumerable.Range(0, 2).All(i => Read(i, w => w.localAvatarID != 0 && w.gamestate.matchState.matchState.GetCopy(1).matchMode == MatchMode.Gameplay)), 40);
+			// and each client's state holds both avatars
+			var avatars = Enumerable.Range(0, 2).Select(i => Read(i, w => w.localAvatarID)).ToArray();
+			WaitFor(() => Enumerable.Range(0, 2).All(i => Read(i, w => avatars.All(a => w.gamestate.tables.transformation.Exists(a)))), 5);
 		}
 
 		public T Read<T>(int client, Func<GameMatchWorker, T> read)
