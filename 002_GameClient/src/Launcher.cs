@@ -138,7 +138,7 @@ namespace GameClient
             state = State.Wait;
 
             // This managers are constant
-            new LoginManager();
+            new LoginManager().googleLogin = new GoogleSignIn.GoogleLogin();
 
             // Activate singleton api manager
             singletons.SetActive(true);

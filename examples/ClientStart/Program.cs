@@ -4,7 +4,10 @@
 // second, presses the buttons and keys given on the command line, and prints what it sees.
 //
 //   ClientStart [--resources DIR] [--data DIR] [--seconds N] [--exit-when-menu]
-//               [--press PATH[@SECONDS]]... [--key KEYCODE[@SECONDS]]...
+//               [--press PATH[@SECONDS]]... [--key KEYCODE[@SECONDS]]... [--set PATH=VALUE[@SECONDS]]...
+//
+// A PATH segment "Name[i]" is the i-th child of that name (0 first). --set types VALUE into the
+// InputField at PATH (each character passing its onValidateInput), or moves the Slider there to VALUE.
 //
 // Ends after --seconds (default 30), on "quit" from stdin, or with --exit-when-menu once the main
 // menu is up. Exit code 0 when the main menu came up, 1 otherwise.
@@ -31,6 +34,7 @@ static class Program
 {
 	static readonly Stopwatch clock = Stopwatch.StartNew();
 	static readonly HashSet<string> seen = new HashSet<string>();
+	static readonly Dictionary<string, string> shown = new Dictionary<string, string>();
 	static volatile bool quit;
 
 	static int Main(string[] args)
@@ -43,6 +47,7 @@ static class Program
 		bool exitWhenMenu = false;
 		var presses = new List<(string path, double at)>();
 		var keys = new List<(KeyCode key, double at)>();
+		var sets = new List<(string path, double at)>();
 		for (var i = 0; i < args.Length; i++)
 		{
 			switch (args[i])
@@ -53,11 +58,14 @@ static class Program
 				case "--exit-when-menu": exitWhenMenu = true; break;
 				case "--press": presses.Add(At(args[++i], s => s)); break;
 				case "--key": keys.Add(At(args[++i], s => (KeyCode)Enum.Parse(typeof(KeyCode), s))); break;
+				case "--set": sets.Add(At(args[++i], s => s)); break;
 				default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
 			}
 		}
 		UnityEngine.Resources.root = Path.GetFullPath(resources);
 		Application.persistentDataPath = Path.GetFullPath(data);
+		// the client's prefabs that carry a script (the rest load as blank ones)
+		UnityEngine.Resources.Load<NameChangeView>("Prefabs/UI/MainMenu/NameChange");
 		Say($"resources {UnityEngine.Resources.root}, data {Application.persistentDataPath}");
 		new Thread(() => { string line; while ((line = Console.In.ReadLine()) != null) if (line.Trim() == "quit") quit = true; }) { IsBackground = true }.Start();
 
@@ -71,7 +79,7 @@ static class Program
 		BuildFirstScene();
 
 		var frame = TimeSpan.FromSeconds(1 / 30.0);
-		while (!quit && clock.Elapsed.TotalSeconds < seconds && !(exitWhenMenu && MenuUp()))
+		while (!quit && !Application.quitRequested && clock.Elapsed.TotalSeconds < seconds && !(exitWhenMenu && MenuUp()))
 		{
 			var start = clock.Elapsed;
 			foreach (var k in keys.Where(k => k.at <= start.TotalSeconds).ToList())
@@ -80,16 +88,42 @@ static class Program
 				keys.Remove(k);
 				Say("key " + k.key);
 			}
+			foreach (var p in sets.Where(p => p.at <= start.TotalSeconds).ToList())
+			{
+				var eq = p.path.LastIndexOf('=');
+				var go = Find(p.path.Substring(0, eq));
+				if (go == null)
+					continue;
+				sets.Remove(p);
+				var value = p.path.Substring(eq + 1);
+				var field = go.GetComponents<InputField>().FirstOrDefault();
+				foreach (var c in field != null ? value : "")
+				{
+					var added = field.onValidateInput == null ? c : field.onValidateInput(field.text, field.text.Length, c);
+					if (added != '\0')
+						field.text += added;
+				}
+				foreach (var slider in go.GetComponents<Slider>())
+					slider.value = float.Parse(value);
+				Say("set " + p.path + (field != null ? $" (field: \"{field.text}\")" : ""));
+			}
 			foreach (var p in presses.Where(p => p.at <= start.TotalSeconds).ToList())
 			{
-				var button = GameObject.Find(p.path)?.GetComponent<Button>();
-				if (button == null)
+				// a click: pointer down, up and click on the object's handlers
+				var handlers = Find(p.path)?.GetComponents<IEventSystemHandler>();
+				if (handlers == null || handlers.Length == 0)
 					continue;
 				presses.Remove(p);
-				Say("press " + p.path);
+				Say("press " + p.path + (handlers.OfType<Selectable>().All(b => b.IsInteractable()) ? "" : " (not interactable)"));
+				var pointer = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
 				try
 				{
-					button.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+					foreach (var h in handlers.OfType<IPointerDownHandler>())
+						h.OnPointerDown(pointer);
+					foreach (var h in handlers.OfType<IPointerUpHandler>())
+						h.OnPointerUp(pointer);
+					foreach (var h in handlers.OfType<IPointerClickHandler>())
+						h.OnPointerClick(pointer);
 				}
 				catch (Exception e)
 				{
@@ -103,9 +137,24 @@ static class Program
 				Thread.Sleep(rest);
 		}
 		var up = MenuUp();
-		Say($"end after {Time.frameCount} frames: main menu {(up ? "up" : "NOT up")}; seen: {string.Join(", ", seen.Select(k => k.StartsWith("error window") ? "error window" : k))}");
+		Say($"end after {Time.frameCount} frames{(Application.quitRequested ? " (the application quit)" : "")}: main menu {(up ? "up" : "NOT up")}; seen: {string.Join(", ", seen.Select(k => k.StartsWith("error window") ? "error window" : k))}");
 		PlayerLoop.Quit();
 		return up ? 0 : 1;
+	}
+
+	static GameObject Find(string path)
+	{
+		var segments = path.Split('/');
+		var first = Array.FindIndex(segments, s => s.EndsWith("]"));
+		var go = GameObject.Find(string.Join("/", first < 0 ? segments : segments.Take(Math.Max(first, 1))));
+		foreach (var segment in first < 0 ? new string[0] : segments.Skip(Math.Max(first, 1)))
+		{
+			var at = segment.EndsWith("]") ? segment.LastIndexOf('[') : segment.Length;
+			var index = at < segment.Length ? int.Parse(segment.Substring(at + 1).TrimEnd(']')) : 0;
+			go = Enumerable.Range(0, go?.transform.childCount ?? 0).Select(i => go.transform.GetChild(i).gameObject)
+				.Where(c => c.name == segment.Substring(0, at) && c.activeInHierarchy).ElementAtOrDefault(index);
+		}
+		return go;
 	}
 
 	static (T, double) At<T>(string arg, Func<string, T> parse)
@@ -159,8 +208,10 @@ static class Program
 		foreach (var f in typeof(MainMenuPrefabsContainer).GetFields())
 		{
 			var prefab = Placeholders.CreatePrefab(f.Name);
-			f.SetValue(container, f.FieldType == typeof(GameObject) ? prefab : (object)prefab.GetComponent(f.FieldType));
+			f.SetValue(container, f.FieldType == typeof(GameObject) ? prefab : (object)prefab.GetComponent(f.FieldType == typeof(UserInfoView) ? typeof(UserInfoViewMobile) : f.FieldType));
 		}
+		// the profile window's leagues map holds its script, with the curve Unity serializes
+		container.UserInfoView.transform.Find("LeaguesMap*").gameObject.AddComponent<LeaguesMapView>().curve = new AnimationCurve();
 		Placeholders.Mark(menu);
 		foreach (var go in new[] { Make("spawnPoint", null), Make("Pinger", null, typeof(Pinger)) })
 			go.SetActive(true);
@@ -183,7 +234,62 @@ static class Program
 		Once("menu", app != null && app.Model != null && app.Controller != null && app.View != null && app.Started,
 			() => $"main menu built: model {app.Model.GetType().Name}, controller {app.Controller.GetType().Name}, view {app.View.GetType().Name}");
 		Once("loading hidden", seen.Contains("menu") && GameObject.Find("MainCanvas/LoadingScreen") == null, () => "loading screen hidden");
+		if (!seen.Contains("loading hidden"))
+			return;
+		Show("top panel", string.Join(", ", new[] { "NameObject*/PlayerName*", "LevelBg*/Text*", "SoftPanel*/Amount*", "HardPanel*/Amount*", "RatingPoints*/RatingText*" }
+			.Select(p => TextAt("MainMenu/TopPanelView*/" + p))));
+		var message = "MainMenu/MessagesPanelView*/MessageBackImage*/";
+		var buttons = Find(message + "ButtonsContainer*")?.transform;
+		var texts = $"\"{TextAt(message + "HeaderText*")}\" \"{TextAt(message + "Text*")}\"";
+		Show("message", Find("MainMenu/MessagesPanelView*")?.GetComponent<CanvasGroup>().alpha > 0 && texts != "\"\" \"\"" ? texts +
+			string.Concat(Enumerable.Range(0, buttons?.childCount ?? 0).Select(i => $" [{buttons.GetChild(i).Find("Text").GetComponent<Text>().text}]")) : "none");
+		Show("lock", Find("MainMenu/LockView*")?.GetComponent<Image>().enabled == true ? TextAt("MainMenu/LockView*/LockObjects*/Text*") : "off");
+		// the arsenal's list (name and state of each row) and the item shown beside it
+		var arsenal = "MainMenu/arsenalNew*/";
+		var rows = Find(arsenal + "ItemsListViewPort/Content")?.transform;
+		Show("arsenal", rows == null ? "closed" : TextAt(arsenal + "FilterNavigationText") + ": " + string.Join(", ", Enumerable.Range(0, rows.childCount).Select(i => rows.GetChild(i))
+			.Where(r => r.gameObject.activeSelf).Select(r => r.Find("NameAndLevel/NameText").GetComponent<Text>().text + (r.Find("EquippedText").gameObject.activeSelf ? " (equipped)"
+			: r.Find("LockedImage").gameObject.activeSelf ? " (locked)" : r.Find("CostObject").gameObject.activeSelf ? $" ({r.Find("CostObject/CostText").GetComponent<Text>().text})" : ""))));
+		var item = arsenal + "DetailedItemView/";
+		Show("arsenal item", rows == null ? "none" : TextAt(item + "NameAndEquipInfo/NameText") + string.Concat(new[] {
+			("NameAndEquipInfo/NameText/EquipInfoObject/EquippedText", "equipped"), ("NameAndEquipInfo/NameText/EquipInfoObject/Button", "equip button"),
+			("CraftRecipe/Button", "buy for " + TextAt(item + "CraftRecipe/CostObject/CostText")), ("UpgradeRecipe/Button", $"{TextAt(item + "UpgradeRecipe/UpgradeInfo")} for {TextAt(item + "UpgradeRecipe/CostObject/CostText")}"),
+			("RepairInfo/Button", TextAt(item + "RepairInfo/Button/Text")), ("NameAndEquipInfo/NameText/EquipInfoObject/ToRentButton", "rent button"),
+			("TimerText", "lease left " + TextAt(item + "TimerText")), ("LockedItemInfo/InfoText", TextAt(item + "LockedItemInfo/InfoText")) }
+			.Where(p => Find(item + p.Item1) != null).Select(p => ", " + p.Item2)));
+		var bank = "MainMenu/BankView(Clone)/";
+		Show("bank", Find(bank) == null ? "closed" : string.Join(", ", Children(bank + "ContentScrollView*/Content*").Select(p => $"{TextAt(p + "/AmountText*")} for {TextAt(p + "/CostContainer*/CostText*")}"))
+			+ $"; [{TextAt(bank + "BuyButton*/Text*")}] {TextAt(bank + "Description*/CostContainer*/Cost*")}");
+		Show("ads window", Find("MainMenu/AdsView*/Window*")?.GetComponent<CanvasGroup>().alpha > 0 && TextAt("MainMenu/AdsView*/Window*/HeaderText*") != "" ? TextAt("MainMenu/AdsView*/Window*/HeaderText*") : "closed");
+		Show("premium", TextAt("MainMenu/TopPanelView*/NameObject*/PlayerName*/Premium/StateObject/TimerText") ?? "not active");
+		var settings = "MainMenu/SettingsPanelView*/Window*/";
+		Show("settings", string.Join(", ", new[] { "music", "sounds" }.Select(n => $"{n} {Find(settings + char.ToUpper(n[0]) + n.Substring(1) + "Volume*/VolumeSlider*")?.GetComponent<Slider>().value}"
+			+ (Find(settings + char.ToUpper(n[0]) + n.Substring(1) + "Volume*/MuteToggle*")?.GetComponent<Toggle>().isOn == true ? " muted" : ""))));
+		var board = "MainMenu/UserInfoView*/Leaderboards*/";
+		var profile = app.GetComponent<Animator>().GetBool("ProfileWindow");
+		Show("leaderboard", !profile || Find(board) == null ? "closed" : string.Join(", ", Children(board + "List*/Viewport*/Content*").Where(p => p.Contains("/Item"))
+			.Select(p => $"{TextAt(p + "/Index*")}. {TextAt(p + "/Player*")} {TextAt(p + "/Score*")}")));
+		Show("leagues map", profile ? TextAt("MainMenu/UserInfoView*/LeaguesMap*/YourRating*") ?? "closed" : "closed");
 	}
+
+	// The paths of the active children of path, each ending in "Name[i]" (the i-th child of that name).
+	static IEnumerable<string> Children(string path)
+	{
+		var t = Find(path)?.transform;
+		var children = Enumerable.Range(0, t?.childCount ?? 0).Select(i => t.GetChild(i)).Where(c => c.gameObject.activeSelf).ToList();
+		return children.Select(c => $"{path}/{c.name}[{children.Where(o => o.name == c.name).ToList().IndexOf(c)}]");
+	}
+
+	// Says "key: text" when text changed since the last time.
+	static void Show(string key, string text)
+	{
+		if (shown.TryGetValue(key, out var last) && last == text)
+			return;
+		shown[key] = text;
+		Say(key + ": " + text);
+	}
+
+	static string TextAt(string path) { return Find(path)?.GetComponents<Text>().FirstOrDefault()?.text; }
 
 	static bool MenuUp() { return seen.Contains("login") && seen.Contains("menu") && seen.Contains("loading hidden"); }
 

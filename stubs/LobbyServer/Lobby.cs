@@ -1,6 +1,6 @@
 // Stand-in for the game's lobby server, written for this repository: the lobby's state (the
 // project's own UserTables, ItemTables, CardTables, MapTables and the guest keys) and its answers
-// to the requests of login and the main menu. Purchases, battles and leaderboards are left out.
+// to the requests of login and battles; Menu.cs answers the main menu's.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -45,7 +45,7 @@ namespace LobbyServer
         void Send<T>(T message) where T : Message;
     }
 
-    class Lobby
+    partial class Lobby
     {
         class Guest
         {
@@ -56,7 +56,7 @@ namespace LobbyServer
         const ulong SeedUserId = 1;
 
         readonly object sync = new object();
-        readonly string statePath;
+        readonly string seedPath, statePath;
         readonly ItemTables items = new ItemTables();
         readonly CardTables cards = new CardTables();
         readonly MapTables maps = new MapTables();
@@ -68,6 +68,7 @@ namespace LobbyServer
 
         public Lobby(string seedPath, string statePath, ulong[] gameServers)
         {
+            this.seedPath = seedPath;
             this.statePath = statePath;
             this.gameServers = gameServers;
 
@@ -129,6 +130,26 @@ namespace LobbyServer
                     case C2L.GetGameServers m:
                         reply.Send(new L2C.GetGameServersResult { messageId = m.messageId, ips = gameServers });
                         return $"GetGameServersResult {gameServers.Length} servers";
+                    case C2L.SetName m: return SetName(session, m, reply);
+                    case C2L.GetRandomNames m: return RandomNames(m, reply);
+                    case C2L.Equip m: return Equip(session, m, reply);
+                    case C2L.Unequip m: return Unequip(session, m, reply);
+                    case C2L.Purchase m: return Purchase(session, m, reply);
+                    case C2L.RepairPossession m: return Repair(session, m, reply);
+                    case C2L.TakeExtractedContent m: return TakeExtracted(session, m, reply);
+                    case C2L.GetLeaderboardTop m: return LeaderboardTop(session, m, reply);
+                    case C2L.GetLeaderboardRelative m: return LeaderboardRelative(session, m, reply);
+                    case C2L.GetLeaderboardRankByScore m: return RankByScore(m, reply);
+                    case C2L.GetProfileLevel m: return ProfileLevel(m, reply);
+                    case C2L.PurchaseGoogle m:
+                        // the store stand-in declines every purchase, so no receipt is ever valid
+                        reply.Send(new L2C.PurchaseGoogleResult { messageId = m.messageId, success = false });
+                        return "PurchaseGoogleResult false (no receipt is accepted)";
+                    case C2L.Link m:
+                        reply.Send(new L2C.LinkResult { messageId = m.messageId, result = L2C.TransactionResult.Result.Failure });
+                        return $"LinkResult Failure ({m.authorizationType}: no sign-in service here)";
+                    case C2L.ToMainMenu m: return ToMainMenu(session, m, reply);
+                    case C2L.MatchFinishInfoRequest m: return MatchFinishInfo(m, reply);
                     default:
                         return "not answered by this stand-in";
                 }

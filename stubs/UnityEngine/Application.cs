@@ -103,6 +103,9 @@ namespace UnityEngine
 			s_quitRequested = true;
 		}
 
+		/// <summary>Stand-in API (not part of Unity): true once Quit was called; the host ends the player.</summary>
+		public static bool quitRequested { get { return s_quitRequested; } }
+
 		/// <summary>Opens nothing: logs the URL.</summary>
 		public static void OpenURL(string url) { Debug.Log("Application.OpenURL: " + url); }
 

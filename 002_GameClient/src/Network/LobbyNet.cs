@@ -708,6 +708,11 @@ namespace GameClient.Network
 			ClientMonitor.logger.Log(Common.Debug.LogTag.Auth, $"Requesting equip possession={possesion}, loadout={loadout}, slot={slot}...", CurrentProfile.UserId);
 			lobbyClient.Send(new Common.Lobby.Protocol.C2L.Equip() { possession = possesion, loadout = loadout, slot = slot }, (Action<EquipResult>)((equipResult) =>
 			{
+				if (equipResult.result == EquipResult.Result.Success)
+				{
+					Common.Lobby.Functions.EquipPossession(Users, equipResult.equippedId, loadout, possesion, slot);
+				}
+				onComplete();
 			}));
 		}
 
@@ -716,6 +721,11 @@ namespace GameClient.Network
 			ClientMonitor.logger.Log(Common.Debug.LogTag.Auth, $"Requesting unequip, loadout={loadout}, slot={slot}...", CurrentProfile.UserId);
 			lobbyClient.Send(new Common.Lobby.Protocol.C2L.Unequip() { loadout = loadout, slot = slot }, (Action<UnequipResult>)((unequipResult) =>
 			{
+				if (unequipResult.result == UnequipResult.Result.Success)
+				{
+					Common.Lobby.Functions.UnequipPossession(Users, loadout, slot);
+				}
+				onComplete();
 			}));
 		}
 

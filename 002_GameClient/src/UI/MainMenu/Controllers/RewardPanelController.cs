@@ -19,6 +19,7 @@ namespace GameClient.UI.MainMenu.Controllers
 
         public void InitReferences()
         {
+            view = MainMenuApplication.Instance.View.RewardPanelView;
         }
 
         public void TryShowMatchAward(int levelBeforeAward)

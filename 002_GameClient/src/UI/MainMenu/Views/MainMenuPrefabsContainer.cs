@@ -14,6 +14,7 @@ namespace GameClient.UI.MainMenu.Views {
         public MessagesPanelView MessagesPanelView;
         public ChestOpenAnimationController ChestOpenAnimationView;
         public PremiumPanelView PremiumPanelView;
+        public RewardPanelView RewardPanelView;
         public AdsPanelView AdsView;
         public MatchResultsView MatchResultsView;
         public MatchSearchingScreen MatchSearchingView;

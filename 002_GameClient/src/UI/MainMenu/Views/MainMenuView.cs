@@ -34,6 +34,7 @@ namespace GameClient.UI.MainMenu.Views
         private LockWindowView lockView;
 		private MessagesPanelView messagesPanelView;
 	    private PremiumPanelView premiumPanelView;
+	    private RewardPanelView rewardPanelView;
         protected MatchResultsView matchResultsView;
 		private MatchSearchingScreen matchSearchingView;
 		private ArsenalNew arsenalNewView;
@@ -62,6 +63,7 @@ namespace GameClient.UI.MainMenu.Views
         public AnimationEffectsManager EffectsManager { get { return effectsManager; } }
         public PlayerModel3DView PlayerModel3DView { get; protected set; }
         public PremiumPanelView PremiumPanelView { get { return premiumPanelView; } }
+        public RewardPanelView RewardPanelView { get { return rewardPanelView; } }
         public MatchResultsView MatchResultsView { get { return matchResultsView; } }
 		public MatchSearchingScreen MatchSearchingView { get { return matchSearchingView; } }
 		public ArsenalNew ArsenalNewView { get { return arsenalNewView; } }
@@ -213,6 +215,9 @@ namespace GameClient.UI.MainMenu.Views
 
             //SettingsPanel
             AddObject(PrefabsContainer.SettingsPanelView, out settingsPanelView);
+
+            //RewardPanel
+            AddObject(PrefabsContainer.RewardPanelView, out rewardPanelView);
 
             //MatchResultsView
             AddObject(PrefabsContainer.MatchResultsView, out matchResultsView);
