@@ -1,5 +1,6 @@
 using System.Linq;
 using Common;
+using Common.Lobby.Protocol;
 using GameClient;
 using GameClient.Audio;
 using GameClient.UI.MainMenu;
@@ -86,7 +87,7 @@ namespace Tests.GameClient
 		const string Player = """
 			{
 			account:[
-				{id:1,login:"Player1",},
+				{id:1,avatarUrl:"",login:"Player1",},
 			],
 			possession:[
 				{id:1,account:1,amount:1000,item:1,},
@@ -143,6 +144,56 @@ namespace Tests.GameClient
 
 			var weapons = arsenal.WeaponsListModel.AllWeapons.Select(w => w.Name + " " + State(arsenal, w));
 			Assert.Equal(new[] { "mp5 Equipped", "ak47 Bought", "m249 Locked", "m4 Unlocked", "awp Locked" }, weapons);
+		}
+
+		// the equip button as ArsenalController.RequestEquip calls LobbyNet: the lobby's EquipResult
+		// goes into the client's loadout, then onComplete lets the arsenal refresh
+		[Fact]
+		public void EquipResultPutsThePossessionIntoTheLoadoutThenCompletes()
+		{
+			using var lobby = new LobbyPeer();
+			var arsenal = MainMenu(lobby);
+			var net = global::GameClient.Network.LobbyNet.instance;
+			var ak47 = arsenal.TryGetPossession(ItemsManager.Instance.EquipItems.Find(i => i.Name == "ak47"));
+			var completed = false;
+			net.RequestEquip(ak47.PossessionId, net.CurrentProfile.CurrentLoadout.Id, ak47.Slot, () => completed = true);
+
+			var equip = lobby.Receive<C2L.Equip>();
+			Assert.Equal((5ul, 1ul, EquipmentSlot.PrimaryWeapon), (equip.possession, equip.loadout, equip.slot));
+			lobby.Reply(new L2C.EquipResult { messageId = equip.messageId, result = L2C.TransactionResult.Result.Success, equippedId = 1 });
+			Client.RunUntil(() => completed);
+			Assert.True(arsenal.GetIsItemEquipped(ak47));
+			Assert.Equal(5ul, net.Users.equipped.GetCopy(1).possession);
+		}
+
+		// the craft recipe's buy button as ArsenalController.RequestPurchaise calls LobbyNet: a success
+		// takes the lobby's profile before onSuccess; a refusal calls only onError and keeps the tables
+		[Fact]
+		public void PurchaseTakesTheProfileOnSuccessAndLeavesTheTablesOnRefusal()
+		{
+			using var lobby = new LobbyPeer();
+			var arsenal = MainMenu(lobby);
+			var net = global::GameClient.Network.LobbyNet.instance;
+			var m4 = ItemsManager.Instance.EquipItems.Find(i => i.Name == "m4");
+			var outcome = "";
+			net.RequestPurchase(m4.CraftRecipe.PriceId, result => outcome = "bought", () => outcome = "refused");
+
+			var purchase = lobby.Receive<C2L.Purchase>();
+			Assert.Equal((9ul, 1), (purchase.price, purchase.amount));
+			lobby.Reply(new L2C.BuyBundleResult { messageId = purchase.messageId, result = L2C.BuyBundleResult.Result.Success, ItemAmount = new[] { new L2C.ItemAmount { item = 9, amount = 1 } } });
+			var profile = Tables<UserTables>(Player);
+			profile.possession.AddReplace(1, new Possession { account = 1, amount = 500, item = 1 });
+			profile.possession.AddReplace(6, new Possession { account = 1, amount = 1, item = 9 });
+			lobby.Reply(new L2C.GetProfileResult { messageId = lobby.Receive<C2L.GetProfile>().messageId, userTables = profile });
+			Client.RunUntil(() => outcome != "");
+			Assert.Equal("bought", outcome);
+			Assert.Equal((500, ArsenalItemStates.Bought), (net.CurrentProfile.SoftCurrency, State(arsenal, m4)));
+
+			outcome = "";
+			net.RequestPurchase(ItemsManager.Instance.EquipItems.Find(i => i.Name == "ak47").CraftRecipe.PriceId, result => outcome = "bought", () => outcome = "refused");
+			lobby.Reply(new L2C.BuyBundleResult { messageId = lobby.Receive<C2L.Purchase>().messageId, result = L2C.BuyBundleResult.Result.Failure });
+			Client.RunUntil(() => outcome != "");
+			Assert.Equal(("refused", 500), (outcome, net.CurrentProfile.SoftCurrency));
 		}
 
 		[Fact]

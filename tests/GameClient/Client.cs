@@ -86,6 +86,7 @@ namespace Tests.GameClient
 			var auth = lobby.Receive<C2L.Authorization>();
 			lobby.Reply(new L2C.AuthorizationResult { messageId = auth.messageId, result = L2C.TransactionResult.Result.Success, userId = userId });
 			RunUntil(() => LobbyNet.instance.CurrentProfile != null);
+			lobby.Receive<C2L.GetServerTime>(); // what the login asks next, left unanswered
 		}
 	}
 

@@ -50,6 +50,27 @@ namespace Tests.GameClient
 			Assert.Null(net.CurrentProfile);
 		}
 
+		// NameChangeView's Change: SetName, and on Success the profile again, whose account gives the
+		// name the top panel shows
+		[Fact]
+		public void NameChangeAnsweredSuccessShowsTheNameOfTheNewProfile()
+		{
+			using var lobby = new LobbyPeer();
+			var net = Client.Start(lobby.Port);
+			Client.SignIn(lobby, 7);
+			var result = L2C.TransactionResult.Result.Failure;
+			net.SetName("Alice", r => { result = r; net.RequestProfile(null); });
+
+			var setName = lobby.Receive<C2L.SetName>();
+			Assert.Equal("Alice", setName.name);
+			lobby.Reply(new L2C.SetNameResult { messageId = setName.messageId, result = L2C.TransactionResult.Result.Success });
+			var profile = new Common.UserTables();
+			profile.account.Add(7, new Common.Account { login = "Alice", avatarUrl = "" });
+			lobby.Reply(new L2C.GetProfileResult { messageId = lobby.Receive<C2L.GetProfile>().messageId, result = L2C.TransactionResult.Result.Success, userTables = profile });
+			Client.RunUntil(() => net.Users.account.Exists(7));
+			Assert.Equal((L2C.TransactionResult.Result.Success, "Alice"), (result, net.CurrentProfile.PlayerName));
+		}
+
 		// LoginManager shows its reconnect window on !Connected && !Connecting
 		[Fact]
 		public void UnreachableLobbyLeavesItNeitherConnectedNorConnecting()
