@@ -112,7 +112,11 @@ namespace LobbyServer
                 result.ItemAmount = Give(session.userId, price.bundle, m.amount);
                 result.result = L2C.BuyBundleResult.Result.Success;
                 Save();
-                why = $"{items.bundle.GetCopy(price.bundle).name} x{m.amount} for {Describe(costs.Select(c => new L2C.ItemAmount { item = c.currency, amount = c.amount * m.amount }).ToArray())}: {Describe(result.ItemAmount)}";
+                var upgrades = Rows(items.bundleUpgrade, u => u.bundle == price.bundle).Select(u => $", {items.item.GetCopy(u.item).name} level {u.level}");
+                var subscription = users.currentSubscriptionStatus.Exists(session.userId) && items.bundleSubscriptionStatusContent.Exists(price.bundle)
+                    ? $", subscription {users.currentSubscriptionStatus.GetCopy(session.userId).status} until {users.currentSubscriptionStatus.GetCopy(session.userId).expireTime:u}" : "";
+                why = $"{items.bundle.GetCopy(price.bundle).name} x{m.amount} for {Describe(costs.Select(c => new L2C.ItemAmount { item = c.currency, amount = c.amount * m.amount }).ToArray())}: "
+                    + Describe(result.ItemAmount) + string.Concat(upgrades) + subscription;
             }
             reply.Send(result);
             return $"BuyBundleResult {result.result} ({why})";
