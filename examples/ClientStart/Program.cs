@@ -6,11 +6,12 @@
 //   ClientStart [--resources DIR] [--data DIR] [--seconds N] [--exit-when-menu]
 //               [--press PATH[@SECONDS]]... [--key KEYCODE[@SECONDS]]... [--set PATH=VALUE[@SECONDS]]...
 //
-// A PATH segment "Name[i]" is the i-th child of that name (0 first). --set types VALUE into the
-// InputField at PATH (each character passing its onValidateInput), or moves the Slider there to VALUE.
+// --press clicks the object at PATH (pointer down, up and click on its handlers); a PATH segment
+// "Name[i]" is the i-th active child of that name (0 first). --set types VALUE into the InputField at
+// PATH (each character passing its onValidateInput), or moves the Slider there to VALUE.
 //
-// Ends after --seconds (default 30), on "quit" from stdin, or with --exit-when-menu once the main
-// menu is up. Exit code 0 when the main menu came up, 1 otherwise.
+// Ends after --seconds (default 30), on "quit" from stdin, when the application quits, or with
+// --exit-when-menu once the main menu is up. Exit code 0 when the main menu came up, 1 otherwise.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -263,8 +264,8 @@ static class Program
 		Show("ads window", Find("MainMenu/AdsView*/Window*")?.GetComponent<CanvasGroup>().alpha > 0 && TextAt("MainMenu/AdsView*/Window*/HeaderText*") != "" ? TextAt("MainMenu/AdsView*/Window*/HeaderText*") : "closed");
 		Show("premium", TextAt("MainMenu/TopPanelView*/NameObject*/PlayerName*/Premium/StateObject/TimerText") ?? "not active");
 		var settings = "MainMenu/SettingsPanelView*/Window*/";
-		Show("settings", string.Join(", ", new[] { "music", "sounds" }.Select(n => $"{n} {Find(settings + char.ToUpper(n[0]) + n.Substring(1) + "Volume*/VolumeSlider*")?.GetComponent<Slider>().value}"
-			+ (Find(settings + char.ToUpper(n[0]) + n.Substring(1) + "Volume*/MuteToggle*")?.GetComponent<Toggle>().isOn == true ? " muted" : ""))));
+		Show("settings", string.Join(", ", new[] { ("music", "MusicVolume*/"), ("sounds", "SoundsVolume*/") }.Select(v => $"{v.Item1} {Find(settings + v.Item2 + "VolumeSlider*")?.GetComponent<Slider>().value}"
+			+ (Find(settings + v.Item2 + "MuteToggle*")?.GetComponent<Toggle>().isOn == true ? " muted" : ""))));
 		var board = "MainMenu/UserInfoView*/Leaderboards*/";
 		var profile = app.GetComponent<Animator>().GetBool("ProfileWindow");
 		Show("leaderboard", !profile || Find(board) == null ? "closed" : string.Join(", ", Children(board + "List*/Viewport*/Content*").Where(p => p.Contains("/Item"))
@@ -280,13 +281,14 @@ static class Program
 		return children.Select(c => $"{path}/{c.name}[{children.Where(o => o.name == c.name).ToList().IndexOf(c)}]");
 	}
 
-	// Says "key: text" when text changed since the last time.
+	// Says "key: text" when text changed since the last time (a first text that only says the panel
+	// is closed is not said).
 	static void Show(string key, string text)
 	{
-		if (shown.TryGetValue(key, out var last) && last == text)
-			return;
+		var quiet = shown.TryGetValue(key, out var last) ? last == text : new[] { "closed", "none", "off", "not active" }.Contains(text);
 		shown[key] = text;
-		Say(key + ": " + text);
+		if (!quiet)
+			Say(key + ": " + text);
 	}
 
 	static string TextAt(string path) { return Find(path)?.GetComponents<Text>().FirstOrDefault()?.text; }
