@@ -235,7 +235,7 @@ static class Program
 		Once("menu", app != null && app.Model != null && app.Controller != null && app.View != null && app.Started,
 			() => $"main menu built: model {app.Model.GetType().Name}, controller {app.Controller.GetType().Name}, view {app.View.GetType().Name}");
 		Once("loading hidden", seen.Contains("menu") && GameObject.Find("MainCanvas/LoadingScreen") == null, () => "loading screen hidden");
-		if (!seen.Contains("loading hidden"))
+		if (!seen.Contains("loading hidden") || app == null)
 			return;
 		Show("top panel", string.Join(", ", new[] { "NameObject*/PlayerName*", "LevelBg*/Text*", "SoftPanel*/Amount*", "HardPanel*/Amount*", "RatingPoints*/RatingText*" }
 			.Select(p => TextAt("MainMenu/TopPanelView*/" + p))));
