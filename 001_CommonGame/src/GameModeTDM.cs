@@ -11,6 +11,7 @@ namespace Common.Game
 		public Func<GameState, Boolean> isMatchOver;
 
 		Action restartGame;
+		Action<GameState> updateTotalScore;
 
 		/// <summary>
 		/// restartGame must be given before the freeze ends, because it is called without a check.
@@ -20,6 +21,7 @@ namespace Common.Game
 			this.gamestate = gs;
 			this.isMatchOver = MakeIsMatchOver(queryExecutor);
 			this.restartGame = restartGame;
+			this.updateTotalScore = GameState.MakeProcessorUpdateTotalScore(queryExecutor);
 		}
 
 		public void InitMatchState(MatchStateTables matchState)
@@ -91,6 +93,23 @@ namespace Common.Game
 					return true;
 				}
 			}
+			else if (ms.matchMode == MatchMode.Gameplay)
+			{
+				// A team that reaches teamScoreToWin closes the match; isMatchOver ends it
+				// closingDuration later.
+				int toWin = matchState.scoringSettings.GetCopy(1).teamScoreToWin;
+				for (int i = 0; i < matchState.teamScore.count; i++)
+				{
+					if (matchState.teamScore.data[i].score >= toWin)
+					{
+						ms.matchMode = MatchMode.Closing;
+						ms.matchModeSwitchTime = gamestate.Time + ToTicksExtension.ToTicks(matchState.matchSettings.GetCopy(1).closingDuration);
+						matchState.matchState.AddReplace(1, ref ms);
+						gamestate.Log.Log(LogTag.SERVER_STATE, "CLOSING");
+						break;
+					}
+				}
+			}
 			return false;
 		}
 
@@ -122,6 +141,27 @@ namespace Common.Game
 			// snapshot.
 			matchState.Version++;
 			gamestate.Log.Log(LogTag.SERVER_STATE, "FINISH");
+
+			// The scores of the last lives are banked into the totals, as a respawn banks them.
+			for (int i = 0; i < gamestate.tables.client.count; i++)
+				matchState.updateTotalAndBestScore.AddReplace(gamestate.tables.client.ids[i]);
+			updateTotalScore(gamestate);
+
+			// Each client's team has won (a draw counts as a win for both, as the results
+			// screen shows it) or lost: a MatchWin or MatchLose achievement, granted at once.
+			for (int i = 0; i < gamestate.tables.client.count; i++)
+			{
+				ulong team = gamestate.tables.client.data[i].team;
+				TeamScore own = default(TeamScore), other = default(TeamScore);
+				matchState.teamScore.TryGetCopy(team, ref own);
+				matchState.teamScore.TryGetCopy(team == 1 ? 2ul : 1ul, ref other);
+				ulong id = gamestate.pendingAchievements.achievmentEntity.Next();
+				gamestate.grantedAchievements.awardedClient.Add(id, new AwardedClient { client = gamestate.tables.client.ids[i], endTime = gamestate.Time });
+				if (own.score >= other.score)
+					gamestate.grantedAchievements.matchWin.Add(id);
+				else
+					gamestate.grantedAchievements.matchLose.Add(id);
+			}
 		}
 
 		public bool IsFrozen(MatchStateTables matchState)

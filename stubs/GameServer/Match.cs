@@ -33,6 +33,15 @@ namespace GameServer
 		internal uint packetsSent, packetsReceived, lerpTime;
 		internal bool resultAcknowledged;
 		internal Buttons prevButtons;
+		/// <summary>
+		/// Out of the match: it left or was kicked. Its client row stays for the results.
+		/// </summary>
+		internal bool left;
+		// the tick of its last command with input (a button, a move, a turn), and whether its
+		// KickMessage is written
+		internal int lastInput;
+		internal bool kickWritten;
+		float inputYaw, inputPitch;
 		readonly Commands.Command[] commands = new Commands.Command[64], received = new Commands.Command[64];
 		Commands.Command last;
 		bool hasCommand;
@@ -62,6 +71,9 @@ namespace GameServer
 					continue;
 				}
 				c.client = clientId;
+				if (c.buttons != 0 || c.moveVector != Vector2.Zero || c.yaw != inputYaw || c.pitch != inputPitch)
+					lastInput = Math.Max(lastInput, c.time);
+				(inputYaw, inputPitch) = (c.yaw, c.pitch);
 				commands[c.time & 63] = c;
 			}
 			// the client's input has come up to its tick, with or without commands in it (it has
@@ -88,6 +100,26 @@ namespace GameServer
 			command.client = clientId;
 			return hasCommand;
 		}
+	}
+
+	/// <summary>
+	/// What the lobby is told when a match finishes: the teams' scores and, for each player still
+	/// in it, its team, its total score, its achievements by name and its possessions' health.
+	/// </summary>
+	public class MatchEnd
+	{
+		public ulong matchId;
+		public string map;
+		public int score1, score2;
+		public readonly List<PlayerEnd> players = new List<PlayerEnd>();
+	}
+
+	public class PlayerEnd
+	{
+		public ulong userId, team;
+		public ClientScore score;
+		public Dictionary<string, int> achievements;
+		public Table<PossessionHealth> health;
 	}
 
 	public class Match
@@ -155,6 +187,12 @@ namespace GameServer
 				settings.matchDuration = matchSeconds;
 				gamestate.matchState.matchSettings.AddReplace(1, settings);
 			}
+			if (server.scoreToWin > 0)
+			{
+				var scoring = gamestate.matchState.scoringSettings.GetCopy(1);
+				scoring.teamScoreToWin = server.scoreToWin;
+				gamestate.matchState.scoringSettings.AddReplace(1, scoring);
+			}
 			gamestate.ProduceCardsActions();
 
 			tablePacker.columnPatcher.items = gamestate.items;
@@ -183,7 +221,7 @@ namespace GameServer
 				clearInput(gs);
 				foreach (var player in players)
 				{
-					if (player.clientId == 0 || !player.Command(gs.Time, out var command))
+					if (player.clientId == 0 || player.left || !player.Command(gs.Time, out var command))
 						continue;
 					produceInput(gs, command, player.prevButtons);
 					respawn(gs, command);
@@ -218,6 +256,7 @@ namespace GameServer
 				clientId++;
 			ulong team = players.Count(p => p.clientId != 0 && gamestate.tables.client.GetCopy(p.clientId).team == 1) <= players.Count(p => p.clientId != 0 && gamestate.tables.client.GetCopy(p.clientId).team == 2) ? 1ul : 2ul;
 			player.clientId = clientId;
+			player.lastInput = gamestate.Time;
 			gamestate.tables.client.Add(clientId, new Client { user = player.userId, team = team, mask = 1 << (int)clientId });
 			foreach (var score in new[] { gamestate.matchState.liveScore, gamestate.matchState.totalScore, gamestate.matchState.bestScore })
 				score.AddReplace(clientId);
@@ -277,7 +316,12 @@ namespace GameServer
 				gamestate.RunProcessors(processors.actions, name => { }, () => { });
 			bool over = gameMode.isMatchOver(gamestate);
 			if (over)
+			{
 				gameMode.FinishGameplay(gamestate.matchState);
+				End();
+			}
+			else
+				Kicks();
 			Observe();
 
 			int now = gamestate.Time;
@@ -296,7 +340,7 @@ namespace GameServer
 				SendResults();
 				return;
 			}
-			foreach (var player in players.Where(p => p.clientId != 0 && p.endPoint != null))
+			foreach (var player in players.Where(p => p.clientId != 0 && p.endPoint != null && !p.left))
 			{
 				// the client acknowledges the match state only with its other sets: a Profiles
 				// now and then brings an acknowledgement while a newer match state is unacknowledged
@@ -309,6 +353,128 @@ namespace GameServer
 				if (Synced(player))
 					SendFullState(player);
 			}
+		}
+
+		/// <summary>
+		/// Takes the player out of the match (it left, or was kicked): GameModeTDM.RemoveClient,
+		/// its avatar destroyed and no respawn; its Client row stays for the results. Returns the
+		/// health of its possessions after the match's deterioration.
+		/// </summary>
+		internal Table<PossessionHealth> Remove(Player player, string why)
+		{
+			player.left = true;
+			if (player.clientId != 0)
+			{
+				gameMode.RemoveClient(gamestate.matchState, player.clientId);
+				gamestate.tables.allowRespawn.Delete(player.clientId);
+				for (int i = 0; i < gamestate.tables.avatar.count; i++)
+					if (gamestate.tables.avatar.data[i].client == player.clientId)
+						gamestate.tables.destroyAvatar.AddReplace(gamestate.tables.avatar.ids[i]);
+			}
+			server.Forget(player);
+			var health = Health(player.userId);
+			server.Log($"match {id}: user {player.userId} (client {player.clientId}) {why}; possessions' health {Describe(health)}");
+			return health;
+		}
+
+		/// <summary>
+		/// The health of the user's possessions after the match: the profile's health (100 without
+		/// a row) less the PossessionDeterioration the match gave it (GameState's deaths in
+		/// gameplay), not below 0.
+		/// </summary>
+		Table<PossessionHealth> Health(ulong userId)
+		{
+			var health = new Table<PossessionHealth>();
+			var possessions = gamestate.profiles.possession;
+			for (int i = 0; i < possessions.count; i++)
+			{
+				ulong possession = possessions.ids[i];
+				var row = new PossessionHealth { health = 100 };
+				var deterioration = new PossessionDeterioration();
+				bool has = gamestate.profiles.possessionHealth.TryGetCopy(possession, ref row);
+				if (possessions.data[i].account != userId || !(gamestate.tables.possessionDeterioration.TryGetCopy(possession, ref deterioration) || has))
+					continue;
+				row.health = Math.Max(0, row.health - deterioration.deterioration);
+				health.Add(possession, row);
+			}
+			return health;
+		}
+
+		/// <summary>
+		/// A client whose commands carried no input for the server's AFK time gets its KickMessage
+		/// row AFKKick's warning time ahead; GameState.DeleteKicks marks it in kick at that time,
+		/// and the player is kicked.
+		/// </summary>
+		void Kicks()
+		{
+			int afk = ToTicksExtension.ToTicks(server.afkSeconds), warning = ToTicksExtension.ToTicks(Server.AfkWarningSeconds);
+			foreach (var player in players.Where(p => p.clientId != 0 && !p.left).ToList())
+			{
+				if (!player.kickWritten && gamestate.Time - player.lastInput >= afk - warning)
+				{
+					player.kickWritten = true;
+					gamestate.tables.kickMessage.AddReplace(player.clientId, new KickMessage { time = player.lastInput + afk });
+					server.Log($"match {id}: client {player.clientId} (user {player.userId}) without input since tick {player.lastInput}: KickMessage for tick {player.lastInput + afk}");
+				}
+				else if (gamestate.tables.kick.Exists(player.clientId))
+				{
+					var health = Remove(player, "kicked for being idle");
+					server.Raise(() => server.Kicked?.Invoke(player.userId, id, health));
+				}
+			}
+		}
+
+		/// <summary>
+		/// The match has finished: each player's possessions get their health after the match
+		/// (the MatchResult carries it), and the lobby is told the result.
+		/// </summary>
+		void End()
+		{
+			var end = new MatchEnd { matchId = id, map = map.name, score1 = TeamScore(1), score2 = TeamScore(2) };
+			foreach (var player in players.Where(p => p.clientId != 0 && !p.left))
+			{
+				var health = Health(player.userId);
+				for (int i = 0; i < health.count; i++)
+					gamestate.profiles.possessionHealth.AddReplace(health.ids[i], health.data[i]);
+				var score = new ClientScore();
+				gamestate.matchState.totalScore.TryGetCopy(player.clientId, ref score);
+				end.players.Add(new PlayerEnd { userId = player.userId, team = gamestate.tables.client.GetCopy(player.clientId).team, score = score, achievements = Achievements(player.clientId), health = health });
+			}
+			server.Log($"match {id} ({map.name}) finished {end.score1}:{end.score2}; " + string.Join("; ", end.players.Select(p =>
+				$"user {p.userId} team {p.team} score {p.score.score} kills {p.score.kills} deaths {p.score.deaths} achievements {string.Join(", ", p.achievements.Select(a => a.Key + " " + a.Value))} health {Describe(p.health)}")));
+			server.Raise(() => server.Finished?.Invoke(end));
+		}
+
+		int TeamScore(ulong team)
+		{
+			var score = new TeamScore();
+			gamestate.matchState.teamScore.TryGetCopy(team, ref score);
+			return score.score;
+		}
+
+		// the achievements of the client by the name of their table in AchievementTables: those
+		// granted, and those still pending at the end (as MakeProcessorForceGrantAchievement would
+		// grant them)
+		Dictionary<string, int> Achievements(ulong client)
+		{
+			var counts = new Dictionary<string, int>();
+			foreach (var set in new[] { gamestate.grantedAchievements, gamestate.pendingAchievements })
+				set.ForTableFields(field =>
+				{
+					var table = (ITable)field.GetValue(set);
+					if (table == set.awardedClient)
+						return;
+					var ids = (ulong[])table.GetType().GetField("ids").GetValue(table);
+					for (int i = 0; i < table.Count; i++)
+						if (set.awardedClient.Exists(ids[i]) && set.awardedClient.GetCopy(ids[i]).client == client)
+							counts[field.Name] = counts.GetValueOrDefault(field.Name) + 1;
+				});
+			return counts;
+		}
+
+		static string Describe(Table<PossessionHealth> health)
+		{
+			return health.count == 0 ? "none" : string.Join(", ", Enumerable.Range(0, health.count).Select(i => $"{health.ids[i]}: {health.data[i].health}"));
 		}
 
 		// the warmup's scores are dropped when the gameplay starts
@@ -354,7 +520,7 @@ namespace GameServer
 		// the final match state and the possessions' health, until each client has acknowledged
 		void SendResults()
 		{
-			if (ticks - resultTime > ResultTicks || players.All(p => p.resultAcknowledged || p.endPoint == null))
+			if (ticks - resultTime > ResultTicks || players.All(p => p.resultAcknowledged || p.endPoint == null || p.left))
 			{
 				Over = true;
 				return;
@@ -363,7 +529,7 @@ namespace GameServer
 			TableSetPacker.PackFull(gamestate.matchState, packer);
 			TablePacker.PackFull(gamestate.profiles.possessionHealth, packer);
 			int length = packer.Length;
-			foreach (var player in players.Where(p => p.endPoint != null && !p.resultAcknowledged))
+			foreach (var player in players.Where(p => p.endPoint != null && !p.resultAcknowledged && !p.left))
 				SendFragments(player, new GS2C.MatchResult { ackVersion = -1, tablesVersion = gamestate.Time }, length);
 		}
 

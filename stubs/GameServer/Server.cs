@@ -16,6 +16,7 @@ using System.Net.Sockets;
 using System.Threading;
 using Common;
 using Common.Game;
+using ES;
 using static Common.Game.Protocol;
 
 namespace GameServer
@@ -23,6 +24,25 @@ namespace GameServer
 	public class Server
 	{
 		const int MaxPlayers = 10;
+		/// <summary>
+		/// AFKKick's warning time: a KickMessage is written this long before its kick.
+		/// </summary>
+		public const float AfkWarningSeconds = 5;
+
+		/// <summary>
+		/// Seconds without input before a client is kicked; by default AFKKick's idle time.
+		/// </summary>
+		public float afkSeconds = 300000;
+		/// <summary>
+		/// When above 0, the team score that closes a match instead of GameModeTDM's.
+		/// </summary>
+		public int scoreToWin;
+		/// <summary>
+		/// Called, outside the server's lock, when a match finishes and when a player is kicked
+		/// (user, match, its possessions' health).
+		/// </summary>
+		public Action<MatchEnd> Finished;
+		public Action<ulong, ulong, Table<PossessionHealth>> Kicked;
 
 		public readonly string address;
 		/// <summary>
@@ -38,6 +58,7 @@ namespace GameServer
 		readonly List<Match> matches = new List<Match>();
 		readonly HashSet<ulong> unknownSessions = new HashSet<ulong>();
 		readonly HashSet<string> failures = new HashSet<string>();
+		readonly List<Action> raised = new List<Action>();
 		readonly byte[] buffer = new byte[maxPacketSize], reply = new byte[maxPacketSize];
 		ulong nextMatchId = 1;
 		Thread thread;
@@ -105,7 +126,8 @@ namespace GameServer
 				var player = Playing(userId);
 				if (player != null)
 					return player;
-				var match = matches.FirstOrDefault(m => m.map.name == map && !m.Finished && m.players.Count < MaxPlayers);
+				// not one the user has left
+				var match = matches.FirstOrDefault(m => m.map.name == map && !m.Finished && m.players.Count < MaxPlayers && m.players.All(p => p.userId != userId));
 				if (match == null)
 				{
 					match = new Match(this, nextMatchId++, new MapData(scenesPath, map), items, cards, matchSeconds);
@@ -135,7 +157,32 @@ namespace GameServer
 
 		Player Playing(ulong userId)
 		{
-			return sessions.Values.FirstOrDefault(p => p.userId == userId && !p.match.Finished);
+			return sessions.Values.FirstOrDefault(p => p.userId == userId && !p.match.Finished && !p.left);
+		}
+
+		/// <summary>
+		/// Takes the user out of the match it plays in while it runs (its session then gets
+		/// MatchDoesNotExist); returns the health of its possessions after the match's
+		/// deterioration, or null when it plays in none.
+		/// </summary>
+		public Table<PossessionHealth> Leave(ulong userId)
+		{
+			lock (sync)
+			{
+				var player = Playing(userId);
+				return player?.match.Remove(player, "left");
+			}
+		}
+
+		internal void Forget(Player player)
+		{
+			sessions.Remove(player.sessionKey);
+		}
+
+		// runs after the ticks, outside the lock
+		internal void Raise(Action action)
+		{
+			raised.Add(action);
 		}
 
 		internal void Log(string line)
@@ -160,6 +207,7 @@ namespace GameServer
 		{
 			var clock = Stopwatch.StartNew();
 			double next = 0;
+			Action[] events;
 			while (!stop)
 			{
 				double wait = next - clock.Elapsed.TotalMilliseconds;
@@ -192,6 +240,19 @@ namespace GameServer
 						foreach (var player in over.players)
 							sessions.Remove(player.sessionKey);
 						log($"match {over.id} ({over.map.name}) over");
+					}
+					events = raised.ToArray();
+					raised.Clear();
+				}
+				foreach (var action in events)
+				{
+					try
+					{
+						action();
+					}
+					catch (Exception e)
+					{
+						log("after a tick: " + e);
 					}
 				}
 			}

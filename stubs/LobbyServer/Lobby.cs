@@ -195,6 +195,7 @@ namespace LobbyServer
             {
                 guests[result.userId].restoreSessionKey = result.restoreSessionKey;
                 session.userId = result.userId;
+                online[result.userId] = reply;
                 Save();
             }
             reply.Send(result);
@@ -216,7 +217,10 @@ namespace LobbyServer
             Guest guest;
             bool ok = guests.TryGetValue(m.userId, out guest) && guest.restoreSessionKey != 0 && guest.restoreSessionKey == m.restoreSessionKey;
             if (ok)
+            {
                 session.userId = m.userId;
+                online[m.userId] = reply;
+            }
             var result = new L2C.RestoreSessionResult { messageId = m.messageId, result = ok ? L2C.TransactionResult.Result.Success : L2C.TransactionResult.Result.Failure };
             reply.Send(result);
             return $"RestoreSessionResult {result.result} user {m.userId}";

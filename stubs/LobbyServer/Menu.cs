@@ -216,9 +216,11 @@ namespace LobbyServer
 
         string ToMainMenu(Session session, C2L.ToMainMenu m, IReplier reply)
         {
+            var left = Leave(session.userId);
             var own = RowsOf(users, session.userId, session.userId, null);
             reply.Send(new L2C.ToMainMenuResult { messageId = m.messageId, success = session.userId != 0, possesion = own.possession, possesionHealth = own.possessionHealth });
-            return $"ToMainMenuResult {session.userId != 0} ({own.possession.count} possessions)";
+            var health = string.Join(", ", Enumerable.Range(0, own.possessionHealth.count).Select(i => $"{own.possessionHealth.ids[i]}: {own.possessionHealth.data[i].health}"));
+            return $"ToMainMenuResult {session.userId != 0} ({own.possession.count} possessions, health {health}){left}";
         }
 
         string MatchFinishInfo(C2L.MatchFinishInfoRequest m, IReplier reply)
@@ -265,7 +267,7 @@ namespace LobbyServer
 
         /// <summary>
         /// Gives the content of a bundle times n: its items (a lease runs leaseDuration seconds
-        /// more), the upgrade levels it sets and the subscription it starts. A new weapon starts at
+        /// more), the upgrade levels it sets, the subscription it starts and its rating. A new weapon starts at
         /// upgrade level 1 and a repairable item at full health. Returns the items given.
         /// </summary>
         L2C.ItemAmount[] Give(ulong user, ulong bundle, int n)
@@ -305,6 +307,9 @@ namespace LobbyServer
                 var from = current.status == subscription.status && current.expireTime > now ? current.expireTime : now;
                 users.currentSubscriptionStatus.AddReplace(user, new CurrentSubscriptionStatus { status = subscription.status, expireTime = from.AddSeconds((double)subscription.duration * n) });
             }
+            var rating = items.bundleRatingContent.First(r => r.bundle == bundle);
+            if (rating != 0)
+                SetRating(user, Math.Max(0, Rating(user).score + items.bundleRatingContent.GetCopy(rating).rating * n));
             return given.ToArray();
         }
 

@@ -6,6 +6,7 @@
 //   dotnet run --project stubs/LobbyServer -- [--address 127.0.0.1] [--port 4000] [--seed DIR]
 //       [--state DIR] [--seconds N] [--game-server ADDR:PORT]... [--no-stdin]
 //       [--game-server-address 127.0.0.1] [--game-server-port 5055] [--scenes DIR] [--match-seconds N]
+//       [--score-to-win N] [--afk-seconds N]
 //
 // It starts the game server stand-in (stubs/GameServer) in this process, on UDP
 // --game-server-address:--game-server-port, with the maps of --scenes; ToBattle puts players into
@@ -36,7 +37,8 @@ namespace LobbyServer
             string state = Path.Combine(Path.GetTempPath(), "lobby-stand-in-state");
             string gameServerAddress = "127.0.0.1", scenes = Path.Combine(AppContext.BaseDirectory, "scenes");
             int port = 4000, seconds = 0, gameServerPort = 5055;
-            float matchSeconds = 0;
+            float matchSeconds = 0, afkSeconds = 0;
+            int scoreToWin = 0;
             bool readStdin = true;
             var gameServers = new List<ulong>();
             try
@@ -56,6 +58,8 @@ namespace LobbyServer
                         case "--game-server-port": gameServerPort = int.Parse(args[++i]); break;
                         case "--scenes": scenes = args[++i]; break;
                         case "--match-seconds": matchSeconds = float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture); break;
+                        case "--score-to-win": scoreToWin = int.Parse(args[++i]); break;
+                        case "--afk-seconds": afkSeconds = float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture); break;
                         default: throw new ArgumentException("unknown argument " + args[i]);
                     }
                 }
@@ -63,7 +67,7 @@ namespace LobbyServer
             catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)
             {
                 Console.Error.WriteLine("lobby stand-in: " + e.Message);
-                Console.Error.WriteLine("usage: LobbyServer [--address A] [--port P] [--seed DIR] [--state DIR] [--seconds N] [--game-server ADDR:PORT]... [--no-stdin] [--game-server-address A] [--game-server-port P] [--scenes DIR] [--match-seconds N]");
+                Console.Error.WriteLine("usage: LobbyServer [--address A] [--port P] [--seed DIR] [--state DIR] [--seconds N] [--game-server ADDR:PORT]... [--no-stdin] [--game-server-address A] [--game-server-port P] [--scenes DIR] [--match-seconds N] [--score-to-win N] [--afk-seconds N]");
                 return 2;
             }
 
@@ -80,6 +84,12 @@ namespace LobbyServer
             var gameServer = new global::GameServer.Server(gameServerAddress, gameServerPort, scenes, matchSeconds, Log);
             gameServers.Insert(0, GameServer($"{gameServerAddress}:{gameServerPort}"));
             var lobby = new Lobby(seed, state, gameServers.ToArray()) { GameServer = gameServer };
+            gameServer.scoreToWin = scoreToWin;
+            if (afkSeconds > 0)
+                gameServer.afkSeconds = afkSeconds;
+            // the game server tells the lobby of a match's end and of a kick in this process
+            gameServer.Finished = end => Log(lobby.MatchFinished(end));
+            gameServer.Kicked = (user, match, health) => Log(lobby.Kicked(user, match, health));
             gameServer.Start();
             var listener = new TcpListener(IPAddress.Parse(address), port);
             listener.Start();
@@ -221,7 +231,14 @@ namespace LobbyServer
 
             public Replier(Socket socket) { this.socket = socket; }
 
+            // the connection's answers and the lobby's pushes (from the game server's thread)
             public void Send<T>(T message) where T : Message
+            {
+                lock (buffer)
+                    SendFrame(message);
+            }
+
+            void SendFrame<T>(T message) where T : Message
             {
                 var packer = new BitPacker(buffer, MessageParser.MessageHeaderSize, buffer.Length - MessageParser.MessageHeaderSize);
                 Common.Lobby.Protocol.Utility.Pack(message, packer);
