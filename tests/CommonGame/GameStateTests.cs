@@ -328,6 +328,32 @@ namespace Tests.CommonGame
 			Assert.Equal(1, matchState.liveScore.GetCopy(2).deaths);
 		}
 
+		// a kill that brings the team to teamScoreToWin closes the match, which is over after the
+		// closing time; its finish banks the killer's live score and grants the teams' MatchWin and
+		// MatchLose
+		[Fact]
+		public void ScoreToWinEndsTheMatchWithItsWinner()
+		{
+			var match = Match.Duel();
+			var matchState = match.gamestate.matchState;
+			var scoring = matchState.scoringSettings.GetCopy(1);
+			scoring.teamScoreToWin = 100;
+			matchState.scoringSettings.AddReplace(1, scoring);
+			match.Command(1, Buttons.Shoot, aimedAt: match.Avatar(2));
+			match.Tick(8);
+			match.gameMode.UpdateMatch(matchState);
+			Assert.Equal(MatchMode.Closing, matchState.matchState.GetCopy(1).matchMode);
+			Assert.False(match.gameMode.isMatchOver(match.gamestate));
+			match.Tick(7);
+			Assert.True(match.gameMode.isMatchOver(match.gamestate));
+
+			match.gameMode.FinishGameplay(matchState);
+			Assert.Equal((1, 100), (matchState.totalScore.GetCopy(1).kills, matchState.totalScore.GetCopy(1).score));
+			var granted = match.gamestate.grantedAchievements;
+			Assert.Equal(1ul, granted.awardedClient.GetCopy(granted.matchWin.ids[0]).client);
+			Assert.Equal(2ul, granted.awardedClient.GetCopy(granted.matchLose.ids[0]).client);
+		}
+
 		// a zone whose only point is taken is occupied, so a teammate spawns in the team's other zone
 		[Fact]
 		public void TeammateSpawnsInTheZoneWithAFreePoint()
