@@ -5,21 +5,23 @@
 # examples/ClientStart/Program.cs), then stops them.
 #
 #   examples/start.sh [--state DIR] [--content-delay SECONDS] [--content-root DIR]
-#                     [--match-seconds N] [client options]
+#                     [--match-seconds N] [--score-to-win N] [--afk-seconds N] [client options]
 #
 # --state DIR holds the lobby's accounts (DIR/lobby) and the client's saved data (DIR/client);
 # default <temp>/client-start. --content-delay starts the content server that many seconds late;
 # --content-root serves another folder instead of stubs/ContentServer/www. --match-seconds makes
-# the game server's matches that long instead of the maps' own length.
+# the game server's matches that long instead of the maps' own length; --score-to-win ends them at
+# that team score, --afk-seconds kicks a client after that long without input.
 set -u
 state=${TMPDIR:-/tmp}/client-start delay=0 root= match=
-args=()
+args=() lobbyargs=()
 while [ $# -gt 0 ]; do
 	case "$1" in
 		--state) state=$(realpath -m "$2"); shift 2 ;;
 		--content-delay) delay=$2; shift 2 ;;
 		--content-root) root=$(realpath -m "$2"); shift 2 ;;
 		--match-seconds) match=$2; shift 2 ;;
+		--score-to-win|--afk-seconds) lobbyargs+=("$1" "$2"); shift 2 ;;
 		*) args+=("$1"); shift ;;
 	esac
 done
@@ -33,7 +35,7 @@ bin=bin/Debug/net10.0
 (sleep "$delay"; exec dotnet stubs/ContentServer/$bin/ContentServer.dll --no-stdin ${root:+--root "$root"}) \
 	> >(sed -u 's/^/[content] /') 2>&1 &
 content=$!
-dotnet stubs/LobbyServer/$bin/LobbyServer.dll --no-stdin --state "$state/lobby" ${match:+--match-seconds "$match"} > >(sed -u 's/^/[lobby] /') 2>&1 &
+dotnet stubs/LobbyServer/$bin/LobbyServer.dll --no-stdin --state "$state/lobby" ${match:+--match-seconds "$match"} ${lobbyargs[@]+"${lobbyargs[@]}"} > >(sed -u 's/^/[lobby] /') 2>&1 &
 lobby=$!
 trap 'kill $content $lobby 2>/dev/null' EXIT
 
