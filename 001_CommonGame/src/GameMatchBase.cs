@@ -760,6 +760,20 @@ namespace Common.Game {
 			};
 		}
 		
+		/// <summary>
+		/// The card layout of a received state's avatars (FixupReceivedCharsheets): the card steps
+		/// in their order from forging, so that the mega cards of the weapons they carry exist
+		/// before ApplyCards applies them.
+		/// </summary>
+		[ProcessorMakerAttribute(ProcessorName.UpdateCharacterSheetCardsLayout)]
+		public System.Action<GameState> MakeUpdateCharacterSheetCardsLayout(ES.QueryExecutor queryExecutor){
+			var steps = new[] { MakeUpdateLocalMegaCards(queryExecutor), GameState.MakeProcessorPrepareMegaCardsWeapon(queryExecutor), GameState.MakeProcessorForgeMegaCards(queryExecutor),
+				GameState.MakeProcessorCharacterStateCards(queryExecutor), GameState.MakeProcessorWeaponCards(queryExecutor) };
+			return delegate(GameState gamestate){
+				foreach (var step in steps) step(gamestate);
+			};
+		}
+		
 		private void Tick(){
 			ProfileBegin("Tick");
 			debugShowRawTicksPerFrame ++;

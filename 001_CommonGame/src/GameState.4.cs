@@ -256,14 +256,6 @@ namespace Common.Game
 #endif
         }
 
-        [ProcessorMaker(ProcessorName.UpdateCharacterSheetCardsLayout)]
-        public static Action<GameState> MakeProcessorUpdateCharacterSheetCardsLayout(ES.QueryExecutor queryExecutor)
-        {
-            var stateCards = MakeProcessorCharacterStateCards(queryExecutor);
-            var weaponCards = MakeProcessorWeaponCards(queryExecutor);
-            return gamestate => { stateCards(gamestate); weaponCards(gamestate); };
-        }
-
         [ProcessorMaker(ProcessorName.UpdateCharacterSheet)]
         public static Action<GameState> MakeProcessorUpdateCharacterSheet(ES.QueryExecutor queryExecutor)
         {

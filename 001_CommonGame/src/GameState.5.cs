@@ -112,9 +112,6 @@ namespace Common.Game
 			tables.gameTime.AddReplace(GameTime.ID, ref gameTime);
 		}
 
-		[ProcessorMaker(ProcessorName.UpdateLight)]
-		public static Action<GameState> MakeProcessorUpdateLight(QueryExecutor queryExecutor) => gamestate => gamestate.StartTick();
-
 		ulong NewInputAction(int observeTime, ulong character)
 		{
 			var e = inputActions.actionEntity.Next();

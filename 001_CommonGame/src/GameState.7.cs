@@ -602,10 +602,7 @@ namespace Common.Game {
                 }
             }
             internal void ApplyCardModifier(GameState gs, ulong cardUseID, ref CardToUse cardToUse, ulong charSheetID, ref CharacterSheetParams charSheet) {
-                // A card with no actions made yet (a mega card this side has not forged, an empty
-                // slot) modifies nothing, as a card with no modifier values.
-                if (gs.cardModificatorActions.TryGetValue(cardToUse.card, out var action))
-                    action(ref charSheet);
+                gs.cardModificatorActions[cardToUse.card](ref charSheet);
             }
             internal void ApplyCardFieldModifiers(GameState gs, ulong cardUseID, ref CardToUse cardToUse, ulong charSheetID, ref CharacterSheetParams charSheet) {
                 // The actions and parameter lists are parallel; ps must hold at least as many

@@ -326,6 +326,15 @@ namespace GameClient {
 			}
 		}
 
+		// The tick of a client with no avatar of its own (GameMatchBase runs it in place of the
+		// processors): the time goes on, and its commands, alive or not, still carry the respawn
+		// that StartMatch and the Announcer ask for.
+		[ProcessorMaker(ProcessorName.UpdateLight)]
+		public Action<GameState> MakeUpdateLight(QueryExecutor queryExecutor) {
+			var addInputCommands = MakeProcessorAddInputCommands(queryExecutor);
+			return gamestate => { gamestate.StartTick(); addInputCommands(gamestate); };
+		}
+
 		[ProcessorMaker(ProcessorName.AddInputCommands)]
 		public Action<GameState> MakeProcessorAddInputCommands(QueryExecutor queryExecutor) => (gamestate) => {
 			if (lastInputTime >= localTime) return;

@@ -31,7 +31,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Debug = UnityEngine.Debug;
 
-static class Program
+static partial class Program
 {
 	static readonly Stopwatch clock = Stopwatch.StartNew();
 	static readonly HashSet<string> seen = new HashSet<string>();
@@ -60,13 +60,15 @@ static class Program
 				case "--press": presses.Add(At(args[++i], s => s)); break;
 				case "--key": keys.Add(At(args[++i], s => (KeyCode)Enum.Parse(typeof(KeyCode), s))); break;
 				case "--set": sets.Add(At(args[++i], s => s)); break;
-				default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
+				default: if (!MatchOption(args, ref i)) { Console.Error.WriteLine("unknown argument " + args[i]); return 2; } break;
 			}
 		}
 		UnityEngine.Resources.root = Path.GetFullPath(resources);
+		Placeholders.fillScriptFieldsEverywhere = false;
 		Application.persistentDataPath = Path.GetFullPath(data);
 		// the client's prefabs that carry a script (the rest load as blank ones)
 		UnityEngine.Resources.Load<NameChangeView>("Prefabs/UI/MainMenu/NameChange");
+		PrepareHud();
 		Say($"resources {UnityEngine.Resources.root}, data {Application.persistentDataPath}");
 		new Thread(() => { string line; while ((line = Console.In.ReadLine()) != null) if (line.Trim() == "quit") quit = true; }) { IsBackground = true }.Start();
 
@@ -76,6 +78,8 @@ static class Program
 		{
 			if (name == "MainMenu")
 				BuildMainMenu();
+			else if (name != "Launcher")
+				BuildGameScene(name);
 		};
 		BuildFirstScene();
 
@@ -131,8 +135,10 @@ static class Program
 					Debug.LogException(e); // as Unity's event system does
 				}
 			}
+			MatchInput(start.TotalSeconds);
 			PlayerLoop.RunFrame(1 / 30f);
 			Observe();
+			ObserveMatch();
 			var rest = frame - (clock.Elapsed - start);
 			if (rest > TimeSpan.Zero)
 				Thread.Sleep(rest);
@@ -172,18 +178,17 @@ static class Program
 			Say(text());
 	}
 
-	// Objects are made inactive, their serialized fields set by the host (not filled with blanks),
-	// then activated, so Awake sees them set.
+	// Objects are made inactive, their serialized fields set by the host (not filled with blanks:
+	// as in Unity, a script added to an object that is not a prefab's has its fields unset), then
+	// activated, so Awake sees them set.
 	static GameObject Make(string name, Transform parent, params Type[] components)
 	{
 		var go = new GameObject(name);
 		go.SetActive(false);
 		if (parent != null)
 			go.transform.SetParent(parent, false);
-		Placeholders.fillScriptFieldsEverywhere = false;
 		foreach (var t in components)
 			go.AddComponent(t);
-		Placeholders.fillScriptFieldsEverywhere = true;
 		return go;
 	}
 

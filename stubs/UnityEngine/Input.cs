@@ -164,8 +164,8 @@ namespace UnityEngine
 	}
 
 	/// <summary>
-	/// Input state. The host sets it between frames with the stand-in setters (SetKeyDown,
-	/// mousePosition); GetKeyDown and GetMouseButtonDown are true during the next frame only.
+	/// Input state. The host sets it between frames with the stand-in setters (SetKeyDown, SetKey,
+	/// SetAxis, mousePosition); GetKeyDown and GetMouseButtonDown are true during the next frame only.
 	/// </summary>
 	public static class Input
 	{
@@ -220,6 +220,18 @@ namespace UnityEngine
 			s_down.Add(key);
 			s_tapped.Add(key);
 		}
+
+		/// <summary>Stand-in API: holds the key (down in the next frame) until it is released.</summary>
+		public static void SetKey(KeyCode key, bool held)
+		{
+			if (held && s_held.Add(key))
+				s_down.Add(key);
+			else if (!held)
+				s_held.Remove(key);
+		}
+
+		/// <summary>Stand-in API: the value GetAxis answers for that axis (or button) until set again.</summary>
+		public static void SetAxis(string axisName, float value) { s_axes[axisName] = value; }
 
 		/// <summary>Called by the player loop after each frame.</summary>
 		internal static void EndFrame()

@@ -455,7 +455,7 @@ namespace Tests.CommonGame
 			var match = new Match();
 			Assert.NotNull(match.processors.actions[(int)ProcessorName.AvatarMovement]);
 			var client = new Processors<GameState>(new Type[] { typeof(GameState) }, new object[] { match.phyScene }, match.queryExecutor, ProcessorFlags.MatchWorker);
-			Assert.NotNull(client.actions[(int)ProcessorName.UpdateLight]);
+			Assert.NotNull(client.actions[(int)ProcessorName.UpdateCharacterSheet]);
 		}
 	}
 }
