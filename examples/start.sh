@@ -5,14 +5,16 @@
 # examples/ClientStart/Program.cs), then stops them.
 #
 #   examples/start.sh [--state DIR] [--content-delay SECONDS] [--content-root DIR]
-#                     [--match-seconds N] [client options]
+#                     [--match-seconds N] [--second "CLIENT OPTIONS"] [client options]
 #
 # --state DIR holds the lobby's accounts (DIR/lobby) and the client's saved data (DIR/client);
 # default <temp>/client-start. --content-delay starts the content server that many seconds late;
 # --content-root serves another folder instead of stubs/ContentServer/www. --match-seconds makes
-# the game server's matches that long instead of the maps' own length.
+# the game server's matches that long instead of the maps' own length. --second runs a second
+# client beside the first, with its saved data in DIR/client2 and the options given (one shell
+# word, split as the shell splits it), its lines prefixed [second].
 set -u
-state=${TMPDIR:-/tmp}/client-start delay=0 root= match=
+state=${TMPDIR:-/tmp}/client-start delay=0 root= match= second=
 args=()
 while [ $# -gt 0 ]; do
 	case "$1" in
@@ -20,6 +22,7 @@ while [ $# -gt 0 ]; do
 		--content-delay) delay=$2; shift 2 ;;
 		--content-root) root=$(realpath -m "$2"); shift 2 ;;
 		--match-seconds) match=$2; shift 2 ;;
+		--second) second=$2; shift 2 ;;
 		*) args+=("$1"); shift ;;
 	esac
 done
@@ -43,8 +46,15 @@ for port in $ports; do
 	for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.1; done
 done
 
+others=()
+if [ -n "$second" ]; then
+	eval "options=($second)"
+	dotnet examples/ClientStart/$bin/ClientStart.dll --data "$state/client2" "${options[@]}" < /dev/null > >(sed -u 's/^/[second] /') 2>&1 &
+	others=($!)
+fi
 dotnet examples/ClientStart/$bin/ClientStart.dll --data "$state/client" "${args[@]}"
 code=$?
+[ ${#others[@]} -gt 0 ] && wait "${others[@]}"
 kill $content $lobby 2>/dev/null
 wait $content $lobby 2>/dev/null
 exit $code

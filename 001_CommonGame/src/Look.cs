@@ -15,7 +15,7 @@ namespace Common.Game {
 		/// </summary>
 		[DontPack] [Interpolate] public Quaternion dir;
 		/// <summary>
-		/// Yaw and pitch are packed with 5 integer bits and 6 fraction bits each.
+		/// Yaw and pitch (degrees) are packed as small floats of 5 exponent bits and 6 mantissa bits each.
 		/// </summary>
 		[Size(index: 0, bits: 5, fractionBits: 6)] public float yaw;
 		/// <summary>

@@ -31,7 +31,7 @@ namespace Common.Game {
 		[DontPack] public ulong item;
 		[DontPack] public int explosionTime;
 		/// <summary>
-		/// The position is packed with 4 integer bits and 7 fraction bits per axis.
+		/// The position is packed as a small float of 4 exponent bits and 7 mantissa bits per axis.
 		/// </summary>
 		[Size(index: 1, bits: 4, fractionBits: 7)] public Vector3 position;
 	}

@@ -9,7 +9,7 @@ namespace Common.Game {
 	public struct Transformation : IComponent {
 
 		/// <summary>
-		/// The position is packed with 6 integer bits and 10 fraction bits per axis.
+		/// The position is packed as a small float of 6 exponent bits and 10 mantissa bits per axis.
 		/// </summary>
 		[Interpolate] [Size(index: 1, bits: 6, fractionBits: 10)] public Vector3 position;
 		[Interpolate] [DontPack] public Quaternion rotation;

@@ -236,6 +236,9 @@ namespace GameClient
             managers.Add(new PickupManager(this, this.queryExecutor));
             managers.Add(new PickupsAnimationManager(this, queryExecutor));
             managers.Add(new GrenadeManager(this, this.queryExecutor));
+            managers.Add(new BeaconManager(this, this.queryExecutor));
+            managers.Add(new MineManager(this, this.queryExecutor));
+            managers.Add(new KickManager(this, this.queryExecutor));
             managers.Add(raycastManager);
 
             MakeUpdateClientStatistics();

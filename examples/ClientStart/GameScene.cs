@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Common.Game;
+using Common.Game.Physics;
 using GameClient;
 using GameClient.Map;
 using GameClient.Managers.Game;
@@ -28,6 +29,16 @@ static partial class Program
 	static readonly List<(Vector2 delta, double at)> mouseMoves = new List<(Vector2, double)>();
 	static readonly Dictionary<string, double> held = new Dictionary<string, double>();
 	static double nextSample;
+	static readonly HashSet<string> events = new HashSet<string>();
+
+	// Says text once for the key (a match event: a kill, a hit, a new entity).
+	static void Event(string key, Func<string> text) { Event(key, true, text); }
+
+	static void Event(string key, bool condition, Func<string> text)
+	{
+		if (condition && events.Add(key))
+			Say(text());
+	}
 
 	static bool MatchOption(string[] args, ref int i)
 	{
@@ -78,6 +89,9 @@ static partial class Program
 	// request the respawns (StartMatch, the Announcer's countdown).
 	static void PrepareHud()
 	{
+		// an avatar's description is made by the code (AvatarPool, AvatarManager) and handed to the
+		// HUD's nicks and markers: no prefab holds one
+		Placeholders.excludedTypes.Add(typeof(GameClient.Player.AvatarDescription));
 		var hud = UnityEngine.Resources.Load<GameObject>("Prefabs/UI/HUD/Canvas").transform;
 		foreach (var t in new[] { typeof(StartMatch), typeof(Announcer), typeof(PickupIndicator), typeof(SniperShootIndicator), typeof(KillMessage), typeof(KickWindow), typeof(DeathLog) })
 			hud.Find(t.Name).gameObject.AddComponent(t);
@@ -94,7 +108,20 @@ static partial class Program
 		var objects = new List<GameObject> { Make("Main Camera", null, typeof(Camera)), Make("TracerManager", null, typeof(Launcher).Assembly.GetType("GameClient.TracerManager")),
 			Make("MiniMapManager", null, typeof(MiniMapManager)), Make("MapDescriptionLoader", null, typeof(MapDescriptionLoader)) };
 		var state = new GameStateTables();
-		GameServer.MapData.Load(Path.Combine(UnityEngine.Resources.root, "content", "scenes", map, map + "_mapdata.txt"), state, new MatchStateTables(), new Common.Game.Physics.PhyDescTables());
+		var physics = new PhyDescTables();
+		var folder = Path.Combine(UnityEngine.Resources.root, "content", "scenes", map);
+		GameServer.MapData.Load(Path.Combine(folder, map + "_mapdata.txt"), state, new MatchStateTables(), physics);
+		// the level's boxes (layer 0, which the client's casts test with the avatars' hit boxes)
+		PhyBepu.ReadBepuDescMemory(File.ReadAllBytes(Path.Combine(folder, map + ".bepu.bytes")), out var level);
+		foreach (var box in level.Where(b => b.type == BepuEntityType.Box))
+		{
+			var go = Make("Box", null, typeof(BoxCollider));
+			go.transform.position = box.position.ToUnity();
+			go.transform.rotation = box.orientation.ToUnity();
+			go.GetComponent<BoxCollider>().size = new Vector3(box.width, box.height, box.length);
+			objects.Add(go);
+		}
+		PrepareSkin(physics);
 		for (var i = 0; i < state.spawnZone.count; i++)
 		{
 			var row = state.spawnZone.data[i];
@@ -107,7 +134,7 @@ static partial class Program
 		for (var i = 0; i < state.spawnPoint.count; i++)
 		{
 			var row = state.spawnPoint.data[i];
-			var point = Make("SpawnPoint", objects[4 + state.spawnZone.ids.Take(state.spawnZone.count).ToList().IndexOf(row.spawnZone)].transform, typeof(SpawnPoint));
+			var point = Make("SpawnPoint", objects[4 + level.Count(b => b.type == BepuEntityType.Box) + state.spawnZone.ids.Take(state.spawnZone.count).ToList().IndexOf(row.spawnZone)].transform, typeof(SpawnPoint));
 			point.transform.position = row.position.ToUnity();
 			point.transform.rotation = row.rotation.ToUnity();
 		}
@@ -122,13 +149,38 @@ static partial class Program
 		}
 		foreach (var go in objects)
 			go.SetActive(true);
-		Say($"{map} scene built: camera, tracers, minimap, map description, {state.spawnZone.count} spawn zones with {state.spawnPoint.count} points, {state.zombieSpawnPoint.count} zombie spawn points");
+		Say($"{map} scene built: camera, tracers, minimap, map description, {objects.Count(o => o.name == "Box")} boxes, {state.spawnZone.count} spawn zones with {state.spawnPoint.count} points, {state.zombieSpawnPoint.count} zombie spawn points");
+	}
+
+	// The skin's animated model (Prefabs of content/skin/animation/default: the skeleton every
+	// avatar's model hangs on) with the hit boxes RaycastManager casts at: a box for each hit box of
+	// the standing mannequin of the map's physics, with its HitBox script, on the skin's layer.
+	static void PrepareSkin(PhyDescTables physics)
+	{
+		var skin = UnityEngine.Resources.Load<GameObject>(GameClient.Resources.ResourceUtility.GetPathForResource("default", GameClient.Resources.ResourceType.Skin, GameClient.Resources.ResourceFormat.Animation)).transform;
+		if (skin.gameObject.GetComponentsInChildren<BoxCollider>().Length > 0)
+			return;
+		var stand = physics.mannequinDesc.First(m => m.type == MannequinType.HumanoidStand);
+		for (var i = 0; i < physics.hitBoxDesc.count; i++)
+		{
+			var desc = physics.hitBoxDesc.data[i];
+			if (desc.mannequinDesc != stand)
+				continue;
+			var box = skin.Find(desc.hitBoxType.ToString()).gameObject;
+			box.layer = 12;
+			box.transform.localPosition = desc.position.ToUnity();
+			box.transform.localRotation = desc.rotation.ToUnity();
+			box.AddComponent<BoxCollider>().size = desc.size.ToUnity();
+			var hitBox = box.AddComponent<GameClient.Physics.HitBox.HitBox>();
+			hitBox.mannequinType = MannequinType.HumanoidStand;
+			hitBox.hitBoxType = desc.hitBoxType;
+		}
 	}
 
 	// What the client's match state shows, each line when it changes: the match's mode and time,
 	// the local avatar (position, look, move state, health, weapon and ammo, grenades), the
-	// Announcer's text (respawn countdown), the death camera, the score, and each new kill, damage
-	// marker and hit indicator. Position and ammo are sampled twice a second.
+	// Announcer's text (respawn countdown), the death camera, the score, each new kill, damage
+	// marker and hit indicator, and the entities ObserveEntities names. Position, weapon and score are sampled twice a second.
 	static void ObserveMatch()
 	{
 		var match = GameMatch.instance;
@@ -144,12 +196,12 @@ static partial class Program
 		}
 		Show("announcer", Find("HUD Canvas/Announcer")?.GetComponent<CanvasGroup>().alpha > 0 ? TextAt("HUD Canvas/Announcer/Text") : "none");
 		Show("death camera", match.GetAvatarManager().deathCamera != null ? "on" : "off");
-		if (match.localClientID != 0 && gs.matchState.liveScore.TryGetCopy(match.localClientID, out var score))
-			Show("score", $"{score.score}, kills {score.kills}, deaths {score.deaths}, shots {score.shots}, hits {score.hits}");
 		var avatar = match.localAvatarID;
 		if (now >= nextSample || !shown.ContainsKey("avatar") || (avatar == 0) != (shown["avatar"] == "none"))
 		{
 			nextSample = now + 0.5;
+			if (match.localClientID != 0 && gs.matchState.liveScore.TryGetCopy(match.localClientID, out var score))
+				Show("score", $"{score.score}, kills {score.kills}, deaths {score.deaths}, shots {score.shots}, hits {score.hits}");
 			if (avatar != 0 && gs.tables.transformation.TryGetCopy(avatar, out var t))
 			{
 				var look = gs.tables.look.GetCopy(avatar);
@@ -165,23 +217,46 @@ static partial class Program
 			else
 				Show("avatar", "none");
 		}
+		ObserveEntities(gs, avatar);
 		if (avatar != 0 && gs.tables.health.TryGetCopy(avatar, out var health))
 			Show("health", $"{health.hp}/{health.maxHp}");
 		for (var i = 0; i < gs.tables.deathLog.count; i++)
 		{
 			var log = gs.tables.deathLog.data[i];
-			Once("kill " + gs.tables.deathLog.ids[i], true, () => $"kill feed: {Login(gs, log.killerUserId)} killed {Login(gs, log.victimUserId)} ({log.dmgType}{(log.isHeadShot ? ", headshot" : "")}, {gs.items.item.GetCopy(log.weaponItemId).name})");
+			Event("kill " + gs.tables.deathLog.ids[i], () => $"kill feed: {Login(gs, log.killerUserId)} killed {Login(gs, log.victimUserId)} ({log.dmgType}{(log.isHeadShot ? ", headshot" : "")}, {gs.items.item.GetCopy(log.weaponItemId).name})");
 		}
 		for (var i = 0; i < gs.tables.damageMarker.count; i++)
 		{
 			var marker = gs.tables.damageMarker.data[i];
-			Once($"damage marker {marker.avatar} {marker.createdTime}", marker.avatar == avatar, () => $"damage marker: hit from ({marker.damagePosition.X:0.0}, {marker.damagePosition.Y:0.0}, {marker.damagePosition.Z:0.0})");
+			Event($"damage marker {marker.avatar} {marker.createdTime}", marker.avatar == avatar, () => $"damage marker: hit from ({marker.damagePosition.X:0.0}, {marker.damagePosition.Y:0.0}, {marker.damagePosition.Z:0.0})");
 		}
 		for (var i = 0; i < gs.tables.hitIndicator.count; i++)
 		{
 			var hit = gs.tables.hitIndicator.data[i];
-			Once($"hit indicator {gs.tables.hitIndicator.ids[i]} {hit.createdTime}", hit.shooter == avatar, () => $"hit indicator: a hit on {(gs.tables.damage.TryGetCopy(gs.tables.hitIndicator.ids[i], out var d) ? "avatar " + d.victimAvatar : "something")}");
+			Event($"hit indicator {gs.tables.hitIndicator.ids[i]} {hit.createdTime}", hit.shooter == avatar, () => "hit indicator" + (gs.tables.damageMarker.TryGetCopy(gs.tables.hitIndicator.ids[i], out var m) ? ": avatar " + m.avatar + " hit" : ""));
 		}
+	}
+
+	// Each new entity of the tables that show grenades, explosions, traps, drops, pickups, zombies
+	// and QTE fights, once.
+	static void ObserveEntities(GameState gs, ulong avatar)
+	{
+		string At(ulong id) => gs.tables.transformation.TryGetCopy(id, out var t) ? $" at ({t.position.X:0.0}, {t.position.Y:0.0}, {t.position.Z:0.0})" : "";
+		foreach (var (name, ids, count) in new (string, ulong[], int)[] { ("grenade", gs.tables.grenade.ids, gs.tables.grenade.count), ("mine", gs.tables.mine.ids, gs.tables.mine.count),
+			("beacon", gs.tables.beacon.ids, gs.tables.beacon.count), ("drop", gs.tables.drop.ids, gs.tables.drop.count), ("zombie", gs.tables.zombie.ids, gs.tables.zombie.count) })
+			for (var i = 0; i < count; i++)
+				Event(name + " " + ids[i], () => $"{name} {ids[i]}{At(ids[i])}");
+		for (var i = 0; i < gs.tables.explosionEffect.count; i++)
+		{
+			var p = gs.tables.explosionEffect.data[i].position;
+			Event("explosion " + gs.tables.explosionEffect.ids[i], () => $"explosion at ({p.X:0.0}, {p.Y:0.0}, {p.Z:0.0})");
+		}
+		for (var i = 0; i < gs.tables.pickupEffect.count; i++)
+		{
+			var e = gs.tables.pickupEffect.data[i];
+			Event("pickup " + gs.tables.pickupEffect.ids[i], () => $"pickup: avatar {e.pickuper} took {e.type} {e.amount}");
+		}
+		Show("qte", gs.tables.qteFight.TryGetCopy(avatar, out var fight) ? $"fight with {fight.attacker}" : gs.tables.qteResult.Exists(avatar) ? "result" : "none");
 	}
 
 	static string ItemName(GameState gs, ulong equipped)

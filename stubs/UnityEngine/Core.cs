@@ -336,7 +336,7 @@ namespace UnityEngine
 
 		public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
 
-		public Component AddComponent(Type componentType) { return Lifecycle.AddComponent(this, componentType, true); }
+		public Component AddComponent(Type componentType) { return Lifecycle.AddComponent(this, componentType, m_isAsset || Placeholders.fillScriptFieldsEverywhere); }
 
 		// ---- GetComponent ----
 

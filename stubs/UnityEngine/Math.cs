@@ -863,6 +863,10 @@ namespace UnityEngine
 			m_Direction = direction.normalized;
 		}
 
+		internal Vector3 origin { get { return m_Origin; } }
+
+		internal Vector3 direction { get { return m_Direction; } }
+
 		public override string ToString() { return "Origin: " + m_Origin + ", Dir: " + m_Direction; }
 	}
 

@@ -16,7 +16,7 @@ namespace UnityEngine
 	/// GetComponentInChildren with a T added on demand (T must be a component
 	/// type; abstract engine types map to a concrete one, e.g. Renderer to MeshRenderer).</item>
 	/// <item>When a component is added to a placeholder object, or a script (a MonoBehaviour of the
-	/// client) is added anywhere, its serialized fields (public, or [SerializeField]; not
+	/// client) is added anywhere (see <see cref="fillScriptFieldsEverywhere"/>), its serialized fields (public, or [SerializeField]; not
 	/// [HideInInspector] or [NonSerialized]) of a UnityEngine.Object type that are still null get a
 	/// blank: a child GameObject named after the field for GameObject and Transform fields, a child
 	/// named after the field with that component added for component fields, a blank asset for asset
@@ -30,7 +30,11 @@ namespace UnityEngine
 		/// <summary>Master switch: false turns off all on-demand creation and field filling.</summary>
 		public static bool enabled = true;
 
-		/// <summary>Fill the fields of scripts added to ordinary (non-placeholder) objects too.</summary>
+		/// <summary>
+		/// Fill the fields of scripts that the code adds to scene objects too. When false, only
+		/// components added to prefabs (assets) and components made on demand are filled: as in Unity,
+		/// a script added at run time has its fields unset.
+		/// </summary>
 		public static bool fillScriptFieldsEverywhere = true;
 
 		/// <summary>How many levels of filled components fill their own fields.</summary>

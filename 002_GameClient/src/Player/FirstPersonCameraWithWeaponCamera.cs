@@ -128,11 +128,13 @@ namespace GameClient.Player
       if (instance.gamestate.tables.viewKickState.Exists(instance.localAvatarID))
         quaternion = Geom.ToUnity(instance.gamestate.tables.viewKickState.GetCopy(instance.localAvatarID).rotation);
       InputController.instance.UpdateInput();
+      this.absRot = Quaternion.Euler(instance.localInput.pitch, instance.localInput.yaw, 0f);
       if (!this.IsCameraRootAttached())
         return;
       Vector3 position = Vector3.zero;
       position.y = this.avatarHeight + instance.cameraYOffset;
       this.CameraRootTransform.localPosition = position;
+      this.CameraRootTransform.localRotation = this.absRot;
       this.CameraRecoilTransform.localRotation = quaternion;
     }
   }

@@ -296,31 +296,6 @@ namespace Common {
 			return floatBuf[0];
 		}
 
-		//fixed point: sign bit, integer bits and fraction bits; values out of range are clamped
-
-		public void PackFixed(float val, int sign, int bits, int fractionBits) {
-			long max = (1L << (bits + fractionBits)) - 1;
-			long min = sign == 1 ? -max - 1 : 0;
-			long v = (long)Math.Round(val * (1L << fractionBits));
-			this.PackSInt64(Math.Max(min, Math.Min(max, v)), sign + bits + fractionBits);
-		}
-		public float UnpackFixed(int sign, int bits, int fractionBits) {
-			long v = sign == 1 ? this.UnpackSInt64(1 + bits + fractionBits) : (long)this.UnpackUInt64(bits + fractionBits);
-			return (float)v / (1L << fractionBits);
-		}
-
-		public void PackFixed(BEPUutilities.Vector3 val, int sign, int bits, int fractionBits) {
-			this.PackFixed(val.X, sign, bits, fractionBits);
-			this.PackFixed(val.Y, sign, bits, fractionBits);
-			this.PackFixed(val.Z, sign, bits, fractionBits);
-		}
-		public BEPUutilities.Vector3 UnpackFixedVector3(int sign, int bits, int fractionBits) {
-			float x = this.UnpackFixed(sign, bits, fractionBits);
-			float y = this.UnpackFixed(sign, bits, fractionBits);
-			float z = this.UnpackFixed(sign, bits, fractionBits);
-			return new BEPUutilities.Vector3(x, y, z);
-		}
-
 		//string
 
 		public void PackString(string val, int size = BitPacker.DefaultStringBits) {

@@ -147,44 +147,6 @@ namespace Common {
 			}
 		}
 
-		//fixed point (size: sign, exponent as the integer bits, bits as the fraction bits)
-
-		public void PackFixed(float val) {
-			this.bitPacker.PackFixed(val, this.size.sign, this.size.exponent, this.size.bits);
-		}
-		public void PackFixed(float val1, float val2) {
-			if (val1 == val2) {
-				this.bitPacker.PackByte(0, 1);
-				return;
-			}
-			this.bitPacker.PackByte(1, 1);
-			this.PackFixed(val2);
-		}
-		public float UnpackFixed() {
-			return this.bitPacker.UnpackFixed(this.size.sign, this.size.exponent, this.size.bits);
-		}
-		public float UnpackFixed(float val1) {
-			return this.bitPacker.UnpackByte(1) != 1 ? val1 : this.UnpackFixed();
-		}
-
-		public void PackFixed(BEPUutilities.Vector3 val) {
-			this.bitPacker.PackFixed(val, this.size.sign, this.size.exponent, this.size.bits);
-		}
-		public void PackFixed(BEPUutilities.Vector3 val1, BEPUutilities.Vector3 val2) {
-			if (val1 == val2) {
-				this.bitPacker.PackByte(0, 1);
-				return;
-			}
-			this.bitPacker.PackByte(1, 1);
-			this.PackFixed(val2);
-		}
-		public BEPUutilities.Vector3 UnpackFixedVector3() {
-			return this.bitPacker.UnpackFixedVector3(this.size.sign, this.size.exponent, this.size.bits);
-		}
-		public BEPUutilities.Vector3 UnpackFixedVector3(BEPUutilities.Vector3 val1) {
-			return this.bitPacker.UnpackByte(1) != 1 ? val1 : this.UnpackFixedVector3();
-		}
-
 		//string
 
 		public void PackString(string val) {

@@ -45,11 +45,11 @@ namespace Common
       bits = mantissa;
     }
 
-    // fixed point: fractionBits >= 0 marks it
+    // the small float form of a component field: fractionBits >= 0 marks it
     public int index = -1, fractionBits = -1;
 
-    // Construct a fixed point packer field of a sign bit, bits integer bits and fractionBits fraction bits.
-    // index tells the fields of one component apart.
+    // Construct a small float packer field of a sign bit, bits exponent bits and fractionBits mantissa
+    // bits (as the two-argument form). index tells the fields of one component apart.
     public SizeAttribute(int index, int bits, int fractionBits, int sign = 1)
     {
       this.index = index;
@@ -164,20 +164,10 @@ namespace Common
       map[typeof(long)] = Integer(64, "PackSInt64", "UnpackSInt64");
       map[typeof(ulong)] = Integer(64, "PackUInt64", "UnpackUInt64");
       map[typeof(float)] = new TypePacker {
-        packerCode = (g, f, s) => {
-          if (Fixed(s) != null)
-            DataPackerAssembler.GeneratePackCustomSingleCode<float>(g, f, Fixed(s), "PackFixed");
-          else
-            DataPackerAssembler.GeneratePackSingleCode(g, f, s, "PackSingle");
-        },
-        unpackerCode = (g, f, s) => {
-          if (Fixed(s) != null)
-            DataPackerAssembler.GenerateUnpackCustomSingleCode(g, f, Fixed(s), "UnpackFixed");
-          else
-            DataPackerAssembler.GenerateUnpackSingleCode(g, f, s, "UnpackSingle");
-        },
-        GenerateTableComponentDiff = (g, tf, f, s) => DataPackerAssembler.GenerateTableComponentFieldDiff(g, tf, f, Fixed(s) != null ? "PackFixed" : s == null ? "PackSingleFull" : "PackSingle"),
-        GenerateTableComponentApply = (g, tf, f, s) => DataPackerAssembler.GenerateTableComponentFieldApply(g, tf, f, Fixed(s) != null ? "UnpackFixed" : s == null ? "UnpackSingleFull" : "UnpackSingle"),
+        packerCode = (g, f, s) => DataPackerAssembler.GeneratePackSingleCode(g, f, Fixed(s) ?? s, "PackSingle"),
+        unpackerCode = (g, f, s) => DataPackerAssembler.GenerateUnpackSingleCode(g, f, Fixed(s) ?? s, "UnpackSingle"),
+        GenerateTableComponentDiff = (g, tf, f, s) => DataPackerAssembler.GenerateTableComponentFieldDiff(g, tf, f, s == null ? "PackSingleFull" : "PackSingle"),
+        GenerateTableComponentApply = (g, tf, f, s) => DataPackerAssembler.GenerateTableComponentFieldApply(g, tf, f, s == null ? "UnpackSingleFull" : "UnpackSingle"),
         MakeTableColumnSizeInitialiser = FloatSizeInitialiser,
         toText = v => ((float)v).ToString("R", CultureInfo.InvariantCulture),
         fromText = (v, t) => float.Parse(v, CultureInfo.InvariantCulture)
@@ -241,25 +231,16 @@ namespace Common
     static TypePacker Vector<V>(string name, bool delta, Func<V, float[]> split, Func<float[], V> join)
     {
       return new TypePacker {
-        packerCode = (g, f, s) => {
-          if (Fixed(s) != null)
-            DataPackerAssembler.GeneratePackCustomSingleCode<V>(g, f, Fixed(s), "PackFixed");
-          else
-            DataPackerAssembler.GeneratePackCustomSingleCode<V>(g, f, s, "Pack" + name);
-        },
-        unpackerCode = (g, f, s) => DataPackerAssembler.GenerateUnpackCustomSingleCode(g, f, Fixed(s) ?? s, (Fixed(s) != null ? "UnpackFixed" : "Unpack") + name),
+        packerCode = (g, f, s) => DataPackerAssembler.GeneratePackCustomSingleCode<V>(g, f, Fixed(s) ?? s, "Pack" + name),
+        unpackerCode = (g, f, s) => DataPackerAssembler.GenerateUnpackCustomSingleCode(g, f, Fixed(s) ?? s, "Unpack" + name),
         GenerateTableComponentDiff = (g, tf, f, s) => {
-          if (Fixed(s) != null)
-            DataPackerAssembler.GenerateTableComponentFieldDiff(g, tf, f, "PackFixed");
-          else if (delta)
+          if (delta)
             DataPackerAssembler.GenerateTableComponentFieldDiff(g, tf, f, "Pack" + name + (s == null ? "Full" : ""));
           else
             DataPackerAssembler.GenerateTableComponentFieldDiffNoDelta(g, tf, f, "Pack" + name + (s == null ? "Full" : ""));
         },
         GenerateTableComponentApply = (g, tf, f, s) => {
-          if (Fixed(s) != null)
-            DataPackerAssembler.GenerateTableComponentFieldApply(g, tf, f, "UnpackFixed" + name);
-          else if (delta)
+          if (delta)
             DataPackerAssembler.GenerateTableComponentFieldApply(g, tf, f, "Unpack" + name + (s == null ? "Full" : ""));
           else
             DataPackerAssembler.GenerateTableComponentFieldApplyNoDelta(g, tf, f, "Unpack" + name + (s == null ? "Full" : ""));
@@ -278,8 +259,7 @@ namespace Common
         DataPackerAssembler.MakeTableColumnSizeInitialiser(generator, sizeVar, Fixed(size) ?? size, floatSizeFields);
     }
 
-    // a fixed point size as the sign, exponent and mantissa that the float emitters pass on:
-    // the sign bit, the integer bits and the fraction bits
+    // the small float form as the sign, exponent and mantissa that the float emitters pass on
     static SizeAttribute Fixed(SizeAttribute size)
     {
       return size != null && size.fractionBits >= 0 ? new SizeAttribute(size.sign, size.bits, size.fractionBits) : null;
