@@ -152,37 +152,48 @@ static partial class Program
 		Say($"{map} scene built: camera, tracers, minimap, map description, {objects.Count(o => o.name == "Box")} boxes, {state.spawnZone.count} spawn zones with {state.spawnPoint.count} points, {state.zombieSpawnPoint.count} zombie spawn points");
 	}
 
-	// The skin's animated model (Prefabs of content/skin/animation/default: the skeleton every
-	// avatar's model hangs on) with the hit boxes RaycastManager casts at: a box for each hit box of
-	// the standing mannequin of the map's physics, with its HitBox script, on the skin's layer.
+	// The skins' animated models (content/skin/animation/default and /zombie: the skeletons the
+	// avatars' and zombies' models hang on) with the hit boxes RaycastManager casts at: a box for each
+	// hit box of the standing mannequin of the map's physics, with its HitBox script, on the skin's
+	// layer.
 	static void PrepareSkin(PhyDescTables physics)
 	{
-		var skin = UnityEngine.Resources.Load<GameObject>(GameClient.Resources.ResourceUtility.GetPathForResource("default", GameClient.Resources.ResourceType.Skin, GameClient.Resources.ResourceFormat.Animation)).transform;
-		if (skin.gameObject.GetComponentsInChildren<BoxCollider>().Length > 0)
-			return;
 		var stand = physics.mannequinDesc.First(m => m.type == MannequinType.HumanoidStand);
-		for (var i = 0; i < physics.hitBoxDesc.count; i++)
+		foreach (var name in new[] { "default", ZombieManager.ZombieAnimation })
 		{
-			var desc = physics.hitBoxDesc.data[i];
-			if (desc.mannequinDesc != stand)
+			var skin = UnityEngine.Resources.Load<GameObject>(GameClient.Resources.ResourceUtility.GetPathForResource(name, GameClient.Resources.ResourceType.Skin, GameClient.Resources.ResourceFormat.Animation));
+			if (skin.GetComponentsInChildren<BoxCollider>().Length > 0)
 				continue;
-			var box = skin.Find(desc.hitBoxType.ToString()).gameObject;
-			box.layer = 12;
-			box.transform.localPosition = desc.position.ToUnity();
-			box.transform.localRotation = desc.rotation.ToUnity();
-			box.AddComponent<BoxCollider>().size = desc.size.ToUnity();
-			var hitBox = box.AddComponent<GameClient.Physics.HitBox.HitBox>();
-			hitBox.mannequinType = MannequinType.HumanoidStand;
-			hitBox.hitBoxType = desc.hitBoxType;
+			for (var i = 0; i < physics.hitBoxDesc.count; i++)
+			{
+				var desc = physics.hitBoxDesc.data[i];
+				if (desc.mannequinDesc != stand)
+					continue;
+				var box = skin.transform.Find(desc.hitBoxType.ToString()).gameObject;
+				box.layer = 12;
+				box.transform.localPosition = desc.position.ToUnity();
+				box.transform.localRotation = desc.rotation.ToUnity();
+				box.AddComponent<BoxCollider>().size = desc.size.ToUnity();
+				var hitBox = box.AddComponent<GameClient.Physics.HitBox.HitBox>();
+				hitBox.mannequinType = MannequinType.HumanoidStand;
+				hitBox.hitBoxType = desc.hitBoxType;
+			}
 		}
 	}
 
-	// What the client's match state shows, each line when it changes: the match's mode and time,
-	// the local avatar (position, look, move state, health, weapon and ammo, grenades), the
-	// Announcer's text (respawn countdown), the death camera, the score, each new kill, damage
-	// marker and hit indicator, and the entities ObserveEntities names. Position, weapon and score are sampled twice a second.
+	// The match searching screen's texts (header, time left, the map found); then what the client's
+	// match state shows, each line when it changes: the match's mode and time, the local avatar
+	// (position, look, move state, health, weapon and ammo, grenades), the Announcer's text (respawn
+	// countdown), the death camera, the score, each new kill, damage marker and hit indicator, and
+	// the entities ObserveEntities names. Position, weapon and score are sampled twice a second.
 	static void ObserveMatch()
 	{
+		var search = "MainMenu/MatchSearchingView*/";
+		if (Find(search) != null)
+		{
+			var texts = string.Join(", ", new[] { "HeaderText", "TimeLeftText", "MapFound/MapNameText", "MapFound/MapDescriptionText" }.Select(p => TextAt(search + p)).Where(t => !string.IsNullOrEmpty(t)));
+			Show("match search", texts == "" ? "none" : texts);
+		}
 		var match = GameMatch.instance;
 		if (match == null || match.gamestate == null)
 			return;

@@ -1,6 +1,7 @@
 // Stand-in for BEPUphysics v1, written for this repository from what its callers use.
-// No dynamics engine: Update integrates velocities (gravity and damping for dynamic entities)
-// without collision detection or response. RayCast is exact against every added object.
+// No dynamics engine: Update integrates velocities (gravity and damping for dynamic entities); a
+// dynamic entity's move that meets a static object stops there and bounces. RayCast is exact
+// against every added object.
 using System;
 using System.Collections.Generic;
 using BEPUutilities;
@@ -81,7 +82,8 @@ namespace BEPUphysics {
 
 		/// <summary>
 		/// Advances every entity by dt seconds: dynamic ones (Mass > 0) gain gravity and lose the
-		/// damped fraction of their velocities; all move by their velocities. No collisions.
+		/// damped fraction of their velocities; all move by their velocities, dynamic ones stopping
+		/// at the static objects in their way. No collisions between entities.
 		/// </summary>
 		public void Update(float dt) {
 			if (dt <= 0f) {
@@ -98,7 +100,17 @@ namespace BEPUphysics {
 					entity.LinearVelocity = linear;
 					entity.AngularVelocity = angular;
 				}
-				entity.Position += linear * dt;
+				// a dynamic entity stops where its move meets a static object, its velocity reflected
+				// off the surface by its material's bounciness
+				RayCastResult hit;
+				if (entity.Mass > 0f && linear.LengthSquared() > 0f && RayCast(new Ray(entity.Position, linear * dt), 1f, e => !(e is BroadPhaseEntries.MobileCollidables.EntityCollidable c) || c.entity == null, out hit)) {
+					Vector3 normal = Vector3.Normalize(hit.HitData.Normal);
+					Vector3 along = normal * Vector3.Dot(linear, normal);
+					entity.Position += linear * dt * hit.HitData.T + normal * 0.01f;
+					entity.LinearVelocity = linear - along - along * entity.Material.Bounciness;
+				} else {
+					entity.Position += linear * dt;
+				}
 				entity.Orientation = Integrate(entity.Orientation, angular, dt);
 			}
 		}

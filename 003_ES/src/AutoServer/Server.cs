@@ -56,7 +56,9 @@ namespace AutoServer
             if (port > 0)
             {
                 listenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                if (reuseAddr)
+                // On Linux the option also lets another process listen on the same port, so that
+                // NewServer would never move on to a free one.
+                if (reuseAddr && !OperatingSystem.IsLinux())
                     listenSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 IPEndPoint ep = new IPEndPoint(IPAddress.Any, port);
                 listenSocket.Bind(ep);
