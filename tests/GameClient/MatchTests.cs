@@ -66,14 +66,19 @@ namespace Tests.GameClient
 				{
 					foreach (var net in nets)
 						net.Update();
+					// as the HUD's StartMatch does until the client has its avatar
+					foreach (var worker in workers)
+						lock (worker.LockObject)
+							worker.localInput.respawn |= worker.localAvatarID == 0;
 					Thread.Sleep(5);
 				}
 			}) { IsBackground = true };
 			pump.Start();
 
-			// each avatar comes when the server respawns its client (3 + 15 s after Hello); the
-			// first avatar ends the warmup, 3 s of freeze follow
-			WaitFor(() => Enumerable.Range(0, 2).All(i => Read(i, w => w.localAvatarID != 0 && w.gamestate.matchState.matchState.GetCopy(1).matchMode == MatchMode.Gameplay)), 40);
+			// each avatar comes when its client's respawn is allowed (3 s after Hello, long before the
+			// server would respawn it by itself); the first avatar ends the warmup, 3 s of freeze
+			// follow
+			WaitFor(() => Enumerable.Range(0, 2).All(i => Read(i, w => w.localAvatarID != 0 && w.gamestate.matchState.matchState.GetCopy(1).matchMode == MatchMode.Gameplay)), 12);
 			// and each client's state holds both avatars
 			var avatars = Enumerable.Range(0, 2).Select(i => Read(i, w => w.localAvatarID)).ToArray();
 			WaitFor(() => Enumerable.Range(0, 2).All(i => Read(i, w => avatars.All(a => w.gamestate.tables.transformation.Exists(a)))), 5);
@@ -135,7 +140,8 @@ namespace Tests.GameClient
 			this.match = match;
 		}
 
-		// each client has its own avatar, of its own client, in the team the server gave it
+		// each client has its own avatar, of its own client, in the team the server gave it, turned as
+		// its spawn point is
 		[Fact]
 		public void ClientsJoinAndGetTheirAvatars()
 		{
@@ -147,6 +153,9 @@ namespace Tests.GameClient
 				Assert.Equal((ulong)i + 1001, match.Read(i, w => w.gamestate.tables.client.GetCopy(client).user));
 			}
 			Assert.NotEqual(match.Read(0, w => w.gamestate.tables.avatar.GetCopy(w.localAvatarID).team), match.Read(1, w => w.gamestate.tables.avatar.GetCopy(w.localAvatarID).team));
+			// the second team spawns facing the first, and the first client sees it so
+			ulong second = match.Read(1, w => w.localAvatarID);
+			Assert.InRange(match.Read(0, w => w.gamestate.tables.transformation.GetCopy(second).rotationAngle), 179, 181);
 		}
 
 		// a second of walking moves the avatar as the client predicts it; the other client, which
