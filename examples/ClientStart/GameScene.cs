@@ -201,8 +201,8 @@ static partial class Program
 		var now = clock.Elapsed.TotalSeconds;
 		if (gs.matchState.matchState.TryGetCopy(1, out var ms) && gs.Time > 0)
 		{
-			var left = Math.Max(0, ms.matchModeSwitchTime - gs.Time) / GameState.HZ;
-			Show("match", $"{ms.matchMode}" + (ms.matchMode == MatchMode.Gameplay ? $", {left / 10 * 10 + 10} s left" : ms.matchMode == MatchMode.Frozen ? $", {left + 1} s" : "")
+			var left = (Math.Max(0, ms.matchModeSwitchTime - gs.Time) + GameState.HZ - 1) / GameState.HZ;
+			Show("match", $"{ms.matchMode}" + (ms.matchMode == MatchMode.Gameplay ? $", {(left + 5) / 10 * 10} s left" : ms.matchMode == MatchMode.Frozen ? $", {left} s" : "")
 				+ $", teams {gs.matchState.teamScore.GetCopy(1).score}:{gs.matchState.teamScore.GetCopy(2).score}");
 		}
 		Show("announcer", Find("HUD Canvas/Announcer")?.GetComponent<CanvasGroup>().alpha > 0 ? TextAt("HUD Canvas/Announcer/Text") : "none");
@@ -211,24 +211,26 @@ static partial class Program
 		if (now >= nextSample || !shown.ContainsKey("avatar") || (avatar == 0) != (shown["avatar"] == "none"))
 		{
 			nextSample = now + 0.5;
-			if (match.localClientID != 0 && gs.matchState.liveScore.TryGetCopy(match.localClientID, out var score))
-				Show("score", $"{score.score}, kills {score.kills}, deaths {score.deaths}, shots {score.shots}, hits {score.hits}");
+			// the match's score so far: the banked total and this life's
+			if (match.localClientID != 0 && gs.matchState.liveScore.TryGetCopy(match.localClientID, out var live) && gs.matchState.totalScore.TryGetCopy(match.localClientID, out var total))
+				Show("score", $"{total.score + live.score}, kills {total.kills + live.kills}, deaths {total.deaths + live.deaths}, shots {total.shots + live.shots}, hits {total.hits + live.hits}");
 			if (avatar != 0 && gs.tables.transformation.TryGetCopy(avatar, out var t))
 			{
 				var look = gs.tables.look.GetCopy(avatar);
 				var cs = gs.tables.characterState.GetCopy(avatar);
-				Show("avatar", $"{avatar} team {gs.tables.avatar.GetCopy(avatar).team} at ({t.position.X:0.0}, {t.position.Y:0.0}, {t.position.Z:0.0}) yaw {t.rotationAngle:0} pitch {look.pitch:0}, {cs.move} {cs.body} {cs.aim}"
+				Show("avatar", $"{avatar} team {gs.tables.avatar.GetCopy(avatar).team} at ({t.position.X:0.0}, {t.position.Y:0.0}, {t.position.Z:0.0}) yaw {t.rotationAngle:0} pitch {(look.pitch > 180 ? look.pitch - 360 : look.pitch):0}, {cs.move} {cs.body} {cs.aim}"
 					+ (gs.tables.characterController.GetCopy(avatar).isOnGround ? "" : " in the air"));
 				var weapon = gs.tables.currentWeapon.GetCopy(avatar).weapon;
 				var ammo = gs.tables.weaponAmmo.GetCopy(weapon);
 				var grenades = gs.tables.grenadeBag.count > 0 ? gs.tables.grenadeBag.data.Take(gs.tables.grenadeBag.count).Where((b, i) => gs.tables.equippedItem.GetCopy(gs.tables.grenadeBag.ids[i]).avatar == avatar).Sum(b => b.amount) : 0;
 				Show("weapon", $"{ItemName(gs, weapon)} {ammo.ammoInClip}/{ammo.ammoInInventory}" + (gs.tables.reloading.GetCopy(weapon).state != 0 ? " reloading" : "")
-					+ (gs.tables.changingWeapon.GetCopy(weapon).state != 0 ? " changing" : "") + $", grenades {grenades}, knife {gs.tables.knifeState.GetCopy(avatar).state}");
+					+ (gs.tables.changingWeapon.GetCopy(weapon).state != 0 ? " changing" : "") + $", grenades {grenades}");
 			}
 			else
 				Show("avatar", "none");
 		}
 		ObserveEntities(gs, avatar);
+		Show("knife", avatar != 0 && gs.tables.knifeState.GetCopy(avatar).state == KnifeState.State.Active ? "striking" : "none");
 		if (avatar != 0 && gs.tables.health.TryGetCopy(avatar, out var health))
 			Show("health", $"{health.hp}/{health.maxHp}");
 		for (var i = 0; i < gs.tables.deathLog.count; i++)

@@ -1,14 +1,17 @@
 // Plays the engine's part of the client's start on the Unity stand-in, and no more: it builds the
 // objects the first scene holds (Launcher with its `singletons`, MainCanvas), builds MainMenu's
-// objects (with Pinger) when the client loads that scene, runs the player loop at about 30 frames a
-// second, presses the buttons and keys given on the command line, and prints what it sees.
+// objects (with Pinger) when the client loads that scene and a map's (GameScene.cs) when it loads a
+// map, runs the player loop at about 30 frames a second, presses the buttons and keys given on the
+// command line, and prints what it sees.
 //
 //   ClientStart [--resources DIR] [--data DIR] [--seconds N] [--exit-when-menu]
 //               [--press PATH[@SECONDS]]... [--key KEYCODE[@SECONDS]]... [--set PATH=VALUE[@SECONDS]]...
+//               [--hold NAME=SECONDS[@SECONDS]]... [--mouse DX,DY[@SECONDS]]...
 //
 // --press clicks the object at PATH (pointer down, up and click on its handlers); a PATH segment
 // "Name[i]" is the i-th active child of that name (0 first). --set types VALUE into the InputField at
-// PATH (each character passing its onValidateInput), or moves the Slider there to VALUE.
+// PATH (each character passing its onValidateInput), or moves the Slider there to VALUE. --hold and
+// --mouse: GameScene.cs.
 //
 // Ends after --seconds (default 30), on "quit" from stdin, when the application quits, or with
 // --exit-when-menu once the main menu is up. Exit code 0 when the main menu came up, 1 otherwise.

@@ -62,6 +62,9 @@ namespace AutoServer
                     listenSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 IPEndPoint ep = new IPEndPoint(IPAddress.Any, port);
                 listenSocket.Bind(ep);
+                // Listening here, not in the thread, lets NewServer see a port another process
+                // bound at the same moment and move on.
+                listenSocket.Listen(100);
                 thread = new Thread(ServerThread);
                 thread.Name = "AutoServer " + name;
                 thread.Start();
@@ -143,8 +146,6 @@ namespace AutoServer
 
         void ServerThread()
         {
-            listenSocket.Listen(100);
-
             while (!stop)
             {
                 try
