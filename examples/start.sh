@@ -5,15 +5,18 @@
 # examples/ClientStart/Program.cs), then stops them.
 #
 #   examples/start.sh [--state DIR] [--content-delay SECONDS] [--content-root DIR]
-#                     [--match-seconds N] [--score-to-win N] [--afk-seconds N] [client options]
+#                     [--match-seconds N] [--score-to-win N] [--afk-seconds N]
+#                     [--second "CLIENT OPTIONS"] [client options]
 #
 # --state DIR holds the lobby's accounts (DIR/lobby) and the client's saved data (DIR/client);
 # default <temp>/client-start. --content-delay starts the content server that many seconds late;
 # --content-root serves another folder instead of stubs/ContentServer/www. --match-seconds makes
 # the game server's matches that long instead of the maps' own length; --score-to-win ends them at
-# that team score, --afk-seconds kicks a client after that long without input.
+# that team score, --afk-seconds kicks a client after that long without input. --second runs a
+# second client beside the first, with its saved data in DIR/client2 and the options given (one
+# shell word, split as the shell splits it), its lines prefixed [second].
 set -u
-state=${TMPDIR:-/tmp}/client-start delay=0 root= match=
+state=${TMPDIR:-/tmp}/client-start delay=0 root= match= second=
 args=() lobbyargs=()
 while [ $# -gt 0 ]; do
 	case "$1" in
@@ -22,6 +25,7 @@ while [ $# -gt 0 ]; do
 		--content-root) root=$(realpath -m "$2"); shift 2 ;;
 		--match-seconds) match=$2; shift 2 ;;
 		--score-to-win|--afk-seconds) lobbyargs+=("$1" "$2"); shift 2 ;;
+		--second) second=$2; shift 2 ;;
 		*) args+=("$1"); shift ;;
 	esac
 done
@@ -45,8 +49,15 @@ for port in $ports; do
 	for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.1; done
 done
 
+others=()
+if [ -n "$second" ]; then
+	eval "options=($second)"
+	dotnet examples/ClientStart/$bin/ClientStart.dll --data "$state/client2" "${options[@]}" < /dev/null > >(sed -u 's/^/[second] /') 2>&1 &
+	others=($!)
+fi
 dotnet examples/ClientStart/$bin/ClientStart.dll --data "$state/client" "${args[@]}"
 code=$?
+[ ${#others[@]} -gt 0 ] && wait "${others[@]}"
 kill $content $lobby 2>/dev/null
 wait $content $lobby 2>/dev/null
 exit $code

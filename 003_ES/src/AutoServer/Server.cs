@@ -56,10 +56,15 @@ namespace AutoServer
             if (port > 0)
             {
                 listenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                if (reuseAddr)
+                // On Linux the option also lets another process listen on the same port, so that
+                // NewServer would never move on to a free one.
+                if (reuseAddr && !OperatingSystem.IsLinux())
                     listenSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 IPEndPoint ep = new IPEndPoint(IPAddress.Any, port);
                 listenSocket.Bind(ep);
+                // Listening here, not in the thread, lets NewServer see a port another process
+                // bound at the same moment and move on.
+                listenSocket.Listen(100);
                 thread = new Thread(ServerThread);
                 thread.Name = "AutoServer " + name;
                 thread.Start();
@@ -141,8 +146,6 @@ namespace AutoServer
 
         void ServerThread()
         {
-            listenSocket.Listen(100);
-
             while (!stop)
             {
                 try

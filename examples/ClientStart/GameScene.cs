@@ -1,0 +1,284 @@
+// The host's part of a match (see Program.cs): the objects of a map's scene, built when the client
+// loads it; the scripts the HUD prefabs carry; held keys and mouse moves as InputController reads
+// them; and the lines it prints from the client's match state.
+//
+//   --hold NAME=SECONDS[@AT]   hold the key NAME (a KeyCode: W, A, S, D, T, K, Mouse0, ...) or the
+//                              input button NAME (Jump, Aim, Shoot, Reload, Grenade, Knife, Strafe,
+//                              FirstAidKit) for SECONDS, from AT
+//   --mouse DX,DY[@AT]         move the mouse by DX, DY pixels in one frame
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Common.Game;
+using Common.Game.Physics;
+using GameClient;
+using GameClient.Map;
+using GameClient.Managers.Game;
+using GameClient.UI.HUD;
+using UnityEngine;
+using UnityEngine.UI;
+using ES;
+using DeathLog = GameClient.UI.HUD.DeathLog;
+using SpawnPoint = GameClient.Map.SpawnPoint;
+using SpawnZone = GameClient.Map.SpawnZone;
+
+static partial class Program
+{
+	static readonly List<((string name, double seconds), double at)> holds = new List<((string, double), double)>();
+	static readonly List<(Vector2 delta, double at)> mouseMoves = new List<(Vector2, double)>();
+	static readonly Dictionary<string, double> held = new Dictionary<string, double>();
+	static double nextSample;
+	static readonly HashSet<string> events = new HashSet<string>();
+
+	// Says text once for the key (a match event: a kill, a hit, a new entity).
+	static void Event(string key, Func<string> text) { Event(key, true, text); }
+
+	static void Event(string key, bool condition, Func<string> text)
+	{
+		if (condition && events.Add(key))
+			Say(text());
+	}
+
+	static bool MatchOption(string[] args, ref int i)
+	{
+		switch (args[i])
+		{
+			case "--hold": holds.Add(At(args[++i], s => (s.Substring(0, s.IndexOf('=')), double.Parse(s.Substring(s.IndexOf('=') + 1))))); return true;
+			case "--mouse": mouseMoves.Add(At(args[++i], s => new Vector2(float.Parse(s.Split(',')[0]), float.Parse(s.Split(',')[1])))); return true;
+		}
+		return false;
+	}
+
+	// The held keys and buttons, and this frame's mouse move.
+	static void MatchInput(double now)
+	{
+		var move = mouseMoves.Where(m => m.at <= now).ToList();
+		Input.SetAxis("Mouse X", move.Sum(m => m.delta.x));
+		Input.SetAxis("Mouse Y", move.Sum(m => m.delta.y));
+		foreach (var m in move)
+		{
+			mouseMoves.Remove(m);
+			Say($"mouse {m.delta.x},{m.delta.y}");
+		}
+		foreach (var h in holds.Where(h => h.at <= now).ToList())
+		{
+			holds.Remove(h);
+			held[h.Item1.name] = now + h.Item1.seconds;
+			Hold(h.Item1.name, true);
+			Say($"hold {h.Item1.name} for {h.Item1.seconds} s");
+		}
+		foreach (var h in held.Where(h => h.Value <= now).ToList())
+		{
+			held.Remove(h.Key);
+			Hold(h.Key, false);
+		}
+	}
+
+	static void Hold(string name, bool on)
+	{
+		if (Enum.TryParse<KeyCode>(name, out var key))
+			Input.SetKey(key, on);
+		else
+			Input.SetAxis(name, on ? 1 : 0);
+	}
+
+	// The HUD canvas (Prefabs/UI/HUD/Canvas) with the scripts the match's code needs on it: the ones
+	// it reaches through their static instance (the pickup and sniper indicators InputController
+	// reads, the kill message, the kick window, the kill feed with its lines), and the ones that
+	// request the respawns (StartMatch, the Announcer's countdown).
+	static void PrepareHud()
+	{
+		// an avatar's description is made by the code (AvatarPool, AvatarManager) and handed to the
+		// HUD's nicks and markers: no prefab holds one
+		Placeholders.excludedTypes.Add(typeof(GameClient.Player.AvatarDescription));
+		var hud = UnityEngine.Resources.Load<GameObject>("Prefabs/UI/HUD/Canvas").transform;
+		foreach (var t in new[] { typeof(StartMatch), typeof(Announcer), typeof(PickupIndicator), typeof(SniperShootIndicator), typeof(KillMessage), typeof(KickWindow), typeof(DeathLog) })
+			hud.Find(t.Name).gameObject.AddComponent(t);
+		for (var i = 0; i < 5; i++)
+			hud.Find("DeathLog/Content/Line" + i).gameObject.AddComponent<DeathLogEntry>();
+	}
+
+	// A map's scene as shared/survey/client.md 4.7 lists what the client finds in it: a camera not
+	// tagged CanvasCamera (AvatarManager's scene camera between lives), TracerManager,
+	// MiniMapManager, MapDescriptionLoader, and the map objects placed as the map's _mapdata.txt says
+	// (the spawn zones with their points, the zombie spawn points).
+	static void BuildGameScene(string map)
+	{
+		var objects = new List<GameObject> { Make("Main Camera", null, typeof(Camera)), Make("TracerManager", null, typeof(Launcher).Assembly.GetType("GameClient.TracerManager")),
+			Make("MiniMapManager", null, typeof(MiniMapManager)), Make("MapDescriptionLoader", null, typeof(MapDescriptionLoader)) };
+		var state = new GameStateTables();
+		var physics = new PhyDescTables();
+		var folder = Path.Combine(UnityEngine.Resources.root, "content", "scenes", map);
+		GameServer.MapData.Load(Path.Combine(folder, map + "_mapdata.txt"), state, new MatchStateTables(), physics);
+		// the level's boxes (layer 0, which the client's casts test with the avatars' hit boxes)
+		PhyBepu.ReadBepuDescMemory(File.ReadAllBytes(Path.Combine(folder, map + ".bepu.bytes")), out var level);
+		foreach (var box in level.Where(b => b.type == BepuEntityType.Box))
+		{
+			var go = Make("Box", null, typeof(BoxCollider));
+			go.transform.position = box.position.ToUnity();
+			go.transform.rotation = box.orientation.ToUnity();
+			go.GetComponent<BoxCollider>().size = new Vector3(box.width, box.height, box.length);
+			objects.Add(go);
+		}
+		PrepareSkin(physics);
+		for (var i = 0; i < state.spawnZone.count; i++)
+		{
+			var row = state.spawnZone.data[i];
+			var zone = Make("SpawnZone", null, typeof(SpawnZone));
+			zone.GetComponent<SpawnZone>().startTeam = row.team;
+			zone.transform.position = row.position.ToUnity();
+			zone.transform.localScale = new Vector3(row.radius, 1, 1);
+			objects.Add(zone);
+		}
+		for (var i = 0; i < state.spawnPoint.count; i++)
+		{
+			var row = state.spawnPoint.data[i];
+			var point = Make("SpawnPoint", objects[4 + level.Count(b => b.type == BepuEntityType.Box) + state.spawnZone.ids.Take(state.spawnZone.count).ToList().IndexOf(row.spawnZone)].transform, typeof(SpawnPoint));
+			point.transform.position = row.position.ToUnity();
+			point.transform.rotation = row.rotation.ToUnity();
+		}
+		for (var i = 0; i < state.zombieSpawnPoint.count; i++)
+		{
+			var row = state.zombieSpawnPoint.data[i];
+			var point = Make("ZombieSpawnPoint", null, typeof(GameClient.Map.ZombieSpawnPoint));
+			point.GetComponent<GameClient.Map.ZombieSpawnPoint>().spawnType = row.type;
+			point.transform.position = row.position.ToUnity();
+			point.transform.rotation = row.rotation.ToUnity();
+			objects.Add(point);
+		}
+		foreach (var go in objects)
+			go.SetActive(true);
+		Say($"{map} scene built: camera, tracers, minimap, map description, {objects.Count(o => o.name == "Box")} boxes, {state.spawnZone.count} spawn zones with {state.spawnPoint.count} points, {state.zombieSpawnPoint.count} zombie spawn points");
+	}
+
+	// The skins' animated models (content/skin/animation/default and /zombie: the skeletons the
+	// avatars' and zombies' models hang on) with the hit boxes RaycastManager casts at: a box for each
+	// hit box of the standing mannequin of the map's physics, with its HitBox script, on the skin's
+	// layer.
+	static void PrepareSkin(PhyDescTables physics)
+	{
+		var stand = physics.mannequinDesc.First(m => m.type == MannequinType.HumanoidStand);
+		foreach (var name in new[] { "default", ZombieManager.ZombieAnimation })
+		{
+			var skin = UnityEngine.Resources.Load<GameObject>(GameClient.Resources.ResourceUtility.GetPathForResource(name, GameClient.Resources.ResourceType.Skin, GameClient.Resources.ResourceFormat.Animation));
+			if (skin.GetComponentsInChildren<BoxCollider>().Length > 0)
+				continue;
+			for (var i = 0; i < physics.hitBoxDesc.count; i++)
+			{
+				var desc = physics.hitBoxDesc.data[i];
+				if (desc.mannequinDesc != stand)
+					continue;
+				var box = skin.transform.Find(desc.hitBoxType.ToString()).gameObject;
+				box.layer = 12;
+				box.transform.localPosition = desc.position.ToUnity();
+				box.transform.localRotation = desc.rotation.ToUnity();
+				box.AddComponent<BoxCollider>().size = desc.size.ToUnity();
+				var hitBox = box.AddComponent<GameClient.Physics.HitBox.HitBox>();
+				hitBox.mannequinType = MannequinType.HumanoidStand;
+				hitBox.hitBoxType = desc.hitBoxType;
+			}
+		}
+	}
+
+	// The match searching screen's texts (header, time left, the map found); then what the client's
+	// match state shows, each line when it changes: the match's mode and time, the local avatar
+	// (position, look, move state, health, weapon and ammo, grenades), the Announcer's text (respawn
+	// countdown), the death camera, the score, each new kill, damage marker and hit indicator, and
+	// the entities ObserveEntities names. Position, weapon and score are sampled twice a second.
+	static void ObserveMatch()
+	{
+		var search = "MainMenu/MatchSearchingView*/";
+		if (Find(search) != null)
+		{
+			var texts = string.Join(", ", new[] { "HeaderText", "TimeLeftText", "MapFound/MapNameText", "MapFound/MapDescriptionText" }.Select(p => TextAt(search + p)).Where(t => !string.IsNullOrEmpty(t)));
+			Show("match search", texts == "" ? "none" : texts);
+		}
+		var match = GameMatch.instance;
+		if (match == null || match.gamestate == null)
+			return;
+		var gs = match.gamestate;
+		var now = clock.Elapsed.TotalSeconds;
+		if (gs.matchState.matchState.TryGetCopy(1, out var ms) && gs.Time > 0)
+		{
+			var left = (Math.Max(0, ms.matchModeSwitchTime - gs.Time) + GameState.HZ - 1) / GameState.HZ;
+			Show("match", $"{ms.matchMode}" + (ms.matchMode == MatchMode.Gameplay ? $", {(left + 5) / 10 * 10} s left" : ms.matchMode == MatchMode.Frozen ? $", {left} s" : "")
+				+ $", teams {gs.matchState.teamScore.GetCopy(1).score}:{gs.matchState.teamScore.GetCopy(2).score}");
+		}
+		Show("announcer", Find("HUD Canvas/Announcer")?.GetComponent<CanvasGroup>().alpha > 0 ? TextAt("HUD Canvas/Announcer/Text") : "none");
+		Show("death camera", match.GetAvatarManager().deathCamera != null ? "on" : "off");
+		var avatar = match.localAvatarID;
+		if (now >= nextSample || !shown.ContainsKey("avatar") || (avatar == 0) != (shown["avatar"] == "none"))
+		{
+			nextSample = now + 0.5;
+			// the match's score so far: the banked total and this life's
+			if (match.localClientID != 0 && gs.matchState.liveScore.TryGetCopy(match.localClientID, out var live) && gs.matchState.totalScore.TryGetCopy(match.localClientID, out var total))
+				Show("score", $"{total.score + live.score}, kills {total.kills + live.kills}, deaths {total.deaths + live.deaths}, shots {total.shots + live.shots}, hits {total.hits + live.hits}");
+			if (avatar != 0 && gs.tables.transformation.TryGetCopy(avatar, out var t))
+			{
+				var look = gs.tables.look.GetCopy(avatar);
+				var cs = gs.tables.characterState.GetCopy(avatar);
+				Show("avatar", $"{avatar} team {gs.tables.avatar.GetCopy(avatar).team} at ({t.position.X:0.0}, {t.position.Y:0.0}, {t.position.Z:0.0}) yaw {t.rotationAngle:0} pitch {(look.pitch > 180 ? look.pitch - 360 : look.pitch):0}, {cs.move} {cs.body} {cs.aim}"
+					+ (gs.tables.characterController.GetCopy(avatar).isOnGround ? "" : " in the air"));
+				var weapon = gs.tables.currentWeapon.GetCopy(avatar).weapon;
+				var ammo = gs.tables.weaponAmmo.GetCopy(weapon);
+				var grenades = gs.tables.grenadeBag.count > 0 ? gs.tables.grenadeBag.data.Take(gs.tables.grenadeBag.count).Where((b, i) => gs.tables.equippedItem.GetCopy(gs.tables.grenadeBag.ids[i]).avatar == avatar).Sum(b => b.amount) : 0;
+				Show("weapon", $"{ItemName(gs, weapon)} {ammo.ammoInClip}/{ammo.ammoInInventory}" + (gs.tables.reloading.GetCopy(weapon).state != 0 ? " reloading" : "")
+					+ (gs.tables.changingWeapon.GetCopy(weapon).state != 0 ? " changing" : "") + $", grenades {grenades}");
+			}
+			else
+				Show("avatar", "none");
+		}
+		ObserveEntities(gs, avatar);
+		Show("knife", avatar != 0 && gs.tables.knifeState.GetCopy(avatar).state == KnifeState.State.Active ? "striking" : "none");
+		if (avatar != 0 && gs.tables.health.TryGetCopy(avatar, out var health))
+			Show("health", $"{health.hp}/{health.maxHp}");
+		for (var i = 0; i < gs.tables.deathLog.count; i++)
+		{
+			var log = gs.tables.deathLog.data[i];
+			Event("kill " + gs.tables.deathLog.ids[i], () => $"kill feed: {Login(gs, log.killerUserId)} killed {Login(gs, log.victimUserId)} ({log.dmgType}{(log.isHeadShot ? ", headshot" : "")}, {gs.items.item.GetCopy(log.weaponItemId).name})");
+		}
+		for (var i = 0; i < gs.tables.damageMarker.count; i++)
+		{
+			var marker = gs.tables.damageMarker.data[i];
+			Event($"damage marker {marker.avatar} {marker.createdTime}", marker.avatar == avatar, () => $"damage marker: hit from ({marker.damagePosition.X:0.0}, {marker.damagePosition.Y:0.0}, {marker.damagePosition.Z:0.0})");
+		}
+		for (var i = 0; i < gs.tables.hitIndicator.count; i++)
+		{
+			var hit = gs.tables.hitIndicator.data[i];
+			Event($"hit indicator {gs.tables.hitIndicator.ids[i]} {hit.createdTime}", hit.shooter == avatar, () => "hit indicator" + (gs.tables.damageMarker.TryGetCopy(gs.tables.hitIndicator.ids[i], out var m) ? ": avatar " + m.avatar + " hit" : ""));
+		}
+	}
+
+	// Each new entity of the tables that show grenades, explosions, traps, drops, pickups, zombies
+	// and QTE fights, once.
+	static void ObserveEntities(GameState gs, ulong avatar)
+	{
+		string At(ulong id) => gs.tables.transformation.TryGetCopy(id, out var t) ? $" at ({t.position.X:0.0}, {t.position.Y:0.0}, {t.position.Z:0.0})" : "";
+		foreach (var (name, ids, count) in new (string, ulong[], int)[] { ("grenade", gs.tables.grenade.ids, gs.tables.grenade.count), ("mine", gs.tables.mine.ids, gs.tables.mine.count),
+			("beacon", gs.tables.beacon.ids, gs.tables.beacon.count), ("drop", gs.tables.drop.ids, gs.tables.drop.count), ("zombie", gs.tables.zombie.ids, gs.tables.zombie.count) })
+			for (var i = 0; i < count; i++)
+				Event(name + " " + ids[i], () => $"{name} {ids[i]}{At(ids[i])}");
+		for (var i = 0; i < gs.tables.explosionEffect.count; i++)
+		{
+			var p = gs.tables.explosionEffect.data[i].position;
+			Event("explosion " + gs.tables.explosionEffect.ids[i], () => $"explosion at ({p.X:0.0}, {p.Y:0.0}, {p.Z:0.0})");
+		}
+		for (var i = 0; i < gs.tables.pickupEffect.count; i++)
+		{
+			var e = gs.tables.pickupEffect.data[i];
+			Event("pickup " + gs.tables.pickupEffect.ids[i], () => $"pickup: avatar {e.pickuper} took {e.type} {e.amount}");
+		}
+		Show("qte", gs.tables.qteFight.TryGetCopy(avatar, out var fight) ? $"fight with {fight.attacker}" : gs.tables.qteResult.Exists(avatar) ? "result" : "none");
+	}
+
+	static string ItemName(GameState gs, ulong equipped)
+	{
+		return gs.items.item.TryGetCopy(gs.tables.equippedItem.GetCopy(equipped).item, out var item) ? item.name : "none";
+	}
+
+	static string Login(GameState gs, ulong user)
+	{
+		return gs.profiles.account.TryGetCopy(user, out var account) ? account.login : user == 0 ? "-" : "user " + user;
+	}
+}
