@@ -93,8 +93,10 @@ static partial class Program
 		// HUD's nicks and markers: no prefab holds one
 		Placeholders.excludedTypes.Add(typeof(GameClient.Player.AvatarDescription));
 		var hud = UnityEngine.Resources.Load<GameObject>("Prefabs/UI/HUD/Canvas").transform;
-		foreach (var t in new[] { typeof(StartMatch), typeof(Announcer), typeof(PickupIndicator), typeof(SniperShootIndicator), typeof(KillMessage), typeof(KickWindow), typeof(DeathLog) })
+		foreach (var t in new[] { typeof(StartMatch), typeof(Announcer), typeof(PickupIndicator), typeof(SniperShootIndicator), typeof(KillMessage), typeof(KickWindow), typeof(DeathLog), typeof(MatchResultScreen), typeof(AFKKick) })
 			hud.Find(t.Name).gameObject.AddComponent(t);
+		// the pause window, which Escape finds on the canvas itself (internal, so found by its name)
+		hud.gameObject.AddComponent(typeof(MatchResultScreen).Assembly.GetType("GameClient.UI.HUD.PauseGameWindowMobile"));
 		for (var i = 0; i < 5; i++)
 			hud.Find("DeathLog/Content/Line" + i).gameObject.AddComponent<DeathLogEntry>();
 	}
@@ -194,6 +196,7 @@ static partial class Program
 			var texts = string.Join(", ", new[] { "HeaderText", "TimeLeftText", "MapFound/MapNameText", "MapFound/MapDescriptionText" }.Select(p => TextAt(search + p)).Where(t => !string.IsNullOrEmpty(t)));
 			Show("match search", texts == "" ? "none" : texts);
 		}
+		ObserveEnd();
 		var match = GameMatch.instance;
 		if (match == null || match.gamestate == null)
 			return;
@@ -248,6 +251,44 @@ static partial class Program
 			var hit = gs.tables.hitIndicator.data[i];
 			Event($"hit indicator {gs.tables.hitIndicator.ids[i]} {hit.createdTime}", hit.shooter == avatar, () => "hit indicator" + (gs.tables.damageMarker.TryGetCopy(gs.tables.hitIndicator.ids[i], out var m) ? ": avatar " + m.avatar + " hit" : ""));
 		}
+	}
+
+	// The match's end on the HUD: the pause window, the kick window's text, and the results screen
+	// (win or lose, the teams' points, each player's line, the reward panels with their level bars
+	// once their counts settle, the level-up window, the continue button's label).
+	static void ObserveEnd()
+	{
+		Show("pause window", Find("HUD Canvas/PausePanel*/ConfirmWindow*")?.GetComponent<CanvasGroup>().alpha > 0 ? "Leave the match? [Yes] [No]" : "closed");
+		Show("kick window", Find("HUD Canvas/KickWindow/KickMessage")?.activeSelf == true ? $"\"{TextAt("HUD Canvas/KickWindow/KickMessage/Text")}\"" : "closed");
+		var r = "HUD Canvas/MatchResultScreen/MatchResultWindow(Clone)/";
+		if (Find(r) == null)
+			return;
+		Show("results", Find(r + "MatchResultLabelObject/Win")?.activeSelf == true ? "Win" : Find(r + "MatchResultLabelObject/Lose")?.activeSelf == true ? "Lose" : "none");
+		var teams = $"{TextAt(r + "TeamResultsObject/AlliesPointsText")}:{TextAt(r + "TeamResultsObject/EnemiesPointsText")}";
+		Show("results teams", teams == ":" ? "none" : teams + string.Concat(new[] { "PlayerList1", "PlayerList2" }.Select(list => $"; {list}: " + string.Join(", ",
+			Enumerable.Range(0, 6).Select(i => r + list + "/Players/Child" + i).Where(p => !string.IsNullOrEmpty(TextAt(p + "/Name")))
+			.Select(p => string.Join(" ", new[] { "Name", "Score", "Kills", "Deaths", "Assists" }.Select(c => TextAt(p + "/" + c))))))));
+		foreach (var reward in new[] { "RewardInfoObject", "RewardInfoVipObject" })
+		{
+			var o = r + "RewardInfoObjects/" + reward + "/";
+			Settle(reward, Find(o)?.activeSelf != true || !Find(o).GetComponent<CanvasGroup>().blocksRaycasts ? "none" : $"{TextAt(o + "HeaderText")}: {TextAt(o + "ActiveObjects/CurrencyText")} soft, "
+				+ $"{TextAt(o + "ActiveObjects/ExperienceText")} xp, level {TextAt(o + "ActiveObjects/LevelProgressbarObject/Text")}"
+				+ (Find(o + "ActiveObjects")?.GetComponent<CanvasGroup>().alpha < 1 ? " (not active)" : "") + (Find(o + "PlayAdvertisementButton")?.GetComponent<CanvasGroup>().alpha > 0 ? " [ad button]" : ""));
+		}
+		Show("level-up window", TextAt("HUD Canvas/LevelUpWindow(Clone)/Bg/ReceivedLevelText") is string level && level != "" ? "level " + level : "closed");
+		Show("results button", TextAt(r + "ContinueButton/Text") is string label && label != "" ? label : "none");
+	}
+
+	static readonly Dictionary<string, (string text, double since)> settling = new Dictionary<string, (string, double)>();
+
+	// Shows text once it has stayed the same for a second (a count running up is not said).
+	static void Settle(string key, string text)
+	{
+		var now = clock.Elapsed.TotalSeconds;
+		if (!settling.TryGetValue(key, out var last) || last.text != text)
+			settling[key] = last = (text, now);
+		if (now - last.since >= 1)
+			Show(key, text);
 	}
 
 	// Each new entity of the tables that show grenades, explosions, traps, drops, pickups, zombies

@@ -243,7 +243,7 @@ static partial class Program
 		Once("menu", app != null && app.Model != null && app.Controller != null && app.View != null && app.Started,
 			() => $"main menu built: model {app.Model.GetType().Name}, controller {app.Controller.GetType().Name}, view {app.View.GetType().Name}");
 		Once("loading hidden", seen.Contains("menu") && GameObject.Find("MainCanvas/LoadingScreen") == null, () => "loading screen hidden");
-		if (!seen.Contains("loading hidden") || app == null)
+		if (!seen.Contains("loading hidden") || app == null || !app.Started || GameObject.Find("MainCanvas/LoadingScreen") != null)
 			return;
 		Show("top panel", string.Join(", ", new[] { "NameObject*/PlayerName*", "LevelBg*/Text*", "SoftPanel*/Amount*", "HardPanel*/Amount*", "RatingPoints*/RatingText*" }
 			.Select(p => TextAt("MainMenu/TopPanelView*/" + p))));
@@ -279,6 +279,10 @@ static partial class Program
 		Show("leaderboard", !profile || Find(board) == null ? "closed" : string.Join(", ", Children(board + "List*/Viewport*/Content*").Where(p => p.Contains("/Item"))
 			.Select(p => $"{TextAt(p + "/Index*")}. {TextAt(p + "/Player*")} {TextAt(p + "/Score*")}")));
 		Show("leagues map", profile ? TextAt("MainMenu/UserInfoView*/LeaguesMap*/YourRating*") ?? "closed" : "closed");
+		// after a match: the rating and place running to the new ones, the names of the list around the player
+		var results = "MainMenu/MatchResultsView*/PositionsList/";
+		Settle("match results", Find("MainMenu/MatchResultsView*")?.GetComponent<CanvasGroup>().alpha > 0 ? $"rating {TextAt(results + "ListItemPattern/RatingText")}, place {TextAt(results + "ListItemPattern/WorldPositionText")}; list: "
+			+ string.Join(", ", Children(results + "ScrollList").Select(p => TextAt(p + "/NameText"))) : "closed");
 	}
 
 	// The paths of the active children of path, each ending in "Name[i]" (the i-th child of that name).
