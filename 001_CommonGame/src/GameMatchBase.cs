@@ -1570,6 +1570,7 @@ namespace Common.Game {
 					Decompress(matchFragments.buffer, compressionBuffer);
 					var packer1 = new BitPacker(compressionBuffer);
 					ES.TableSetPacker.UnpackFull(gamestate.matchState, packer1);
+					gamestate.matchState.Version = m.tablesVersion;
 					possessionHealthUpdate.Clear();
 					ES.TablePacker.UnpackFull(possessionHealthUpdate, packer1);
 					matchResultRecieved = true;

@@ -183,7 +183,7 @@ static partial class Program
 		}
 	}
 
-	// The match searching screen's texts (header, time left, the map found); then what the client's
+	// The match searching screen's texts (header, time left, the map found) and its continue and leave buttons; then what the client's
 	// match state shows, each line when it changes: the match's mode and time, the local avatar
 	// (position, look, move state, health, weapon and ammo, grenades), the Announcer's text (respawn
 	// countdown), the death camera, the score, each new kill, damage marker and hit indicator, and
@@ -193,7 +193,8 @@ static partial class Program
 		var search = "MainMenu/MatchSearchingView*/";
 		if (Find(search) != null)
 		{
-			var texts = string.Join(", ", new[] { "HeaderText", "TimeLeftText", "MapFound/MapNameText", "MapFound/MapDescriptionText" }.Select(p => TextAt(search + p)).Where(t => !string.IsNullOrEmpty(t)));
+			var texts = string.Join(", ", new[] { "HeaderText", "TimeLeftText", "MapFound/MapNameText", "MapFound/MapDescriptionText" }.Select(p => TextAt(search + p)).Where(t => !string.IsNullOrEmpty(t)))
+				+ string.Concat(new[] { "Continue", "Leave" }.Where(b => TextAt(search + "HeaderText") != "" && Find(search + "MapFound/Button" + b)?.activeSelf == true).Select(b => $" [{b}]"));
 			Show("match search", texts == "" ? "none" : texts);
 		}
 		ObserveEnd();
@@ -258,7 +259,7 @@ static partial class Program
 	// once their counts settle, the level-up window, the continue button's label).
 	static void ObserveEnd()
 	{
-		Show("pause window", Find("HUD Canvas/PausePanel*/ConfirmWindow*")?.GetComponent<CanvasGroup>().alpha > 0 ? "Leave the match? [Yes] [No]" : "closed");
+		Show("pause window", GameMatch.instance?.pauseMode == true && Find("HUD Canvas/PausePanel*/ConfirmWindow*")?.GetComponent<CanvasGroup>().alpha > 0 ? "Leave the match? [Yes] [No]" : "closed");
 		Show("kick window", Find("HUD Canvas/KickWindow/KickMessage")?.activeSelf == true ? $"\"{TextAt("HUD Canvas/KickWindow/KickMessage/Text")}\"" : "closed");
 		var r = "HUD Canvas/MatchResultScreen/MatchResultWindow(Clone)/";
 		if (Find(r) == null)

@@ -125,7 +125,12 @@ namespace GameServer
 			{
 				var player = Playing(userId);
 				if (player != null)
+				{
+					// the client comes back (the menu's continue after a leave or a restart) with a new
+					// view of the match: it holds nothing the player acknowledged, so all is sent anew
+					player.lastStateTime = player.ackProfiles = player.ackPhysics = player.ackItems = player.ackCards = player.ackMatchState = player.ackAchievements = -1;
 					return player;
+				}
 				// not one the user has left
 				var match = matches.FirstOrDefault(m => m.map.name == map && !m.Finished && m.players.Count < MaxPlayers && m.players.All(p => p.userId != userId));
 				if (match == null)
