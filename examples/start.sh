@@ -6,7 +6,7 @@
 #
 #   examples/start.sh [--state DIR] [--content-delay SECONDS] [--content-root DIR]
 #                     [--match-seconds N] [--score-to-win N] [--afk-seconds N]
-#                     [--second "CLIENT OPTIONS"] [client options]
+#                     [--second "CLIENT OPTIONS"] [--again "CLIENT OPTIONS"] [client options]
 #
 # --state DIR holds the lobby's accounts (DIR/lobby) and the client's saved data (DIR/client);
 # default <temp>/client-start. --content-delay starts the content server that many seconds late;
@@ -14,9 +14,12 @@
 # the game server's matches that long instead of the maps' own length; --score-to-win ends them at
 # that team score, --afk-seconds kicks a client after that long without input. --second runs a
 # second client beside the first, with its saved data in DIR/client2 and the options given (one
-# shell word, split as the shell splits it), its lines prefixed [second].
+# shell word, split as the shell splits it), its lines prefixed [second]. --again runs the first
+# client once more when it has ended, with the same saved data and the options given, while the
+# servers keep running (a restart: the lobby still holds what the first run left, such as a running
+# match), its lines prefixed [again].
 set -u
-state=${TMPDIR:-/tmp}/client-start delay=0 root= match= second=
+state=${TMPDIR:-/tmp}/client-start delay=0 root= match= second= again=
 args=() lobbyargs=()
 while [ $# -gt 0 ]; do
 	case "$1" in
@@ -26,6 +29,7 @@ while [ $# -gt 0 ]; do
 		--match-seconds) match=$2; shift 2 ;;
 		--score-to-win|--afk-seconds) lobbyargs+=("$1" "$2"); shift 2 ;;
 		--second) second=$2; shift 2 ;;
+		--again) again=$2; shift 2 ;;
 		*) args+=("$1"); shift ;;
 	esac
 done
@@ -57,6 +61,11 @@ if [ -n "$second" ]; then
 fi
 dotnet examples/ClientStart/$bin/ClientStart.dll --data "$state/client" "${args[@]}"
 code=$?
+if [ -n "$again" ]; then
+	eval "options=($again)"
+	dotnet examples/ClientStart/$bin/ClientStart.dll --data "$state/client" "${options[@]}" > >(sed -u 's/^/[again] /') 2>&1
+	code=$?
+fi
 [ ${#others[@]} -gt 0 ] && wait "${others[@]}"
 kill $content $lobby 2>/dev/null
 wait $content $lobby 2>/dev/null

@@ -85,15 +85,17 @@ static partial class Program
 
 	// The HUD canvas (Prefabs/UI/HUD/Canvas) with the scripts the match's code needs on it: the ones
 	// it reaches through their static instance (the pickup and sniper indicators InputController
-	// reads, the kill message, the kick window, the kill feed with its lines), and the ones that
-	// request the respawns (StartMatch, the Announcer's countdown).
+	// reads, the kill message, the kick window, the kill feed with its lines, the results screen),
+	// the ones that request the respawns (StartMatch, the Announcer's countdown), and the pause
+	// window Escape finds on the canvas. (Not AFKKick: its Update hides the kick window every frame
+	// outside its own warning, 300000 s away, so the game server's kick window would not show.)
 	static void PrepareHud()
 	{
 		// an avatar's description is made by the code (AvatarPool, AvatarManager) and handed to the
 		// HUD's nicks and markers: no prefab holds one
 		Placeholders.excludedTypes.Add(typeof(GameClient.Player.AvatarDescription));
 		var hud = UnityEngine.Resources.Load<GameObject>("Prefabs/UI/HUD/Canvas").transform;
-		foreach (var t in new[] { typeof(StartMatch), typeof(Announcer), typeof(PickupIndicator), typeof(SniperShootIndicator), typeof(KillMessage), typeof(KickWindow), typeof(DeathLog), typeof(MatchResultScreen), typeof(AFKKick) })
+		foreach (var t in new[] { typeof(StartMatch), typeof(Announcer), typeof(PickupIndicator), typeof(SniperShootIndicator), typeof(KillMessage), typeof(KickWindow), typeof(DeathLog), typeof(MatchResultScreen) })
 			hud.Find(t.Name).gameObject.AddComponent(t);
 		// the pause window, which Escape finds on the canvas itself (internal, so found by its name)
 		hud.gameObject.AddComponent(typeof(MatchResultScreen).Assembly.GetType("GameClient.UI.HUD.PauseGameWindowMobile"));
@@ -260,7 +262,7 @@ static partial class Program
 	static void ObserveEnd()
 	{
 		Show("pause window", GameMatch.instance?.pauseMode == true && Find("HUD Canvas/PausePanel*/ConfirmWindow*")?.GetComponent<CanvasGroup>().alpha > 0 ? "Leave the match? [Yes] [No]" : "closed");
-		Show("kick window", Find("HUD Canvas/KickWindow/KickMessage")?.activeSelf == true ? $"\"{TextAt("HUD Canvas/KickWindow/KickMessage/Text")}\"" : "closed");
+		Show("kick window", Find("HUD Canvas/KickWindow/KickMessage")?.activeSelf == true ? TextAt("HUD Canvas/KickWindow/KickMessage/Text") is string kick && kick != "" ? $"\"{kick}\"" : "shown" : "closed");
 		var r = "HUD Canvas/MatchResultScreen/MatchResultWindow(Clone)/";
 		if (Find(r) == null)
 			return;

@@ -237,6 +237,8 @@ static partial class Program
 			var text = child.name.StartsWith("LaunchError") ? child.Find("Text*")?.GetComponent<Text>()?.text : null;
 			Once("error window " + child.GetHashCode(), !string.IsNullOrEmpty(text), () => $"error window: \"{text}\" (button {child.name}/Button*)");
 		}
+		// the lobby connection's error window (GuiManager's reconnect message, whose button restores the session)
+		Show("reconnect window", GameObject.Find("MainCanvas/ReconnectMessage(Clone)") != null ? "shown (button MainCanvas/ReconnectMessage(Clone))" : "closed");
 		var login = LoginManager.instance;
 		Once("login", login != null && login.LoggedIn, () => "login done; table sets: " + Count("Users", LobbyNet.instance.Users) + ", " + Count("Items", LobbyNet.instance.Items) + ", " + Count("Cards", LobbyNet.instance.Cards) + ", " + Count("Maps", LobbyNet.instance.Maps));
 		var app = MainMenuApplication.Instance;

@@ -43,6 +43,8 @@ namespace LobbyServer
     interface IReplier
     {
         void Send<T>(T message) where T : Message;
+        // ends the connection (after a kick)
+        void Close();
     }
 
     partial class Lobby

@@ -238,6 +238,8 @@ namespace LobbyServer
                     SendFrame(message);
             }
 
+            public void Close() { socket.Shutdown(SocketShutdown.Both); }
+
             void SendFrame<T>(T message) where T : Message
             {
                 var packer = new BitPacker(buffer, MessageParser.MessageHeaderSize, buffer.Length - MessageParser.MessageHeaderSize);

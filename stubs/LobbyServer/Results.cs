@@ -56,8 +56,10 @@ namespace LobbyServer
         }
 
         /// <summary>
-        /// A player kicked for being idle: its possessions' health after the match written, and
-        /// L2C.Kick AfkTime pushed.
+        /// A player kicked for being idle: its possessions' health after the match written,
+        /// L2C.Kick AfkTime pushed, and its connection ended a second later (LobbyNet marks the error
+        /// at the kick and shows its error window once the connection is gone; it handles no message
+        /// that comes with the end of the connection, so the kick goes first).
         /// </summary>
         public string Kicked(ulong userId, ulong matchId, Table<PossessionHealth> health)
         {
@@ -66,7 +68,13 @@ namespace LobbyServer
                 WriteHealth(health);
                 Save();
                 bool sent = Push(userId, new L2C.Kick { reason = L2C.Kick.Reason.AfkTime });
-                return $"user {userId} kicked from match {matchId} for being idle: Kick AfkTime {(sent ? "pushed" : "not pushed (not connected)")}";
+                if (sent)
+                {
+                    var reply = online[userId];
+                    online.Remove(userId);
+                    System.Threading.Tasks.Task.Delay(1000).ContinueWith(_ => reply.Close());
+                }
+                return $"user {userId} kicked from match {matchId} for being idle: Kick AfkTime {(sent ? "pushed, connection closed in 1 s" : "not pushed (not connected)")}";
             }
         }
 
