@@ -25,14 +25,18 @@ namespace Tests.GameClient
 	public sealed class MatchFixture : IDisposable
 	{
 		public readonly GameServer.Server server;
-		public readonly GameMatchWorker[] workers = new GameMatchWorker[2];
-		readonly Net[] nets = new Net[2];
-		readonly Thread[] threads = new Thread[2];
+		public readonly GameMatchWorker[] workers;
+		readonly Net[] nets;
+		readonly Thread[] threads;
 		readonly Thread pump;
 		volatile bool stop;
 
-		public MatchFixture()
+		public MatchFixture() : this(2, 0) { }
+
+		// that many clients, in a match that long (0: the map's length)
+		internal MatchFixture(int clients, int matchSeconds)
 		{
+			(workers, nets, threads) = (new GameMatchWorker[clients], new Net[clients], new Thread[clients]);
 			Startup.Run();
 			var scenes = Path.Combine(AppContext.BaseDirectory, "scenes");
 			var items = new ItemTables();
@@ -44,9 +48,9 @@ namespace Tests.GameClient
 			lobby.Items.Copy(items);
 			lobby.Cards.Copy(cards);
 
-			server = new GameServer.Server("127.0.0.1", 0, scenes, 0, line => { });
+			server = new GameServer.Server("127.0.0.1", 0, scenes, matchSeconds, line => { });
 			server.Start();
-			for (int i = 0; i < 2; i++)
+			for (int i = 0; i < clients; i++)
 			{
 				var rows = new UserTables();
 				var user = GameStateTests.Profile(rows, (ulong)i + 1);
@@ -78,10 +82,10 @@ namespace Tests.GameClient
 			// each avatar comes when its client's respawn is allowed (3 s after Hello, long before the
 			// server would respawn it by itself); the first avatar ends the warmup, 3 s of freeze
 			// follow
-			WaitFor(() => Enumerable.Range(0, 2).All(i => Read(i, w => w.localAvatarID != 0 && w.gamestate.matchState.matchState.GetCopy(1).matchMode == MatchMode.Gameplay)), 12);
-			// and each client's state holds both avatars
-			var avatars = Enumerable.Range(0, 2).Select(i => Read(i, w => w.localAvatarID)).ToArray();
-			WaitFor(() => Enumerable.Range(0, 2).All(i => Read(i, w => avatars.All(a => w.gamestate.tables.transformation.Exists(a)))), 5);
+			WaitFor(() => Enumerable.Range(0, clients).All(i => Read(i, w => w.localAvatarID != 0 && w.gamestate.matchState.matchState.GetCopy(1).matchMode == MatchMode.Gameplay)), 12);
+			// and each client's state holds all avatars
+			var avatars = Enumerable.Range(0, clients).Select(i => Read(i, w => w.localAvatarID)).ToArray();
+			WaitFor(() => Enumerable.Range(0, clients).All(i => Read(i, w => avatars.All(a => w.gamestate.tables.transformation.Exists(a)))), 5);
 		}
 
 		public T Read<T>(int client, Func<GameMatchWorker, T> read)
@@ -111,7 +115,7 @@ namespace Tests.GameClient
 			while (!done())
 			{
 				if (clock.Elapsed.TotalSeconds >= seconds)
-					Assert.Fail("timed out; " + string.Join(", ", Enumerable.Range(0, 2).Select(i => Read(i, w => $"client {w.localClientID}: state {w.lastReceivedTime}, time {w.localTime}, avatar {w.localAvatarID}"))));
+					Assert.Fail("timed out; " + string.Join(", ", Enumerable.Range(0, workers.Length).Select(i => Read(i, w => $"client {w.localClientID}: state {w.lastReceivedTime}, time {w.localTime}, avatar {w.localAvatarID}"))));
 				Thread.Sleep(20);
 			}
 		}
@@ -127,6 +131,23 @@ namespace Tests.GameClient
 			foreach (var net in nets)
 				net.Kill();
 			server.Stop();
+		}
+	}
+
+	[Collection("Unity")]
+	public class MatchResultTests
+	{
+		// a match of 2 s runs out: the game server's MatchResult carries the final match state, and
+		// the match's own copy of the worker's state (GameMatch.Sync copies a table set only when its
+		// version changed) gets it, as the results screen reads it
+		[Fact]
+		public void MatchResultReachesTheMatchsCopyOfTheState()
+		{
+			using var match = new MatchFixture(1, 2);
+			var view = new GameState(new MatchMonitor(), new global::ES.TableComparer(), new Common.Game.Physics.PhyDescTables(), new UserTables(), new ItemTables(), new CardTables(), new MatchStateTables(), new InputActionTables(), new NavAgentTables(), new AchievementTables(), null);
+			match.WaitFor(() => match.Read(0, w => { view.CopyTables(w.gamestate); return w.matchResultRecieved; }), 10);
+			match.Read(0, w => { view.CopyTables(w.gamestate); return 0; });
+			Assert.Equal(MatchMode.Finished, view.matchState.matchState.GetCopy(1).matchMode);
 		}
 	}
 
