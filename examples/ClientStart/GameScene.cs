@@ -196,7 +196,7 @@ static partial class Program
 		if (Find(search) != null)
 		{
 			var texts = string.Join(", ", new[] { "HeaderText", "TimeLeftText", "MapFound/MapNameText", "MapFound/MapDescriptionText" }.Select(p => TextAt(search + p)).Where(t => !string.IsNullOrEmpty(t)))
-				+ string.Concat(new[] { "Continue", "Leave" }.Where(b => TextAt(search + "HeaderText") != "" && Find(search + "MapFound/Button" + b)?.activeSelf == true).Select(b => $" [{b}]"));
+				+ string.Concat(new[] { "Continue", "Leave" }.Where(b => Find(search + "MapFound/Button" + b)?.activeSelf == true).Select(b => $" [{b}]"));
 			Show("match search", texts == "" ? "none" : texts);
 		}
 		ObserveEnd();

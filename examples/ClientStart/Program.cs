@@ -219,6 +219,9 @@ static partial class Program
 			var prefab = Placeholders.CreatePrefab(f.Name);
 			f.SetValue(container, f.FieldType == typeof(GameObject) ? prefab : (object)prefab.GetComponent(f.FieldType == typeof(UserInfoView) ? typeof(UserInfoViewMobile) : f.FieldType));
 		}
+		// the match search's continue and leave buttons come up only for a match already running
+		foreach (var button in new[] { "ButtonContinue", "ButtonLeave" })
+			container.MatchSearchingView.transform.Find("MapFound/" + button).gameObject.SetActive(false);
 		// the profile window's leagues map holds its script, with the curve Unity serializes
 		container.UserInfoView.transform.Find("LeaguesMap*").gameObject.AddComponent<LeaguesMapView>().curve = new AnimationCurve();
 		Placeholders.Mark(menu);
