@@ -219,6 +219,9 @@ static partial class Program
 			var prefab = Placeholders.CreatePrefab(f.Name);
 			f.SetValue(container, f.FieldType == typeof(GameObject) ? prefab : (object)prefab.GetComponent(f.FieldType == typeof(UserInfoView) ? typeof(UserInfoViewMobile) : f.FieldType));
 		}
+		// the match search's continue and leave buttons come up only for a match already running
+		foreach (var button in new[] { "ButtonContinue", "ButtonLeave" })
+			container.MatchSearchingView.transform.Find("MapFound/" + button).gameObject.SetActive(false);
 		// the profile window's leagues map holds its script, with the curve Unity serializes
 		container.UserInfoView.transform.Find("LeaguesMap*").gameObject.AddComponent<LeaguesMapView>().curve = new AnimationCurve();
 		Placeholders.Mark(menu);
@@ -237,13 +240,15 @@ static partial class Program
 			var text = child.name.StartsWith("LaunchError") ? child.Find("Text*")?.GetComponent<Text>()?.text : null;
 			Once("error window " + child.GetHashCode(), !string.IsNullOrEmpty(text), () => $"error window: \"{text}\" (button {child.name}/Button*)");
 		}
+		// the lobby connection's error window (GuiManager's reconnect message, whose button restores the session)
+		Show("reconnect window", GameObject.Find("MainCanvas/ReconnectMessage(Clone)") != null ? "shown (button MainCanvas/ReconnectMessage(Clone))" : "closed");
 		var login = LoginManager.instance;
 		Once("login", login != null && login.LoggedIn, () => "login done; table sets: " + Count("Users", LobbyNet.instance.Users) + ", " + Count("Items", LobbyNet.instance.Items) + ", " + Count("Cards", LobbyNet.instance.Cards) + ", " + Count("Maps", LobbyNet.instance.Maps));
 		var app = MainMenuApplication.Instance;
 		Once("menu", app != null && app.Model != null && app.Controller != null && app.View != null && app.Started,
 			() => $"main menu built: model {app.Model.GetType().Name}, controller {app.Controller.GetType().Name}, view {app.View.GetType().Name}");
 		Once("loading hidden", seen.Contains("menu") && GameObject.Find("MainCanvas/LoadingScreen") == null, () => "loading screen hidden");
-		if (!seen.Contains("loading hidden") || app == null)
+		if (!seen.Contains("loading hidden") || app == null || !app.Started || GameObject.Find("MainCanvas/LoadingScreen") != null)
 			return;
 		Show("top panel", string.Join(", ", new[] { "NameObject*/PlayerName*", "LevelBg*/Text*", "SoftPanel*/Amount*", "HardPanel*/Amount*", "RatingPoints*/RatingText*" }
 			.Select(p => TextAt("MainMenu/TopPanelView*/" + p))));
@@ -279,6 +284,10 @@ static partial class Program
 		Show("leaderboard", !profile || Find(board) == null ? "closed" : string.Join(", ", Children(board + "List*/Viewport*/Content*").Where(p => p.Contains("/Item"))
 			.Select(p => $"{TextAt(p + "/Index*")}. {TextAt(p + "/Player*")} {TextAt(p + "/Score*")}")));
 		Show("leagues map", profile ? TextAt("MainMenu/UserInfoView*/LeaguesMap*/YourRating*") ?? "closed" : "closed");
+		// after a match: the rating and place running to the new ones, the names of the list around the player
+		var results = "MainMenu/MatchResultsView*/PositionsList/";
+		Settle("match results", Find("MainMenu/MatchResultsView*")?.GetComponent<CanvasGroup>().alpha > 0 ? $"rating {TextAt(results + "ListItemPattern/RatingText")}, place {TextAt(results + "ListItemPattern/WorldPositionText")}; list: "
+			+ string.Join(", ", Children(results + "ScrollList").Select(p => TextAt(p + "/NameText"))) : "closed");
 	}
 
 	// The paths of the active children of path, each ending in "Name[i]" (the i-th child of that name).
