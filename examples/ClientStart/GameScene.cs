@@ -6,6 +6,8 @@
 //                              input button NAME (Jump, Aim, Shoot, Reload, Grenade, Knife, Strafe,
 //                              FirstAidKit) for SECONDS, from AT
 //   --mouse DX,DY[@AT]         move the mouse by DX, DY pixels in one frame
+//   --web-pause                the pause window of the web build's HUD (PauseGameWindowWeb, with
+//                              graphics quality and mouse sensitivity) instead of the mobile one
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,6 +31,7 @@ static partial class Program
 	static readonly List<(Vector2 delta, double at)> mouseMoves = new List<(Vector2, double)>();
 	static readonly Dictionary<string, double> held = new Dictionary<string, double>();
 	static double nextSample;
+	static bool webPause;
 	static readonly HashSet<string> events = new HashSet<string>();
 
 	// Says text once for the key (a match event: a kill, a hit, a new entity).
@@ -46,6 +49,7 @@ static partial class Program
 		{
 			case "--hold": holds.Add(At(args[++i], s => (s.Substring(0, s.IndexOf('=')), double.Parse(s.Substring(s.IndexOf('=') + 1))))); return true;
 			case "--mouse": mouseMoves.Add(At(args[++i], s => new Vector2(float.Parse(s.Split(',')[0]), float.Parse(s.Split(',')[1])))); return true;
+			case "--web-pause": webPause = true; return true;
 		}
 		return false;
 	}
@@ -97,8 +101,15 @@ static partial class Program
 		var hud = UnityEngine.Resources.Load<GameObject>("Prefabs/UI/HUD/Canvas").transform;
 		foreach (var t in new[] { typeof(StartMatch), typeof(Announcer), typeof(PickupIndicator), typeof(SniperShootIndicator), typeof(KillMessage), typeof(KickWindow), typeof(DeathLog), typeof(MatchResultScreen) })
 			hud.Find(t.Name).gameObject.AddComponent(t);
-		// the pause window, which Escape finds on the canvas itself (internal, so found by its name)
-		hud.gameObject.AddComponent(typeof(MatchResultScreen).Assembly.GetType("GameClient.UI.HUD.PauseGameWindowMobile"));
+		// the pause window, which Escape finds on the canvas itself (internal, so found by its name);
+		// its menu and confirm dialog start hidden, as their canvas groups in the prefab
+		foreach (var panel in new[] { "PausePanel*/Main*", "PausePanel*/ConfirmWindow*" })
+		{
+			var group = hud.Find(panel).GetComponent<CanvasGroup>();
+			group.alpha = 0;
+			group.blocksRaycasts = false;
+		}
+		hud.gameObject.AddComponent(typeof(MatchResultScreen).Assembly.GetType("GameClient.UI.HUD.PauseGameWindow" + (webPause ? "Web" : "Mobile")));
 		for (var i = 0; i < 5; i++)
 			hud.Find("DeathLog/Content/Line" + i).gameObject.AddComponent<DeathLogEntry>();
 	}
@@ -262,6 +273,9 @@ static partial class Program
 	static void ObserveEnd()
 	{
 		Show("pause window", GameMatch.instance?.pauseMode == true && Find("HUD Canvas/PausePanel*/ConfirmWindow*")?.GetComponent<CanvasGroup>().alpha > 0 ? "Leave the match? [Yes] [No]" : "closed");
+		var menu = "HUD Canvas/PausePanel*/Main*/";
+		Show("pause menu", Find(menu)?.GetComponent<CanvasGroup>().alpha > 0 ? $"quality {TextAt(menu + "GraphicsLevelSlider*/HandleSlideArea*/Handle*/Text*")}, sensitivity "
+			+ $"{TextAt(menu + "MouseSensSliderX*/HandleSlideArea*/Handle*/Text*")} {TextAt(menu + "MouseSensSliderY*/HandleSlideArea*/Handle*/Text*")} [Continue] [Main menu]" : "closed");
 		Show("kick window", Find("HUD Canvas/KickWindow/KickMessage")?.activeSelf == true ? TextAt("HUD Canvas/KickWindow/KickMessage/Text") is string kick && kick != "" ? $"\"{kick}\"" : "shown" : "closed");
 		var r = "HUD Canvas/MatchResultScreen/MatchResultWindow(Clone)/";
 		if (Find(r) == null)

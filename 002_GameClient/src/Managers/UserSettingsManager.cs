@@ -185,6 +185,9 @@ namespace GameClient.Managers
             SetGeneralVolume(PlayerPreferences.SettingsGeneralVolume);
             SetMusicVolume(PlayerPreferences.SettingsMusicVolume);
             SetSoundsVolume(PlayerPreferences.SettingsSoundsVolume);
+
+            SetMouseSensitivityX(PlayerPreferences.SettingsSensitivityX);
+            SetMouseSensitivityY(PlayerPreferences.SettingsSensitivityY);
         }
 
         /// <summary>
