@@ -180,6 +180,9 @@ namespace UnityEngine
 					return null;
 			}
 
+			// an untyped load gives the asset its file holds: an animator controller for a .controller
+			if (type == typeof(Object) && file != null && Path.GetExtension(file).ToLowerInvariant() == ".controller")
+				return Placeholders.CreateBlankAsset(typeof(RuntimeAnimatorController), name);
 			if (type == typeof(Object) || type == typeof(GameObject))
 				return Prefab(rel, name);
 
