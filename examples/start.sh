@@ -6,7 +6,8 @@
 #
 #   examples/start.sh [--state DIR] [--content-delay SECONDS] [--content-root DIR]
 #                     [--match-seconds N] [--score-to-win N] [--afk-seconds N]
-#                     [--second "CLIENT OPTIONS"] [--again "CLIENT OPTIONS"] [client options]
+#                     [--second "CLIENT OPTIONS"] [--again "CLIENT OPTIONS"] [--pause-lobby SECONDS@AT]
+#                     [client options]
 #
 # --state DIR holds the lobby's accounts (DIR/lobby) and the client's saved data (DIR/client);
 # default <temp>/client-start. --content-delay starts the content server that many seconds late;
@@ -17,9 +18,11 @@
 # shell word, split as the shell splits it), its lines prefixed [second]. --again runs the first
 # client once more when it has ended, with the same saved data and the options given, while the
 # servers keep running (a restart: the lobby still holds what the first run left, such as a running
-# match), its lines prefixed [again].
+# match), its lines prefixed [again]. --pause-lobby stops the lobby's process (and with it the game
+# server stand-in) with SIGSTOP AT seconds after the first client started, and continues it SECONDS
+# later (SIGCONT), saying so in lines prefixed [start].
 set -u
-state=${TMPDIR:-/tmp}/client-start delay=0 root= match= second= again=
+state=${TMPDIR:-/tmp}/client-start delay=0 root= match= second= again= pause=
 args=() lobbyargs=()
 while [ $# -gt 0 ]; do
 	case "$1" in
@@ -30,6 +33,7 @@ while [ $# -gt 0 ]; do
 		--score-to-win|--afk-seconds) lobbyargs+=("$1" "$2"); shift 2 ;;
 		--second) second=$2; shift 2 ;;
 		--again) again=$2; shift 2 ;;
+		--pause-lobby) pause=$2; shift 2 ;;
 		*) args+=("$1"); shift ;;
 	esac
 done
@@ -58,6 +62,10 @@ if [ -n "$second" ]; then
 	eval "options=($second)"
 	dotnet examples/ClientStart/$bin/ClientStart.dll --data "$state/client2" "${options[@]}" < /dev/null > >(sed -u 's/^/[second] /') 2>&1 &
 	others=($!)
+fi
+if [ -n "$pause" ]; then
+	(sleep "${pause#*@}"; kill -STOP $lobby && echo "[start] lobby stopped at ${pause#*@} s for ${pause%@*} s"
+		sleep "${pause%@*}"; kill -CONT $lobby && echo "[start] lobby continued") &
 fi
 dotnet examples/ClientStart/$bin/ClientStart.dll --data "$state/client" "${args[@]}"
 code=$?

@@ -18,10 +18,12 @@ using GameClient;
 using GameClient.Map;
 using GameClient.Managers.Game;
 using GameClient.UI.HUD;
+using GameClient.UI.HUD.WeaponAmmo;
 using UnityEngine;
 using UnityEngine.UI;
 using ES;
 using DeathLog = GameClient.UI.HUD.DeathLog;
+using HitIndicator = GameClient.UI.HUD.HitIndicator;
 using SpawnPoint = GameClient.Map.SpawnPoint;
 using SpawnZone = GameClient.Map.SpawnZone;
 
@@ -99,8 +101,20 @@ static partial class Program
 		// HUD's nicks and markers: no prefab holds one
 		Placeholders.excludedTypes.Add(typeof(GameClient.Player.AvatarDescription));
 		var hud = UnityEngine.Resources.Load<GameObject>("Prefabs/UI/HUD/Canvas").transform;
-		foreach (var t in new[] { typeof(StartMatch), typeof(Announcer), typeof(PickupIndicator), typeof(SniperShootIndicator), typeof(KillMessage), typeof(KickWindow), typeof(DeathLog), typeof(MatchResultScreen) })
+		foreach (var t in new[] { typeof(StartMatch), typeof(Announcer), typeof(PickupIndicator), typeof(SniperShootIndicator), typeof(KillMessage), typeof(KickWindow), typeof(DeathLog), typeof(MatchResultScreen),
+			typeof(WeaponInfoPanel), typeof(HealthWindow), typeof(ReloadIndicator), typeof(EnduranceIndicator), typeof(HitIndicator), typeof(KillIndicator), typeof(Sight) })
 			hud.Find(t.Name).gameObject.AddComponent(t);
+		// the display scripts placed where their code finds its objects: the ammo counts and the
+		// sight shown only while the local avatar lives, the map's name and description in the battle
+		// info, and on the canvas itself the stats window (its StatsWindow and MatchInfo button), the
+		// connection lost message (its ConnectionLostMessage/Text, whose prefab text is the template
+		// of the seconds) and the bad connection icon (BadConnection with its three images)
+		foreach (var (path, t) in new[] { ("WeaponAmmo/WeaponAmmoInClip", typeof(WeaponAmmoInClip)), ("WeaponAmmo/WeaponAmmoInInventory", typeof(WeaponAmmoInInventory)),
+			("WeaponAmmo", typeof(LocalAvatarElement)), ("Sight", typeof(LocalAvatarElement)), ("BattleInfo/MapNameText", typeof(MapNameTextLoader)), ("BattleInfo/MapDescriptionText", typeof(MapDescriptionTextLoader)) })
+			hud.Find(path).gameObject.AddComponent(t);
+		hud.Find("ConnectionLostMessage/Text").GetComponent<Text>().text = "Connection lost: [TIME] s";
+		foreach (var t in new[] { webPause ? typeof(StatsWindowWeb) : typeof(StatsWindowMobile), typeof(ConnectionLostMessage), typeof(BadConnectionIcon) })
+			hud.gameObject.AddComponent(t);
 		// the pause window, which Escape finds on the canvas itself (internal, so found by its name);
 		// its menu and confirm dialog start hidden, as their canvas groups in the prefab
 		foreach (var panel in new[] { "PausePanel*/Main*", "PausePanel*/ConfirmWindow*" })
@@ -225,7 +239,9 @@ static partial class Program
 		Show("announcer", Find("HUD Canvas/Announcer")?.GetComponent<CanvasGroup>().alpha > 0 ? TextAt("HUD Canvas/Announcer/Text") : "none");
 		Show("death camera", match.GetAvatarManager().deathCamera != null ? "on" : "off");
 		var avatar = match.localAvatarID;
-		if (now >= nextSample || !shown.ContainsKey("avatar") || (avatar == 0) != (shown["avatar"] == "none"))
+		var sample = now >= nextSample || !shown.ContainsKey("avatar") || (avatar == 0) != (shown["avatar"] == "none");
+		ObserveHud(sample);
+		if (sample)
 		{
 			nextSample = now + 0.5;
 			// the match's score so far: the banked total and this life's
@@ -265,6 +281,38 @@ static partial class Program
 			var hit = gs.tables.hitIndicator.data[i];
 			Event($"hit indicator {gs.tables.hitIndicator.ids[i]} {hit.createdTime}", hit.shooter == avatar, () => "hit indicator" + (gs.tables.damageMarker.TryGetCopy(gs.tables.hitIndicator.ids[i], out var m) ? ": avatar " + m.avatar + " hit" : ""));
 		}
+	}
+
+	// What the HUD's display scripts show, each line when it changes: the battle info, the weapon
+	// panel, the ammo counts, the health window, the reload and endurance indicators (their fill,
+	// sampled with the avatar), the hit and kill indicators' flashes, the sight (its arms, colour and
+	// out-of-range distance), the stats window (each team's rows of name, score, kills, deaths and
+	// assists, the time left), the connection lost message and the bad connection icon.
+	static void ObserveHud(bool sample)
+	{
+		const string h = "HUD Canvas/";
+		bool Shown(string path) => Find(h + path)?.GetComponent<CanvasGroup>().alpha > 0;
+		if (TextAt(h + "BattleInfo/MapDescriptionText") is string description && description != "")
+			Show("battle info", $"{TextAt(h + "BattleInfo/MapNameText")}, {description}");
+		Show("weapon panel", Shown("WeaponInfoPanel") ? TextAt(h + "WeaponInfoPanel/WeaponName") : "hidden");
+		Show("ammo", Shown("WeaponAmmo") ? $"{TextAt(h + "WeaponAmmo/WeaponAmmoInClip")}/{TextAt(h + "WeaponAmmo/WeaponAmmoInInventory")}" : "hidden");
+		Show("health window", Shown("HealthWindow") ? $"health {TextAt(h + "HealthWindow/HealthText")}, armor {TextAt(h + "HealthWindow/ArmorText")}" : "hidden");
+		foreach (var (key, path) in new[] { ("reload indicator", "ReloadIndicator"), ("endurance indicator", "EnduranceIndicator") })
+			if (sample || !Shown(path))
+				Show(key, Shown(path) ? $"{Find(h + path + "/Progress").GetComponent<Image>().fillAmount:0%}" : "hidden");
+		Show("hit indicator flash", Shown("HitIndicator") ? "shown" : "hidden");
+		Show("kill indicator flash", Shown("KillIndicator") ? "shown" : "hidden");
+		var arms = new[] { "Image", "ImageCircle" }.FirstOrDefault(a => Find(h + "Sight/Up/" + a)?.GetComponent<Image>().enabled == true);
+		var color = new[] { ("white", Color.white), ("green", Color.green), ("red", Color.red), ("yellow", Color.yellow) }.FirstOrDefault(c => Find(h + "Sight/Up/Image")?.GetComponent<Image>().color == c.Item2).Item1;
+		Show("sight", !Shown("Sight") ? "hidden" : (arms == null ? "no arms" : (arms == "Image" ? "lines, " : "circles, ") + color)
+			+ (Find(h + "Sight/OutOfRangeIndicator")?.GetComponent<CanvasRenderer>().GetAlpha() > 0 ? $", out of range by {TextAt(h + "Sight/OutOfRangeIndicator/OutOfRangeIndicatorText")} m" : ""));
+		Show("stats window", !Shown("StatsWindow") ? "closed" : string.Concat(new[] { 1, 2 }.Select(t => $"Team{t}: " + string.Join(", ", Enumerable.Range(1, 6)
+			.Select(i => string.Join(" ", Enumerable.Range(0, 5).Select(c => TextAt(h + $"StatsWindow/Team{t}/Players/Player{i}/Child{c}/Child0")))).Where(row => row.Trim() != "")) + "; "))
+			+ $"{TextAt(h + "StatsWindow/TimeLeft")} {TextAt(h + "StatsWindow/TimeLeftStatic")}");
+		Show("connection lost message", Find(h + "ConnectionLostMessage") != null ? $"\"{TextAt(h + "ConnectionLostMessage/Text")}\"" : "hidden");
+		var icons = string.Join(", ", new[] { ("PacketLoss", "packet loss"), ("HighPing", "high ping"), ("LowFps", "low fps") }
+			.Where(i => Find(h + "BadConnection/" + i.Item1)?.GetComponent<Image>().color.a > 0).Select(i => i.Item2));
+		Show("bad connection icon", icons == "" ? "hidden" : icons);
 	}
 
 	// The match's end on the HUD: the pause window, the kick window's text, and the results screen

@@ -302,7 +302,7 @@ static partial class Program
 	// is closed is not said).
 	static void Show(string key, string text)
 	{
-		var quiet = shown.TryGetValue(key, out var last) ? last == text : new[] { "closed", "none", "off", "not active" }.Contains(text);
+		var quiet = shown.TryGetValue(key, out var last) ? last == text : new[] { "closed", "none", "off", "not active", "hidden" }.Contains(text);
 		shown[key] = text;
 		if (!quiet)
 			Say(key + ": " + text);

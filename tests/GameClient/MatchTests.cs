@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using BEPUutilities;
 using Common;
@@ -10,7 +12,9 @@ using Common.Game.Input;
 using GameClient;
 using GameClient.Analytics;
 using GameClient.Loaders;
+using GameClient.Managers.Game;
 using GameClient.Network;
+using GameClient.Player;
 using Tests.CommonGame;
 using Xunit;
 
@@ -217,6 +221,32 @@ namespace Tests.GameClient
 			Thread.Sleep(150);
 			match.Input(0, yaw: yaw);
 			match.WaitFor(() => Enumerable.Range(0, 2).All(i => match.Read(i, w => w.gamestate.tables.health.GetCopy(victim).hp) < health), 5);
+		}
+	}
+
+	[Collection("Unity")]
+	public class HudTests
+	{
+		// the HUD's ammo counts read the local avatar's description, which ComponentManager fills from
+		// the ammo row of its current weapon; the state holds the weapons of every avatar, the local
+		// one's current weapon here third
+		[Fact]
+		public void LocalAvatarTakesTheAmmoOfItsCurrentWeapon()
+		{
+			Startup.Run();
+			var gameMatch = (GameMatch)RuntimeHelpers.GetUninitializedObject(typeof(GameMatch));
+			gameMatch.gamestate = new GameState(new MatchMonitor(), new global::ES.TableComparer(), new Common.Game.Physics.PhyDescTables(), new UserTables(), new ItemTables(), new CardTables(), new MatchStateTables(), new InputActionTables(), new NavAgentTables(), new AchievementTables(), null);
+			for (uint i = 1; i <= 3; i++)
+				gameMatch.gamestate.tables.weaponAmmo.Add(i, new WeaponAmmo { ammoInClip = i, ammoInInventory = 10 * i });
+			var avatars = (AvatarManager)RuntimeHelpers.GetUninitializedObject(typeof(AvatarManager));
+			avatars.handles = new AvatarManager.Handles();
+			var local = new UnityEngine.GameObject("LocalAvatar").AddComponent<AvatarDescription>();
+			(local.id, local.currentWeapon) = (5, 3);
+			typeof(AvatarManager).GetField("firstPersonAvatarDescription", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(avatars, local);
+			typeof(GameMatch).GetField("avatarManager", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(gameMatch, avatars);
+
+			new ComponentManager(gameMatch).FrameUpdate();
+			Assert.Equal((3u, 30u), (local.weaponAmmo, local.weaponAmmoInInventory));
 		}
 	}
 }

@@ -244,18 +244,10 @@ namespace GameClient.Managers.Game
                     // Takes the tick of the last row, so the most recent shot is the one kept.
                     avatarManager.LocalAvatarDescription.lastShotTick = tables.shot.data[tables.shot.count - 1].tick;
                 }
-                // Assumes the ammo table holds at least two rows, and that any weapon other than
-                // the one in row 0 uses row 1.
-                if (avatarManager.LocalAvatarDescription.currentWeapon == tables.weaponAmmo.ids[0])
-                {
-                    avatarManager.LocalAvatarDescription.weaponAmmo = tables.weaponAmmo.data[0].ammoInClip;
-                    avatarManager.LocalAvatarDescription.weaponAmmoInInventory = tables.weaponAmmo.data[0].ammoInInventory;
-                }
-                else
-                {
-                    avatarManager.LocalAvatarDescription.weaponAmmo = tables.weaponAmmo.data[1].ammoInClip;
-                    avatarManager.LocalAvatarDescription.weaponAmmoInInventory = tables.weaponAmmo.data[1].ammoInInventory;
-                }
+                // The ammo row of the current weapon (the table holds every avatar's weapons).
+                var ammo = tables.weaponAmmo.GetCopy(avatarManager.LocalAvatarDescription.currentWeapon);
+                avatarManager.LocalAvatarDescription.weaponAmmo = ammo.ammoInClip;
+                avatarManager.LocalAvatarDescription.weaponAmmoInInventory = ammo.ammoInInventory;
             }
         }
 

@@ -21,6 +21,12 @@ namespace GameClient.UI.HUD
 
         void Update()
         {
+            // The local avatar's endurance of the character sheet's maximum; full without an avatar.
+            var tables = GameMatch.instance.gamestate.tables;
+            var endurance = default(Common.Game.Endurance);
+            var sheet = default(Common.CharacterSheetParams);
+            endurancePercent = tables.endurance.TryGetCopy(GameMatch.instance.localAvatarID, ref endurance) &&
+                tables.characterSheetParams.TryGetCopy(GameMatch.instance.localAvatarID, ref sheet) ? endurance.endurance / sheet.endurance : 1.0f;
             // Fully visible below 70%. Above that it fades out linearly, for example to 0.5 alpha
             // at 85% and to 0 at 100%.
             canvasGroup.alpha = endurancePercent < HideThreshold ? 1.0f : 1.0f - (endurancePercent - HideThreshold) / (1.0f - HideThreshold);
