@@ -1,6 +1,6 @@
 // The host's part of a match (see Program.cs): the objects of a map's scene, built when the client
 // loads it; the scripts the HUD prefabs carry; held keys and mouse moves as InputController reads
-// them; and the lines it prints from the client's match state.
+// them; and the lines it prints from the client's match state and its HUD.
 //
 //   --hold NAME=SECONDS[@AT]   hold the key NAME (a KeyCode: W, A, S, D, T, K, Mouse0, ...) or the
 //                              input button NAME (Jump, Aim, Shoot, Reload, Grenade, Knife, Strafe,
@@ -89,12 +89,13 @@ static partial class Program
 			Input.SetAxis(name, on ? 1 : 0);
 	}
 
-	// The HUD canvas (Prefabs/UI/HUD/Canvas) with the scripts the match's code needs on it: the ones
+	// The HUD canvas (Prefabs/UI/HUD/Canvas) with the scripts the match's HUD carries: the ones
 	// it reaches through their static instance (the pickup and sniper indicators InputController
 	// reads, the kill message, the kick window, the kill feed with its lines, the results screen),
-	// the ones that request the respawns (StartMatch, the Announcer's countdown), and the pause
-	// window Escape finds on the canvas. (Not AFKKick: its Update hides the kick window every frame
-	// outside its own warning, 300000 s away, so the game server's kick window would not show.)
+	// the ones that request the respawns (StartMatch, the Announcer's countdown), the pause window
+	// Escape finds on the canvas, and the display scripts. (Not AFKKick: its Update hides the kick
+	// window every frame outside its own warning, 300000 s away, so the game server's kick window
+	// would not show; nor the debug ones, AnimatorDebug, GraphicsDebugTimer and FpsIndicator.)
 	static void PrepareHud()
 	{
 		// an avatar's description is made by the code (AvatarPool, AvatarManager) and handed to the
