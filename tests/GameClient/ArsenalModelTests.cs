@@ -18,7 +18,7 @@ namespace Tests.GameClient
 	{
 		// soft currency 1, hard currency 2, level 3, arsenal group 6 (two groups; bundle 20 opens the
 		// second for 50 hard); weapons mp5 300 soft, ak47 800, m4 500, awp 1200 from level 5, m249 400
-		// in arsenal group 2; ad_reward, which the main menu reads too
+		// in arsenal group 2; uzi only leased, a day for 10 hard; ad_reward, which the main menu reads too
 		const string Catalog = """
 			{
 			item:[
@@ -31,6 +31,7 @@ namespace Tests.GameClient
 				{id:9,name:"m4",slotMask:1,},
 				{id:10,name:"awp",slotMask:1,},
 				{id:11,name:"m249",slotMask:1,},
+				{id:12,name:"uzi",slotMask:1,},
 			],
 			bundle:[
 				{id:20,name:"arsenal_group_2",},
@@ -42,6 +43,7 @@ namespace Tests.GameClient
 				{id:9,amount:1,bundle:9,item:9,},
 				{id:10,amount:1,bundle:10,item:10,},
 				{id:11,amount:1,bundle:11,item:11,},
+				{id:12,amount:1,bundle:12,item:12,leaseDuration:86400,},
 				{id:20,amount:1,bundle:20,item:6,},
 				{id:30,amount:5,bundle:30,item:2,},
 			],
@@ -58,6 +60,7 @@ namespace Tests.GameClient
 				{id:9,bundle:9,},
 				{id:10,bundle:10,},
 				{id:11,bundle:11,},
+				{id:12,bundle:12,},
 				{id:20,bundle:20,},
 			],
 			priceContent:[
@@ -66,6 +69,7 @@ namespace Tests.GameClient
 				{id:9,amount:500,currency:1,price:9,},
 				{id:10,amount:1200,currency:1,price:10,},
 				{id:11,amount:400,currency:1,price:11,},
+				{id:12,amount:10,currency:2,price:12,},
 				{id:20,amount:50,currency:2,price:20,},
 			],
 			category:[
@@ -101,6 +105,21 @@ namespace Tests.GameClient
 			],
 			equipped:[
 				{id:1,loadout:1,possession:4,slot:1,},
+			],
+			}
+			""";
+
+		// the weapon state cards: a worn weapon (health under 80) does 75% of its damage, a broken
+		// one (under 60) 50%
+		const string Cards = """
+			{
+			card:[
+				{id:1,name:"weapon_worn",},
+				{id:2,name:"weapon_broken",},
+			],
+			modifierValue:[
+				{id:1,card:1,value:0.75,},
+				{id:2,card:2,value:0.5,},
 			],
 			}
 			""";
@@ -194,6 +213,32 @@ namespace Tests.GameClient
 			lobby.Reply(new L2C.BuyBundleResult { messageId = lobby.Receive<C2L.Purchase>().messageId, result = L2C.BuyBundleResult.Result.Failure });
 			Client.RunUntil(() => outcome != "");
 			Assert.Equal(("refused", 500), (outcome, net.CurrentProfile.SoftCurrency));
+		}
+
+		// ToBattleButtonView's checks before ToBattle: an equipped lease whose expireTime has passed
+		// keeps the player out of battle until it is leased again; under 80 health the warning gives
+		// the worn weapon's damage reduce, under 60 the broken one's
+		[Fact]
+		public void ToBattleChecksRestOnTheEquippedLeaseAndTheWeaponsHealth()
+		{
+			using var lobby = new LobbyPeer();
+			var arsenal = MainMenu(lobby);
+			var net = global::GameClient.Network.LobbyNet.instance;
+			net.Cards.Copy(Tables<CardTables>(Cards));
+			net.Users.possession.AddReplace(6, new Possession { account = 1, amount = 1, item = 12, expireTime = System.DateTime.Now.AddMinutes(-1) });
+			net.Users.equipped.AddReplace(1, new Equipped { loadout = 1, possession = 6, slot = EquipmentSlot.PrimaryWeapon });
+			Assert.False(arsenal.LeaseItemsListModel.GetIsItAllowedToGoIntoBattle());
+
+			net.Users.possession.AddReplace(6, new Possession { account = 1, amount = 1, item = 12, expireTime = System.DateTime.Now.AddDays(1) });
+			arsenal.LeaseItemsListModel.RefreshUserInfo();
+			Assert.True(arsenal.LeaseItemsListModel.GetIsItAllowedToGoIntoBattle());
+
+			var reduce = new[] { 80, 79, 59 }.Select(health =>
+			{
+				net.Users.possessionHealth.AddReplace(6, new PossessionHealth { health = health });
+				return arsenal.WeaponsListModel.GetWeaponDamageReduce();
+			});
+			Assert.Equal(new[] { 0, 25, 50 }, reduce);
 		}
 
 		[Fact]
