@@ -237,7 +237,6 @@ namespace GameClient.Network
 			// Reset here because a new connection attempt starts, and a kick from an earlier
 			// client no longer applies.
 			KickedByLobby = false;
-			lc.Connect();
 			return lc;
 		}
 
@@ -307,6 +306,7 @@ namespace GameClient.Network
 
 			lobbyClientInactive = false;
 			lobbyClient = InitLobbyClient();
+			lobbyClient.Connect();
 			connectErrorReceived = false;
 			// Waits one frame at a time; a connect timeout shows up through showErrorWindow or a
 			// forced error raised elsewhere.
@@ -499,6 +499,8 @@ namespace GameClient.Network
 				lobbyClientRestore = null;
 				++ConnectionRestoreTryCount;
 			};
+			// Connects only now: a connect refused at once calls the error callback inside Connect.
+			lobbyClientRestore.Connect();
 
 			pingTimeElapsed = 0f;
 			pongWait = false;
