@@ -27,11 +27,14 @@ namespace LobbyServer
 			var pings = string.Join(", ", m.pingAddr.Select((a, i) => $"{new System.Net.IPAddress((long)(a >> 16))}:{a & 0xffff} {m.pingMs[i]} ms"));
 			var asked = $"ToBattle(map \"{m.map}\", pings [{pings}])";
 			var level = Level(session.userId);
+			var weapon = users.equipped.First(e => e.slot == EquipmentSlot.Weapon && users.loadout.GetCopy(e.loadout).account == session.userId);
 			var allowed = maps.mapRequiredPlayerLevel.ids.Take(maps.mapRequiredPlayerLevel.count)
 				.Where(id => maps.mapRequiredPlayerLevel.GetCopy(id).level <= level && maps.map.Exists(id))
 				.Select(id => maps.map.GetCopy(id).name).Where(name => GameServer?.HasMap(name) == true).ToList();
 			if (session.userId == 0)
 				result.result = L2C.ToBattleResult.Result.UserWithIdNotFound;
+			else if (weapon != 0 && LeaseOver(users.equipped.GetCopy(weapon).possession))
+				result.result = L2C.ToBattleResult.Result.WeaponLeaseExpired;
 			else if (allowed.Count == 0)
 				result.result = L2C.ToBattleResult.Result.CouldNotFindFreeGameServer;
 			else
@@ -54,6 +57,14 @@ namespace LobbyServer
 			var matchId = session.userId == 0 || GameServer == null ? 0 : GameServer.MatchOf(session.userId);
 			reply.Send(new L2C.CurrentMatchInfoResult { messageId = m.messageId, matchId = matchId });
 			return "CurrentMatchInfoResult matchId " + matchId;
+		}
+
+		// whether the possession is of an item only leased (a bundle gives it with a leaseDuration)
+		// and its expireTime has passed
+		bool LeaseOver(ulong possession)
+		{
+			var p = users.possession.GetCopy(possession);
+			return p.expireTime <= DateTime.UtcNow && items.bundleContent.Any(c => c.item == p.item && c.leaseDuration > 0);
 		}
 
 		// the amount of the account's possession of the item in category "level"

@@ -65,6 +65,8 @@ namespace LobbyServer
                 why = "loadout " + m.loadout + " is not the account's";
             else if (m.slot == EquipmentSlot.None || (items.item.GetCopy(possession.item).slotMask & m.slot) != m.slot)
                 why = items.item.GetCopy(possession.item).name + " does not go into " + m.slot;
+            else if (LeaseOver(m.possession))
+                why = items.item.GetCopy(possession.item).name + "'s lease is over";
             var result = new L2C.EquipResult { messageId = m.messageId, result = Result(why == null) };
             if (why == null)
             {
