@@ -6,7 +6,8 @@
 #
 #   examples/start.sh [--state DIR] [--content-delay SECONDS] [--content-root DIR]
 #                     [--match-seconds N] [--score-to-win N] [--afk-seconds N]
-#                     [--second "CLIENT OPTIONS"] [--again "CLIENT OPTIONS"] [client options]
+#                     [--second "CLIENT OPTIONS"] [--again "CLIENT OPTIONS"]
+#                     [--restart-lobby SECONDS@AT] [client options]
 #
 # --state DIR holds the lobby's accounts (DIR/lobby) and the client's saved data (DIR/client);
 # default <temp>/client-start. --content-delay starts the content server that many seconds late;
@@ -18,11 +19,15 @@
 # client once more when it has ended, with the same saved data and the options given, while the
 # servers keep running (a restart: the lobby still holds what the first run left, such as a running
 # match), its lines prefixed [again].
+# --restart-lobby SECONDS@AT stops the lobby AT seconds after the first client started and starts it
+# again SECONDS later, with the same options and --state (its lines still prefixed [lobby]).
 set -u
 state=${TMPDIR:-/tmp}/client-start delay=0 root= match= second= again=
 args=() lobbyargs=()
+restart=
 while [ $# -gt 0 ]; do
 	case "$1" in
+		--restart-lobby) restart=$2; shift 2 ;;
 		--state) state=$(realpath -m "$2"); shift 2 ;;
 		--content-delay) delay=$2; shift 2 ;;
 		--content-root) root=$(realpath -m "$2"); shift 2 ;;
@@ -43,7 +48,8 @@ bin=bin/Debug/net10.0
 (sleep "$delay"; exec dotnet stubs/ContentServer/$bin/ContentServer.dll --no-stdin ${root:+--root "$root"}) \
 	> >(sed -u 's/^/[content] /') 2>&1 &
 content=$!
-dotnet stubs/LobbyServer/$bin/LobbyServer.dll --no-stdin --state "$state/lobby" ${match:+--match-seconds "$match"} ${lobbyargs[@]+"${lobbyargs[@]}"} > >(sed -u 's/^/[lobby] /') 2>&1 &
+lobbycmd=(dotnet stubs/LobbyServer/$bin/LobbyServer.dll --no-stdin --state "$state/lobby" ${match:+--match-seconds "$match"} ${lobbyargs[@]+"${lobbyargs[@]}"})
+"${lobbycmd[@]}" > >(sed -u 's/^/[lobby] /') 2>&1 &
 lobby=$!
 trap 'kill $content $lobby 2>/dev/null' EXIT
 
@@ -58,6 +64,11 @@ if [ -n "$second" ]; then
 	eval "options=($second)"
 	dotnet examples/ClientStart/$bin/ClientStart.dll --data "$state/client2" "${options[@]}" < /dev/null > >(sed -u 's/^/[second] /') 2>&1 &
 	others=($!)
+fi
+if [ -n "$restart" ]; then
+	# the lobby started again takes this subshell's pid, which the kills below then reach
+	(sleep "${restart#*@}"; kill $lobby; sleep "${restart%@*}"; exec "${lobbycmd[@]}") > >(sed -u 's/^/[lobby] /') 2>&1 &
+	lobby="$lobby $!"
 fi
 dotnet examples/ClientStart/$bin/ClientStart.dll --data "$state/client" "${args[@]}"
 code=$?

@@ -242,6 +242,9 @@ static partial class Program
 		}
 		// the lobby connection's error window (GuiManager's reconnect message, whose button restores the session)
 		Show("reconnect window", GameObject.Find("MainCanvas/ReconnectMessage(Clone)") != null ? "shown (button MainCanvas/ReconnectMessage(Clone))" : "closed");
+		// the automatic one (GuiManager's auto-reconnect message) with its try and seconds texts
+		var auto = "MainCanvas/AutoReconnectMessage(Clone)";
+		Show("auto-reconnect window", Find(auto) != null ? $"{TextAt(auto + "/Bg/Try")}, {TextAt(auto + "/Bg/Time")}" : "closed");
 		var login = LoginManager.instance;
 		Once("login", login != null && login.LoggedIn, () => "login done; table sets: " + Count("Users", LobbyNet.instance.Users) + ", " + Count("Items", LobbyNet.instance.Items) + ", " + Count("Cards", LobbyNet.instance.Cards) + ", " + Count("Maps", LobbyNet.instance.Maps));
 		var app = MainMenuApplication.Instance;
