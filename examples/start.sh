@@ -7,7 +7,7 @@
 #   examples/start.sh [--state DIR] [--content-delay SECONDS] [--content-root DIR]
 #                     [--match-seconds N] [--score-to-win N] [--afk-seconds N]
 #                     [--second "CLIENT OPTIONS"] [--again "CLIENT OPTIONS"] [--pause-lobby SECONDS@AT]
-#                     [client options]
+#                     [--restart-lobby SECONDS@AT] [client options]
 #
 # --state DIR holds the lobby's accounts (DIR/lobby) and the client's saved data (DIR/client);
 # default <temp>/client-start. --content-delay starts the content server that many seconds late;
@@ -21,11 +21,15 @@
 # match), its lines prefixed [again]. --pause-lobby stops the lobby's process (and with it the game
 # server stand-in) with SIGSTOP AT seconds after the first client started, and continues it SECONDS
 # later (SIGCONT), saying so in lines prefixed [start].
+# --restart-lobby SECONDS@AT stops the lobby AT seconds after the first client started and starts it
+# again SECONDS later, with the same options and --state (its lines still prefixed [lobby]).
 set -u
 state=${TMPDIR:-/tmp}/client-start delay=0 root= match= second= again= pause=
 args=() lobbyargs=()
+restart=
 while [ $# -gt 0 ]; do
 	case "$1" in
+		--restart-lobby) restart=$2; shift 2 ;;
 		--state) state=$(realpath -m "$2"); shift 2 ;;
 		--content-delay) delay=$2; shift 2 ;;
 		--content-root) root=$(realpath -m "$2"); shift 2 ;;
@@ -47,7 +51,8 @@ bin=bin/Debug/net10.0
 (sleep "$delay"; exec dotnet stubs/ContentServer/$bin/ContentServer.dll --no-stdin ${root:+--root "$root"}) \
 	> >(sed -u 's/^/[content] /') 2>&1 &
 content=$!
-dotnet stubs/LobbyServer/$bin/LobbyServer.dll --no-stdin --state "$state/lobby" ${match:+--match-seconds "$match"} ${lobbyargs[@]+"${lobbyargs[@]}"} > >(sed -u 's/^/[lobby] /') 2>&1 &
+lobbycmd=(dotnet stubs/LobbyServer/$bin/LobbyServer.dll --no-stdin --state "$state/lobby" ${match:+--match-seconds "$match"} ${lobbyargs[@]+"${lobbyargs[@]}"})
+"${lobbycmd[@]}" > >(sed -u 's/^/[lobby] /') 2>&1 &
 lobby=$!
 trap 'kill $content $lobby 2>/dev/null' EXIT
 
@@ -66,6 +71,11 @@ fi
 if [ -n "$pause" ]; then
 	(sleep "${pause#*@}"; kill -STOP $lobby && echo "[start] lobby stopped at ${pause#*@} s for ${pause%@*} s"
 		sleep "${pause%@*}"; kill -CONT $lobby && echo "[start] lobby continued") &
+fi
+if [ -n "$restart" ]; then
+	# the lobby started again takes this subshell's pid, which the kills below then reach
+	(sleep "${restart#*@}"; kill $lobby; sleep "${restart%@*}"; exec "${lobbycmd[@]}") > >(sed -u 's/^/[lobby] /') 2>&1 &
+	lobby="$lobby $!"
 fi
 dotnet examples/ClientStart/$bin/ClientStart.dll --data "$state/client" "${args[@]}"
 code=$?

@@ -196,8 +196,8 @@ namespace GameClient.Network
 		}
 
 		/// <summary>
-		/// Creates and connects a new client, but does not store it; the caller decides whether it
-		/// becomes the primary or the restore client.
+		/// Creates a new client, but neither connects nor stores it; the caller sets its callbacks,
+		/// connects it and decides whether it becomes the primary or the restore client.
 		/// </summary>
 		private Common.Lobby.LobbyClient InitLobbyClient()
 		{
@@ -237,7 +237,6 @@ namespace GameClient.Network
 			// Reset here because a new connection attempt starts, and a kick from an earlier
 			// client no longer applies.
 			KickedByLobby = false;
-			lc.Connect();
 			return lc;
 		}
 
@@ -307,6 +306,7 @@ namespace GameClient.Network
 
 			lobbyClientInactive = false;
 			lobbyClient = InitLobbyClient();
+			lobbyClient.Connect();
 			connectErrorReceived = false;
 			// Waits one frame at a time; a connect timeout shows up through showErrorWindow or a
 			// forced error raised elsewhere.
@@ -499,6 +499,8 @@ namespace GameClient.Network
 				lobbyClientRestore = null;
 				++ConnectionRestoreTryCount;
 			};
+			// Connects only now: a connect refused at once calls the error callback inside Connect.
+			lobbyClientRestore.Connect();
 
 			pingTimeElapsed = 0f;
 			pongWait = false;
