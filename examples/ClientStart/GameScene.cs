@@ -288,7 +288,10 @@ static partial class Program
 	// panel, the ammo counts, the health window, the reload and endurance indicators (their fill,
 	// sampled with the avatar), the hit and kill indicators' flashes, the sight (its arms, colour and
 	// out-of-range distance), the stats window (each team's rows of name, score, kills, deaths and
-	// assists, the time left), the connection lost message and the bad connection icon.
+	// assists, the time left), the connection lost message, the bad connection icon, the badges
+	// RewardManager shows (each named after its sprite; "none" once the row has faded) and the
+	// minimap's markers (each named after its prefab's marker type, with its place on the minimap
+	// while shown; sampled with the avatar).
 	static void ObserveHud(bool sample)
 	{
 		const string h = "HUD Canvas/";
@@ -314,7 +317,17 @@ static partial class Program
 		var icons = string.Join(", ", new[] { ("PacketLoss", "packet loss"), ("HighPing", "high ping"), ("LowFps", "low fps") }
 			.Where(i => Find(h + "BadConnection/" + i.Item1)?.GetComponent<Image>().color.a > 0).Select(i => i.Item2));
 		Show("bad connection icon", icons == "" ? "hidden" : icons);
+		var badges = Find("HUD Canvas")?.GetComponentsInChildren<AchievementObject>().Select(b => b.name).ToList();
+		Show("badges", badges?.Count > 0 ? string.Join(", ", badges) : "none");
+		var markers = Find(h + "MiniMap/MiniMapImage")?.GetComponentsInChildren<MiniMapMarker>().Select(m => (kind: m.name.Replace("MiniMapMarker", "").Replace("(Clone)", ""),
+			shown: m.GetComponents<Image>().FirstOrDefault()?.enabled == true, at: m.transform.localPosition)).OrderBy(m => m.kind).ToList() ?? new List<(string, bool, Vector3)>();
+		var kinds = string.Join(", ", markers.Select(m => m.kind + m.shown));
+		if (sample || kinds != markerKinds)
+			Show("minimap markers", markers.Count == 0 ? "none" : string.Join(", ", markers.Select(m => m.kind + (m.shown ? $" at ({(int)Math.Round(m.at.x)}, {(int)Math.Round(m.at.y)})" : " hidden"))));
+		markerKinds = kinds;
 	}
+
+	static string markerKinds;
 
 	// The match's end on the HUD: the pause window, the kick window's text, and the results screen
 	// (win or lose, the teams' points, each player's line, the reward panels with their level bars

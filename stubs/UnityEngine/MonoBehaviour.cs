@@ -107,9 +107,13 @@ namespace UnityEngine
 		internal void Complete() { m_isDone = true; }
 	}
 
+	/// <summary>Done from the frame after the request, as a load takes at least a frame in Unity.</summary>
 	public class ResourceRequest : AsyncOperation
 	{
 		internal Object m_asset;
+		readonly int m_frame = Time.frameCount;
+
+		internal override bool IsDoneInternal() { return base.IsDoneInternal() && Time.frameCount > m_frame; }
 
 		public Object asset { get { return m_asset; } }
 	}

@@ -180,9 +180,12 @@ namespace UnityEngine
 					return null;
 			}
 
-			// an untyped load gives the asset its file holds: an animator controller for a .controller
+			// an untyped load gives the asset its file holds: an animator controller for a .controller,
+			// a texture for an image
 			if (type == typeof(Object) && file != null && Path.GetExtension(file).ToLowerInvariant() == ".controller")
 				return Placeholders.CreateBlankAsset(typeof(RuntimeAnimatorController), name);
+			if (type == typeof(Object) && file != null && ImageInfo.IsImage(file))
+				type = typeof(Texture2D);
 			if (type == typeof(Object) || type == typeof(GameObject))
 				return Prefab(rel, name);
 
@@ -230,7 +233,7 @@ namespace UnityEngine
 			return prefab;
 		}
 
-		/// <summary>Loads at once; the request is already done.</summary>
+		/// <summary>Loads at once; the request is done from the next frame.</summary>
 		public static ResourceRequest LoadAsync(string path)
 		{
 			var request = new ResourceRequest();
@@ -313,6 +316,12 @@ namespace UnityEngine
 				sprite.texture.m_width = w;
 				sprite.texture.m_height = h;
 			}
+		}
+
+		internal static bool IsImage(string file)
+		{
+			int w, h;
+			return TryGetSize(file, out w, out h);
 		}
 
 		static bool TryGetSize(string file, out int width, out int height)

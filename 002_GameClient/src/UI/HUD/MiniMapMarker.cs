@@ -53,7 +53,9 @@ namespace GameClient.UI.HUD
             marker.rectTransform.SetParent(GuiManager.GuiCanvas.transform.Find("MiniMap/MiniMapImage"), false);
             marker.rectTransform.localPosition = Vector3.zero;
             marker.rectTransform.localRotation = Quaternion.identity;
+            // Hidden until its first LateUpdate has placed it.
             marker.image = marker.GetComponent<Image>();
+            marker.image.enabled = false;
             return marker;
         }
 
