@@ -207,6 +207,9 @@ namespace GameServer.NPC{
         // With players present, picks the free point whose nearest avatar is farthest away
         // (max-min on squared distance).
         if(!gamestate.tables.avatar.Empty()){
+          if(freeSpawnPointCount == 0) {
+            return;
+          }
 
           freeSpawnPointQuery.Exec(gamestate, gamestate.tables,
             (GameState gs, ulong spawnId, ref ZombieSpawnPoint spawn) => {
@@ -220,8 +223,7 @@ namespace GameServer.NPC{
                 }
               );
 
-              // If no point is free, sp stays the default spawn point and a zombie is still queued
-              // at that default position.
+              // Keeps the free point whose nearest avatar is farthest so far.
               if(minDist > sqdist){
                 sqdist = minDist;
                 sp = spawn;
@@ -252,7 +254,7 @@ namespace GameServer.NPC{
         }
 
 
-        // The timeout is restarted even when the chosen point is a default one.
+        // The timeout is restarted once a free point has been chosen.
         zcs.spawnTime = gamestate.Time + zcd.minSpawTimeout.ToTicks();
         gamestate.tables.zombieCommanderState.AddReplace(zcsId, zcs);
         
