@@ -155,7 +155,7 @@ namespace Common.Game
             this.tables.Commit();
 
             // Explicit take-drop actions pick the single nearest drop inside the same reach and
-            // add health or ammo without the 1000 cap used in the automatic pass.
+            // add health, capped at 1000 as in the automatic pass, or ammo without that cap.
             this.queryAction.Exec(this, this.inputActions, this.tables,
                 delegate(GameState gs, ulong actionId, ref TakeDropAction takeDropAction,
                     ref InputAction inputAction, ulong avatarId, ref Health health, ref Transformation transform,
@@ -195,9 +195,9 @@ namespace Common.Game
                         if (dropItem.type == DropType.Health)
                         {
                             var healAmount = charSheetParams.pickupHealth;
-                            // The avatar's health row is updated directly here, with no upper
-                            // clamp.
-                            health.hp += healAmount;
+                            // The avatar's health row is updated directly here, clamped to
+                            // 1000.
+                            health.hp = Math.Min(health.hp + healAmount, 1000);
                             gs.tables.pickupEffect.Add(dropId, new PickupEffect()
                             {
                                 type = DropType.Health,
