@@ -81,12 +81,12 @@ namespace Common.Game
 				// The cap keeps deterioration times the per-unit repair cost at or under
 				// costLimit; e.g. fragility 0.3 on 0.5 with repairCost 10 and costLimit 6 gives
 				// 0.8*10=8 > 6, so deterioration is set to 0.6.
-				if (d.deterioration * repairItem.repairCost > r.costLimit)
+				if (d.deterioration * r.repairCost > r.costLimit)
 				{
-					// Division by repairItem.repairCost: a zero cost makes the product above zero,
+					// Division by r.repairCost: a zero cost makes the product zero,
 					// so this branch is only reached with a nonzero cost unless costLimit is
 					// negative.
-					d.deterioration = r.costLimit / repairItem.repairCost;
+					d.deterioration = r.costLimit / r.repairCost;
 				}
 			}
 
