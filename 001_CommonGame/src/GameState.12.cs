@@ -499,11 +499,10 @@ namespace Common.Game
 						gs.tables.weaponShotEffect.Add(shotEffectId, new WeaponShotEffect { shotTime = time, shooter = charId });
 					}
 
-					// Fractional ticks since the shot was due, used as the blend weight from
-					// previous to current barrel pose; with whole-tick shot times it is 0 at the
-					// due tick and 1 one tick later, so a shot due at tick 100 and fired at 101
-					// takes the current pose, not one between.
-					float lerpFactor = time - weapon.nextShotMoment;
+					// Blend weight from previous to current barrel pose, taken from where the due
+					// moment falls within the last tick: a shot due at the current tick takes the
+					// current pose, and earlier catch-up shots lean towards the previous pose.
+					float lerpFactor = 1f - (time - weapon.nextShotMoment);
 					int bulletsPerShot = (int)charSheetParams.bulletsPerShot;
 					Vector3 origin = new Vector3(
 						Utility.Lerp(barrelDirection.prevGunPosition.X, barrelDirection.gunPosition.X, lerpFactor),
