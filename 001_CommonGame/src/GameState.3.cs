@@ -572,7 +572,7 @@ namespace Common.Game
                         {
                             queryMods.Exec(ctx2, weaponid, (Query.Context<IdTables> ctx3, ulong modid, IdTables ids2, CardTables ts2) =>
                             {
-                                ts.cardWeaponLevel.path[upgid].Append(ts2.cardWeaponModLevel.path[modid]);
+                                ts.cardWeaponLevel.path[upgid] = ts.cardWeaponLevel.path[upgid].Append(ts2.cardWeaponModLevel.path[modid]);
                             });
                         });
                     }
@@ -1100,7 +1100,7 @@ namespace Common.Game
                             {
                                 // Health loss goes down together with the healed point and never
                                 // falls below zero.
-                                scomp.healthLose = Math.Max(scomp.healthLose - 1, 0);
+                                scomp.healthLose[scids.Current] = Math.Max(scomp.healthLose[scids.Current] - 1, 0);
                                 hcomp.currentHealth[comp.health[ids.Current]] = nextHealth;
                             }
                         }
