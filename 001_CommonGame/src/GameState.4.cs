@@ -322,7 +322,7 @@ namespace Common.Game
 
                     var client = gamestate.tables.client.GetOne(av.client);
 
-                    if (client.clientType != ClientType.PlayerController)
+                    if (client.clientType == ClientType.PlayerController)
                     {
                         gs.Log.l(LogTag.Game, $"{ProcessorName.Death.ReadableName()}, {gamestate.Time}, victimClientId, {client.id}, victimAvatarId, {eid1}");
                         OnPlayerDeath(gamestate.tables.deathLog, client.id, d.killer, eid1, gamestate.Time);
