@@ -621,7 +621,7 @@ namespace Common.Game
 						// 100, start 20, finish 40 gives countTime 120 and endTime 160.
 						re.countTime = (int)gamestate.Time + wp.startReloadTime;
 						re.endTime = re.countTime + wp.worstReloadFinish;
-						gamestate.tables.changingWeapon.Add(wp.owner, new ChangingWeapon { state = ChangingState.Reload });
+						gamestate.tables.changingWeapon.Add(cu.weapon, new ChangingWeapon { state = ChangingState.Reload });
 					}
 				});
 			};
