@@ -108,6 +108,8 @@ namespace Common.Game
                         // Spread is applied last, on top of the kicked forward axis, using the
                         // stored last spread direction and distance.
                         CharacterUtil.SpreadBarrel(ref b.z, ref b.x, ref b.y, ref sp.lastDir, out b.z, sp.lastDist);
+                        gamestate.tables.transformation.AddReplace(inputAction.character, ref t);
+                        gamestate.tables.barrelDirection.AddReplace(inputAction.character, ref b);
                     });
             };
 #else
@@ -799,9 +801,9 @@ namespace Common.Game
 
                         look.isFreeLook = false;
                         look.lastLockOnTargetPosition = Vector3.Zero;
-                        // The look direction is rebuilt from pitch and yaw, with Y = cos(pitch),
-                        // so pitch here is measured from the vertical axis.
-                        look.lookDir = new Vector3() { X = Fix64.Sin(look.lookPitch) * Fix64.Sin(look.lookYaw), Y = Fix64.Cos(look.lookPitch), Z = Fix64.Sin(look.lookPitch) * Fix64.Cos(look.lookYaw) };
+                        // The look direction is rebuilt from pitch and yaw, with Y = -sin(pitch),
+                        // so pitch here is the negated elevation from the horizontal plane.
+                        look.lookDir = new Vector3() { X = Fix64.Cos(look.lookPitch) * Fix64.Sin(look.lookYaw), Y = -Fix64.Sin(look.lookPitch), Z = Fix64.Cos(look.lookPitch) * Fix64.Cos(look.lookYaw) };
 
                         CharacterUtil.CalculateLookTransform(look, out transform.rotation);
 
