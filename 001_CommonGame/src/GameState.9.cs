@@ -286,12 +286,13 @@ namespace Common.Game
                     switch (paramOperator.value)
                     {
                         case CharSheetParamOperator.ParamOperator.Add:
-                            increaseAmount = 0;
+                            increaseAmount = 1f;
                             break;
 
-                        // Subtract keeps its raw value here, so it is applied as a factor as well
-                        // as a negated addend in the first pass.
+                        // Subtract is applied only as a negated addend in the first pass, so it
+                        // is a neutral factor here.
                         case CharSheetParamOperator.ParamOperator.Subtract:
+                            increaseAmount = 1f;
                             break;
 
                         case CharSheetParamOperator.ParamOperator.Divide:
