@@ -174,6 +174,7 @@ namespace Common.Game
 					// tmpIdList is shared by every kill in this pass. Its First() entry is the key
 					// that all pending achievement writes below use, so the entry must exist
 					// before the nested queries run.
+					tmpIdList.ClearAll();
 					tmpIdList.GetTable<EmptyIdComponent>().GetOrCreate(d1.id);
 					
 					// The loss counter is incremented before the nested checks, so comparisons
@@ -771,10 +772,12 @@ namespace Common.Game
 					
 					var table = gamestate.tables.thrownItems;
 					var ii = table.Iterate();
-					// Every thrown item spawns a drop at the victim position each time a death is
-					// processed. The items themselves are not removed here.
+					// Every thrown item owned by the victim spawns a drop at the victim position
+					// each time a death is processed. The items themselves are not removed here.
 					for(int i = 0; table.Iterator( ref ii, out var item ); i++)
 					{
+						if(item.owner != d.victim)
+							continue;
 						var drop = gamestate.tables.drop.InsertAutoId();
 						drop.owner = item.owner;
 						drop.itemEid = item.itemEid;
