@@ -72,12 +72,11 @@ namespace Common.Game {
 						if (sinceTime % HistorySize < lastHistory % HistorySize) {
 							to = lastHistory;
 						} else {
-							to = lastHistory + HistorySize;
+							to = lastHistory;
 						}
-						// lastHistory - HistorySize is unsigned and wraps when lastHistory <
-						// HistorySize, which makes this test true for small sinceTime values and
-						// resets from to a wrapped value.
-						if (sinceTime <= lastHistory - HistorySize) {
+						// lastHistory - HistorySize is unsigned, so the test only applies once
+						// lastHistory has reached HistorySize.
+						if (lastHistory >= HistorySize && sinceTime <= lastHistory - HistorySize) {
 							// Limits output to the last HistorySize samples, since older slots
 							// have already been overwritten.
 							from = lastHistory - HistorySize + 1;
