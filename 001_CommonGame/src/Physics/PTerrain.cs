@@ -24,8 +24,8 @@ namespace Common.Game.Physics {
 		}
 
 		/// <summary>
-		/// Only grid cells whose box around the start position overlaps the query are traced; the
-		/// sweep length is not added to that box.
+		/// Only grid cells whose box around the start and end positions of the sweep overlaps the
+		/// query are traced.
 		/// </summary>
 		public bool TraceCapsule(float height, float width, ref Vector3 sweep, ref Vector3 startingPosition, IList<RayHit> outputCastResults) {
 			Vector3 newStartingPos = startingPosition;
@@ -37,6 +37,14 @@ namespace Common.Game.Physics {
 			traceExtents.X = largeSide * scaleTransform.X;
 			traceExtents.Z = largeSide * scaleTransform.Z;
 			traceBox.Reset(ref newStartingPos, ref traceExtents);
+			Vector3 sweepEnd;
+			Vector3.Add(ref startingPosition, ref sweep, out sweepEnd);
+			AffineTransform.Transform(ref sweepEnd, ref invTransform, out sweepEnd);
+			BoundingBox endBox = traceBox;
+			endBox.Reset(ref sweepEnd, ref traceExtents);
+			BoundingBox mergedBox;
+			BoundingBox.CreateMerged(ref traceBox, ref endBox, out mergedBox);
+			traceBox = mergedBox;
 			// Indices are clamped to the grid; max bounds stop at length-2 because the last row
 			// and column hold no cell.
 			int tMinX = Math.Min(Math.Max((int)(traceBox.Min.X - 0.01f), 0), terrainBrushes.GetLength(0));
