@@ -42,7 +42,7 @@ namespace Common.Game.Physics {
 		}
 		public void TraceBrush(ref Brush brush) {
 			int i, length;
-			float dist, startOut = -1.0f;
+			float dist, startOut = -1.0f, endOut = 1.0f;
 			length = brush.planes.Length;
 			int leadSide = -1;
 			for (i = 0; i < length; i++) {
@@ -77,6 +77,11 @@ namespace Common.Game.Physics {
 						startOut = fraction1;
 						leadSide = i;
 					}
+				} else {
+					fraction1 = (dist1 + DIST_EPSILON) / (dist1 - dist2);
+					if (fraction1 < endOut) {
+						endOut = fraction1;
+					}
 				}
 			}
 			// No entering plane means the start is already inside every plane, so the trace is
@@ -84,6 +89,9 @@ namespace Common.Game.Physics {
 			if (leadSide < 0) {
 				trace.allsolid = true;
 				trace.fraction = 0f;
+				return;
+			}
+			if (startOut >= endOut) {
 				return;
 			}
 			if (startOut < 0f) {
