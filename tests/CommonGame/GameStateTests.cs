@@ -385,7 +385,8 @@ namespace Tests.CommonGame
 			match.Tick(5);
 			match.Command(1);
 			Assert.Equal(20, match.Health(victim).hp);
-			match.Command(3, Buttons.Shoot, aimedAt: victim);
+			// turned to the victim, 2 m to the side and 10 m ahead
+			match.Command(3, Buttons.Shoot, yaw: -11.3f, aimedAt: victim);
 			match.Tick(2);
 			Assert.False(match.gamestate.tables.avatar.Exists(victim));
 

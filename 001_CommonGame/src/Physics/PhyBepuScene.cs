@@ -1025,9 +1025,8 @@ namespace Common.Game.Physics
                             {
                                 hitTestResult.distance = distance;
                                 hitTestResult.hitBoxDesc = hitBoxDescId;
+                                hit = true;
                             }
-
-                            hit = true;
                         }
                     }
                     );
@@ -1073,7 +1072,7 @@ namespace Common.Game.Physics
                             {
                                 position = transformPosition + Quaternion.Transform(hitBoxDesc.position, transformRotation);
                                 rotation = transformRotation * hitBoxDesc.rotation;
-                                if (RayCast(ray, position, rotation, hitBoxDesc.size, hitTestResult.radius, out distance) && distance > -hitTestResult.radius.X)
+                                if (RayCast(ray, position, rotation, hitBoxDesc.size, hitTestResult.radius, out distance) && distance > -hitTestResult.radius.X && distance < hitTestResult.distance)
                                 {
                                     hitTestResult.distance = distance;
                                     hitTestResult.victim = id;
@@ -1171,7 +1170,7 @@ namespace Common.Game.Physics
                                         return;
                                     }
 
-                                    damage = (minDamage * (dist - maxDamageDistance) + maxDamage * (minDamageDistance - dist)) / (minDamageDistance - maxDamageDistance);
+                                    damage = Math.Min(maxDamage, (minDamage * (dist - maxDamageDistance) + maxDamage * (minDamageDistance - dist)) / (minDamageDistance - maxDamageDistance));
                                 }
 
                                 var dmgId = (ulong)gs3.tables.gameEntity.Next();
