@@ -153,7 +153,7 @@ namespace Common.Game.Physics {
 				capsules[i].brush.aabb.Intersects(ref cachedBoundingBox, out overlap);
 				if (overlap) {
 					RayHit hit;
-					if (tracer.TraceCapsuleThroughBrush(ref capsules[i].brush, sphereRadius, sphereRadius, ref startingPosition, ref sweep, out hit)) {
+					if (tracer.TraceCapsuleThroughBrush(ref capsules[i].brush, 0f, sphereRadius, ref startingPosition, ref sweep, out hit)) {
 						outputCastResults.Add(hit);
 						hitSomething = true;
 					}
