@@ -29,6 +29,8 @@ namespace GameClient
 			
 			public bool IsLoaded;
 
+			int pendingRequests;
+
 			public List<AudioClip> clips = new List<AudioClip>();
 
 			public AudioClipHandle(string name, ResourceType type, int totalVariationsCountCount)
@@ -71,7 +73,7 @@ namespace GameClient
 				{
 					return;
 				}
-				if (clips.Count == totalVariationsCount)
+				if (clips.Count == totalVariationsCount || pendingRequests > 0)
 				{
 					return;
 				}
@@ -125,7 +127,7 @@ namespace GameClient
 				
 				if (AudioClipStore.LoadFromLocalResources)
 				{
-					string localFilePath = "content\\" + ResourceUtility.ResourceTypeToString(type) + "\\" + ResourceUtility.ResourceFormatToString(ResourceFormat.Sound) + "\\" + clipName;
+					string localFilePath = "content/" + ResourceUtility.ResourceTypeToString(type) + "/" + ResourceUtility.ResourceFormatToString(ResourceFormat.Sound) + "/" + clipName;
 
 					if (index >= 0)
 					{
@@ -157,8 +159,10 @@ namespace GameClient
 				{
 					string fullName = GetFullName(clipName, type, index);
 					ClientMonitor.logger.Trace(LogTag.Client, $"Adding sound from url '{fullName}'...");
+					pendingRequests++;
 					ResourceLoader.LoadAsync(fullName, (asset) =>
 					{
+						pendingRequests--;
 						AudioClip clip = asset as AudioClip;
 					if (clip != null)
 						{
