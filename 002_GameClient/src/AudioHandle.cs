@@ -363,6 +363,13 @@ namespace GameClient
 			public override void Reset()
 			{
 				IsPlaying = false;
+				if (loopedSound != null)
+				{
+					loopedSound.source.Stop();
+					loopedSound.source.loop = false;
+					loopedSound.ReturnToPool();
+					loopedSound = null;
+				}
 			}
 		}
 
