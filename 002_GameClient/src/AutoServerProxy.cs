@@ -49,13 +49,15 @@ namespace GameClient
 				www.loadFile = query =>
 				{
 					byte[] data = null;
-					// Blocks this thread until the response arrives; a callback with no data spins
-					// forever.
+					bool done = false;
+					// Blocks this thread until the request ends; a failed one (no response) gives
+					// null, which the server answers with 404.
 					new HTTPRequest(new Uri(query), (request, response) =>
 					{
-						data = response.Data;
+						data = response?.Data;
+						done = true;
 					}).Send();
-					while (data == null)
+					while (!done)
 						Thread.Sleep(1);
 					return data;
 				};
@@ -95,6 +97,8 @@ namespace GameClient
 				{
 					Debug.Log("AutoserverProxy: " + e);
 				}
+				unityTcpClient.Close();
+				unityTcpClient = new TcpClient();
 			}
 			unityTcpClient.Close();
 		}
