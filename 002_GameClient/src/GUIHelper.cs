@@ -20,7 +20,7 @@ namespace GameClient
             var d = end - start;
             
             // Расчёт угла поворота линии, в градусах
-            var angle = Mathf.Rad2Deg * Mathf.Atan(d.y / d.x);
+            var angle = d.x == 0 && d.y == 0 ? 0 : Mathf.Rad2Deg * Mathf.Atan(d.y / d.x);
             
             // Atan gives angles only within ±90°, so a leftward line is turned 180°; with d.x of 0
             // the division gives ±infinity and Atan returns ±90°.
