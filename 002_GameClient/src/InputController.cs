@@ -418,6 +418,10 @@ namespace GameClient
 			{
 				num4 -= 360f;
 			}
+			else if (num4 < -180f)
+			{
+				num4 += 360f;
+			}
 			if (num5 > 180f)
 			{
 				num5 -= 360f;
