@@ -85,7 +85,7 @@ namespace GameClient.Inventory.Controllers
                 desc.weaponModLoaders == null
                     ? null
                     : desc.weaponModLoaders.FirstOrDefault(
-                        w => w.SniperSightTexture != null
+                        w => w.SniperSightTexture != null && w.Applied
                     );
             if (modLoader != null)
             {
