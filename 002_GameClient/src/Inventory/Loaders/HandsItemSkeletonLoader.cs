@@ -11,6 +11,7 @@ namespace GameClient.Inventory.Loaders
 	public class HandsItemSkeletonLoader : ItemLoader
 	{
         private string handsName;
+        private int itemLoadRequest;
         public GameObject ItemRoot { get; protected set; }
         public Animator Animator { get; protected set; }
         public string HandsName
@@ -71,12 +72,14 @@ namespace GameClient.Inventory.Loaders
         {
             // Cancels a pending CreateItem or CreateHands from the previous item.
             StopAllCoroutines();
+            int request = ++itemLoadRequest;
 
 			var path = Resources.ResourceUtility.GetPathForResource(GetResourceName(), Resources.ResourceType.Hands, Resources.ResourceFormat.Skeleton);
 
 			GameClient.Loaders.ResourceLoader.LoadAsync(path, 
 				(Object asset) =>
 				{
+					if (request != itemLoadRequest) return;
 					handsSkeletonPrefab = asset as GameObject;
 					if (handsSkeletonPrefab == null)
 					{
@@ -207,6 +210,18 @@ namespace GameClient.Inventory.Loaders
 				yield return new WaitForSeconds(0.03f);
 			}
 
+			if (ItemRoot != null)
+			{
+				// The slot models hang on the old skeleton's bones: they are taken off it here and
+				// hung on the new one below.
+				foreach (HandsItemModelLoader loader in modelLoaders)
+				{
+					if (loader.ItemInstance != null)
+						loader.ItemInstance.transform.parent = null;
+					loader.ItemRoot = null;
+				}
+				Destroy(ItemRoot);
+			}
 			Animator = null;
 
 			ItemRoot = Instantiate(handsSkeletonPrefab, Vector3.zero, Quaternion.identity) as GameObject;
