@@ -15,6 +15,8 @@ namespace GameClient.Inventory.Loaders
 
 		Transform rootTransform;
 
+		Coroutine attachRoutine;
+
 		public bool delayed;
 
 		#region Loader
@@ -34,6 +36,12 @@ namespace GameClient.Inventory.Loaders
 			GameClient.Loaders.ResourceLoader.LoadAsync(path,
 				(asset) =>
 				{
+					if (attachRoutine != null)
+					{
+						StopCoroutine(attachRoutine);
+						attachRoutine = null;
+					}
+
 					if (instance != null)
 					{
 						Destroy(instance);
@@ -48,7 +56,7 @@ namespace GameClient.Inventory.Loaders
 					}
 
 					instance = Instantiate(asset, base.transform.position, base.transform.rotation) as GameObject;
-					StartCoroutine(AttachSkin());
+					attachRoutine = StartCoroutine(AttachSkin());
 				});
 		}
 
