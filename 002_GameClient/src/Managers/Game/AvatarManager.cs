@@ -396,7 +396,10 @@ namespace GameClient.Managers.Game {
               // Mods are loaded after ItemName is set because the mod step looks up default mods
               // by that name.
               avatarManager_.weaponModLoadAction(currentMatch, avatarManager_.firstPersonPrimaryWeaponDescription, avatarId);
-              avatarManager_.firstPersonAvatar.AddComponent<WeaponShotEffectPoolLoader>().weaponLoader = avatarManager_.firstPersonPrimaryWeaponDescription.weaponLoader;
+              var primaryShotEffectLoader = avatarManager_.firstPersonAvatar.AddComponent<WeaponShotEffectPoolLoader>();
+              primaryShotEffectLoader.weaponLoader = avatarManager_.firstPersonPrimaryWeaponDescription.weaponLoader;
+              avatarManager_.firstPersonPrimaryModComponents.Add(primaryShotEffectLoader);
+              RecordModComponents(avatarManager_.firstPersonPrimaryWeaponDescription, avatarManager_.firstPersonPrimaryModComponents);
             }
           } else if (equippedItem.slot == EquipmentSlot.SecondaryWeapon) {
               if (avatarManager_.firstPersonSecondaryWeaponDescription.id != itemId) {
@@ -419,15 +422,20 @@ namespace GameClient.Managers.Game {
                 avatarManager_.firstPersonSecondaryWeaponDescription.weaponLoader = avatarManager_.firstPersonSecondaryWeaponLoader;
                 avatarManager_.firstPersonSecondaryWeaponDescription.weaponLoader.ItemName = item.name;
                 avatarManager_.weaponModLoadAction(currentMatch, avatarManager_.firstPersonSecondaryWeaponDescription, avatarId);
-                avatarManager_.firstPersonAvatar.AddComponent<WeaponShotEffectPoolLoader>().weaponLoader = avatarManager_.firstPersonSecondaryWeaponDescription.weaponLoader;
+                var secondaryShotEffectLoader = avatarManager_.firstPersonAvatar.AddComponent<WeaponShotEffectPoolLoader>();
+                secondaryShotEffectLoader.weaponLoader = avatarManager_.firstPersonSecondaryWeaponDescription.weaponLoader;
+                avatarManager_.firstPersonSecondaryModComponents.Add(secondaryShotEffectLoader);
+                RecordModComponents(avatarManager_.firstPersonSecondaryWeaponDescription, avatarManager_.firstPersonSecondaryModComponents);
               }
             }
         });
 
-        // Builds one single-model pool per loadout gathered this frame; Dictionary.Add throws if
-        // two avatars gathered in the same frame share a loadout that had no pool yet.
+        // Builds one single-model pool per loadout gathered this frame; a loadout shared by several
+        // avatars gathered in the same frame gets only one pool.
         foreach (var keyValue in itemInfoForPool) {
-          loadoutAvatarPools.Add(keyValue.Value.loadout, new AvatarPool(1, keyValue.Value.clothes.ToArray(), keyValue.Value.hat, keyValue.Value.weapons.ToArray(), false, false));
+          if (!loadoutAvatarPools.ContainsKey(keyValue.Value.loadout)) {
+            loadoutAvatarPools.Add(keyValue.Value.loadout, new AvatarPool(1, keyValue.Value.clothes.ToArray(), keyValue.Value.hat, keyValue.Value.weapons.ToArray(), false, false));
+          }
         }
         // Cleared so the next frame only collects items for avatars added in that frame.
         itemInfoForPool.Clear();
@@ -633,6 +641,18 @@ namespace GameClient.Managers.Game {
 
     public void SetKillerId(ulong id) {
       killerId = id;
+    }
+
+    private static void RecordModComponents(WeaponDescription description, List<Component> components) {
+      if (description.weaponModSlotList != null) {
+        components.Add(description.weaponModSlotList);
+      }
+      if (description.weaponModLoaders != null) {
+        components.AddRange(description.weaponModLoaders);
+      }
+      if (description.weaponModApplier != null) {
+        components.Add(description.weaponModApplier);
+      }
     }
 
     private void ThirdPersonDeath(AvatarDescription avatarDescription, bool force) {
