@@ -62,6 +62,9 @@ namespace GameClient.Managers.Game {
 
                 // The team comes from the local client record, not from the avatar.
                 var team = gs.tables.client.GetCopy(GameMatch.instance.localClientID).team;
+                // The viewer's own sheet decides which traps it sees; with no local avatar (dead
+                // or not spawned) it stays zero.
+                gs.tables.characterSheetParams.TryGetCopy(GameMatch.instance.localAvatarID, out var viewerSheet);
 
                 query.Exec<object>(null, gs.comparer.tables, gs.tables, gs.tables,
                     (object gs2, ulong addedID, ref CompareComponent compareComponent,
@@ -71,9 +74,9 @@ namespace GameClient.Managers.Game {
                         // Beacons that the local player cannot see still get a handle with a null
                         // object, so the delete pass stays balanced.
                         if (GameMatch.instance.localAvatarID == avatarID || (
-                                (team == avatar.team && charSheetParams.seeAllyTraps > 0.0f)
+                                (team == avatar.team && viewerSheet.seeAllyTraps > 0.0f)
                                                 ||
-                                (team != avatar.team && charSheetParams.seeEnemyTraps > 0.0f) )) {
+                                (team != avatar.team && viewerSheet.seeEnemyTraps > 0.0f) )) {
                             beaconGO = UnityEngine.Object.Instantiate(this.beaconPrefab, transform.position.ToUnity(), transform.rotation.ToUnity());
                             // The Character id lets raycasts on the beacon resolve to the beacon
                             // ID.
