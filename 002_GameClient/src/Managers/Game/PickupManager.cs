@@ -88,13 +88,13 @@ namespace GameClient.Managers.Game {
         }
 
         /// <summary>
-        /// Destroys only the pickup components held by live handles, not their GameObjects, and
-        /// leaves the pooled queues untouched.
+        /// Destroys the GameObjects of the pickups held by live handles and leaves the pooled
+        /// queues untouched.
         /// </summary>
         public void Reset() {
             for (int i = 0; i < handles.pickup.Count; i++)
             {
-                UnityEngine.Object.Destroy(handles.pickup.data[i].pickup);
+                UnityEngine.Object.Destroy(handles.pickup.data[i].pickup.gameObject);
             }
             handles.pickup.Clear();
         }
