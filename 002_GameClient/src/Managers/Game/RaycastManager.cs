@@ -102,6 +102,7 @@ namespace GameClient.Managers.Game {
                     if (zombie.raycastDot < 0.259f)  // ~75 degree
                     {
                         zombie.isVisible = false;
+                        zombieManager.handles.zombie.data[i] = zombie;
                     }
                     else
                     {
@@ -111,9 +112,8 @@ namespace GameClient.Managers.Game {
                             raycastNecesary = true;
                         }
 
-                        // The zombie entry is copied back because data holds a copy; in the culled
-                        // branch it is never written back, so the isVisible=false set above is
-                        // lost.
+                        // The zombie entry is copied back because data holds a copy; the culled
+                        // branch writes it back as well.
                         zombieManager.handles.zombie.data[i] = zombie;
                     }
                 }
@@ -145,17 +145,17 @@ namespace GameClient.Managers.Game {
                     {
                         string lastTwoSymbols = tempHits[index].collider.gameObject.name;
                         // The hitbox type is chosen from the last two characters of the collider
-                        // name; any suffix not matched falls through to HeadArmor.
+                        // name; any suffix not matched falls through to Body.
                         lastTwoSymbols = lastTwoSymbols.Substring(lastTwoSymbols.Length-2);
 
-                        if(lastTwoSymbols == "ad") {
-                            hitBoxType = Common.Game.Physics.HitBoxType.Body;
-                        } else if(lastTwoSymbols == "rm") {
+                        if(lastTwoSymbols == "rm") {
+                            hitBoxType = Common.Game.Physics.HitBoxType.Arm;
+                        } else if(lastTwoSymbols == "ad") {
                             hitBoxType = Common.Game.Physics.HitBoxType.Head;
                         } else if(lastTwoSymbols == "gh" || lastTwoSymbols == "lf") {
                             hitBoxType = Common.Game.Physics.HitBoxType.Leg;
                         } else {
-                            hitBoxType = Common.Game.Physics.HitBoxType.Arm;
+                            hitBoxType = Common.Game.Physics.HitBoxType.Body;
                         }
 
                         tempHits[index].collider.GetComponentsInParent(false, descriptionBuffer);
