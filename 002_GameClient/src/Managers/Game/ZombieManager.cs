@@ -273,6 +273,10 @@ namespace GameClient.Managers.Game
 		private void CreateZombie(ulong id,	Transformation tr)
 		{
 			var index = GetFreeZombie();
+			if (index < 0)
+			{
+				return;
+			}
 			var zombie = zombiePool[index].obj;
 
 			// Name and Character.id take the game-state id while occupied. KillZombie restores the
