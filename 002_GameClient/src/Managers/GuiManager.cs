@@ -294,7 +294,7 @@ namespace GameClient.Managers
         {
             if (guiCanvas != null)
             {
-                UnityEngine.Object.Destroy(guiCanvas);
+                UnityEngine.Object.Destroy(guiCanvas.gameObject);
                 knifeButton = null;
                 shootButton = null;
                 aimButton = null;
