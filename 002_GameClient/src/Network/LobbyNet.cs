@@ -312,7 +312,9 @@ namespace GameClient.Network
 			// forced error raised elsewhere.
 			while (lobbyClient != null && !lobbyClient.Connected)
 			{
-				if (showErrorWindow)
+				// A failed connect leaves the client inactive: the wait ends without onError, which
+				// would clear saved sign-in data as for a refused login.
+				if (showErrorWindow || lobbyClientInactive)
 				{
 					Connecting = false;
 					yield break;
