@@ -50,7 +50,7 @@ namespace GameClient.Network
 		{
 			var longAddrs = new List<ulong>();
 			var pings = new List<int>();
-			foreach (var pingee in pingees)
+			foreach (var pingee in pingees ?? new List<Pingee>())
 			{
 				// The first sample is dropped, so at least two replies are needed before a server
 				// is reported.
