@@ -135,6 +135,9 @@ namespace GameClient.Player
       if (!this.HasQteFight())
         return;
       QteFight qteFight = this.GetQteFight();
+      GameObject attackingZombie = GameMatch.instance.GetManager<ZombieManager>().TryGetZombieGameObject(qteFight.attacker);
+      if ((UnityEngine.Object) attackingZombie == (UnityEngine.Object) null)
+        return;
       this.qteButtonPressed = false;
       this.AttackingZombieId = qteFight.attacker;
       this.CurrentQteState = QteController.QteState.Starting;
@@ -146,7 +149,7 @@ namespace GameClient.Player
       this.cameraQteRoot.transform.rotation = this.transform.rotation;
       this.firstPersonCamera.DetachCamera();
       this.firstPersonCamera.WorldCameraObject.transform.SetParent(this.cameraQteRoot.transform, false);
-      this.AttackingZombie = GameMatch.instance.GetManager<ZombieManager>().TryGetZombieGameObject(this.AttackingZombieId);
+      this.AttackingZombie = attackingZombie;
       this.attackingZombieCameraRoot = Utility.FindChildRecursively(this.AttackingZombie.transform, "cameraRootDummy");
       this.attackingZombieSkin = this.AttackingZombie.transform.Find("Skin").gameObject;
       this.attackingZombieAnimator = this.attackingZombieSkin.GetComponent<Animator>();
@@ -252,7 +255,8 @@ namespace GameClient.Player
       this.lastRot = this.firstPersonCamera.WorldCameraObject.transform.rotation;
       this.AttackingZombie = (GameObject) null;
       this.attackingZombieCameraRoot = (Transform) null;
-      this.attackingZombieKnifeRoot.SetActive(false);
+      if ((UnityEngine.Object) this.attackingZombieKnifeRoot != (UnityEngine.Object) null)
+        this.attackingZombieKnifeRoot.SetActive(false);
       this.attackingZombieKnifeRoot = (GameObject) null;
       this.attackingZombieSkin = (GameObject) null;
       UnityEngine.Object.Destroy((UnityEngine.Object) this.handsLoader);
@@ -266,8 +270,11 @@ namespace GameClient.Player
       this.cameraQteRoot.transform.rotation = Quaternion.Slerp(this.lastRot, this.firstPersonCamera.WorldCameraRoot.rotation, this.stateNormalizedTime);
       if (!this.stateNormalizedTime.Equals(1f))
         return;
-      int layerIndex = this.attackingZombieAnimator.GetLayerIndex("First person qte");
-      this.attackingZombieAnimator.SetLayerWeight(layerIndex, 0.0f);
+      if ((UnityEngine.Object) this.attackingZombieAnimator != (UnityEngine.Object) null)
+      {
+        int layerIndex = this.attackingZombieAnimator.GetLayerIndex("First person qte");
+        this.attackingZombieAnimator.SetLayerWeight(layerIndex, 0.0f);
+      }
       this.attackingZombieAnimator = (Animator) null;
       this.qteButtonPressed = false;
       this.firstPersonCamera.AttachCamera();
