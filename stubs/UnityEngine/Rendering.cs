@@ -577,6 +577,10 @@ namespace UnityEngine
 				get { return m_system.m_loop; }
 				set { m_system.m_loop = value; }
 			}
+
+			public float duration { get { return m_system.m_duration; } }
+
+			public float startLifetimeMultiplier { get { return m_system.m_startLifetime; } }
 		}
 
 		public struct EmitParams
@@ -591,6 +595,8 @@ namespace UnityEngine
 		}
 
 		internal bool m_loop = true;
+		internal float m_duration = 5f;
+		internal float m_startLifetime = 5f;
 		[NonSerialized]
 		bool m_playing;
 		[NonSerialized]

@@ -86,14 +86,17 @@ namespace GameClient.Pools {
                 e.transform.localPosition = position;
                 e.transform.localRotation = rotation;
 
+                float duration = 0;
                 for (int i = 0; i < e.particleSystems.Length; i++) {
                     ParticleSystem ps = e.particleSystems[i];
                     // Restarts each particle system from time zero, so a reused effect plays from
                     // the start.
                     ps.time = 0;
                     ps.Play(false);
+                    duration = Mathf.Max(duration, ps.main.duration + ps.main.startLifetimeMultiplier);
                 }
 
+                e.endTime = UnityEngine.Time.time + duration;
                 p.activeEffects.Enqueue(e);
             }
         }
@@ -106,7 +109,7 @@ namespace GameClient.Pools {
             for (int i = 0; i < pools.Length; i++) {
                 Pool p = pools[i];
 
-                while (p.activeEffects.Count > 0 && p.activeEffects.Peek().endTime >= UnityEngine.Time.time) {
+                while (p.activeEffects.Count > 0 && p.activeEffects.Peek().endTime <= UnityEngine.Time.time) {
                     Effect e = p.activeEffects.Dequeue();
                     e.transform.gameObject.SetActive(false);
                     p.effects.Push(e);
