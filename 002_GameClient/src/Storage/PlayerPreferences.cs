@@ -299,6 +299,12 @@ namespace GameClient.Storage {
                 settingsFullscreenVal = GetBoolKey(PLAYERPREFS_SETTINGS_FULLSCREEN_KEY);
             }
 
+            if (!PlayerPrefs.HasKey(PLAYERPREFS_SETTINGS_MUTE_GENERAL_KEY)) {
+                SetBoolKey(PLAYERPREFS_SETTINGS_MUTE_GENERAL_KEY, PLAYERPREFS_SETTINGS_MUTE_GENERAL_DEFAULT);
+            } else {
+                settingsMuteGeneralVolumeVal = GetBoolKey(PLAYERPREFS_SETTINGS_MUTE_GENERAL_KEY);
+            }
+
             if (!PlayerPrefs.HasKey(PLAYERPREFS_SETTINGS_MUTE_MUSIC_KEY)) {
                 SetBoolKey(PLAYERPREFS_SETTINGS_MUTE_MUSIC_KEY, PLAYERPREFS_SETTINGS_MUTE_MUSIC_DEFAULT);
             } else {
@@ -309,6 +315,12 @@ namespace GameClient.Storage {
                 SetBoolKey(PLAYERPREFS_SETTINGS_MUTE_SOUNDS_KEY, PLAYERPREFS_SETTINGS_MUTE_SOUNDS_DEFAULT);
             } else {
                 settingsMuteSoundsVolumeVal = GetBoolKey(PLAYERPREFS_SETTINGS_MUTE_SOUNDS_KEY);
+            }
+
+            if (!PlayerPrefs.HasKey(PLAYERPREFS_SETTINGS_GENERAL_VOLUME_KEY)) {
+                PlayerPrefs.SetFloat(PLAYERPREFS_SETTINGS_GENERAL_VOLUME_KEY, PLAYERPREFS_SETTINGS_GENERAL_VOLUME_DEFAULT);
+            } else {
+                settingsGeneralVolumeVal = PlayerPrefs.GetFloat(PLAYERPREFS_SETTINGS_GENERAL_VOLUME_KEY);
             }
 
             if (!PlayerPrefs.HasKey(PLAYERPREFS_SETTINGS_MUSIC_VOLUME_KEY)) {
