@@ -18,6 +18,7 @@ namespace GameClient
 			trace.transform.localRotation = rotation;
 			trace.speed = speed;
 			trace.color = this.color;
+			trace.material.SetColor("_TintColor", trace.color);
 			trace.distance = distance;
 			// Z scale starts at 0 and grows in Update until it reaches the distance.
 			trace.transform.localScale = new Vector3(1f, 1f, 0f);
