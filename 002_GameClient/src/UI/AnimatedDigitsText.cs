@@ -146,10 +146,14 @@ namespace GameClient.UI
 				}
 
 				text.text = string.Format("{0}{1}{2}",prefix,resultValueInt.ToString(),postfix);
-				// Exits as soon as the rounded value arrives, so the fallback text and
-				// onLerpFinish are skipped on that route.
+				// Exits as soon as the rounded value arrives, so the fallback text is
+				// skipped on that route.
 				if (resultValueInt == endValue)
 				{
+					if (onLerpFinish != null)
+					{
+						onLerpFinish.Invoke();
+					}
 					yield break;
 				}
 
