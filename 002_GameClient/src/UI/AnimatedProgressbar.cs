@@ -147,7 +147,7 @@ namespace GameClient.UI
 							currentValue = resultValue;
 						
 						//if boundaries limit is overtaken
-						if (currentValue <= range.x && range.x < range.y)
+						if (currentValue <= range.x && (range.x < range.y || currentValue < range.x))
 						{
 							var tempRange = DefineBoundaries (currentValue, borders);
 							if (tempRange.x != tempRange.y)
