@@ -64,7 +64,7 @@ namespace GameClient.UI
 
 			SetAnimationEvents();
 
-			// The finalizer stays null when clips failed, so listener methods then throw.
+			// The finalizer stays null when clips failed, so listener methods then do nothing.
 			finalizer = gameObject.AddComponent<AnimatedConcealerFinalizer> ();
 		}
 
@@ -117,25 +117,25 @@ namespace GameClient.UI
 		{
 			// Listeners are wrapped via action.Invoke; removal works only with the same delegate
 			// instance.
-			if (action != null)
+			if (action != null && finalizer != null)
 				finalizer.onShownUp.AddListener (action.Invoke);
 		}
 
 		public void RemoveOnShownUpListener (Action action)
 		{
-			if (action != null)
+			if (action != null && finalizer != null)
 				finalizer.onShownUp.RemoveListener (action.Invoke);
 		}
 
 		public void AddOnHiddenDownListener (Action action)
 		{
-			if (action != null)
+			if (action != null && finalizer != null)
 				finalizer.onHiddenDown.AddListener (action.Invoke);
 		}
 
 		public void RemoveOnHiddenDownListener (Action action)
 		{
-			if (action != null)
+			if (action != null && finalizer != null)
 				finalizer.onHiddenDown.RemoveListener (action.Invoke);
 		}
 
