@@ -55,7 +55,7 @@ namespace GameClient.UI
         {
             // The old handler is removed before the new one is added, so repeated calls leave one
             // handler active.
-            if (toggle.onValueChanged.GetPersistentEventCount() != 0)
+            if (switchAction != null)
             {
                 toggle.onValueChanged.RemoveListener(switchAction);
             }
