@@ -28,7 +28,7 @@ namespace GameClient.UI
 
 		public virtual void OnDrop(PointerEventData eventData)
 		{
-			if (Vector3.Distance(pointerDownPosition, Input.mousePosition) < DragLimit)
+			if (IsActive() && IsInteractable() && Vector3.Distance(pointerDownPosition, Input.mousePosition) < DragLimit)
 			{
 				// The normal click handling is not overridden, so a short tap can raise onClick
 				// through both paths.
