@@ -36,7 +36,7 @@ namespace GameClient.UI
 
 		public virtual void OnDrop(PointerEventData eventData)
 		{
-			if (Vector3.Distance(pointerDownPosition, Input.mousePosition) < DragLimit)
+			if (IsActive() && IsInteractable() && Vector3.Distance(pointerDownPosition, Input.mousePosition) < DragLimit)
 			{
 				// The base click handling can also flip the state, so a single short tap may
 				// toggle it twice.
