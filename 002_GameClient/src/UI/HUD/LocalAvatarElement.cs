@@ -20,10 +20,11 @@ namespace GameClient.UI.HUD
                 canvasGroup = gameObject.AddComponent<CanvasGroup>();
             }
 
-            // Starts hidden while localHide is false, so the first Update with no avatar sees a
-            // change and keeps it hidden.
+            // Starts hidden with localHide true, so the first Update with an avatar sees a
+            // change and shows it.
+            localHide = true;
             canvasGroup.alpha = 0;
-            canvasGroup.interactable = true;
+            canvasGroup.interactable = false;
         }
 
         private void Update()
