@@ -424,7 +424,7 @@ namespace GameClient.UI.HUD
                 return;
             }
 
-            if (!GameMatch.instance.IsFinished() ||
+            if ((!GameMatch.instance.IsFinished() && !GameMatch.instance.GsTimeout) ||
                 LobbyNet.instance.LastMatchFinishTable.matchId != LobbyNet.instance.CurrentMatchId)
                 return;
 
