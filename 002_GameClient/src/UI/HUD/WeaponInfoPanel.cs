@@ -69,11 +69,11 @@ namespace GameClient.UI.HUD
 			{
 				if (isVisible)
 					IsVisible = false;
+				return;
 			}
 				
 			// Returning here keeps the block below from re-showing the panel when there is no
-			// avatar. A finished match or a replay with an avatar still reaches it and is made
-			// visible again.
+			// avatar. A finished match or a replay has already returned above.
 			if (GameMatch.instance.localAvatarID == 0)
 				return;
 
