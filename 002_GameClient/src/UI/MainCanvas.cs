@@ -88,7 +88,7 @@ namespace GameClient.UI
 		{
 			if (instance)
 			{
-				Destroy(instance);
+				Destroy(instance.gameObject);
 			}
 
 			// Survives scene loads, so the loading screen can span scene transitions.
