@@ -200,9 +200,10 @@ namespace GameClient.UI.MainMenu.Controllers.Arsenal
             }
 
 
-            // The lock view stays enabled on this path, since only the log entry is written.
+            // The lock view is disabled on this path and the failure is logged.
             void onError()
             {
+                MainMenuApplication.Instance.View.LockView.Disable();
                 ClientMonitor.logger.Error(LogTag.CLIENT_UI, $"Arsenal group unlock failed");
             }
 
