@@ -92,6 +92,7 @@ namespace GameClient.UI.MainMenu.Controllers.Arsenal
             SendSpentSoftCurrency(item.Id);
             MainMenuApplication.Instance.Model.ArsenalPanelModel.ClothesPanelModel.OnUserInfoRefresh();
             MainMenuApplication.Instance.Controller.UserInfoController.RefreshUserInfo();
+            MainMenuApplication.Instance.View.LockView.Disable();
         }
 
         void SendSpentHardCurrency(ulong itemId)
