@@ -858,8 +858,7 @@ namespace GameClient.UI.MainMenu
         {
             System.Collections.Generic.Dictionary<int, Recipe> recipies = new System.Collections.Generic.Dictionary<int, Recipe>();
             System.Collections.Generic.List<BundleUpgrade> itemUpgradeBundles = new System.Collections.Generic.List<BundleUpgrade>();
-            // These totals are declared outside the loop, so a level with no currency row carries
-            // over the amounts from the previous level.
+            // These totals are declared outside the loop and reset for each upgrade level.
             int softCurrencyAmount = 0;
             int hardCurrencyAmount = 0;
 
@@ -875,6 +874,8 @@ namespace GameClient.UI.MainMenu
 
             foreach (Common.BundleUpgrade curBundleUpgrade in itemUpgradeBundles)
             {
+                softCurrencyAmount = 0;
+                hardCurrencyAmount = 0;
 
                 List<PriceContent> priceList = GetPriceContentByBundleId(curBundleUpgrade.bundle);
                 System.Collections.Generic.List<MaterialAmount> materialRequirements = new System.Collections.Generic.List<MaterialAmount>();
