@@ -50,7 +50,8 @@ namespace GameClient.UI.MainMenu
 
         void OnDestroy()
         {
-            Instance = null;
+            if (Instance == this)
+                Instance = null;
         }
 
         void InitElements()
