@@ -51,6 +51,10 @@ namespace GameClient.UI.MainMenu.Models.ArsenalWindow
 		{
 			get
 			{
+				if(!wasRefreshed)
+				{
+					OnUserInfoRefresh();
+				}
 				if(allClothes == null)
 				{
 					allClothes = new List<EquipItemInfo>();
