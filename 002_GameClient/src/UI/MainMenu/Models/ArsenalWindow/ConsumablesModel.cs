@@ -51,6 +51,10 @@ namespace GameClient.UI.MainMenu.Models.ArsenalWindow
 		{
 			get
 			{
+				if (!wasRefreshed)
+				{
+					RefreshUserInfo();
+				}
 				if(allItems == null)
 				{
 					allItems = new List<EquipItemInfo>();
