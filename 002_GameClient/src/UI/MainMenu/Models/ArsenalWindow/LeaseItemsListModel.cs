@@ -22,6 +22,7 @@ namespace GameClient.UI.MainMenu.Models.ArsenalWindow
 		private List<LeaseEquipItemInfo> allItems = new List<LeaseEquipItemInfo>();
 		private List<LeaseEquipItemPossession> possessedItems;
 		private ulong itemWithMinLeaseDurationId;
+		private readonly object syncRoot = new object();
 
 		public Action<ulong> onItemLeaseDurationOver;
 
@@ -33,6 +34,8 @@ namespace GameClient.UI.MainMenu.Models.ArsenalWindow
 		{
 			get
 			{
+				lock (syncRoot)
+				{
 				if(!leaseItemsInited)
 				{
 					leaseItemsInited = true;
@@ -51,21 +54,32 @@ namespace GameClient.UI.MainMenu.Models.ArsenalWindow
 					possessedItems = new List<LeaseEquipItemPossession>();
 					UpdatePossessedItems();
 					timer.Elapsed += ( delegate(object source, ElapsedEventArgs args){
-						UpdatePossessedItems();
-						if(onItemLeaseDurationOver != null)
+						ulong expiredId;
+						bool expired;
+						lock (syncRoot)
 						{
-							onItemLeaseDurationOver.Invoke(itemWithMinLeaseDurationId);
+							expiredId = itemWithMinLeaseDurationId;
+							UpdatePossessedItems();
+							expired = FindItemInPossessed(expiredId) == null;
+						}
+						if(onItemLeaseDurationOver != null && expired)
+						{
+							onItemLeaseDurationOver.Invoke(expiredId);
 						}
 					});
 					ClientMonitor.logger.Log(LogTag.APPLICATION_ERROR_CLIENT, "Lease items inited");
 				}
 				return allItems.ToArray();
+				}
 			}
 		}
 		
 		public LeaseEquipItemPossession FindItemInPossessed(ulong itemId)
 		{
-			return ItemsManager.Instance.SearchItemInCollection<LeaseEquipItemPossession>(itemId, possessedItems);
+			lock (syncRoot)
+			{
+				return ItemsManager.Instance.SearchItemInCollection<LeaseEquipItemPossession>(itemId, possessedItems);
+			}
 		}
 		
 		public LeaseEquipItemInfo TryFindItem(ulong itemId)
@@ -99,11 +113,19 @@ namespace GameClient.UI.MainMenu.Models.ArsenalWindow
 		/// </summary>
 		private void UpdatePossessedItems()
 		{
+			lock (syncRoot)
+			{
 			Possession possession = new Possession();
 			double minTimeDiff = 0;
 			possessedItems.Clear();
 			timer.Stop();
 
+			// Reordering by id here replaces the level ordering made at initialization.
+			allItems.Sort(
+				delegate (LeaseEquipItemInfo item1, LeaseEquipItemInfo item2) {
+					return item1.Id.CompareTo (item2.Id);
+				}
+			);
 			// Reading AllItems here on first access re-enters this method through the initializer.
 			for (int i = 0; i < AllItems.Length; i++)
 			{
@@ -125,20 +147,15 @@ namespace GameClient.UI.MainMenu.Models.ArsenalWindow
 					}
 				}
 			}
-			// Reordering by id here replaces the level ordering made at initialization.
-			allItems.Sort(
-				delegate (LeaseEquipItemInfo item1, LeaseEquipItemInfo item2) {
-					return item1.Id.CompareTo (item2.Id);
-				}
-			);
 			if (possessedItems.Count > 0)
 			{
 				// One extra millisecond makes the timer fire just after the lease has run out,
 				// e.g. 5000 ms left gives an interval of 5001.
-				timer.Interval = minTimeDiff + 1;
+				timer.Interval = Math.Min(minTimeDiff + 1, int.MaxValue);
 				timer.Start();
 			}
 			ClientMonitor.logger.Log(LogTag.APPLICATION_ERROR_CLIENT, "Possessed lease items count updated. Count: " + possessedItems.Count + ", next update after: " + minTimeDiff + " ms");			
+			}
 		}
 	}
 }
