@@ -145,24 +145,18 @@ namespace GameClient.UI.MainMenu.Views {
         private void LoadCurrentItems() {
             var currentLoadout = LobbyNet.instance.CurrentProfile.CurrentLoadout;
             var items = MainMenuApplication.Instance.Model.ArsenalPanelModel.LeaseItemsListModel;
-            // Tracks the slot being loaded so the catch block can name the first slot missing from
+            // Tracks the slot being loaded so the catch block can name each slot missing from
             // the loadout.
             EquipmentSlot slot = EquipmentSlot.NotDef; //for exceptions need to save slot
-            try {
-                slot = EquipmentSlot.Weapon;
-                this.UpdateSlotPreview(currentLoadout.Content[EquipmentSlot.Weapon]);
-                slot = EquipmentSlot.Head;
-                this.UpdateSlotPreview(currentLoadout.Content[EquipmentSlot.Head]);
-                slot = EquipmentSlot.Body;
-                this.UpdateSlotPreview(currentLoadout.Content[EquipmentSlot.Body]);
-                slot = EquipmentSlot.Legs;
-                this.UpdateSlotPreview(currentLoadout.Content[EquipmentSlot.Legs]);
-                slot = EquipmentSlot.Consumables;
-                this.UpdateSlotPreview(currentLoadout.Content[EquipmentSlot.Consumables]);
-            }
-            catch (KeyNotFoundException) {
-                if (slot != EquipmentSlot.Consumables) {
-                    ClientMonitor.logger.Warning(LogTag.Items, "User does't have equipped item in slot: " + slot);
+            foreach (var nextSlot in new[] { EquipmentSlot.Weapon, EquipmentSlot.Head, EquipmentSlot.Body, EquipmentSlot.Legs, EquipmentSlot.Consumables }) {
+                slot = nextSlot;
+                try {
+                    this.UpdateSlotPreview(currentLoadout.Content[slot]);
+                }
+                catch (KeyNotFoundException) {
+                    if (slot != EquipmentSlot.Consumables) {
+                        ClientMonitor.logger.Warning(LogTag.Items, "User does't have equipped item in slot: " + slot);
+                    }
                 }
             }
         }
