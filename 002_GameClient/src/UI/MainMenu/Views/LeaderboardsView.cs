@@ -326,7 +326,7 @@ namespace GameClient.UI.MainMenu.Views
 
             // The player is in this league and scores at least the last entry, but is absent from
             // the received top. Copies are edited so the cached arrays stay as received. The
-            // player replaces the first entry whose score is at or below theirs.
+            // player is inserted before the first entry whose score is at or below theirs.
             if (info.ids.Length != 0 && ri == Network.LobbyNet.instance.CurrentProfile.Rating.league && lri == -1 && Network.LobbyNet.instance.CurrentProfile.Rating.score >= info.scores[info.scores.Length - 1])
             {
                 leaderboardIds = new ulong[info.ids.Length];
@@ -340,6 +340,9 @@ namespace GameClient.UI.MainMenu.Views
                 {
                     if (leaderboardScores[i] <= Network.LobbyNet.instance.CurrentProfile.Rating.score)
                     {
+                        Array.Copy(leaderboardIds, i, leaderboardIds, i + 1, leaderboardIds.Length - i - 1);
+                        Array.Copy(leaderboardNames, i, leaderboardNames, i + 1, leaderboardNames.Length - i - 1);
+                        Array.Copy(leaderboardScores, i, leaderboardScores, i + 1, leaderboardScores.Length - i - 1);
                         leaderboardIds[i] = Network.LobbyNet.instance.CurrentProfile.UserId;
                         leaderboardNames[i] = Network.LobbyNet.instance.CurrentProfile.PlayerName;
                         leaderboardScores[i] = Network.LobbyNet.instance.CurrentProfile.Rating.score;
