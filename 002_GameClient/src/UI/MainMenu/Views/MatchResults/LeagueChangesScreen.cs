@@ -87,7 +87,7 @@ namespace GameClient.UI.MainMenu.Views.MatchResults
 		{
 			headerTextAnim.PlayQueued(CommonAnimations.HideGraphic.ToString(), QueueMode.CompleteOthers);
 			ratingDiffText.Hide(true);
-			ratingDiffTextAnim.PlayQueued(CommonAnimations.ShowCanvasGroupScale.ToString(), QueueMode.CompleteOthers);
+			ratingDiffTextAnim.PlayQueued(CommonAnimations.HideCanvasGroupScale.ToString(), QueueMode.CompleteOthers);
 			infoTextAnim.PlayQueued(CommonAnimations.HideCanvasGroupScale.ToString(), QueueMode.CompleteOthers);
 		}
 
