@@ -74,7 +74,7 @@ namespace GameClient.UI.MainMenu.Views
             // Runs every frame so pasted or programmatic text is also normalised, and the button
             // is enabled only while the name is non-empty.
             inputField.text = Common.Utility.FixInputName(inputField.text);
-            changeButton.interactable = inputField.text.Length > 0;
+            changeButton.interactable = closeButton.interactable && inputField.text.Length > 0;
         }
 
         void Close()
