@@ -31,11 +31,14 @@ namespace GameClient.UI.MainMenu.Views
 
     public void SetItemToSlot(BaseItemInfo t)
     {
+      // Only the slots created in LoadPlayerModel are on the model; an item of another slot, such
+      // as a weapon, leaves it as it is.
+      if (!equipedSlots.ContainsKey(t.Slot))
+        return;
       // The preloader is raised only when the slot's item really changes. Assigning the same name
       // again leaves it hidden.
       if (equipedSlots[t.Slot].loader.ItemName != t.Name)
         SetPreloaderState(true);
-      // Throws KeyNotFoundException when the item's slot was not created in LoadPlayerModel.
       equipedSlots[t.Slot].loader.ItemName = t.Name;
     }
 
@@ -109,6 +112,7 @@ namespace GameClient.UI.MainMenu.Views
             loadoutInfo.Content.ContainsKey(slot) && 
             loadoutInfo.Content[slot] != null && 
             (slot & ItemsManager.Instance.clothesSlots) == slot &&
+            equipedSlots.ContainsKey(slot) &&
             equipedSlots[slot].loader.ItemName != loadoutInfo.Content[slot].Name)
         {
           SetPreloaderState(true);
