@@ -133,8 +133,10 @@ namespace GameClient.UI.MainMenu.Views {
 				action = () => {
 					MainMenuApplication.Instance.Controller.ArsenalController.UpgradePanelController.OnBuyAndUpgradeButtonClick(item, pricesAmount, () => {
 						AudioManager.PlayUISound(MainMenuSoundNames.GetSoundName(MainMenuSoundNames.SoundType.buy));
-						// Throws if ShowRecipe was called without onUpgradeCompleted.
-						onUpgradeCompleted();
+						// Skipped if ShowRecipe was called without onUpgradeCompleted.
+						if (onUpgradeCompleted != null) {
+							onUpgradeCompleted();
+						}
 					});
 					
 					// The message closes immediately; the purchase result arrives later through
