@@ -31,7 +31,7 @@ namespace GameClient.UI.MainMenu.Views
         {
             var document = new XmlDocument();
             
-            TextAsset loadedVersion = Resources.Load<TextAsset>(url);
+            TextAsset loadedVersion = Resources.Load<TextAsset>(path);
 
             // A missing resource is not an error here: the badge is simply never activated.
             if (loadedVersion == null)
