@@ -136,8 +136,8 @@ namespace GameClient.UI
 			// Example: largest extent 2, distance 1 and near plane 0.3 place the pivot 3.3 units
 			// in front.
 			float distantToCamera = distantToZero + distance + renderingCamera.nearClipPlane;
-			pivotGameObject.transform.position = new Vector3(pivotGameObject.transform.position.x,
-				pivotGameObject.transform.position.y, pivotGameObject.transform.position.z + distantToCamera);
+			pivotGameObject.transform.position = pivotGameObject.transform.position
+				+ renderingCamera.transform.forward * distantToCamera;
 			CompareCenters(pivotGameObject, modelMeshRenderer);
 
 			// Подогоняем размер объекта под размеры изображения
