@@ -14,6 +14,8 @@ namespace GameClient.UI
 
 		public override void OnPointerDown(PointerEventData eventData)
 		{
+			if (!IsActive() || !IsInteractable())
+				return;
 			onClick.Invoke();
 		}
 	}
