@@ -14,6 +14,9 @@ namespace GameClient.UI
 		}
 		public override void OnPointerDown(PointerEventData eventData)
 		{
+			if (!IsActive() || !IsInteractable())
+				return;
+
 			isOn = !isOn;
 
 			// The sound plays only when the toggle turns on.
