@@ -212,7 +212,10 @@ namespace AutoServer
             {
                 int amountReceived = socket.Receive(buf, bufLen, buf.Length - bufLen, SocketFlags.None);
                 if (amountReceived == 0)
+                {
+                    socket.Close();
                     return false;
+                }
                 bufLen += amountReceived;
                 bodyStart = FindHeaderEnd(buf, bufLen);
             }
@@ -231,6 +234,8 @@ namespace AutoServer
             if (requestHeaders.ContainsKey("Content-Length"))
             {
                 int contentLength = int.Parse(requestHeaders["Content-Length"]);
+                if (buf.Length < bodyStart + contentLength)
+                    Array.Resize(ref buf, bodyStart + contentLength);
                 while (bufLen < bodyStart + contentLength)
                 {
                     int bodyReceived = socket.Receive(buf, bufLen, buf.Length - bufLen, SocketFlags.None);
@@ -291,8 +296,10 @@ namespace AutoServer
         public void Stop()
         {
             stop = true;
-            listenSocket.Close();
-            thread.Join();
+            if (listenSocket != null)
+                listenSocket.Close();
+            if (thread != null)
+                thread.Join();
         }
     }
 }
