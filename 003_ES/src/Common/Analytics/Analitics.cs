@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Collections.Generic;
 using System.Text;
 using System.Linq;
+using System.Globalization;
 using Common.Debug;
 
 namespace Common.Analytics
@@ -55,11 +56,18 @@ namespace Common.Analytics
                             // Sortable format in UTC with a Z suffix, e.g. 2020-01-02T03:04:05Z.
                             s = "\"" + ((DateTime)val).ToUniversalTime().ToString("s") + "Z\"";
                         }
+                        else if (val is bool)
+                        {
+                            s = (bool)val ? "true" : "false";
+                        }
+                        else if (val is Enum)
+                        {
+                            s = "\"" + val.ToString() + "\"";
+                        }
                         else
                         {
-                            // Uses ToString, so bools come out as True or False and floats follow
-                            // the current culture. Neither is guaranteed to be valid JSON.
-                            s = val.ToString();
+                            // Numbers are written with the invariant culture so the decimal separator is a dot.
+                            s = Convert.ToString(val, CultureInfo.InvariantCulture);
                         }
                         sb.Append(s);
                     }
