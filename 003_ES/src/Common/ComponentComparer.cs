@@ -75,6 +75,17 @@ namespace Common
                     generator.Emit(OpCodes.Ldarg_1); // c2
                     generator.Emit(OpCodes.Ldfld, field);
 
+                    // Structs that define their own equality operator, such as those keeping their
+                    // state in private fields, are compared with it.
+                    var equalityOp = field.FieldType.GetMethod("op_Equality", BindingFlags.Public | BindingFlags.Static, null,
+                                                               new Type[] { field.FieldType, field.FieldType }, null);
+                    if (equalityOp != null)
+                    {
+                        generator.Emit(OpCodes.Call, equalityOp);
+                        generator.Emit(OpCodes.Brfalse, notEqual);
+                        continue;
+                    }
+
                     // The struct values are stored into locals because ldfld on the nested struct
                     // needs an address-free value source here.
                     LocalBuilder v1 = generator.DeclareLocal(field.FieldType);
