@@ -325,13 +325,18 @@ namespace Common.Lobby
         public int ProcessIncomingMessages()
         {
             var processed = 0;
-            lock (incomingMessagesQueue)
             {
-                while (incomingMessagesQueue.Count > 0)
+                while (true)
                 {
-                    ++processed;
+                    LobbyMessageParser.IncomingMessage incomingMessage;
+                    lock (incomingMessagesQueue)
+                    {
+                        if (incomingMessagesQueue.Count == 0)
+                            break;
+                        incomingMessage = incomingMessagesQueue.Dequeue();
+                    }
 
-                    var incomingMessage = incomingMessagesQueue.Dequeue();
+                    ++processed;
 
                     Callback callback;
                     lock (callbacks)
