@@ -72,8 +72,7 @@ namespace Common.Lobby.Protocol
                 }
             }
 
-            // Sized by the number of message types, not the largest kind, so the largest Kind
-            // value must be smaller than that count or indexing throws.
+            // Sized by the number of message types at first, and grown when a larger Kind appears.
             var unpackers = new Func<BitPacker, Message>[messageTypes.Length];
             MethodInfo unpackGeneric = typeof(Utility).GetMethod("Unpack");
             foreach (var messageType in messageTypes)
@@ -87,6 +86,10 @@ namespace Common.Lobby.Protocol
                 object instance = Activator.CreateInstance(messageType);
                 byte kind = (byte)messageType.GetProperty("Kind").GetValue(instance, null);
                 MethodInfo unpackMethod = unpackGeneric.MakeGenericMethod(messageType);
+                if (kind >= unpackers.Length)
+                {
+                    Array.Resize(ref unpackers, kind + 1);
+                }
                 // A later class with the same Kind silently overwrites the earlier entry.
                 unpackers[kind] = (Func<BitPacker, Message>)Delegate.CreateDelegate(typeof(Func<BitPacker, Message>), unpackMethod);
             }
