@@ -236,7 +236,7 @@ public partial class Query {
                                                             // the per-table row list turns it into a data index.
                                                             // For example, joined22 = 3 gives id E2FromIDs[3]
                                                             // and component row t2IDRows[1][3].
-                                                            f(gs, E1IDs[joined11], ref table1.data[t1IDRows[0][joined11]], E2FromIDs[joined22], ref table2_1.data[t2IDRows[0][joined22]], ref table2_2.data[t2IDRows[1][joined22]], E3FromIDs[joined31], ref table3_1.data[t3IDRows[0][joined31]], ref table3_2.data[t3IDRows[1][joined31]], ref table3_3.data[t3IDRows[2][joined31]], E4FromIDs[joined41], ref table4_1.data[t4IDRows[0][joined41]]);
+                                                            f(gs, E1FromIDs[joined11], ref table1.data[t1IDRows[0][joined11]], E2FromIDs[joined22], ref table2_1.data[t2IDRows[0][joined22]], ref table2_2.data[t2IDRows[1][joined22]], E3FromIDs[joined31], ref table3_1.data[t3IDRows[0][joined31]], ref table3_2.data[t3IDRows[1][joined31]], ref table3_3.data[t3IDRows[2][joined31]], E4FromIDs[joined41], ref table4_1.data[t4IDRows[0][joined41]]);
                                                         }
                                                     } catch(QueryExecutor.HandledException) {
                                                         // only need to handle at top to leave catch blocks on the call stack
@@ -432,7 +432,7 @@ public partial class Query {
 
                                                     // The refs point into the live data arrays of the
                                                     // tables, so writes made by f persist.
-                                                    f(gs, E1IDs[joined11], ref table1.data[t1IDRows[0][joined11]], E2FromIDs[joined22], ref table2_1.data[t2IDRows[0][joined22]], ref table2_2.data[t2IDRows[1][joined22]], E3FromIDs[joined31], ref table3_1.data[t3IDRows[0][joined31]]);
+                                                    f(gs, E1FromIDs[joined11], ref table1.data[t1IDRows[0][joined11]], E2FromIDs[joined22], ref table2_1.data[t2IDRows[0][joined22]], ref table2_2.data[t2IDRows[1][joined22]], E3FromIDs[joined31], ref table3_1.data[t3IDRows[0][joined31]]);
                                                 }
                                             } catch(QueryExecutor.HandledException) {
                                                 // only need to handle at top to leave catch blocks on the call stack
