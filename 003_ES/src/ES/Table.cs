@@ -115,10 +115,9 @@ namespace ES
 
         public void ForRows(Action<IComponent, IOrderedEnumerable<FieldInfo>> f)
         {
-            // This walks the whole backing array, including stale and never-used slots past count,
-            // not only live rows.
-            foreach (var rows in data)
-                f(rows, GetComponentFields());
+            // Only the live rows, the first count slots of the backing array, are walked.
+            for (int i = 0; i < count; i++)
+                f(data[i], GetComponentFields());
         }
 
         // lookup and return a copy of the component for an id
