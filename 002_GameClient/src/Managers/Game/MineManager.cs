@@ -2,6 +2,7 @@ using UnityEngine;
 using Geom = GameClient.Geom;
 using Common;
 using Common.Game;
+using ES;
 using Mine = Common.Game.Mine;
 
 namespace GameClient.Managers.Game
@@ -70,6 +71,9 @@ namespace GameClient.Managers.Game
                 if (gs.comparer.tables.added.Count > 0)
                 {
                     var team = gs.tables.client.GetCopy(GameMatch.instance.localClientID).team;
+                    // The viewer's own sheet decides which traps it sees; with no local avatar it
+                    // stays zero.
+                    gs.tables.characterSheetParams.TryGetCopy(GameMatch.instance.localAvatarID, out var viewerSheet);
 
                     query.Exec(null, gs.comparer.tables, gs.tables, gs.tables,
                         (GameState gs2, ulong addedID, ref ES.CompareComponent compareComponent, ulong mineID, ref Transformation transform, ref Mine mine,
@@ -80,11 +84,11 @@ namespace GameClient.Managers.Game
 
                             GameObject go = null;
 
-                            // A mine is shown to the avatar that placed it, or to a viewer whose
-                            // placer has a positive seeAllyTraps (same team) or seeEnemyTraps
-                            // (other team).
+                            // A mine is shown to the avatar that placed it, or to a viewer who
+                            // has a positive seeAllyTraps (same team) or seeEnemyTraps (other
+                            // team).
                             if (GameMatch.instance.localAvatarID == avatarID ||
-                                (team == avatar.team && charSheetParams.seeAllyTraps > 0.0f || team != avatar.team && charSheetParams.seeEnemyTraps > 0.0f))
+                                (team == avatar.team && viewerSheet.seeAllyTraps > 0.0f || team != avatar.team && viewerSheet.seeEnemyTraps > 0.0f))
                             {
                                 go = Object.Instantiate<GameObject>(minePrefab, Geom.ToUnity(transform.position), Geom.ToUnity(transform.rotation));
                                 go.AddComponent<GameClient.Character>().id = mineID;
