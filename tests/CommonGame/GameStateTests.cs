@@ -7,6 +7,7 @@ using Common.Debug;
 using Common.Game;
 using Common.Game.Input;
 using Common.Game.Physics;
+using GameServer.NPC;
 using ES;
 using Xunit;
 
@@ -281,6 +282,28 @@ namespace Tests.CommonGame
 			Assert.NotEqual(0ul, respawned);
 			Assert.NotEqual(victim, respawned);
 			Assert.Equal(100, match.Health(respawned).hp);
+		}
+
+		// the server's own ray decides: a shot turned away from the victim that the client names
+		// misses it
+		[Fact]
+		public void ShotTurnedAwayMisses()
+		{
+			var match = Match.Duel();
+			match.Command(1, Buttons.Shoot, yaw: 90, aimedAt: match.Avatar(2));
+			match.Tick(2);
+			Assert.Equal(100, match.Health(match.Avatar(2)).hp);
+		}
+
+		// no zombie spawns while every zombie spawn point is taken
+		[Fact]
+		public void NoZombieSpawnsWhileEveryPointIsTaken()
+		{
+			var match = Match.Duel();
+			match.gamestate.tables.zombieCommanderDesc.Add(80, new ZombieCommanderDesc { maxZombieAmount = 5 });
+			match.gamestate.tables.zombieSpawnPoint.Add(81, new ZombieSpawnPoint { position = new Vector3(0, 0.1f, 0) });
+			ZombieSpawn.MakeProcessorSpawnLogic(match.queryExecutor)(match.gamestate);
+			Assert.Equal(0, match.gamestate.tables.spawnZombie.count);
 		}
 
 		[Fact]

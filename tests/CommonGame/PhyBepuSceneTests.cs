@@ -66,6 +66,17 @@ namespace Tests.CommonGame
 			Assert.Equal(4f, DropMine(scene, queryExecutor, State(new PhyDescTables()), new Vector3(0, 10, 0)), 3);
 		}
 
+		// a sweep that passes a box's corner, leaving the box's z slab before it reaches its x slab,
+		// does not touch it
+		[Fact]
+		public void SweepPastACornerMissesTheBox()
+		{
+			var transform = new RigidTransform(Vector3.Zero, Quaternion.Identity);
+			var box = PBox.CreateBrushFromBox(1, 1, 1, ref transform);
+			Vector3 start = new Vector3(-3, 0, 0), sweep = new Vector3(3, 0, 3);
+			Assert.False(new PTracer().TraceCapsuleThroughBrush(ref box, 0, 0, ref start, ref sweep, out _));
+		}
+
 		// BoxShape holds half extents; the body made from it must be twice as big
 		[Fact]
 		public void BoxBodyIsBuiltFromHalfExtents()

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using GameClient;
+using GameClient.Storage;
 using UnityEngine;
 using Xunit;
 
@@ -90,6 +91,18 @@ namespace Tests.GameClient
 			Assert.Equal(new[] { "update a" }, Frames(log, 1));
 			Assert.Same(first, SingletonManager.Instance);
 			Assert.True(second == null);
+		}
+
+		// the general volume and its mute, saved by the settings, come back at the next start
+		[Fact]
+		public void SavedGeneralVolumeComesBackAtStart()
+		{
+			PlayerPrefs.SetFloat("settingsVolume", 0.25f);
+			PlayerPrefs.SetInt("settingsMute", 1);
+			PlayerPreferences.Prepare();
+			PlayerPrefs.SetFloat("settingsVolume", 1);
+			PlayerPrefs.SetInt("settingsMute", 0);
+			Assert.Equal((0.25f, true), (PlayerPreferences.SettingsGeneralVolume, PlayerPreferences.SettingsMuteGeneralVolume));
 		}
 	}
 }
