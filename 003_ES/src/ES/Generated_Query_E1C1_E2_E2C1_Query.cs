@@ -173,7 +173,7 @@ public Prepared Prepare(QueryExecutor queryExecutor) {
 return new Prepared(queryExecutor, this);
 }
 public partial class Prepared {
-// the same delegate is declared in Query.E1c_E2To1By1c.E3To1By1cc+E3To1By1c.cs
+// the same delegate is declared in Query.E1c_E2To1By1c.E3To1By1cc.cs
 #if REPEATED_COPY
 public delegate void Processor<GS>(GS gs, ulong e1id, ref E1C1 e1c1, ulong e2id, ref E2C1 e2c1, ulong e3id, ref E3C1 e3c1, ref E3C2 e3c2);
 #endif
