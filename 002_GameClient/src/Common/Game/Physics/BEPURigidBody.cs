@@ -1,6 +1,6 @@
 using UnityEngine;
 using Common.Game.Physics;
-using BepuPhysics.Entities;
+using BEPUphysics.Entities;
 
 namespace Common.Game.Physics
 {

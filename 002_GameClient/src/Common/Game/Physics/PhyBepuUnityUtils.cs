@@ -1,6 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
-using BepuPhysics.Entities;
+using BEPUphysics.Entities;
 using BEPUutilities;
 using System.Linq;
 using System.Collections.Concurrent;
