@@ -43,36 +43,36 @@ namespace GameClient.Player
 
     private void OnDestroy()
     {
-      if ((UnityEngine.Object) this.handsLoader != (UnityEngine.Object) null)
+      if (this.handsLoader != null)
       {
-        UnityEngine.Object.Destroy((UnityEngine.Object) this.handsLoader);
-        this.handsLoader = (HandsLoader) null;
+        UnityEngine.Object.Destroy(this.handsLoader);
+        this.handsLoader = null;
       }
-      if ((UnityEngine.Object) this.cameraQteRoot != (UnityEngine.Object) null)
+      if (this.cameraQteRoot != null)
       {
-        UnityEngine.Object.Destroy((UnityEngine.Object) this.cameraQteRoot);
-        this.cameraQteRoot = (GameObject) null;
+        UnityEngine.Object.Destroy(this.cameraQteRoot);
+        this.cameraQteRoot = null;
       }
-      if ((UnityEngine.Object) this.attackingZombieAnimator != (UnityEngine.Object) null)
+      if (this.attackingZombieAnimator != null)
       {
         int layerIndex = this.attackingZombieAnimator.GetLayerIndex("First person qte");
         this.attackingZombieAnimator.SetLayerWeight(layerIndex, 0.0f);
-        this.attackingZombieAnimator = (Animator) null;
+        this.attackingZombieAnimator = null;
       }
       if (this.cleanupAction == null)
         return;
       this.cleanupAction();
-      this.cleanupAction = (Action) null;
+      this.cleanupAction = null;
     }
 
     public bool UpdateQteInput(GameMatchBase.LocalInput input)
     {
       if (this.qteButtonPressed)
         input.buttons |= Buttons.Qte;
-      if ((UnityEngine.Object) this.AttackingZombie != (UnityEngine.Object) null)
+      if (this.AttackingZombie != null)
       {
-        float num = Quaternion.LookRotation((this.AttackingZombie.transform.position - this.transform.position).normalized).eulerAngles.y;
-        input.yaw = Common.Utility.TruncateAngle(num);
+        float yaw = Quaternion.LookRotation((this.AttackingZombie.transform.position - this.transform.position).normalized).eulerAngles.y;
+        input.yaw = Common.Utility.TruncateAngle(yaw);
         input.pitch = 0.0f;
       }
       return this.CurrentQteState != QteController.QteState.Inactive;
@@ -126,7 +126,7 @@ namespace GameClient.Player
     private bool IsValidQte()
     {
       if (this.HasQteFight())
-        return this.attackingZombieCameraRoot != (UnityEngine.Object) null;
+        return this.attackingZombieCameraRoot != null;
       return false;
     }
 
@@ -136,7 +136,7 @@ namespace GameClient.Player
         return;
       QteFight qteFight = this.GetQteFight();
       GameObject attackingZombie = GameMatch.instance.GetManager<ZombieManager>().TryGetZombieGameObject(qteFight.attacker);
-      if ((UnityEngine.Object) attackingZombie == (UnityEngine.Object) null)
+      if (attackingZombie == null)
         return;
       this.qteButtonPressed = false;
       this.AttackingZombieId = qteFight.attacker;
@@ -169,7 +169,7 @@ namespace GameClient.Player
       }
       else
       {
-        this.stateNormalizedTime = Mathf.Min(this.stateNormalizedTime + 8f * Time.deltaTime, 1f);
+        this.stateNormalizedTime = Mathf.Min(this.stateNormalizedTime + StartingQteSpeed * Time.deltaTime, 1f);
         this.cameraQteRoot.transform.position = Vector3.Lerp(this.lastPos, this.attackingZombieCameraRoot.position, this.stateNormalizedTime);
         this.cameraQteRoot.transform.rotation = Quaternion.Slerp(this.lastRot, this.attackingZombieCameraRoot.rotation, this.stateNormalizedTime);
         if (!this.stateNormalizedTime.Equals(1f))
@@ -208,7 +208,7 @@ namespace GameClient.Player
           return;
         if (Input.GetMouseButtonDown(0))
           ++this.qteKeyPressCount;
-        if (this.qteKeyPressCount < 2)
+        if (this.qteKeyPressCount < QteKeyPressRequired)
           return;
         this.qteButtonPressed = true;
       }
@@ -216,7 +216,7 @@ namespace GameClient.Player
 
     private void UpdateWin()
     {
-      if (!this.HasQteWonResult() || this.attackingZombieCameraRoot == (UnityEngine.Object) null)
+      if (!this.HasQteWonResult() || this.attackingZombieCameraRoot == null)
       {
         this.SetEndParams();
       }
@@ -225,7 +225,7 @@ namespace GameClient.Player
         this.stateNormalizedTime += Time.deltaTime;
         this.cameraQteRoot.transform.position = this.attackingZombieCameraRoot.position;
         this.cameraQteRoot.transform.rotation = this.attackingZombieCameraRoot.rotation;
-        if ((double) this.stateNormalizedTime < 1.0)
+        if (this.stateNormalizedTime < QteWinTime)
           return;
         this.SetEndParams();
       }
@@ -233,7 +233,7 @@ namespace GameClient.Player
 
     private void UpdateLose()
     {
-      if (!this.HasQteLossResult() || this.attackingZombieCameraRoot == (UnityEngine.Object) null)
+      if (!this.HasQteLossResult() || this.attackingZombieCameraRoot == null)
       {
         this.SetEndParams();
       }
@@ -253,29 +253,29 @@ namespace GameClient.Player
       this.qteKeyPressCount = 0;
       this.lastPos = this.firstPersonCamera.WorldCameraObject.transform.position;
       this.lastRot = this.firstPersonCamera.WorldCameraObject.transform.rotation;
-      this.AttackingZombie = (GameObject) null;
-      this.attackingZombieCameraRoot = (Transform) null;
-      if ((UnityEngine.Object) this.attackingZombieKnifeRoot != (UnityEngine.Object) null)
+      this.AttackingZombie = null;
+      this.attackingZombieCameraRoot = null;
+      if (this.attackingZombieKnifeRoot != null)
         this.attackingZombieKnifeRoot.SetActive(false);
-      this.attackingZombieKnifeRoot = (GameObject) null;
-      this.attackingZombieSkin = (GameObject) null;
-      UnityEngine.Object.Destroy((UnityEngine.Object) this.handsLoader);
+      this.attackingZombieKnifeRoot = null;
+      this.attackingZombieSkin = null;
+      UnityEngine.Object.Destroy(this.handsLoader);
       this.Cleanup();
     }
 
     private void UpdateEnd()
     {
-      this.stateNormalizedTime = Mathf.Min(this.stateNormalizedTime + 2.5f * Time.deltaTime, 1f);
+      this.stateNormalizedTime = Mathf.Min(this.stateNormalizedTime + EndingQteSpeed * Time.deltaTime, 1f);
       this.cameraQteRoot.transform.position = Vector3.Lerp(this.lastPos, this.firstPersonCamera.WorldCameraRoot.position, this.stateNormalizedTime);
       this.cameraQteRoot.transform.rotation = Quaternion.Slerp(this.lastRot, this.firstPersonCamera.WorldCameraRoot.rotation, this.stateNormalizedTime);
       if (!this.stateNormalizedTime.Equals(1f))
         return;
-      if ((UnityEngine.Object) this.attackingZombieAnimator != (UnityEngine.Object) null)
+      if (this.attackingZombieAnimator != null)
       {
         int layerIndex = this.attackingZombieAnimator.GetLayerIndex("First person qte");
         this.attackingZombieAnimator.SetLayerWeight(layerIndex, 0.0f);
       }
-      this.attackingZombieAnimator = (Animator) null;
+      this.attackingZombieAnimator = null;
       this.qteButtonPressed = false;
       this.firstPersonCamera.AttachCamera();
       this.CurrentQteState = QteController.QteState.Inactive;
@@ -285,7 +285,7 @@ namespace GameClient.Player
     {
       if (this.cleanupAction == null)
         return;
-      if ((UnityEngine.Object) GameMatch.instance.GetAvatarManager().deathCamera == (UnityEngine.Object) null)
+      if (GameMatch.instance.GetAvatarManager().deathCamera == null)
       {
         GameObject gameObject = new GameObject("Death Camera");
         AudioManager.ResetAudioListener();
@@ -297,7 +297,7 @@ namespace GameClient.Player
         GameMatch.instance.GetAvatarManager().deathCamera = gameObject;
       }
       this.cleanupAction();
-      this.cleanupAction = (Action) null;
+      this.cleanupAction = null;
       this.CurrentQteState = QteController.QteState.Inactive;
     }
 
