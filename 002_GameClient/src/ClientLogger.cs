@@ -50,7 +50,7 @@ namespace GameClient
 		private List<string> allowedUserIdList = new List<string>();
 		private Socket socket;
 		private SocketAsyncEventArgs socketAsyncArgs;
-		private int socketReconnectAttemts = 3;
+		private int socketReconnectAttemts = maxReconnectAttempts;
 		private const string PLAYERPREFS_UNIQUE_ID_KEY = "UNIQUE_ID_KEY";
 		private static int mainThreadId;
 
@@ -182,7 +182,7 @@ namespace GameClient
 						if (tmpSocket.Connected)
 						{
 							this.socket = tmpSocket;
-							socketReconnectAttemts = 3;
+							socketReconnectAttemts = maxReconnectAttempts;
 							socketAsyncArgs = new SocketAsyncEventArgs();
 							Debug.LogFormat("Connected socket to {0}", EndPointUrl);
 							return;

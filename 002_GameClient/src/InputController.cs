@@ -372,7 +372,7 @@ namespace GameClient
 				float num3 = Mathf.Atan(this.tgA / toTarget.magnitude);
 				// Angles are in degrees, so the factor converts to radians before comparing with
 				// the atan result.
-				if (num2 < this.aimLimit && num2 * 0.0174532924f < num3 && num2 < num)
+				if (num2 < this.aimLimit && num2 * Mathf.Deg2Rad < num3 && num2 < num)
 				{
 					flag = true;
 					num = num2;

@@ -47,7 +47,7 @@ namespace Common.Game.Physics
         /// <summary>
         /// Sized to maxPlanes; TryPlayerMove stops before it would write a fifth normal.
         /// </summary>
-        private Vector3[]      planes              = new Vector3[4];
+        private Vector3[]      planes              = new Vector3[maxPlanes];
 
         public Vector3         size;
 

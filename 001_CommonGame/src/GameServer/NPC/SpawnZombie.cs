@@ -19,7 +19,7 @@ namespace GameServer.NPC{
     /// </summary>
     public static Action<GameState> MakeProcessDeath(QueryExecutor queryExecutor){
 
-      var deathqq = new Query()
+      var deathQuery = new Query()
         .Join<GameStateTables>()
         .Components(ts => ts.death)
 
@@ -30,7 +30,7 @@ namespace GameServer.NPC{
 
       return (GameState gamestate) => {
         var t = gamestate.tables;
-        deathqq.Exec(
+        deathQuery.Exec(
           gamestate,
           t,
           t,

@@ -285,7 +285,7 @@ namespace GameClient.UI.MainMenu.Views.MatchSearching
             // The countdown runs for a random time between 7 and 10 seconds. It ends once it drops
             // below one second and a scene has been confirmed, so the search can last longer than
             // the countdown shows.
-            searchingTimeLeft = Random.Range(7f, MAX_SEARCHING_TIME);
+            searchingTimeLeft = Random.Range(MIN_SEARCHING_TIME, MAX_SEARCHING_TIME);
             isMapSearchingScreen = true;
         }
 
