@@ -160,8 +160,8 @@ namespace Common.Game {
 		public int debugShowRawTicksPerFrame = 0;
 		public bool isExtraTick = false;
 		public bool replayMode = false;
-		public bool prokrutka = false;
-		public int podkrutka = 0;
+		public bool predictedFromFullState = false;
+		public int serverTimeCorrection = 0;
 		public ES.IdTables helperIdList = new ES.IdTables();
 		public bool isPacketLoss = false;
 		public bool isHighPing = false;
@@ -617,7 +617,7 @@ namespace Common.Game {
 		/// </summary>
 		private void PredictFromFS(ref History fs){
 			ProfileBegin("Prokrutka");
-			prokrutka = true;
+			predictedFromFullState = true;
 			
 			// The entity id allocator is local. It is kept across the copy so ids made on the
 			// client do not clash with ids already handed out.
@@ -820,8 +820,8 @@ namespace Common.Game {
 					localTime = lastReceivedTime;
 				}
 				// ускоряем время для сгаживания
-				int prokrut = netLeadTime - timingError;
-				while (-- prokrut > 0){
+				int catchUpTicks = netLeadTime - timingError;
+				while (-- catchUpTicks > 0){
 					localTime ++;
 					if (localAvatarID != 0 && !replayMode) Tick();
 					else processors.actions[(int)ProcessorName.UpdateLight](gamestate);
@@ -1149,8 +1149,8 @@ namespace Common.Game {
 				achievementFragments.incomingCounter = 0;
 				mispredicted = false;
 				applyTimeout = false;
-				podkrutka = 0;
-				prokrutka = false;
+				serverTimeCorrection = 0;
+				predictedFromFullState = false;
 				applyLagMinFrame = int.MaxValue;
 				applyLagMaxFrame = 0;
 			}
@@ -1437,7 +1437,7 @@ namespace Common.Game {
 					} else if (predictedServerTime > netConstraintsServerPredictedTimeThreshold) {
 						timeOffsetSign = (int)(predictedServerTime + 0.5f);
 					}
-					podkrutka = timeOffsetSign;
+					serverTimeCorrection = timeOffsetSign;
 					if (timeOffsetSign != 0){
 						netServerTime += timeOffsetSign;
 						for (int j = 0; j < netStatisticsBufferSize; j ++){

@@ -142,8 +142,8 @@ namespace GameClient
         public int lowFpsDisplayCounter;
         public int connectionLostDisplayCounter;
 
-        public bool prokrutka;
-        public int podkrutka;
+        public bool predictedFromFullState;
+        public int serverTimeCorrection;
         public int netLerpTime = 8;
         public int netServerTime;
         public int netLeadTime = 20;
@@ -512,8 +512,8 @@ namespace GameClient
                 this.isPacketLoss = this.worker.isPacketLoss;
                 this.isHighPing = this.worker.isHighPing;
 
-                this.prokrutka = this.worker.prokrutka;
-                this.podkrutka = this.worker.podkrutka;
+                this.predictedFromFullState = this.worker.predictedFromFullState;
+                this.serverTimeCorrection = this.worker.serverTimeCorrection;
                 this.netLerpTime = this.worker.netLerpTime;
                 this.netServerTime = this.worker.netServerTime;
                 this.netLeadTime = this.worker.netLeadTime;
