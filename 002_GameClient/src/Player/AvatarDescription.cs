@@ -57,8 +57,8 @@ namespace GameClient.Player
       }
       set
       {
-        if (AvatarDescription.victim == (Object) this)
-          AvatarDescription.victim = (AvatarDescription) null;
+        if (AvatarDescription.victim == this)
+          AvatarDescription.victim = null;
         if (this.isEnemyForLocalClient == value)
           return;
         this.isEnemyForLocalClient = value;
@@ -73,20 +73,20 @@ namespace GameClient.Player
     {
       get
       {
-        return (Object) this == (Object) AvatarDescription.victim;
+        return this == AvatarDescription.victim;
       }
       set
       {
-        if ((Object) this == (Object) AvatarDescription.victim && !value)
+        if (this == AvatarDescription.victim && !value)
         {
           this.SetSilhouetteShader();
-          AvatarDescription.victim = (AvatarDescription) null;
+          AvatarDescription.victim = null;
         }
         else
         {
-          if (!((Object) this != (Object) AvatarDescription.victim & value))
+          if (!(this != AvatarDescription.victim & value))
             return;
-          if ((Object) AvatarDescription.victim != (Object) null)
+          if (AvatarDescription.victim != null)
             AvatarDescription.victim.SetSilhouetteShader();
           AvatarDescription.victim = this;
           this.SetFillShader();
@@ -143,7 +143,7 @@ namespace GameClient.Player
 
     private void Start()
     {
-      this.lastStepPos = ((Component) this).transform.position;
+      this.lastStepPos = this.transform.position;
     }
 
     private void Update()
@@ -155,14 +155,14 @@ namespace GameClient.Player
         this.Transform.localRotation = this.currentRotation;
       }
       // тут расчитывается абсолютная дистанция шага ( по модулю )
-      if ((double) (((Component) this).transform.position - this.lastStepPos).sqrMagnitude <= 1.0)
+      if ((this.transform.position - this.lastStepPos).sqrMagnitude <= StepDistanceSq)
         return;
-      this.lastStepPos = ((Component) this).transform.position;
+      this.lastStepPos = this.transform.position;
       this.isLeftStep = !this.isLeftStep;
       RaycastHit hit;
-      if (!UnityEngine.Physics.Raycast(new Ray(((Component) this).transform.position + new Vector3(0.0f, 1f, 0.0f), Vector3.down), out hit, 2f, 1) || !((Object) hit.collider.sharedMaterial != (Object) null))
+      if (!UnityEngine.Physics.Raycast(new Ray(this.transform.position + new Vector3(0.0f, 1f, 0.0f), Vector3.down), out hit, 2f, 1) || !(hit.collider.sharedMaterial != null))
         return;
-      AudioManager.PlayStepSoundEffect(((Component) this).transform.position, ((Object) hit.collider.sharedMaterial).name, this.isLeftStep, this.isLocalAvatar);
+      AudioManager.PlayStepSoundEffect(this.transform.position, hit.collider.sharedMaterial.name, this.isLeftStep, this.isLocalAvatar);
     }
   }
 }

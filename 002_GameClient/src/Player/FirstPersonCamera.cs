@@ -66,7 +66,7 @@ namespace GameClient.Player
 
     protected virtual void OnDestroy()
     {
-      Object.Destroy((Object) this.CameraRootObject);
+      Object.Destroy(this.CameraRootObject);
     }
 
     public virtual void Reset()

@@ -74,7 +74,7 @@ namespace GameClient.Player
     protected override void OnDestroy()
     {
       base.OnDestroy();
-      Object.Destroy((Object) this.WeaponMainRootObject);
+      Object.Destroy(this.WeaponMainRootObject);
     }
 
     public override void Reset()
@@ -108,7 +108,7 @@ namespace GameClient.Player
 
     private void OnDisable()
     {
-      if (!(GameMatch.instance != null) || GameMatch.instance.localInput == null)
+      if (GameMatch.instance == null || GameMatch.instance.localInput == null)
         return;
       GameMatch.instance.localInput.buttons = 0;
     }
@@ -124,7 +124,7 @@ namespace GameClient.Player
       float avatarHeight = copy.avatarHeight;
       this.avatarHeight = Mathf.MoveTowards(this.avatarHeight, avatarHeight, avatarHeightChangeSpeed * 0.0333333351f);
       Vector3 vector3 = GameMatch.instance.GetAvatarManager().LocalAvatarDescription.gsPosition - this.transform.position;
-      this.Transform.localPosition += vector3 * 9f * Time.deltaTime;
+      this.Transform.localPosition += vector3 * CameraMoveSpeed * Time.deltaTime;
       if (instance.gamestate.tables.viewKickState.Exists(instance.localAvatarID))
         quaternion = Geom.ToUnity(instance.gamestate.tables.viewKickState.GetCopy(instance.localAvatarID).rotation);
       InputController.instance.UpdateInput();
