@@ -354,7 +354,7 @@ namespace GameClient
                             }
                         });
 
-                    MatchState ms = gamestate.matchState.matchState.GetCopy(1);
+                    MatchState ms = gamestate.matchState.matchState.GetCopy(Constants.matchStateID);
                     // Match ticks left until the mode switch. It is divided by 30 to give seconds;
                     // for example, 900 ticks becomes 30.
                     int timeLeft = ms.matchModeSwitchTime - lastReceivedTime;

@@ -48,10 +48,9 @@ namespace GameClient {
 			weight = progress > 1 ? 2 - progress : progress;
 			
 			var front = transform.rotation;
-			Quaternion iden = front;
 
-			var newRotation = Quaternion.Lerp(front, (prevRotations * iden), prevWeight);
-			newRotation = Quaternion.Lerp(newRotation, (rotation * iden), weight);
+			var newRotation = Quaternion.Lerp(front, (prevRotations * front), prevWeight);
+			newRotation = Quaternion.Lerp(newRotation, (rotation * front), weight);
 			
 			transform.rotation = newRotation;
 		}

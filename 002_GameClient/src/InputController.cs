@@ -338,7 +338,7 @@ namespace GameClient
 			for (int j = 0; j < zombie.count; j++)
 			{
 				ZombieManager.ZombieHandle zombieHandle = zombie.data[j];
-				if (!(zombieHandle.transform == null) && zombieHandle.isVisible && zombieHandle.raycastDot >= 0.8f)
+				if (zombieHandle.transform != null && zombieHandle.isVisible && zombieHandle.raycastDot >= 0.8f)
 				{
 					Vector3 localPosition = zombieHandle.transform.localPosition;
 					localPosition.y += 1.35f;

@@ -29,7 +29,7 @@ namespace GameClient {
 				return;
 			}
 			// The camera is cached, and lookup is retried every frame until a main camera exists.
-			if (!(bool) cameraTransform) {
+			if (!cameraTransform) {
 				var cam = Camera.main;
 				if (cam == null) {
 					return;

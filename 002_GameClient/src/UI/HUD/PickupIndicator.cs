@@ -108,7 +108,7 @@ namespace GameClient.UI.HUD
             }
 
             // Fades in and out at 2.5 per second, so a full fade takes 0.4 s.
-            float delta = canPickup ? HideSpeed : -2.5f;
+            float delta = canPickup ? HideSpeed : -HideSpeed;
             canvasGroup.alpha = Mathf.Clamp01(canvasGroup.alpha + delta * Time.unscaledDeltaTime);
             progressImage.fillAmount = Mathf.Clamp01(holdTime / HoldDuration);
         }
