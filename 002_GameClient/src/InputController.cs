@@ -66,15 +66,15 @@ namespace GameClient
 			{
 				GuiManager.Instance.shootButton.SetActive(!PlayerPreferences.AutoShoot);
 			}
-			bool flag = this.CheckKnife();
-			if (GuiManager.Instance.knifeButton.activeSelf != flag)
+			bool knifeAvailable = this.CheckKnife();
+			if (GuiManager.Instance.knifeButton.activeSelf != knifeAvailable)
 			{
-				GuiManager.Instance.knifeButton.SetActive(flag);
+				GuiManager.Instance.knifeButton.SetActive(knifeAvailable);
 			}
-			bool flag2 = this.CheckGrenade();
-			if (GuiManager.Instance.grenadeButton.activeSelf != flag2)
+			bool grenadeAvailable = this.CheckGrenade();
+			if (GuiManager.Instance.grenadeButton.activeSelf != grenadeAvailable)
 			{
-				GuiManager.Instance.grenadeButton.SetActive(flag2);
+				GuiManager.Instance.grenadeButton.SetActive(grenadeAvailable);
 			}
 			GameMatchBase.LocalInput localInput = GameMatch.instance.localInput;
 			localInput.localAvatarId = GameMatch.instance.localAvatarID;
@@ -214,18 +214,18 @@ namespace GameClient
 			{
 				buttons |= Buttons.Pickup;
 			}
-			bool flag3 = false;
+			bool wantsToShoot = false;
 			if (this.CheckShoot() || CrossPlatformInputManager.GetButton("Shoot"))
 			{
 				// Shooting is held back until the shoot animation cooldown has fully run out.
 				if (this.shootAnimationCooldown.Equals(0f))
 				{
-					flag3 = true;
+					wantsToShoot = true;
 				}
 			}
 			// The sniper indicator makes the final decision, so a wanted shot can still produce no
 			// Attack bit.
-			if (SniperShootIndicator.Instance.SetShootState(flag3))
+			if (SniperShootIndicator.Instance.SetShootState(wantsToShoot))
 			{
 				buttons |= Buttons.Shoot;
 			}
@@ -297,24 +297,24 @@ namespace GameClient
 				this.isSprint = false;
 				return 0f;
 			}
-			CharacterSheetParams copy = GameMatch.instance.gamestate.tables.characterSheetParams.GetCopy(GameMatch.instance.localAvatarID);
-			Endurance copy2 = GameMatch.instance.gamestate.tables.endurance.GetCopy(GameMatch.instance.localAvatarID);
+			CharacterSheetParams characterSheetParams = GameMatch.instance.gamestate.tables.characterSheetParams.GetCopy(GameMatch.instance.localAvatarID);
+			Endurance endurance = GameMatch.instance.gamestate.tables.endurance.GetCopy(GameMatch.instance.localAvatarID);
 			this.isSprint = (GameMatch.instance.gamestate.tables.characterState.GetCopy(GameMatch.instance.localAvatarID).move == CharacterState.Move.Run);
 			// The sprint bar fills linearly from 30% to 100% of the endurance needed to run; for
 			// example a ratio of 0.65 shows (0.65-0.3)/0.7 = 0.5.
-			float num = copy2.endurance / copy.enduranceRequiredToRun;
+			float enduranceRatio = endurance.endurance / characterSheetParams.enduranceRequiredToRun;
 			// A sprint already under way may continue even when endurance falls below the
 			// threshold.
-			this.canSprint = (num >= 1f || this.isSprint);
-			if (num >= 1f)
+			this.canSprint = (enduranceRatio >= 1f || this.isSprint);
+			if (enduranceRatio >= 1f)
 			{
 				return 1f;
 			}
-			if (num < 0.3f)
+			if (enduranceRatio < 0.3f)
 			{
 				return 0f;
 			}
-			return (num - 0.3f) / 0.7f;
+			return (enduranceRatio - 0.3f) / 0.7f;
 		}
 
 		private bool AutoAim()
@@ -358,28 +358,28 @@ namespace GameClient
 		private void ProcessAim(Vector3 myPos, Quaternion myLook)
 		{
 			int count = this.targetPositions.Count;
-			float num = float.MaxValue;
+			float bestAngle = float.MaxValue;
 			Quaternion bestLook = Quaternion.identity;
-			bool flag = false;
+			bool found = false;
 			for (int i = 0; i < count; i++)
 			{
 				Vector3 toTarget = this.targetPositions[i] - myPos;
 				Quaternion lookRotation = Quaternion.LookRotation(toTarget);
-				float num2 = Quaternion.Angle(myLook, lookRotation);
+				float angle = Quaternion.Angle(myLook, lookRotation);
 				// The angular radius is atan(tgA / distance), so the allowed cone narrows with
 				// range; it must also stay under aimLimit degrees. For example at 10 units it is
 				// atan(1.43/10), about 8.1 degrees.
-				float num3 = Mathf.Atan(this.tgA / toTarget.magnitude);
+				float angularRadius = Mathf.Atan(this.tgA / toTarget.magnitude);
 				// Angles are in degrees, so the factor converts to radians before comparing with
 				// the atan result.
-				if (num2 < this.aimLimit && num2 * Mathf.Deg2Rad < num3 && num2 < num)
+				if (angle < this.aimLimit && angle * Mathf.Deg2Rad < angularRadius && angle < bestAngle)
 				{
-					flag = true;
-					num = num2;
+					found = true;
+					bestAngle = angle;
 					bestLook = lookRotation;
 				}
 			}
-			if (!flag)
+			if (!found)
 			{
 				return;
 			}
@@ -412,37 +412,37 @@ namespace GameClient
 			{
 				eulerAngles2.y -= 360f;
 			}
-			float num4 = eulerAngles.y - eulerAngles2.y;
-			float num5 = eulerAngles.x - eulerAngles2.x;
-			if (num4 > 180f)
+			float yawDelta = eulerAngles.y - eulerAngles2.y;
+			float pitchDelta = eulerAngles.x - eulerAngles2.x;
+			if (yawDelta > 180f)
 			{
-				num4 -= 360f;
+				yawDelta -= 360f;
 			}
-			else if (num4 < -180f)
+			else if (yawDelta < -180f)
 			{
-				num4 += 360f;
+				yawDelta += 360f;
 			}
-			if (num5 > 180f)
+			if (pitchDelta > 180f)
 			{
-				num5 -= 360f;
+				pitchDelta -= 360f;
 			}
 			// When the correction pulls the same way as the player's own input it is added in
 			// full; against the input it is damped by aimFactor and sensitivity.
-			if ((num4 > 0f && this.inputOffset.x >= 0f) || (num4 < 0f && this.inputOffset.x <= 0f))
+			if ((yawDelta > 0f && this.inputOffset.x >= 0f) || (yawDelta < 0f && this.inputOffset.x <= 0f))
 			{
-				this.inputOffset.x = this.inputOffset.x + num4;
+				this.inputOffset.x = this.inputOffset.x + yawDelta;
 			}
 			else
 			{
-				this.inputOffset.x = this.inputOffset.x + num4 * this.aimFactor * InputController.sensitivityX * InputController.sensitivityXfactor;
+				this.inputOffset.x = this.inputOffset.x + yawDelta * this.aimFactor * InputController.sensitivityX * InputController.sensitivityXfactor;
 			}
-			if ((num5 > 0f && this.inputOffset.y >= 0f) || (num5 < 0f && this.inputOffset.y <= 0f))
+			if ((pitchDelta > 0f && this.inputOffset.y >= 0f) || (pitchDelta < 0f && this.inputOffset.y <= 0f))
 			{
-				this.inputOffset.y = this.inputOffset.y + num5;
+				this.inputOffset.y = this.inputOffset.y + pitchDelta;
 			}
 			else
 			{
-				this.inputOffset.y = this.inputOffset.y + num5 * this.aimFactor * InputController.sensitivityY * InputController.sensitivityYfactor;
+				this.inputOffset.y = this.inputOffset.y + pitchDelta * this.aimFactor * InputController.sensitivityY * InputController.sensitivityYfactor;
 			}
 			this.hasTarget = true;
 		}
@@ -472,32 +472,32 @@ namespace GameClient
 				this.m_MouseLookSmoothBuffer.RemoveAt(0);
 			}
 			this.m_MouseLookSmoothBuffer.Add(this.m_MouseLookSmoothMove);
-			float num = 1f;
+			float weight = 1f;
 			Vector2 smoothSum = Vector2.zero;
-			float num2 = 0f;
+			float weightSum = 0f;
 			// Index 0, the oldest sample, is never summed; each older sample is weighted by an
 			// extra factor of weight/Delta.
 			for (int i = this.m_MouseLookSmoothBuffer.Count - 1; i > 0; i--)
 			{
-				smoothSum += this.m_MouseLookSmoothBuffer[i] * num;
-				num2 += 1f * num;
-				num *= this.MouseLookSmoothWeight / this.Delta;
+				smoothSum += this.m_MouseLookSmoothBuffer[i] * weight;
+				weightSum += 1f * weight;
+				weight *= this.MouseLookSmoothWeight / this.Delta;
 			}
 			// A floor of 1 avoids dividing by zero when only one sample is buffered.
-			num2 = Mathf.Max(1f, num2);
-			this.m_CurrentMouseLook = vp_MathUtility.NaNSafeVector2(smoothSum / num2, default(Vector2));
-			float num3 = 0f;
-			float num4 = Mathf.Abs(this.m_CurrentMouseLook.x);
-			float num5 = Mathf.Abs(this.m_CurrentMouseLook.y);
+			weightSum = Mathf.Max(1f, weightSum);
+			this.m_CurrentMouseLook = vp_MathUtility.NaNSafeVector2(smoothSum / weightSum, default(Vector2));
+			float acceleration = 0f;
+			float absLookX = Mathf.Abs(this.m_CurrentMouseLook.x);
+			float absLookY = Mathf.Abs(this.m_CurrentMouseLook.y);
 			if (this.MouseLookAcceleration)
 			{
-				num3 = Mathf.Sqrt(num4 * num4 + num5 * num5) / this.Delta;
+				acceleration = Mathf.Sqrt(absLookX * absLookX + absLookY * absLookY) / this.Delta;
 				// Acceleration applies only above the threshold, and a threshold of 0 turns it
 				// off.
-				num3 = ((num3 <= this.MouseLookAccelerationThreshold || this.MouseLookAccelerationThreshold == 0f) ? 0f : num3);
+				acceleration = ((acceleration <= this.MouseLookAccelerationThreshold || this.MouseLookAccelerationThreshold == 0f) ? 0f : acceleration);
 			}
-			this.m_CurrentMouseLook.x = this.m_CurrentMouseLook.x * (InputController.sensitivityX + num3 * 0.1f) * InputController.sensitivityXfactor;
-			this.m_CurrentMouseLook.y = this.m_CurrentMouseLook.y * (InputController.sensitivityY + num3 * 0.1f) * InputController.sensitivityYfactor;
+			this.m_CurrentMouseLook.x = this.m_CurrentMouseLook.x * (InputController.sensitivityX + acceleration * 0.1f) * InputController.sensitivityXfactor;
+			this.m_CurrentMouseLook.y = this.m_CurrentMouseLook.y * (InputController.sensitivityY + acceleration * 0.1f) * InputController.sensitivityYfactor;
 			// The Y axis is negated unless invertMouse is set.
 			this.m_CurrentMouseLook.y = (InputController.invertMouse ? this.m_CurrentMouseLook.y : (-this.m_CurrentMouseLook.y));
 			return this.m_CurrentMouseLook;
