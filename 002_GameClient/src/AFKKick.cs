@@ -59,13 +59,13 @@ namespace GameClient
 					KickWindow.Enable();
 					// Truncates toward zero, so 4.7 seconds left shows as 4.
 					var timeInt = (int)timeuntilKick;
-					var ostatok = timeInt % 10;
+					var lastDigit = timeInt % 10;
 					// True for 10 to 19 in the last two digits, e.g. 12 gives 12 - 2 = 10, so the
 					// plural word is used, not the 2-4 form.
-					var isSpecial = ((timeInt % 100) - ostatok == 10);
+					var isSpecial = ((timeInt % 100) - lastDigit == 10);
 					var kickText = LocalizationManager.instance.GetLocalizedValue("KickWarning");
 					string sec;
-					switch (ostatok)
+					switch (lastDigit)
 					{
 						case 1:
 							if (isSpecial)
