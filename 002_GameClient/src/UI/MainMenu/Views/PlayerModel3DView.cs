@@ -78,10 +78,10 @@ namespace GameClient.UI.MainMenu.Views
         playerModel.transform.localRotation = spawnPoint.localRotation;
         // The spawn marker is destroyed after use, so a second call would find nothing and throw.
         Destroy(spawnPoint.gameObject);
-        var ancoder = playerModel.AddComponent<SkinAnimationLoader>();
-        ancoder.applyRootMotion = false;
-        ancoder.skipUiMode = false;
-        ancoder.ItemName = "default";
+        var skinAnimationLoader = playerModel.AddComponent<SkinAnimationLoader>();
+        skinAnimationLoader.applyRootMotion = false;
+        skinAnimationLoader.skipUiMode = false;
+        skinAnimationLoader.ItemName = "default";
 
         rotator = transform.Find("Rotator").GetComponent<Rotator>();
         rotator.SetPlayer(playerModel.transform);
