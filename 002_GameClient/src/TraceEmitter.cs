@@ -29,8 +29,8 @@ namespace GameClient
 		private void Awake()
 		{
 			TraceEmitter.instance = this;
-			Transform transform = UnityEngine.Resources.Load<Transform>("Prefabs/Trace");
-			this.trace = UnityEngine.Object.Instantiate<Transform>(transform);
+			Transform tracePrefab = UnityEngine.Resources.Load<Transform>("Prefabs/Trace");
+			this.trace = UnityEngine.Object.Instantiate<Transform>(tracePrefab);
 			// Idle traces are parked 200 units below the origin instead of being deactivated.
 			this.trace.localPosition = new Vector3(0f, -200f, 0f);
 			Material material = this.trace.GetComponentInChildren<Renderer>().material;
@@ -42,17 +42,17 @@ namespace GameClient
 				material = material,
 				color = this.color
 			});
-			int num = 25;
-			for (int i = 1; i < num; i++)
+			int traceCount = 25;
+			for (int i = 1; i < traceCount; i++)
 			{
-				Transform transform2 = UnityEngine.Object.Instantiate<Transform>(this.trace);
-				transform2.localPosition = new Vector3(0f, -200f, 0f);
-				material = transform2.GetComponentInChildren<Renderer>().material;
+				Transform traceCopy = UnityEngine.Object.Instantiate<Transform>(this.trace);
+				traceCopy.localPosition = new Vector3(0f, -200f, 0f);
+				material = traceCopy.GetComponentInChildren<Renderer>().material;
 				this.color = material.GetColor("_TintColor");
 				this.color.a = 1f;
 				this.traces.Push(new TraceEmitter.Trace
 				{
-					transform = transform2,
+					transform = traceCopy,
 					material = material,
 					color = this.color
 				});
@@ -79,14 +79,14 @@ namespace GameClient
 				{
 				case TraceEmitter.Trace.State.Stretch:
 				{
-					float num = trace.transform.localScale.z;
-					num += trace.speed * Time.deltaTime;
-					if (num >= trace.distance)
+					float length = trace.transform.localScale.z;
+					length += trace.speed * Time.deltaTime;
+					if (length >= trace.distance)
 					{
-						num = trace.distance;
+						length = trace.distance;
 						trace.state = TraceEmitter.Trace.State.Fade;
 					}
-					trace.transform.localScale = new Vector3(1f, 1f, num);
+					trace.transform.localScale = new Vector3(1f, 1f, length);
 					break;
 				}
 				case TraceEmitter.Trace.State.Fade:
@@ -104,8 +104,8 @@ namespace GameClient
 						trace.material.SetColor("_TintColor", trace.color);
 						// Steps through 4 texture rows as alpha falls; for example alpha 0.6 gives
 						// offset 0.5.
-						float num2 = Mathf.Floor(trace.color.a * 4f) * 0.25f;
-						trace.material.SetTextureOffset("_MainTex", new Vector2(0f, num2));
+						float frameOffset = Mathf.Floor(trace.color.a * 4f) * 0.25f;
+						trace.material.SetTextureOffset("_MainTex", new Vector2(0f, frameOffset));
 					}
 					break;
 				}
