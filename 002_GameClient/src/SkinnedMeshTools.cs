@@ -18,30 +18,30 @@ namespace GameClient
 		public static List<GameObject> AddSkinnedMeshTo(GameObject obj, Transform root, bool hideFromObj)
 		{
 			List<GameObject> list = new List<GameObject>();
-			SkinnedMeshRenderer[] componentsInChildren = obj.GetComponentsInChildren<SkinnedMeshRenderer>();
-			for (int i = 0; i < componentsInChildren.Length; i++)
+			SkinnedMeshRenderer[] renderers = obj.GetComponentsInChildren<SkinnedMeshRenderer>();
+			for (int i = 0; i < renderers.Length; i++)
 			{
-				list.Add(SkinnedMeshTools.ProcessBonedObject(componentsInChildren[i], root));
+				list.Add(SkinnedMeshTools.ProcessBonedObject(renderers[i], root));
 			}
 			if (hideFromObj)
 			{
 				obj.SetActive(false);
 			}
-			AddWithSkinnedMesh[] componentsInChildren2 = obj.GetComponentsInChildren<AddWithSkinnedMesh>();
-			for (int j = 0; j < componentsInChildren2.Length; j++)
+			AddWithSkinnedMesh[] attachments = obj.GetComponentsInChildren<AddWithSkinnedMesh>();
+			for (int j = 0; j < attachments.Length; j++)
 			{
-				GameObject gameObject = componentsInChildren2[j].gameObject;
-				GameObject gameObject2 = UnityEngine.Object.Instantiate<GameObject>(gameObject);
-				gameObject2.name = gameObject.name;
-				Bounds localBounds = gameObject2.GetComponent<SkinnedMeshRenderer>().localBounds;
+				GameObject source = attachments[j].gameObject;
+				GameObject copy = UnityEngine.Object.Instantiate<GameObject>(source);
+				copy.name = source.name;
+				Bounds localBounds = copy.GetComponent<SkinnedMeshRenderer>().localBounds;
 				// A wide bounds margin stops attachments from being culled while they animate away
 				// from the bind pose.
 				localBounds.Expand(5f);
-				gameObject2.GetComponent<SkinnedMeshRenderer>().localBounds = localBounds;
-				string fullPathFromTransform = Utility.GetFullPathFromTransform(gameObject.transform, false, 0, obj.transform);
+				copy.GetComponent<SkinnedMeshRenderer>().localBounds = localBounds;
+				string fullPathFromTransform = Utility.GetFullPathFromTransform(source.transform, false, 0, obj.transform);
 				// Root must hold the same hierarchy path as obj, or Find returns null and the copy
 				// ends up unparented.
-				gameObject2.transform.SetParent(root.Find(fullPathFromTransform), false);
+				copy.transform.SetParent(root.Find(fullPathFromTransform), false);
 			}
 			return list;
 		}
@@ -51,16 +51,16 @@ namespace GameClient
 			GameObject gameObject = new GameObject(renderer.gameObject.name);
 			gameObject.transform.parent = root;
 			SkinnedMeshRenderer skinnedMeshRenderer = gameObject.AddComponent<SkinnedMeshRenderer>();
-			Transform[] array = new Transform[renderer.bones.Length];
+			Transform[] bones = new Transform[renderer.bones.Length];
 			for (int i = 0; i < renderer.bones.Length; i++)
 			{
 				if (renderer.bones[i] != null)
 				{
 					// A bone missing under root stays null, and null source bones stay null.
-					array[i] = SkinnedMeshTools.FindChildByName(renderer.bones[i].name, root);
+					bones[i] = SkinnedMeshTools.FindChildByName(renderer.bones[i].name, root);
 				}
 			}
-			skinnedMeshRenderer.bones = array;
+			skinnedMeshRenderer.bones = bones;
 			skinnedMeshRenderer.sharedMesh = renderer.sharedMesh;
 			skinnedMeshRenderer.sharedMaterials = renderer.sharedMaterials;
 			gameObject.name = gameObject.name;
@@ -84,11 +84,11 @@ namespace GameClient
 			}
 			foreach (object obj in tr)
 			{
-				Transform transform = (Transform)obj;
-				Transform transform2 = SkinnedMeshTools.FindChildByName(name, transform);
-				if (transform2 != null)
+				Transform child = (Transform)obj;
+				Transform found = SkinnedMeshTools.FindChildByName(name, child);
+				if (found != null)
 				{
-					return transform2;
+					return found;
 				}
 			}
 			return null;
