@@ -36,16 +36,16 @@ namespace GameClient.Map
 	        Gizmos.matrix = oldMatrix;
 	        // One rung every 0.4 units of height; a height of 2 gives 5 rungs at 0.4, 0.8 up to
 	        // 2.0 above the bottom.
-	        var num = (int)(transform.lossyScale.y / 0.4f);
+	        var rungCount = (int)(transform.lossyScale.y / 0.4f);
 	        var leftDownPoint = transform.TransformPoint(-0.5f, 0f, -0.5f);
 	        var rightUpPoint = transform.TransformPoint(0.5f, 0f, -0.5f);
 	        // World y of the box bottom, taken as the centre height minus half the height.
 	        var YPointOfCenter = -transform.lossyScale.y / 2f + transform.position.y;
-	        for (var i = 1; i <= num; i++)
+	        for (var i = 1; i <= rungCount; i++)
 	        {
-	            var yDelt = i * 0.4f;
-	            leftDownPoint.y = yDelt + YPointOfCenter;
-	            rightUpPoint.y = yDelt + YPointOfCenter;
+	            var rungHeight = i * 0.4f;
+	            leftDownPoint.y = rungHeight + YPointOfCenter;
+	            rightUpPoint.y = rungHeight + YPointOfCenter;
 	            Gizmos.DrawLine(leftDownPoint, rightUpPoint);
 	        }
 	    }
