@@ -368,34 +368,34 @@ namespace ES
 		public void UnpackJSON(string[] lines)
 		{
 			TableSet<T>.SetLocale();
-			int num = 1;
-			while (num < lines.Length - 1)
+			int lineIndex = 1;
+			while (lineIndex < lines.Length - 1)
 			{
 				// The line is split on every colon, so a value containing ':' would be cut short.
-				string[] array = lines[num++].Split(new char[]
+				string[] parts = lines[lineIndex++].Split(new char[]
 				{
 					':'
 				});
 				// A value starting with '[' is a table. Its UnpackJSON consumes the following
 				// lines and returns how many lines it read.
-				if (array[1][0] == '[')
+				if (parts[1][0] == '[')
 				{
-					FieldInfo field = typeof(T).GetField(array[0]);
+					FieldInfo field = typeof(T).GetField(parts[0]);
 					if (field == null)
 					{
-						throw new Exception("table " + array[0] + " does not exist in tableset " + typeof(T).Name);
+						throw new Exception("table " + parts[0] + " does not exist in tableset " + typeof(T).Name);
 					}
-					num += ((ITable)field.GetValue(this)).UnpackJSON(lines, num);
+					lineIndex += ((ITable)field.GetValue(this)).UnpackJSON(lines, lineIndex);
 				}
 				else
 				{
-					FieldInfo field2 = typeof(T).GetField(array[0]);
+					FieldInfo field2 = typeof(T).GetField(parts[0]);
 					if (field2 == null)
 					{
-						throw new Exception("range " + array[0] + " does not exist in tableset " + typeof(T).Name);
+						throw new Exception("range " + parts[0] + " does not exist in tableset " + typeof(T).Name);
 					}
 					EIDRange range = (EIDRange)field2.GetValue(this);
-					range.UnpackJSON(array[1].Substring(0, array[1].Length - 1));
+					range.UnpackJSON(parts[1].Substring(0, parts[1].Length - 1));
 					field2.SetValue(this, range);
 				}
 			}
@@ -424,38 +424,38 @@ namespace ES
 		{
 			// The message lines are table field name, column name, entity ID, then the value.
 			TableSet<T>.SetLocale();
-			string[] array = msg.Split(new char[]
+			string[] lines = msg.Split(new char[]
 			{
 				'\n'
 			});
-			FieldInfo field = typeof(T).GetField(array[0]);
+			FieldInfo field = typeof(T).GetField(lines[0]);
 			// ulong.Parse throws on a malformed ID before any table is changed. An unknown table
 			// name gives a null field and fails on the next line.
-			ulong eid = ulong.Parse(array[2]);
-			((ITable)field.GetValue(this)).ApplyEditorUpdate(array[1], eid, array[3]);
+			ulong eid = ulong.Parse(lines[2]);
+			((ITable)field.GetValue(this)).ApplyEditorUpdate(lines[1], eid, lines[3]);
 			this.Version++;
 			return "";
 		}
 
 		/// <summary>
 		/// The message lines are table name and new ID, followed by column and value pairs. An odd
-		/// number of trailing lines makes array[i + 1] go out of range partway through, after the
+		/// number of trailing lines makes lines[i + 1] go out of range partway through, after the
 		/// add has already happened.
 		/// </summary>
 		public string ApplyEditorAdd(string msg)
 		{
 			TableSet<T>.SetLocale();
-			string[] array = msg.Split(new char[]
+			string[] lines = msg.Split(new char[]
 			{
 				'\n'
 			});
-			FieldInfo field = typeof(T).GetField(array[0]);
-			ulong num = ulong.Parse(array[1]);
+			FieldInfo field = typeof(T).GetField(lines[0]);
+			ulong eid = ulong.Parse(lines[1]);
 			ITable table = (ITable)field.GetValue(this);
-			table.ApplyEditorAdd(num);
-			for (int i = 2; i < array.Length; i += 2)
+			table.ApplyEditorAdd(eid);
+			for (int i = 2; i < lines.Length; i += 2)
 			{
-				table.ApplyEditorUpdate(array[i], num, array[i + 1]);
+				table.ApplyEditorUpdate(lines[i], eid, lines[i + 1]);
 			}
 			this.Version++;
 			return "";
@@ -464,12 +464,12 @@ namespace ES
 		public string ApplyEditorDelete(string msg)
 		{
 			TableSet<T>.SetLocale();
-			string[] array = msg.Split(new char[]
+			string[] lines = msg.Split(new char[]
 			{
 				'\n'
 			});
-			FieldInfo field = typeof(T).GetField(array[0]);
-			ulong eid = ulong.Parse(array[1]);
+			FieldInfo field = typeof(T).GetField(lines[0]);
+			ulong eid = ulong.Parse(lines[1]);
 			((ITable)field.GetValue(this)).ApplyEditorDelete(eid);
 			this.Version++;
 			return "";
