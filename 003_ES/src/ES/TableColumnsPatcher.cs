@@ -30,7 +30,7 @@ namespace ES
 		private static TableColumnFieldPacker[] GeneratePatchers(string name, FieldInfo tableField, int tableNum, Func<DataPacker.TypePacker, Action<ILGenerator, FieldInfo, FieldInfo, SizeAttribute>> getDataPatcherGenerator, Action<ILGenerator, FieldInfo, FieldInfo> generateIDPatcher)
 		{
 			List<TableColumnFieldPacker> list = new List<TableColumnFieldPacker>();
-			// This filter must match the one in InitPatchers exactly. The index num in
+			// This filter must match the one in InitPatchers exactly. The index patcherIndex in
 			// InitPatchers addresses the arrays built here, so the two loops have to visit the
 			// same fields in the same order.
 			foreach (FieldInfo fieldInfo in TableSetPacker.GetComponentFields(typeof(C)))
@@ -91,7 +91,7 @@ namespace ES
 			{
 				typeof(C)
 			});
-			int num = 0;
+			int patcherIndex = 0;
 			foreach (FieldInfo fieldInfo in TableSetPacker.GetComponentFields(typeof(C)))
 			{
 				DataPacker.TypePacker typePacker = Common.DataPacker.FindPacker(fieldInfo.FieldType);
@@ -122,10 +122,10 @@ namespace ES
 					generator.Emit(OpCodes.Ldarg_3);
 					generator.Emit(OpCodes.Ldfld, tableField);
 					generator.Emit(OpCodes.Ldsfld, patchersField);
-					generator.Emit(OpCodes.Ldc_I4, num);
+					generator.Emit(OpCodes.Ldc_I4, patcherIndex);
 					generator.Emit(OpCodes.Ldelem_Ref);
 					generator.Emit(OpCodes.Call, method);
-					num++;
+					patcherIndex++;
 				}
 			}
 		}
