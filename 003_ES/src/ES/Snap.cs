@@ -78,9 +78,9 @@ namespace ES {
         public static void Interpolate<C>(Table<C> table1, Table<C> table2, float factor) where C : IComponent, new() {
             int id1 = 0;
             int id2 = 0;
-            int num1 = table1.count;
-            int num2 = table2.count;
-            while(id1 < num1 && id2 < num2) {
+            int count1 = table1.count;
+            int count2 = table2.count;
+            while(id1 < count1 && id2 < count2) {
                 if(table1.ids[id1] == table2.ids[id2]){
                     // Only table1 is written; table2 is read as the target.
                     ComponentInterpolatorFunctions<C>.Interpolate(ref table1.data[id1], table2.data[id2], factor);
