@@ -497,10 +497,10 @@ namespace Common.Game.Physics
                 }
 
                 // Check valid surface
-                bool b = localTraceInfo.normal.Y > 0.7f;
+                bool walkable = localTraceInfo.normal.Y > 0.7f;
 
                 // Check surface friction
-                if (!b)
+                if (!walkable)
                 {
                     // A steep contact is not ground but uses SlopeFriction; walkable contact
                     // cancels vertical speed.
@@ -513,13 +513,13 @@ namespace Common.Game.Physics
 
                 // FallSpeed survives only when the character was airborne and lands on walkable
                 // ground.
-                if (IsOnGround || !b)
+                if (IsOnGround || !walkable)
                 {
                     jumpFlag = false;
                     FallSpeed = 0;
                 }
 
-                IsOnGround = b;
+                IsOnGround = walkable;
                 return;
             }
 
@@ -773,7 +773,7 @@ namespace Common.Game.Physics
         /// </summary>
         public bool ConvexCast(ref Vector3 startingPosition, ref Vector3 sweep)
         {
-            bool b = false;
+            bool hit = false;
             hitCollection.Clear();
             if (PhyScene.ConvexCast(Body, ref startingPosition, ref sweep, hitCollection))
             {
@@ -785,7 +785,7 @@ namespace Common.Game.Physics
                     if (rayHit.T < localRayHit.T)
                     {
                         localRayHit = rayHit;
-                        b = true;
+                        hit = true;
                     }
                     else if (rayHit.T == localRayHit.T && rayHit.T < 1f)
                     {
@@ -795,7 +795,7 @@ namespace Common.Game.Physics
                 }
             }
 
-            if (!b)
+            if (!hit)
             {
                 localTraceInfo.fraction = 1f;
                 localTraceInfo.endPos = startingPosition + sweep;
