@@ -349,13 +349,13 @@ namespace Common.Lobby.Protocol
                 // table shows up as an empty table rather than null.
                 possesionHealth = new ES.Table<PossessionHealth>();
                 possesion = new ES.Table<Possession>();
-                var flag = packer.UnpackByte(1);
-                if(flag == 1)
+                var present = packer.UnpackByte(1);
+                if(present == 1)
                 {
                     ES.TablePacker.UnpackFull(possesionHealth, packer);
                 }
-                flag = packer.UnpackByte(1);
-                if(flag == 1)
+                present = packer.UnpackByte(1);
+                if(present == 1)
                 {
                     ES.TablePacker.UnpackFull(possesion, packer);
                 }
