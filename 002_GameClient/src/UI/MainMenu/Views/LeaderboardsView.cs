@@ -293,12 +293,12 @@ namespace GameClient.UI.MainMenu.Views
                 return;
             }
 
-            var ri = GetCurrentLeagueIndex();
+            var leagueIndex = GetCurrentLeagueIndex();
 
             Network.LobbyNet.Leaderboard info;
             // Spins the loading image at 180 degrees per second until the leaderboard for this
             // league is cached.
-            if (!Network.LobbyNet.instance.leaderboards.TryGetValue(ri, out info))
+            if (!Network.LobbyNet.instance.leaderboards.TryGetValue(leagueIndex, out info))
             {
                 loadingImageAngle += Time.unscaledDeltaTime * 180.0f;
                 loadingImageAngle %= 360.0f;
@@ -309,13 +309,13 @@ namespace GameClient.UI.MainMenu.Views
             updateInProgress = false;
             loadingImage.SetActive(false);
 
-            int lri = -1;
+            int playerRowIndex = -1;
 
             for (var i = 0; i < info.ids.Length; i++)
             {
                 if (info.ids[i] == Network.LobbyNet.instance.CurrentProfile.UserId)
                 {
-                    lri = i;
+                    playerRowIndex = i;
                     break;
                 }
             }
@@ -327,7 +327,7 @@ namespace GameClient.UI.MainMenu.Views
             // The player is in this league and scores at least the last entry, but is absent from
             // the received top. Copies are edited so the cached arrays stay as received. The
             // player is inserted before the first entry whose score is at or below theirs.
-            if (info.ids.Length != 0 && ri == Network.LobbyNet.instance.CurrentProfile.Rating.league && lri == -1 && Network.LobbyNet.instance.CurrentProfile.Rating.score >= info.scores[info.scores.Length - 1])
+            if (info.ids.Length != 0 && leagueIndex == Network.LobbyNet.instance.CurrentProfile.Rating.league && playerRowIndex == -1 && Network.LobbyNet.instance.CurrentProfile.Rating.score >= info.scores[info.scores.Length - 1])
             {
                 leaderboardIds = new ulong[info.ids.Length];
                 leaderboardNames = new string[info.names.Length];
@@ -359,9 +359,9 @@ namespace GameClient.UI.MainMenu.Views
                 // The player is listed with a stale score. This branch writes into the cached
                 // arrays themselves, then re-sorts all three arrays together, descending. Ties
                 // move the later entry up.
-                if (lri != -1 && leaderboardScores[lri] != Network.LobbyNet.instance.CurrentProfile.Rating.score)
+                if (playerRowIndex != -1 && leaderboardScores[playerRowIndex] != Network.LobbyNet.instance.CurrentProfile.Rating.score)
                 {
-                    leaderboardScores[lri] = Network.LobbyNet.instance.CurrentProfile.Rating.score;
+                    leaderboardScores[playerRowIndex] = Network.LobbyNet.instance.CurrentProfile.Rating.score;
 
                     for (var i = 0; i < leaderboardScores.Length - 1; i++)
                     {
@@ -369,13 +369,13 @@ namespace GameClient.UI.MainMenu.Views
                         {
                             if (leaderboardScores[i] <= leaderboardScores[j])
                             {
-                                var uint64 = leaderboardIds[i];
+                                var id = leaderboardIds[i];
                                 leaderboardIds[i] = leaderboardIds[j];
-                                leaderboardIds[j] = uint64;
+                                leaderboardIds[j] = id;
 
-                                var ri1 = leaderboardScores[i];
+                                var score = leaderboardScores[i];
                                 leaderboardScores[i] = leaderboardScores[j];
-                                leaderboardScores[j] = ri1;
+                                leaderboardScores[j] = score;
 
                                 var name = leaderboardNames[i];
                                 leaderboardNames[i] = leaderboardNames[j];
@@ -433,7 +433,7 @@ namespace GameClient.UI.MainMenu.Views
                     dynamicLocalScore.text = localScore.text;
                     localItem.SetActive(true);
                 }
-                else if (Network.LobbyNet.instance.CurrentProfile.Rating.league == ri)
+                else if (Network.LobbyNet.instance.CurrentProfile.Rating.league == leagueIndex)
                 {
                     localIndex.text = "---";
                     localName.text = Network.LobbyNet.instance.CurrentProfile.PlayerName;
