@@ -46,7 +46,7 @@ static partial class Program
 		var repo = AppContext.BaseDirectory;
 		while (repo != null && !File.Exists(Path.Combine(repo, "Game.sln")))
 			repo = Path.GetDirectoryName(repo.TrimEnd('/'));
-		string resources = Path.Combine(repo ?? ".", "002_GameClient", "Resources"), data = Path.Combine(Path.GetTempPath(), "client-start-data");
+		string resources = Path.Combine(repo ?? ".", "GameClient", "Resources"), data = Path.Combine(Path.GetTempPath(), "client-start-data");
 		double seconds = 30;
 		bool exitWhenMenu = false;
 		var presses = new List<(string path, double at)>();

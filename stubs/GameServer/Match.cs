@@ -1,5 +1,5 @@
 // Stand-in for the game's server, written for this repository: one match. Its rules are the
-// project's own: a GameState (001_CommonGame) with the ProcessorFlags.Server processors, the
+// project's own: a GameState (CommonGame) with the ProcessorFlags.Server processors, the
 // physics processors of its PhyBepuScene, GameModeTDM and the NPC code of GameServer.NPC, built as
 // tests/CommonGame/GameStateTests.cs builds a server match. This file only feeds it the clients'
 // commands and sends each client what GameMatchBase receives.
