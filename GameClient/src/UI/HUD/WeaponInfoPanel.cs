@@ -71,11 +71,6 @@ namespace GameClient.UI.HUD
 					IsVisible = false;
 				return;
 			}
-				
-			// Returning here keeps the block below from re-showing the panel when there is no
-			// avatar. A finished match or a replay has already returned above.
-			if (GameMatch.instance.localAvatarID == 0)
-				return;
 
 			if(avatarDescription == null)
 				avatarDescription = GameMatch.instance.GetAvatarManager().LocalAvatarDescription;
