@@ -160,7 +160,7 @@ namespace GameClient.Player
       this.lastStepPos = this.transform.position;
       this.isLeftStep = !this.isLeftStep;
       RaycastHit hit;
-      if (!UnityEngine.Physics.Raycast(new Ray(this.transform.position + new Vector3(0.0f, 1f, 0.0f), Vector3.down), out hit, 2f, 1) || !(hit.collider.sharedMaterial != null))
+      if (!UnityEngine.Physics.Raycast(new Ray(this.transform.position + new Vector3(0.0f, 1f, 0.0f), Vector3.down), out hit, 2f, 1) || hit.collider.sharedMaterial == null)
         return;
       AudioManager.PlayStepSoundEffect(this.transform.position, hit.collider.sharedMaterial.name, this.isLeftStep, this.isLocalAvatar);
     }
