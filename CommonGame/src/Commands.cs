@@ -63,8 +63,9 @@ namespace Common.Game
 				}
 				packer.PackByte(1, 1);
 
-				// Over 16 commands each is packed as not alive, keeping only the respawn bit.
-				if (!commands[c].alive || count > 16)
+				// Over 16 commands all but the newest 16 are packed as not alive, keeping only the
+				// respawn bit.
+				if (!commands[c].alive || count - i > 16)
 				{
 					packer.PackByte(0, 1); // Command is NOT Alive
 					if ((commands[c].buttons & Buttons.Respawn) != 0)

@@ -816,7 +816,7 @@ namespace Common.Game {
 				if (timingError < 0){
 					localTime = netServerTime + netLeadTime;
 					ApplyFullState(ref history[lastReceivedTime & MaxHistoryMask]);
-					timingError = Math.Max (localTime - netServerTime, 0);
+					timingError = Math.Max (lastReceivedTime - netServerTime, 0);
 					localTime = lastReceivedTime;
 				}
 				// ускоряем время для сгаживания

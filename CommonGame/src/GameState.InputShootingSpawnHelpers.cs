@@ -518,9 +518,11 @@ namespace Common.Game
 						direction = direction,
 						hitType = Damage.DamageType.Shot
 					};
+					// Pellets test every mannequin (1); the aimed one stays in barrelDirection.
+					ulong mannequinAtGunPoint = barrelDirection.mannequinAtGunPoint;
 					if (bulletsPerShot > 1)
 					{
-						barrelDirection.mannequinAtGunPoint = 1;
+						mannequinAtGunPoint = 1;
 					}
 					Shot shot = new Shot {
 						shooter = charId,
@@ -538,13 +540,13 @@ namespace Common.Game
 						origin = origin,
 						direction = direction,
 						radius = 0f,
-						mannequinAtGunPoint = barrelDirection.mannequinAtGunPoint,
+						mannequinAtGunPoint = mannequinAtGunPoint,
 						hitBoxType = barrelDirection.hitBoxType,
 						damageType = Damage.DamageType.Shot
 					};
 					// Each pellet gets its own spread, drawn from the character's RNG state in a
 					// fixed order, so the same state yields the same pellet directions.
-					if (barrelDirection.mannequinAtGunPoint > 0 && bulletsPerShot > 1)
+					if (mannequinAtGunPoint > 0 && bulletsPerShot > 1)
 					{
 						Quaternion baseRotation = Quaternion.LookRotation(direction, Vector3.Up);
 						for (int bullet = 0; bullet < bulletsPerShot; bullet++)

@@ -631,10 +631,9 @@ namespace Common.Game
                                         if (iterCnt < 100)
                                         {
                                             // Spawn points are used round-robin through
-                                            // usedSpawnPoints modulo the point count. The original
-                                            // point list is indexed here, not the filtered
-                                            // availability list.
-                                            var timeOffset = spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length].initialDivingTime.ToTicks();
+                                            // usedSpawnPoints modulo the count of the filtered
+                                            // availability list, which is indexed here.
+                                            var timeOffset = spawns[spawnZone.usedSpawnPoints % spawns.Count].initialDivingTime.ToTicks();
 
                                             var offsetStep = velStep * timeOffset;
                                             var offsetStep2 = velStep2 * timeOffset;
@@ -642,7 +641,7 @@ namespace Common.Game
                                             var origin = FindValidTeleportPosition(
                                                 offsetStep,
                                                 offsetStep2,
-                                                spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length].position,
+                                                spawns[spawnZone.usedSpawnPoints % spawns.Count].position,
                                                 forwardBackwardDistance,
                                                 height,
                                                 obstructionHulls,
@@ -655,11 +654,11 @@ namespace Common.Game
                                                 // The look is aimed back along the offset toward the
                                                 // spawn point. Pitch and yaw come from atan2 on the
                                                 // reversed offset.
-                                                var frontLook = -(transform.position - (spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length].position + offsetStep));
+                                                var frontLook = -(transform.position - (spawns[spawnZone.usedSpawnPoints % spawns.Count].position + offsetStep));
                                                 look.lookPitch = -Fix64.ATan2(frontLook.Y, VMath.Sqrt(frontLook.X * frontLook.X + frontLook.Z * frontLook.Z));
                                                 look.lookYaw = Fix64.ATan2(frontLook.X, frontLook.Z);
 
-                                                spawnZone = spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length];
+                                                spawnZone = spawns[spawnZone.usedSpawnPoints % spawns.Count];
                                                 spawnZone.usedSpawnPoints += 1;
                                                 // spawnZone is switched to the chosen spawn point,
                                                 // which then gets the incremented counter and, after
@@ -672,7 +671,7 @@ namespace Common.Game
                                             if (FindValidTeleportPosition(
                                                 offsetStep,
                                                 offsetStep2,
-                                                spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length].position,
+                                                spawns[spawnZone.usedSpawnPoints % spawns.Count].position,
                                                 forwardBackwardDistance,
                                                 height,
                                                 obstructionHulls,
@@ -680,10 +679,10 @@ namespace Common.Game
                                                 timeOffset,
                                                 ref transform.position))
                                             {
-                                                var frontLook = -(transform.position - (spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length].position + offsetStep2));
+                                                var frontLook = -(transform.position - (spawns[spawnZone.usedSpawnPoints % spawns.Count].position + offsetStep2));
                                                 look.lookPitch = -Fix64.ATan2(frontLook.Y, VMath.Sqrt(frontLook.X * frontLook.X + frontLook.Z * frontLook.Z));
                                                 look.lookYaw = Fix64.ATan2(frontLook.X, frontLook.Z);
-                                                spawnZone = spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length];
+                                                spawnZone = spawns[spawnZone.usedSpawnPoints % spawns.Count];
                                                 spawnZone.usedSpawnPoints += 1;
                                                 gamestate.tables.spawnZone.AddReplace(spawnZone.id, ref spawnZone);
 
@@ -692,7 +691,7 @@ namespace Common.Game
                                         }
                                         else if (iterCnt < 200)
                                         {
-                                            var timeOffset = spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length].initialDivingTime.ToTicks() / 2;
+                                            var timeOffset = spawns[spawnZone.usedSpawnPoints % spawns.Count].initialDivingTime.ToTicks() / 2;
 
                                             var offsetStep = velStep * timeOffset;
                                             var offsetStep2 = velStep2 * timeOffset;
@@ -700,7 +699,7 @@ namespace Common.Game
                                             var origin = FindValidTeleportPosition(
                                                 offsetStep,
                                                 offsetStep2,
-                                                spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length].position,
+                                                spawns[spawnZone.usedSpawnPoints % spawns.Count].position,
                                                 forwardBackwardDistance,
                                                 height,
                                                 obstructionHulls,
@@ -710,11 +709,11 @@ namespace Common.Game
 
                                             if (origin)
                                             {
-                                                var frontLook = -(transform.position - (spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length].position + offsetStep));
+                                                var frontLook = -(transform.position - (spawns[spawnZone.usedSpawnPoints % spawns.Count].position + offsetStep));
                                                 look.lookPitch = -Fix64.ATan2(frontLook.Y, VMath.Sqrt(frontLook.X * frontLook.X + frontLook.Z * frontLook.Z));
                                                 look.lookYaw = Fix64.ATan2(frontLook.X, frontLook.Z);
 
-                                                spawnZone = spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length];
+                                                spawnZone = spawns[spawnZone.usedSpawnPoints % spawns.Count];
                                                 spawnZone.usedSpawnPoints += 1;
                                                 gamestate.tables.spawnZone.AddReplace(spawnZone.id, ref spawnZone);
 
@@ -724,7 +723,7 @@ namespace Common.Game
                                             if (FindValidTeleportPosition(
                                                 offsetStep,
                                                 offsetStep2,
-                                                spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length].position,
+                                                spawns[spawnZone.usedSpawnPoints % spawns.Count].position,
                                                 forwardBackwardDistance,
                                                 height,
                                                 obstructionHulls,
@@ -732,10 +731,10 @@ namespace Common.Game
                                                 timeOffset,
                                                 ref transform.position))
                                             {
-                                                var frontLook = -(transform.position - (spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length].position + offsetStep2));
+                                                var frontLook = -(transform.position - (spawns[spawnZone.usedSpawnPoints % spawns.Count].position + offsetStep2));
                                                 look.lookPitch = -Fix64.ATan2(frontLook.Y, VMath.Sqrt(frontLook.X * frontLook.X + frontLook.Z * frontLook.Z));
                                                 look.lookYaw = Fix64.ATan2(frontLook.X, frontLook.Z);
-                                                spawnZone = spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length];
+                                                spawnZone = spawns[spawnZone.usedSpawnPoints % spawns.Count];
                                                 spawnZone.usedSpawnPoints += 1;
                                                 gamestate.tables.spawnZone.AddReplace(spawnZone.id, ref spawnZone);
 
@@ -749,12 +748,12 @@ namespace Common.Game
                                             var offsetStep = velStep * timeOffset;
                                             var offsetStep2 = velStep2 * timeOffset;
 
-                                            transform.position = spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length].position;
-                                            var frontLook = -(transform.position - (spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length].position + offsetStep));
+                                            transform.position = spawns[spawnZone.usedSpawnPoints % spawns.Count].position;
+                                            var frontLook = -(transform.position - (spawns[spawnZone.usedSpawnPoints % spawns.Count].position + offsetStep));
                                             look.lookPitch = -Fix64.ATan2(frontLook.Y, VMath.Sqrt(frontLook.X * frontLook.X + frontLook.Z * frontLook.Z));
                                             look.lookYaw = Fix64.ATan2(frontLook.X, frontLook.Z);
 
-                                            spawnZone = spawnZone.spawnPoints[spawnZone.usedSpawnPoints % spawnZone.spawnPoints.Length];
+                                            spawnZone = spawns[spawnZone.usedSpawnPoints % spawns.Count];
                                             spawnZone.usedSpawnPoints += 1;
                                             gamestate.tables.spawnZone.AddReplace(spawnZone.id, ref spawnZone);
 

@@ -185,7 +185,7 @@ namespace Common.Game
 					var killer = avs1.client;
 					
 					// Score and achievements are only processed when the killer avatar has a
-					// client. Deaths without a client are left in the death table.
+					// client. A death without one is only removed, so its loss counts once.
 					if(killer != 0)
 					{
 						// Kill value is 20 for a bullet hit and 10 otherwise, doubled when the
@@ -314,6 +314,9 @@ namespace Common.Game
 							//add to grant achievements
 							queryWeapon.Exec(gamestate, gamestate.tables, (eq, possess, id) =>
 							{
+								// Only the killer's account is granted.
+								if(id.id != gamestate.tables.client.GetCopy(killer).user)
+									return;
 								if(gamestate.tables.itemExtra.HasIndex(possess.item))
 								{
 									var avatarWeaponExtra = gamestate.tables.itemExtra.Read(possess.item);
@@ -404,6 +407,8 @@ namespace Common.Game
 						});
 
 					}
+					else
+						gamestate.tables.death.DeleteComponents(d1.id);
 				}); 
 			};
 #else
@@ -960,7 +965,8 @@ namespace Common.Game
 
 					queryAction.Exec(gamestate, gamestate.inputActions, gamestate.tables,  (iAction, action, entityInput, health, transformParent) =>
 					{
-						if(drop.owner != ea.character)
+						// Only the drop owner's own actions take it.
+						if(drop.owner != entityInput.character)
 							return;
 						
 						if (!action.Action.drop)

@@ -27,12 +27,12 @@ namespace GameClient
         }
 
         /// <summary>
-        /// Real time since startup in microseconds. An int holds this for about 35 minutes before
+        /// Real time since startup in milliseconds. An int holds this for about 24 days before
         /// it overflows.
         /// </summary>
         public void UpdateTime()
         {
-            base.time = (int)(UnityEngine.Time.realtimeSinceStartup * 1e6);
+            base.time = (int)(UnityEngine.Time.realtimeSinceStartup * 1e3);
         }
     }
 }

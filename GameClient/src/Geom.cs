@@ -67,34 +67,34 @@ namespace GameClient
 	    }
 
 	    /// <summary>
-	    /// Element mIJ maps to M(I+1)(J+1), the same position with indices shifted from 0-based to
-	    /// 1-based; no transpose is applied.
+	    /// Element mIJ maps to M(J+1)(I+1): Unity's matrices act on column vectors and BEPU's on
+	    /// row vectors, so the matrix is transposed and the translation moves to the fourth row.
 	    /// </summary>
 	    public static Matrix ToBepu( UnityEngine.Matrix4x4 m )
 	    {
-	        return new Matrix (m.m00, m.m01, m.m02, m.m03,
-	                                m.m10, m.m11, m.m12, m.m13,
-	                                m.m20, m.m21, m.m22, m.m23,
-	                                m.m30, m.m31, m.m32, m.m33);
+	        return new Matrix (m.m00, m.m10, m.m20, m.m30,
+	                                m.m01, m.m11, m.m21, m.m31,
+	                                m.m02, m.m12, m.m22, m.m32,
+	                                m.m03, m.m13, m.m23, m.m33);
 	    }
 
 	    public static void ToBepu( UnityEngine.Matrix4x4 m, out Matrix result )
 	    {
 	        result.M11 = m.m00;
-	        result.M12 = m.m01;
-	        result.M13 = m.m02;
-	        result.M14 = m.m03;
-	        result.M21 = m.m10;
+	        result.M12 = m.m10;
+	        result.M13 = m.m20;
+	        result.M14 = m.m30;
+	        result.M21 = m.m01;
 	        result.M22 = m.m11;
-	        result.M23 = m.m12;
-	        result.M24 = m.m13;
-	        result.M31 = m.m20;
-	        result.M32 = m.m21;
+	        result.M23 = m.m21;
+	        result.M24 = m.m31;
+	        result.M31 = m.m02;
+	        result.M32 = m.m12;
 	        result.M33 = m.m22;
-	        result.M34 = m.m23;
-	        result.M41 = m.m30;
-	        result.M42 = m.m31;
-	        result.M43 = m.m32;
+	        result.M34 = m.m32;
+	        result.M41 = m.m03;
+	        result.M42 = m.m13;
+	        result.M43 = m.m23;
 	        result.M44 = m.m33;
 
         }
@@ -167,26 +167,26 @@ namespace GameClient
         }
 
         /// <summary>
-        /// Inverse of ToBepu: M(I)(J) goes to m(I-1)(J-1), so converting there and back gives the
+        /// Inverse of ToBepu: M(I)(J) goes to m(J-1)(I-1), so converting there and back gives the
         /// same matrix.
         /// </summary>
         public static void ToUnity( Matrix m, out UnityEngine.Matrix4x4 result )
         {
             result.m00 = m.M11;
-            result.m01 = m.M12;
-            result.m02 = m.M13;
-            result.m03 = m.M14;
-            result.m10 = m.M21;
+            result.m01 = m.M21;
+            result.m02 = m.M31;
+            result.m03 = m.M41;
+            result.m10 = m.M12;
             result.m11 = m.M22;
-            result.m12 = m.M23;
-            result.m13 = m.M24;
-            result.m20 = m.M31;
-            result.m21 = m.M32;
+            result.m12 = m.M32;
+            result.m13 = m.M42;
+            result.m20 = m.M13;
+            result.m21 = m.M23;
             result.m22 = m.M33;
-            result.m23 = m.M34;
-            result.m30 = m.M41;
-            result.m31 = m.M42;
-            result.m32 = m.M43;
+            result.m23 = m.M43;
+            result.m30 = m.M14;
+            result.m31 = m.M24;
+            result.m32 = m.M34;
             result.m33 = m.M44;
         }
 

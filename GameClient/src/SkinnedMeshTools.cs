@@ -23,10 +23,6 @@ namespace GameClient
 			{
 				list.Add(SkinnedMeshTools.ProcessBonedObject(renderers[i], root));
 			}
-			if (hideFromObj)
-			{
-				obj.SetActive(false);
-			}
 			AddWithSkinnedMesh[] attachments = obj.GetComponentsInChildren<AddWithSkinnedMesh>();
 			for (int j = 0; j < attachments.Length; j++)
 			{
@@ -42,6 +38,11 @@ namespace GameClient
 				// Root must hold the same hierarchy path as obj, or Find returns null and the copy
 				// ends up unparented.
 				copy.transform.SetParent(root.Find(fullPathFromTransform), false);
+			}
+			// Hidden only after the lookup above, which skips inactive objects.
+			if (hideFromObj)
+			{
+				obj.SetActive(false);
 			}
 			return list;
 		}

@@ -44,5 +44,21 @@ namespace Tests.CommonGame
 			Assert.Equal(0, commands[1].time);
 			Assert.Equal((100, 92, Buttons.Run | Buttons.Shoot, 0ul), (commands[2].time, commands[2].observeTime, commands[2].buttons, commands[2].hitMannequinID));
 		}
+
+		// a window of 20 commands, as after a stall: only the 4 oldest go as not alive
+		[Fact]
+		public void LongWindowKeepsTheNewestCommandsAlive()
+		{
+			var ring = new Commands.Command[64];
+			for (int t = 81; t <= 100; t++)
+				ring[t & 63] = new Commands.Command { time = t, observeTime = t - 8, alive = true, yaw = 90, buttons = Buttons.Shoot };
+			var datagram = new byte[1400];
+			Commands.Pack(ring, 20, 63, 81, 100, new BitPacker(datagram));
+			var commands = new Commands.Command[20];
+			Commands.Unpack(commands, 20, 100, new BitPacker(datagram));
+
+			Assert.Equal((false, true), (commands[3].alive, commands[4].alive));
+			Assert.Equal((100, 92, 90f, Buttons.Shoot), (commands[19].time, commands[19].observeTime, commands[19].yaw, commands[19].buttons));
+		}
 	}
 }

@@ -66,6 +66,16 @@ namespace Tests.CommonGame
 			Assert.Equal(4f, DropMine(scene, queryExecutor, State(new PhyDescTables()), new Vector3(0, 10, 0)), 3);
 		}
 
+		// a box listed after another shape still stops a character's capsule
+		[Fact]
+		public void BoxAfterASphereStopsACapsule()
+		{
+			var scene = new PhyScene();
+			scene.Add(new[] { new PhyBepuDesc { type = BepuEntityType.Sphere, position = new Vector3(6, 7, 0), orientation = Quaternion.Identity, radius = 1 }, Box(Vector3.Zero, 20, 1, 20) });
+			Vector3 start = new Vector3(0, 5, 0), sweep = new Vector3(0, -10, 0);
+			Assert.True(scene.ConvexCast(new PCapsule(0.9f, 0.3f), ref start, ref sweep, new System.Collections.Generic.List<RayHit>()));
+		}
+
 		// a sweep that passes a box's corner, leaving the box's z slab before it reaches its x slab,
 		// does not touch it
 		[Fact]

@@ -68,8 +68,8 @@ namespace Common.Game.Physics {
 		#region Public methods
 		public void Add(PhyBepuDesc[] descList) {
 			foreach (PhyBepuDesc c in descList) {
-				// Terrain replaces any earlier terrain; any type other than Terrain or Box stops
-				// processing of the whole rest of the list.
+				// Terrain replaces any earlier terrain; any type other than Terrain or Box is
+				// skipped.
 				switch (c.type) {
 					case BepuEntityType.Terrain:
 						terrain = new PTerrain(c);
@@ -77,7 +77,7 @@ namespace Common.Game.Physics {
 					case BepuEntityType.Box:
 						break;
 					default:
-						return;
+						continue;
 				}
 				RigidTransform transform = new RigidTransform(c.position, c.orientation);
 				Brush brush = PBox.CreateBrushFromBox(c.width * 0.5f, c.height * 0.5f, c.length * 0.5f, ref transform);

@@ -133,10 +133,10 @@ namespace GameClient.Inventory.Controllers
             // On ground and jump states
             if (currentState.ground != prevState.ground)
             {
-                if (currentState.ground == CharacterState.Ground.on)
+                if (currentState.ground == CharacterState.Ground.off)
                 {
-                    // These run only on a change of ground state: landing sets the flags from why
-                    // the avatar was in the air, and leaving the ground clears both.
+                    // These run only on a change of ground state: leaving the ground sets the
+                    // flags from why the avatar is in the air, and landing clears both.
                     skinAnimationLoader.Animator.SetBool(AnimationHashes.isJump, currentState.airReason == CharacterState.AirReason.jump);
                     skinAnimationLoader.Animator.SetBool(AnimationHashes.isFalling, currentState.airReason == CharacterState.AirReason.fall);
                 } else {

@@ -349,7 +349,11 @@ namespace GameClient.Inventory.Loaders
             handsInstance.name = "Hands";
 
             // Создаем модель onhands для анимации
-            SkinnedMeshTools.AddSkinnedMeshTo(handsInstance, Weapon.transform);
+            var handsMeshes = SkinnedMeshTools.AddSkinnedMeshTo(handsInstance, Weapon.transform);
+            // The first merged mesh holds the others, so destroying hands removes them all.
+            hands = handsMeshes.Count > 0 ? handsMeshes[0] : null;
+            for (int i = 1; i < handsMeshes.Count; i++)
+                handsMeshes[i].transform.parent = hands.transform;
             Destroy(handsInstance);
             
             // Repeated because the merged hand meshes were added after the earlier layer pass.

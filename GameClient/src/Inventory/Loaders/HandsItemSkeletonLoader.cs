@@ -44,6 +44,8 @@ namespace GameClient.Inventory.Loaders
 
         protected GameObject handsSkeletonPrefab;
         protected GameObject handsModelPrefab;
+        // The first hands mesh merged onto the skeleton; it holds the others.
+        protected GameObject handsMeshes;
         #endregion
 
         #region Loader
@@ -327,7 +329,16 @@ namespace GameClient.Inventory.Loaders
 
 			hands.name = "Hands";
 
-			SkinnedMeshTools.AddSkinnedMeshTo(hands, ItemRoot.transform);
+			if (handsMeshes != null)
+			{
+				Destroy(handsMeshes);
+			}
+			var meshes = SkinnedMeshTools.AddSkinnedMeshTo(hands, ItemRoot.transform);
+			handsMeshes = meshes.Count > 0 ? meshes[0] : null;
+			for (int i = 1; i < meshes.Count; i++)
+			{
+				meshes[i].transform.parent = handsMeshes.transform;
+			}
 			Destroy(hands);
 
 			// Every object under the item root goes on the "Weapon" layer.

@@ -35,13 +35,16 @@ namespace GameClient.UI.MainMenu.Views.Arsenal
 		{
 			isVisible = true;
 			// Unowned items are shown at level 1; owned possessions use their own level, which
-			// also indexes the stats table.
+			// also indexes the stats table. Level 0 has the level 1 stats, and a level with no
+			// stats entry shows none.
 			int level = this.GetItemLevel(item);
 			SetName(item.Name);
 			SetLevelLabel(level);
 			// The description key is the item name plus "Description".
 			SetDescription(item.Name);
-			SetStats(item.Slot, item.Stats[level]);
+			EquipItemStats stats;
+			item.Stats.TryGetValue(System.Math.Max(level, 1), out stats);
+			SetStats(item.Slot, stats);
 			animation.PlayQueued(CommonAnimations.ShowCanvasGroupScale.ToString(), QueueMode.PlayNow);
 		}
 
