@@ -188,6 +188,7 @@ namespace Common.Game
 					// client. A death without one is only removed, so its loss counts once.
 					if(killer != 0)
 					{
+						var killerUser = gamestate.tables.client.GetCopy(killer).user;
 						// Kill value is 20 for a bullet hit and 10 otherwise, doubled when the
 						// killer is jumping. Example: a bullet kill in mid-jump is worth 40 to
 						// both the client and team score.
@@ -315,7 +316,7 @@ namespace Common.Game
 							queryWeapon.Exec(gamestate, gamestate.tables, (eq, possess, id) =>
 							{
 								// Only the killer's account is granted.
-								if(id.id != gamestate.tables.client.GetCopy(killer).user)
+								if(id.id != killerUser)
 									return;
 								if(gamestate.tables.itemExtra.HasIndex(possess.item))
 								{
